@@ -1,0 +1,15 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.App.Connection {
+	/// <summary>
+	/// Parameters the UI sends when it is ready.
+	/// </summary>
+	public class ReadyParams
+	{
+		[JsonPropertyName("autoLogin")]
+		public bool AutoLogin;
+		
+		[JsonPropertyName("storedSettingsBlob")]
+		public string StoredSettingsBlob;
+	}
+}

@@ -1,0 +1,24 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// Action that is sent to the web browser UI in an unsigned form to notify
+/// the user when user interaction (password) is needed.
+/// 
+/// This action is used when the user interaction is initiated from the client
+/// and not when the user interaction is requested remotely from Admin Interface.
+/// </summary>
+public class EnterPasswordCredentialsAction : UserAction
+{
+    public RemedyProperties RemedyProperties { get; }
+    /// <summary>
+    /// Held as a plain string and included in ToString, so it appears in any text made from this
+    /// action.
+    /// </summary>
+    public string Password { get; set; }
+
+    public override string ToString() => $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+
+    public override string Type => "enterPasswordCredentials";
+}
