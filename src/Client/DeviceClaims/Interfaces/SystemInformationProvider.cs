@@ -65,6 +65,11 @@ namespace Shared.Client.DeviceClaims.Interfaces
             return new List<FileInfo>();
         }
 
+        public IEnumerable<(string, string)> GetLogPaths()
+        {
+            return new List<(string, string)>();
+        }
+
         public T RunAsClient<T>(Func<T> func)
         {
             // The default runs the function in the current context; an override may run it as
