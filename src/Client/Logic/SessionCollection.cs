@@ -1,6 +1,7 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
 using Shared.Extensions;
 using System.Collections.Concurrent;

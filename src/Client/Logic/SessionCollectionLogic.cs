@@ -284,7 +284,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     }
 
     /// <inheritdoc cref="ISessionCollectionLogic" />
-    public void Logout(bool removeCredentials, ErrorMessage errorMessage)
+    public void Logout(bool removeCredentials, ErrorMessage errorMessage = null)
     {
         if (CurrentSessionLogic?.Profile == null)
         {

@@ -117,8 +117,8 @@ namespace Shared.Client.Logic.Factory
 
             CertificateProvider certificateProviderForProfileCreation = new CertificateProvider(secureStorage, tokenProvider);
             ControllerApi controllerApiForProfileCreation = new ControllerApi(
-                storage: appConfig.SecureStorage,
-                device: appConfig.SystemInformationProvider,
+                secureStorage: appConfig.SecureStorage,
+                systemInformationProvider: appConfig.SystemInformationProvider,
                 certificateProvider: certificateProviderForProfileCreation,
                 tokenProvider: tokenProvider,
                 setup: setup,
@@ -137,9 +137,9 @@ namespace Shared.Client.Logic.Factory
                 () => new ControllerLoginApi(
                     controllerApi: controllerApiForProfileCreation,
                     certificateProvider: certificateProviderForProfileCreation,
-                    storage: secureStorage,
+                    secureStorage: secureStorage,
                     tokenProvider: tokenProvider,
-                    protectionProfileMode: appConfig.SettingsManager.ProtectionProfileMode
+                    requireCaCertificateInSystemStorage: appConfig.SettingsManager.ProtectionProfileMode
                 ));
 
             // AppSettings copies these settings values once, at construction time.
@@ -322,8 +322,8 @@ namespace Shared.Client.Logic.Factory
             DeviceClaimsHandler deviceClaimsHandlerForApi = _deviceClaimsHandlerFactory();
 
             ControllerApi controllerApi = new ControllerApi(
-                storage: _appConfig.SecureStorage,
-                device: _appConfig.SystemInformationProvider,
+                secureStorage: _appConfig.SecureStorage,
+                systemInformationProvider: _appConfig.SystemInformationProvider,
                 certificateProvider: certificateProvider,
                 tokenProvider: tokenProvider,
                 setup: _setup,

@@ -96,7 +96,7 @@ namespace Shared.Client.Logic.Components.Ui
         public event SamlLinkDelegate OnSendSamlLink;
         public event WeblinkActivatedDelegate OnSendWeblink;
         public event LogoutDelegate OnLogout;
-        public event Action OnWebStatusUpdated;
+        public event System.Action OnWebStatusUpdated;
 
         public IReadOnlyList<string> ProfilesControlledByAdminCollectives
         {
@@ -481,7 +481,7 @@ namespace Shared.Client.Logic.Components.Ui
         /// Otherwise the configuration user action is added when SetupLogic accepts the
         /// configuration, or removed when it does not.
         /// </summary>
-        public async Task NotifyOnProfileConfigurationsUpdatedAsync(ProfileSettingsContract profileSettings, Profiles.ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly)
+        public async Task NotifyOnProfileConfigurationsUpdatedAsync(ProfileSettingsContract profileSettings, Profiles.ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool forced = false)
         {
             Log.Trace("[NotifyOnProfileConfigurationReceived]");
 
@@ -498,12 +498,12 @@ namespace Shared.Client.Logic.Components.Ui
             }
 
             // Applying profiles directly also turns on auto-login.
-            if (applyProfilesDirectly)
+            if (forced)
             {
                 ShouldAutoLogin = true;
             }
             
-            if(SetupLogic.HandleProfileConfiguration(profileSettings, configuringCollectiveIdentifier, applyProfilesDirectly))
+            if(SetupLogic.HandleProfileConfiguration(profileSettings, configuringCollectiveIdentifier, forced))
             {
                 await this.SessionCollectionLogic.AddProfileConfigurationUserActionAsync(() => SetupLogic.ApplyProfileConfigurationsFromDiskAsync());
             }

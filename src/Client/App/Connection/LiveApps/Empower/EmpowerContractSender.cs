@@ -8,9 +8,9 @@ using StreamJsonRpc;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower {
 	public class EmpowerContractSender {
-		private JsonRpc _jsonRpc;
+		private StreamJsonRpc.JsonRpc _jsonRpc;
 
-		public EmpowerContractSender(JsonRpc jsonRpc) {
+		public EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc) {
 			_jsonRpc = jsonRpc;
 		}
 

@@ -15,7 +15,7 @@ using StreamJsonRpc.Protocol;
 namespace Shared.Client.App.Connection.LiveApps.Empower {
 	// Error responses sent to the remote party carry only code and message;
 	// the exception data is stripped.
-	public class NoStackTraceJsonRpc : JsonRpc {
+	public class NoStackTraceJsonRpc : StreamJsonRpc.JsonRpc {
 		public NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object target)
 			: base(messageHandler, target) {
 		}
@@ -33,7 +33,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 	public class EmpowerLiveApp : IDisposable {
 		public event Action OnDisconnect;
 
-		private readonly JsonRpc _jsonRpc;
+		private readonly StreamJsonRpc.JsonRpc _jsonRpc;
 
 		private object JsonRpcService { get; }
 		private readonly EmpowerIncomingContractLogic _incomingContractLogic;

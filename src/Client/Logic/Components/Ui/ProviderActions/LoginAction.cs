@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -8,6 +9,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 public abstract class LoginAction : ProcessingAction, ILoginAction
 {
     public bool GoToLogin { get; private set; }
+    public ErrorMessage LogoutErrorMessage { get; set; }
     /// <summary>
     /// Alias of Processing, set while the submission is running.
     /// </summary>

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
+{
+    /// <summary>
+    /// The whole state the UI shows, sent as "setModel". Its fields are filled by the outgoing
+    /// contract logic.
+    /// </summary>
+    public class SetModelContract
+    {
+    }
+
+    /// <summary>
+    /// The secure storage blob a web UI keeps for the client, sent as "storedSettings".
+    /// </summary>
+    public class StoredSettingsContract
+    {
+        [JsonPropertyName("storedSettingsBlob")]
+        public string Blob { get; set; }
+    }
+
+    /// <summary>
+    /// A link for the UI to open, sent as "webLink" or "samlLink".
+    /// </summary>
+    public class WeblinkContract
+    {
+        [JsonPropertyName("url")]
+        public string Url { get; set; }
+    }
+
+    public enum SessionState
+    {
+        Active,
+        Suspended,
+        Idle
+    }
+
+    /// <summary>
+    /// One entry of the profile list; a grouped profile lists the profiles of its group.
+    /// </summary>
+    public class ProfileMetaDataContract
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+
+        [JsonPropertyName("state")]
+        public SessionState State { get; set; }
+
+        [JsonPropertyName("server")]
+        public string Server { get; set; }
+
+        [JsonPropertyName("idp")]
+        public string Idp { get; set; }
+
+        [JsonPropertyName("configuredByAdmin")]
+        public bool ConfiguredByAdmin { get; set; }
+
+        [JsonPropertyName("profilesInGroup")]
+        public List<ProfileGroupInformation> ProfilesInGroup { get; set; }
+    }
+
+    public class ProfileGroupInformation
+    {
+        [JsonPropertyName("profileId")]
+        public string ProfileId { get; set; }
+
+        [JsonPropertyName("profileName")]
+        public string ProfileName { get; set; }
+
+        [JsonPropertyName("weight")]
+        public uint Weight { get; set; }
+    }
+
+    /// <summary>
+    /// A profile as the UI sees it, e.g. the result of adding one from a link.
+    /// </summary>
+    public class ProfileOutgoingContract
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+
+        [JsonPropertyName("server")]
+        public string Server { get; set; }
+
+        [JsonPropertyName("identityProvider")]
+        public string IdentityProvider { get; set; }
+    }
+
+    /// <summary>
+    /// The client settings the controller sets, as the UI and the settings manager keep them.
+    /// </summary>
+    public class UiControllerSettingsContract
+    {
+        [JsonPropertyName("listEntitlements")]
+        public ShowOrHide ListEntitlements { get; set; }
+
+        [JsonPropertyName("attentionLevel")]
+        public AttentionLevelSetting AttentionLevel { get; set; }
+
+        [JsonPropertyName("autoStart")]
+        public Toggle AutoStart { get; set; }
+
+        [JsonPropertyName("showAddAndRemoveProfiles")]
+        public ShowOrHide ShowAddAndRemoveProfiles { get; set; }
+
+        [JsonPropertyName("samlAutoSignIn")]
+        public Toggle SamlAutoSignIn { get; set; }
+
+        [JsonPropertyName("keepMeSignedIn")]
+        public Toggle KeepMeSignedIn { get; set; }
+
+        [JsonPropertyName("quit")]
+        public ShowOrHide Quit { get; set; }
+
+        [JsonPropertyName("signOut")]
+        public ShowOrHide SignOut { get; set; }
+
+        [JsonPropertyName("suspendAndResume")]
+        public ShowOrHide SuspendAndResume { get; set; }
+
+        [JsonPropertyName("newUserOnboarding")]
+        public ShowOrHide NewUserOnboarding { get; set; }
+
+        /// <summary>
+        /// Copies every setting; null settings give null.
+        /// </summary>
+        public static UiControllerSettingsContract FromControllerSettings(ControllerDefinedClientSettings settings)
+        {
+            if (settings == null)
+            {
+                return null;
+            }
+
+            return new UiControllerSettingsContract
+            {
+                ListEntitlements = settings.ListEntitlements,
+                AttentionLevel = settings.AttentionLevel,
+                AutoStart = settings.AutoStart,
+                ShowAddAndRemoveProfiles = settings.ShowAddAndRemoveProfiles,
+                SamlAutoSignIn = settings.SamlAutoSignIn,
+                KeepMeSignedIn = settings.KeepMeSignedIn,
+                Quit = settings.Quit,
+                SignOut = settings.SignOut,
+                SuspendAndResume = settings.SuspendAndResume,
+                NewUserOnboarding = settings.NewUserOnboarding
+            };
+        }
+    }
+}

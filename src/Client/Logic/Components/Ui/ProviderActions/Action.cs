@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Ui.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public enum ActionState
+    {
+        Idle,
+        WaitingForUserInput,
+        UserInputReceived,
+        Success,
+        Error,
+        Done
+    }
+
+    public delegate void ProcessingDoneDelegate();
+    public delegate void ActionStateChangedDelegate(ActionState state);
+
+    /// <summary>
+    /// Base of every action shown to the user: its state, its groups, its error and the events
+    /// its handlers listen to.
+    /// </summary>
+    public abstract class Action : IAction
+    {
+        public List<string> GroupIds { get; } = new();
+        public ActionState State { get; protected set; }
+        public ErrorMessage ErrorMessage { get; set; }
+
+        public event ActionStateChangedDelegate OnStateChange;
+        public event System.Action OnStateUpdated;
+        public event Func<Task> OnUserInputAsync;
+        public event Func<Task> OnCancelAsync;
+        public event Func<Task> OnActivateAsync;
+        public event Func<Task> OnDeactivateAsync;
+
+        protected Action()
+        {
+        }
+
+        public virtual void RemoveErrorMessage()
+        {
+            ErrorMessage = null;
+        }
+
+        public Task WaitForUserInputAsync()
+        {
+            throw new NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        }
+
+        public Task SubmitAsync()
+        {
+            throw new NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        }
+
+        public Task FinishAsync()
+        {
+            throw new NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        }
+
+        public Task CancelAsync() => AsyncEvent.InvokeAsync(OnCancelAsync);
+
+        public Task ActivateAsync() => AsyncEvent.InvokeAsync(OnActivateAsync);
+
+        public Task DeactivateAsync() => AsyncEvent.InvokeAsync(OnDeactivateAsync);
+
+        /// <summary>
+        /// Drops every handler of the four async events.
+        /// </summary>
+        public void ResetEvents()
+        {
+            OnUserInputAsync = null;
+            OnCancelAsync = null;
+            OnActivateAsync = null;
+            OnDeactivateAsync = null;
+        }
+    }
+}
