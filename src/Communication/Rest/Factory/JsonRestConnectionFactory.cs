@@ -62,16 +62,16 @@ namespace Shared.Communication.Rest.Factory
         }
 
         /// <summary>
-        /// Compares by reference, not by value, so an address only matches if it is the same object
-        /// as before. Example: [B,C,A] with A as previous becomes [A,B,C], keeping the others in
+        /// Compares by value, so the previous address is found in a new lookup too.
+        /// Example: [B,C,A] with A as previous becomes [A,B,C], keeping the others in
         /// order.
         /// </summary>
         public static void PrioritizePreferredIp(IPAddress? previousIP, IPAddress?[] lookUpIPs)
         {
             if (previousIP is null) return;
-            var index = Array.FindIndex(lookUpIPs, ip => ReferenceEquals(ip, previousIP));
+            var index = Array.FindIndex(lookUpIPs, ip => previousIP.Equals(ip));
 
-            if (index != -1 && !ReferenceEquals(lookUpIPs[0], previousIP))
+            if (index != -1 && !previousIP.Equals(lookUpIPs[0]))
             {
                 while (index > 0)
                 {
