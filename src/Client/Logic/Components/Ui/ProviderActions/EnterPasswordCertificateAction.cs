@@ -13,6 +13,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCertificateAction : UserAction
 {
+    public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, string groupId,
+        Func<SignedData> createSignedDataFunction)
+        : base(id, message, null, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     /// <summary>
     /// Unlike the other prompts, this one carries a function that creates signed data rather than
     /// storing an entered value.

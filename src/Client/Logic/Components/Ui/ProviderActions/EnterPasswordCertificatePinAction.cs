@@ -13,6 +13,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCertificatePinAction : UserAction
 {
+    public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, string groupId,
+        Func<string, SignedData> createSignedDataFunction)
+        : base(id, message, null, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        CreateSignedDataFunction = createSignedDataFunction;
+    }
+
     public RemedyProperties RemedyProperties { get; }
     /// <summary>
     /// Takes a string, which the Pin property suggests is the entered pin, to create the signed

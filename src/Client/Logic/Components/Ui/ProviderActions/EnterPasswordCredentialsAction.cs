@@ -11,6 +11,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordCredentialsAction : UserAction
 {
+    public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string groupId)
+        : base(id, message, null, groupId)
+    {
+        RemedyProperties = remedyProperties;
+    }
+
     public RemedyProperties RemedyProperties { get; }
     /// <summary>
     /// Held as a plain string and included in ToString, so it appears in any text made from this

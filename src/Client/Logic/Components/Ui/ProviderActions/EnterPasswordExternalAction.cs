@@ -11,6 +11,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class EnterPasswordExternalAction : UserAction
 {
+    public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string groupId, string name)
+        : base(id, message, null, groupId)
+    {
+        RemedyProperties = remedyProperties;
+        Name = name;
+    }
+
     /// <summary>
     /// Name identifies the external source the password comes from.
     /// </summary>

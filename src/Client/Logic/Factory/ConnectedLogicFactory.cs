@@ -1,0 +1,101 @@
+using System;
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.DeviceNetwork;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Sites;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Factory
+{
+    /// <summary>
+    /// One per session: builds the parts a signed-in session runs, all sharing the session's one
+    /// VPN driver.
+    /// </summary>
+    public class ConnectedLogicFactory
+    {
+        private readonly ITokenProvider _tokenProvider;
+        private readonly CertificateProvider _certificateProvider;
+        private readonly ControllerApi _controllerApi;
+        private readonly DeviceClaimsHandler _deviceClaimsHandler;
+        private readonly ActionCenter _actionCenter;
+        private readonly AppConfiguration _appConfig;
+        private readonly IVpnDriver _vpnDriver;
+        private readonly ProviderHandlerFactory _providerHandlerFactory;
+        private readonly SessionDetailsHandler _sessionDetailsHandler;
+        private readonly LogPackageHandler _logPackageHandler;
+        private readonly OverrideSrcIpProvider _overrideSrcIpProvider;
+
+        public ConnectedLogicFactory(ITokenProvider tokenProvider,
+            CertificateProvider certificateProvider,
+            ControllerApi controllerApi,
+            DeviceClaimsHandler deviceClaimsHandler,
+            ActionCenter actionCenter,
+            AppConfiguration appConfig,
+            IVpnDriver vpnDriver,
+            ProviderHandlerFactory providerHandlerFactory,
+            SessionDetailsHandler sessionDetailsHandler,
+            LogPackageHandler logPackageHandler,
+            OverrideSrcIpProvider overrideSrcIpProvider)
+        {
+            _tokenProvider = tokenProvider;
+            _certificateProvider = certificateProvider;
+            _controllerApi = controllerApi;
+            _deviceClaimsHandler = deviceClaimsHandler;
+            _actionCenter = actionCenter;
+            _appConfig = appConfig;
+            _vpnDriver = vpnDriver;
+            _providerHandlerFactory = providerHandlerFactory;
+            _sessionDetailsHandler = sessionDetailsHandler;
+            _logPackageHandler = logPackageHandler;
+            _overrideSrcIpProvider = overrideSrcIpProvider;
+        }
+
+        public SiteStatusProvider CreateSiteStatusProvider(LoginData loginData)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+
+        public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+
+        public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+
+        public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+
+        public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
+            SiteStatusProvider siteStatusProvider)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+
+        public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,
+            UserActionLifeCycleLogic userActionLifeCycleLogic)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+
+        public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,
+            SiteStatusProvider siteStatusProvider)
+        {
+            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        }
+    }
+}

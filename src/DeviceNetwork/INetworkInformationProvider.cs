@@ -1,0 +1,9 @@
+using System.Net.NetworkInformation;
+
+namespace Shared.DeviceNetwork;
+
+public interface INetworkInformationProvider
+{
+    IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces();
+    IEnumerable<string> GetDnsSuffixes();
+}

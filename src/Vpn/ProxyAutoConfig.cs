@@ -1,0 +1,61 @@
+namespace Shared.Vpn
+{
+    /// <summary>
+    /// The HTTP proxy part of the operating system's proxy settings.
+    /// </summary>
+    public class HttpProxyConfig
+    {
+        public bool IsEnabled { get; set; }
+        public string Server { get; set; } = string.Empty;
+        public int Port { get; set; }
+    }
+
+    /// <summary>
+    /// The operating system's proxy settings: the PAC URL, the HTTP proxy and the bypass list.
+    /// </summary>
+    public class OsProxyConfig
+    {
+        public string AutoConfigUrl { get; set; } = string.Empty;
+        public bool IsAutoConfigUrlEnabled { get; set; }
+        public HttpProxyConfig HttpProxy { get; set; } = new();
+        public int TotalProxies { get; set; }
+        public string ProxyOverride { get; set; } = string.Empty;
+
+        /// <summary>
+        /// The PAC script the settings point to; empty when no PAC URL is in use.
+        /// </summary>
+        public string GetProxyAutoConfigScript()
+        {
+            if (!IsAutoConfigUrlEnabled || string.IsNullOrEmpty(AutoConfigUrl))
+            {
+                return string.Empty;
+            }
+
+            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+        }
+    }
+
+    /// <summary>
+    /// Reads and writes the operating system's proxy settings.
+    /// </summary>
+    public interface IProxyAutoConfig
+    {
+        OsProxyConfig GetOsProxyConfig();
+        void SetOsProxyConfig(OsProxyConfig config);
+    }
+
+    /// <summary>
+    /// For platforms without OS proxy settings: reports empty settings and ignores writes.
+    /// </summary>
+    public class NullProxyAutoConfig : IProxyAutoConfig
+    {
+        public OsProxyConfig GetOsProxyConfig()
+        {
+            return new OsProxyConfig();
+        }
+
+        public void SetOsProxyConfig(OsProxyConfig config)
+        {
+        }
+    }
+}
