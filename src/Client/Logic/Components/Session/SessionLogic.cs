@@ -866,7 +866,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             ClearLoginSettings();
             _platformTools.ClearCookies();
             _statusProvider.AppSettings.Setup.ClearRememberMe();
-            (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+            (Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
         }
 
         Logout();

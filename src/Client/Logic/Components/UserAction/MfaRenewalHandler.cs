@@ -18,8 +18,8 @@ namespace Shared.Client.Logic.Components.UserAction
     {
         private IOtpSeed _renewalOtpSeed;
         private Func<PostAuthenticationResponse, Task> _renewalDoneAsync;
-        private Action _needNewCredentials;
-        private Action _logoutOnInitializeFailed;
+        private System.Action _needNewCredentials;
+        private System.Action _logoutOnInitializeFailed;
         // Supplied by RenewalMfaConsumable; triggers a collective failover when
         // validating the OTP against the controller fails.
         private Func<Task> _triggerCollectiveFailoverAsync;

@@ -20,7 +20,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class RenewTokenHandler : UserActionLifeCycleHandler
 {
     private ProviderHandler? _providerHandler;
-    private Action? _done;
+    private System.Action? _done;
 
     private RenewUserAction? _renewUserAction;
 

@@ -1,6 +1,5 @@
 using System;
 using Shared.Client.Logic.Components.Gateway.Types;
-using Shared.Client.Logic.Components.Interfaces;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Debug;

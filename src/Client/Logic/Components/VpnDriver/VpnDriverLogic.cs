@@ -1,6 +1,5 @@
 using System;
 using Shared.Base.Types;
-using Shared.Client.Logic.Components.Interfaces;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {
