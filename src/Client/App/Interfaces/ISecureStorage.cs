@@ -31,6 +31,10 @@ namespace Shared.Client.App.Interfaces {
 		void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12);
 		string FetchClientCertificate(string distinguishedName);
 		void RemoveClientCertificate(string distinguishedName);
+		/// <summary>
+		/// The user's certificates for certificate sign-in, from the platform store or a smart card.
+		/// </summary>
+		List<SecureCertificate> FetchAuthenticationCertificates();
 
 		List<string> FetchProfileIds();
 		void StoreProfile(string id, string data);

@@ -1,0 +1,137 @@
+using System.Threading.Tasks;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
+
+/// <summary>
+/// What an OTP initialization returned: the kind of second factor and the data to show for it.
+/// </summary>
+public interface IOtpSeed
+{
+    /// <summary>
+    /// Fills the on-boarding action with what the user needs for this kind of second factor.
+    /// </summary>
+    void DefaultActionData(OnBoardingOtpAction action);
+
+    /// <summary>
+    /// Prepares a remedy OTP action for this kind of second factor.
+    /// </summary>
+    Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler);
+}
+
+/// <summary>
+/// A new authenticator secret, with its barcode and otpauth link.
+/// </summary>
+public class SecretOtp(string secret, string barcode, string otpAuthUrl, string inputType) : IOtpSeed
+{
+    public string Secret { get; } = secret;
+    public string Barcode { get; } = barcode;
+    public string OtpAuthUrl { get; } = otpAuthUrl;
+    public string InputType { get; } = inputType;
+
+    public void DefaultActionData(OnBoardingOtpAction action)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+
+    public Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+}
+
+/// <summary>
+/// A second factor for which the controller may wait Timeout seconds.
+/// </summary>
+public abstract class OtpSeedWithTimeout(int timeout) : IOtpSeed
+{
+    public int Timeout { get; } = timeout;
+
+    public abstract void DefaultActionData(OnBoardingOtpAction action);
+
+    public abstract Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler);
+}
+
+/// <summary>
+/// A RADIUS challenge: the server's message and the state to send back with the answer.
+/// </summary>
+public class RadiusChallenge(string responseMessage, string state, int timeout, string inputType)
+    : OtpSeedWithTimeout(timeout)
+{
+    public string ResponseMessage { get; } = responseMessage;
+    public string State { get; } = state;
+    public string InputType { get; } = inputType;
+
+    /// <summary>
+    /// Puts the challenge message of the seed in place of the %RADIUS_MESSAGE% placeholder.
+    /// </summary>
+    public static string ReplaceRadiusMessagePlaceholder(string originalMessage, IOtpSeed seed)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+
+    public override void DefaultActionData(OnBoardingOtpAction action)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+
+    public override Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+}
+
+/// <summary>
+/// A push to the user's device; with SendPassword the password is sent in place of a code.
+/// </summary>
+public class PushOtp(bool sendPassword, int timeout) : OtpSeedWithTimeout(timeout)
+{
+    public bool SendPassword { get; } = sendPassword;
+
+    public override void DefaultActionData(OnBoardingOtpAction action)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+
+    public override Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+}
+
+/// <summary>
+/// A FIDO2 challenge, for a registration or for an assertion.
+/// </summary>
+public class FIDO2Otp(string challenge, bool isRegistrationFlow) : IOtpSeed
+{
+    public string Challenge { get; } = challenge;
+    public bool IsRegistrationFlow { get; } = isRegistrationFlow;
+
+    public void DefaultActionData(OnBoardingOtpAction action)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+
+    public Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+}
+
+/// <summary>
+/// The seed is already initialized: the user only types the code.
+/// </summary>
+public class NoSeed(string inputType) : IOtpSeed
+{
+    public string InputType { get; } = inputType;
+
+    public void DefaultActionData(OnBoardingOtpAction action)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+
+    public Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
+    {
+        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+    }
+}

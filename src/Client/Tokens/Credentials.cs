@@ -1,0 +1,98 @@
+using System;
+using System.Security;
+using System.Text;
+using System.Text.Json.Serialization;
+using Shared.Cryptography;
+using Shared.Utility.Json;
+
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// A username and password of the credentials identity provider.
+/// </summary>
+public class Credentials
+{
+    public Credentials(string username, SecureBytes password)
+    {
+        Username = username;
+        SecurePassword = password;
+    }
+
+    public Credentials(string username, string password)
+        : this(username, new SecureBytes(Encoding.UTF8.GetBytes(password ?? string.Empty)))
+    {
+    }
+
+    public string Username { get; }
+
+    public SecureBytes SecurePassword { get; }
+
+    /// <summary>
+    /// The password as plain text, for the request body.
+    /// </summary>
+    public string Password =>
+        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+
+    public bool IsNullOrEmpty()
+    {
+        return string.IsNullOrEmpty(Username) || SecurePassword == null || SecurePassword.Length == 0;
+    }
+}
+
+/// <summary>
+/// What a certificate is for.
+/// </summary>
+public enum SecureCertificatePurpose
+{
+    SmartCardReader
+}
+
+/// <summary>
+/// A user certificate in the platform's store or on a smart card, and its cached PIN.
+/// </summary>
+public class SecureCertificate
+{
+    /// <summary>
+    /// The certificate's thumbprint.
+    /// </summary>
+    public string Id { get; set; }
+
+    public string Name { get; set; }
+
+    public SecureCertificatePurpose Purpose { get; set; }
+
+    public SecureString FetchCertificatePin()
+    {
+        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+    }
+
+    public void StoreCertificatePin(SecureString pin)
+    {
+        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+    }
+
+    public void RemoveCertificatePin()
+    {
+        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+    }
+}
+
+/// <summary>
+/// The OIDC refresh token kept in secure storage, with the username it belongs to.
+/// </summary>
+public class OidcRefreshToken
+{
+    [JsonPropertyName("username")]
+    public string Username { get; set; }
+
+    [JsonPropertyName("refreshToken")]
+    public string RefreshToken { get; set; }
+
+    /// <summary>
+    /// Null for no stored token; a FormatException for a badly formatted one.
+    /// </summary>
+    public static OidcRefreshToken? CreateFromJson(string? json)
+    {
+        return json == null ? null : Serializer.ToObject<OidcRefreshToken>(json);
+    }
+}
