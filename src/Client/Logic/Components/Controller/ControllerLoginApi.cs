@@ -46,13 +46,13 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
     public ControllerLoginApi(
         IControllerApi controllerApi,
         ICertificateProvider certificateProvider,
-        ISecureStorage secureStorage, ITokenProvider tokenProvider, bool requireCaCertificateInSystemStorage)
+        ISecureStorage storage, ITokenProvider tokenProvider, bool protectionProfileMode)
     {
         _controllerApi = controllerApi;
         _certificateProvider = certificateProvider;
-        _secureStorage = secureStorage;
+        _secureStorage = storage;
         _tokenProvider = tokenProvider;
-        _requireCaCertificateInSystemStorage = requireCaCertificateInSystemStorage;
+        _requireCaCertificateInSystemStorage = protectionProfileMode;
         _dnsResponseTimeout = TimeSpan.FromSeconds(2);
     }
 

@@ -26,6 +26,15 @@ public class ConnectOidcLoginHandler : ConnectLoginHandler<ExternalLoginAction>
 	private bool _switchUser;
 	private bool _blockRetry;
 
+	public ConnectOidcLoginHandler(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi loginApi,
+		ISecureStorage secureStorage, ProviderHandlerFactory providerHandlerFactory, LoginData loginData, OidcProvider provider)
+		: base(actionCenter, appSettings, loginApi, loginData)
+	{
+		_secureStorage = secureStorage;
+		_providerHandlerFactory = providerHandlerFactory;
+		_provider = provider;
+	}
+
 	protected override async Task HandleCancelAsync(ExternalLoginAction action)
 	{
 		// Cancel only takes effect while a browser login is in progress and the handler is not

@@ -1,5 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -27,6 +30,15 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
     /// failed validation as final instead of reopening the browser.
     /// </summary>
     private bool _tryProviderLogin;
+
+    public ConnectSamlLoginHandler(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi loginApi,
+        ProviderHandlerFactory providerHandlerFactory, LoginData loginData, SamlProvider samlProvider)
+        : base(actionCenter, appSettings, loginApi, loginData)
+    {
+        _providerHandlerFactory = providerHandlerFactory;
+        _samlProvider = samlProvider;
+    }
+
     protected override async Task HandleCancelAsync(ExternalLoginAction action)
     {
         // Cancel only applies while the browser flow is open; once provider input has arrived,

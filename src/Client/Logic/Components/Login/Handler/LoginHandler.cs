@@ -168,16 +168,16 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
     /// Sets Authenticating on the action, which tells the UI whether a request is in progress or
     /// user input is expected.
     /// </summary>
-    protected async Task RequestNewInputAsync(T action, bool authenticating = false)
+    protected async Task RequestNewInputAsync(T action, bool autoLogin = false)
     {
-        if (AutoLoginOngoing && !authenticating)
+        if (AutoLoginOngoing && !autoLogin)
         {
             Log.Debug("No action data requested because autostart is ongoing");
             return;
         }
 
         Log.Debug("Request new data for action '" + action.PrintClassName() + "'");
-        action.Authenticating = authenticating;
+        action.Authenticating = autoLogin;
         await ActionCenter.RequestNewInputAsync(action).ConfigureAwait(false);
     }
 
