@@ -9,7 +9,7 @@ namespace Shared.Client.Tokens;
 /// </summary>
 public class DeviceClaimsToken
 {
-    private readonly ComparableDictionary _claims = new();
+    private readonly ComparableDictionary _claims = new(new Dictionary<string, object>());
 
     /// <summary>
     /// The claims by name.
