@@ -235,9 +235,9 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 var message =
                     $"Lost JSON-RPC connection: '{args.Description}' ('{args.Reason}')";
 
-                // DisconnectedReason.None is logged at debug level. Any other reason is logged as
+                // A local dispose is logged at debug level. Any other reason is logged as
                 // a warning.
-                if (args.Reason == DisconnectedReason.None)
+                if (args.Reason == DisconnectedReason.LocallyDisposed)
                     Log.Debug(message);
                 else
                     Log.Warn(message);

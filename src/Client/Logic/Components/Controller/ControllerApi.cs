@@ -56,13 +56,13 @@ namespace Shared.Client.Logic.Components.Controller
 
         public bool IsInitialized => _coreApi.IsInitialized;
 
-        public ControllerApi(ISecureStorage storage,
-            ISystemInformationProvider device, ICertificateProvider certificateProvider,
+        public ControllerApi(ISecureStorage secureStorage,
+            ISystemInformationProvider systemInformationProvider, ICertificateProvider certificateProvider,
             ITokenProvider tokenProvider, Setup.Setup setup, IDeviceClaimsHandler deviceClaimsHandler,
             OverrideSrcIpProvider overrideSrcIpProvider, int connectionTimeout)
         {
-            _secureStorage = storage;
-            _systemInformationProvider = device;
+            _secureStorage = secureStorage;
+            _systemInformationProvider = systemInformationProvider;
             _certificateProvider = certificateProvider;
             _tokenProvider = tokenProvider;
             _setup = setup;

@@ -46,13 +46,13 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
     public ControllerLoginApi(
         IControllerApi controllerApi,
         ICertificateProvider certificateProvider,
-        ISecureStorage storage, ITokenProvider tokenProvider, bool protectionProfileMode)
+        ISecureStorage secureStorage, ITokenProvider tokenProvider, bool requireCaCertificateInSystemStorage)
     {
         _controllerApi = controllerApi;
         _certificateProvider = certificateProvider;
-        _secureStorage = storage;
+        _secureStorage = secureStorage;
         _tokenProvider = tokenProvider;
-        _requireCaCertificateInSystemStorage = protectionProfileMode;
+        _requireCaCertificateInSystemStorage = requireCaCertificateInSystemStorage;
         _dnsResponseTimeout = TimeSpan.FromSeconds(2);
     }
 

@@ -7,7 +7,7 @@ namespace Shared.Client.Logic.Components.Ui
     public delegate void CleanUpStateDelegate();
     public delegate void ShutdownDelegate();
     public delegate void ReadyDelegate();
-    public delegate void LogoutDelegate();
+    public delegate void LogoutDelegate(bool removeCredentials, Types.ErrorMessage errorMessage);
     public delegate void SendStoredSettingsDelegate(string secureStorageBlob);
     public delegate void WeblinkActivatedDelegate(string url);
     public delegate void SamlLinkDelegate(string url, Guid? liveAppInstance);
