@@ -44,19 +44,35 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
             ErrorMessage = null;
         }
 
+        /// <summary>
+        /// Shows the action as waiting for the user; it does not block until the answer comes.
+        /// </summary>
         public Task WaitForUserInputAsync()
         {
-            throw new NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+            SetState(ActionState.WaitingForUserInput);
+            return Task.CompletedTask;
         }
 
+        /// <summary>
+        /// The user's answer is in: the state moves on and the handlers of the input run.
+        /// </summary>
         public Task SubmitAsync()
         {
-            throw new NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+            SetState(ActionState.UserInputReceived);
+            return AsyncEvent.InvokeAsync(OnUserInputAsync);
         }
 
         public Task FinishAsync()
         {
-            throw new NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+            SetState(ActionState.Done);
+            return Task.CompletedTask;
+        }
+
+        protected void SetState(ActionState state)
+        {
+            State = state;
+            OnStateChange?.Invoke(state);
+            OnStateUpdated?.Invoke();
         }
 
         public Task CancelAsync() => AsyncEvent.InvokeAsync(OnCancelAsync);
