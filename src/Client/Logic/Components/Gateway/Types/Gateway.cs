@@ -15,9 +15,13 @@ public class Gateway
         Weight = weight;
     }
 
+    [JsonPropertyName("name")]
     public string Name { get; }
+    [JsonPropertyName("host")]
     public string Host { get; }
+    [JsonPropertyName("vpnProtocol")]
     public string VpnProtocol { get; }
+    [JsonPropertyName("weight")]
     public int Weight { get; }
 }
 
@@ -32,7 +36,9 @@ public class ConnectionBroker
         Host = host;
     }
 
+    [JsonPropertyName("name")]
     public string Name { get; }
+    [JsonPropertyName("host")]
     public string Host { get; }
 }
 
