@@ -62,17 +62,17 @@ namespace Shared.Client.Logic.Factory
 
         public SiteStatusProvider CreateSiteStatusProvider(LoginData loginData)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            return new SiteStatusProvider(_tokenProvider, _certificateProvider);
         }
 
         public IDeviceNetworkLogic CreateDeviceNetworkLogic(SiteStatusProvider siteStatusProvider)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            return new DeviceNetworkLogic(siteStatusProvider, _tokenProvider, _appConfig.SystemInformationProvider);
         }
 
         public VpnDriverLogic CreateVpnDriverLogic(SiteStatusProvider siteStatusProvider)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            return new VpnDriverLogic(_vpnDriver, siteStatusProvider);
         }
 
         public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
@@ -83,19 +83,23 @@ namespace Shared.Client.Logic.Factory
         public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
             SiteStatusProvider siteStatusProvider)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            return new SitesLogic(_vpnDriver, tokenProvider, userActionLifeCycleLogic, _deviceClaimsHandler, _logPackageHandler,
+                _controllerApi);
         }
 
         public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,
             UserActionLifeCycleLogic userActionLifeCycleLogic)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            return new ClientAppLogic(sitesLogic, _actionCenter);
         }
 
         public ControllerLogic CreateControllerLogic(LoginData loginData, UserActionLifeCycleLogic userActionLifeCycleLogic,
             SiteStatusProvider siteStatusProvider)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            // The setting is in milliseconds, the controller logic counts seconds.
+            return new ControllerLogic(loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi, userActionLifeCycleLogic,
+                _tokenProvider, _certificateProvider, siteStatusProvider,
+                _appConfig.SettingsManager.TimeoutSettings.DeviceClaimsUpdateInterval / 1000);
         }
     }
 }

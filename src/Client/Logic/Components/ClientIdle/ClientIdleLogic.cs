@@ -16,8 +16,12 @@ public class ClientIdleLogic : IClientIdleLogic
         _systemInformationProvider = systemInformationProvider;
     }
 
-    public Task ProcessAsync(Time currentTime, List<ISessionLogic> sessionLogics)
+    public async Task ProcessAsync(Time currentTime, List<ISessionLogic> sessionLogics)
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        var userSecondsIdle = _systemInformationProvider.SystemIdleTime;
+        foreach (var sessionLogic in sessionLogics)
+        {
+            await sessionLogic.EvaluateIdleTimeoutAsync(userSecondsIdle, currentTime).ConfigureAwait(false);
+        }
     }
 }

@@ -1,3 +1,5 @@
+using System.Net.NetworkInformation;
+
 namespace Shared.Client.Logic.Components.DeviceNetwork;
 
 /// <summary>
@@ -10,11 +12,17 @@ public class NetworkChangeSubscription : INetworkChangeSubscription
     public NetworkChangeSubscription(Action onChange)
     {
         _onChange = onChange;
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        NetworkChange.NetworkAddressChanged += HandleAddressChanged;
+        NetworkChange.NetworkAvailabilityChanged += HandleAvailabilityChanged;
     }
 
     public void Dispose()
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        NetworkChange.NetworkAddressChanged -= HandleAddressChanged;
+        NetworkChange.NetworkAvailabilityChanged -= HandleAvailabilityChanged;
     }
+
+    private void HandleAddressChanged(object sender, EventArgs e) => _onChange();
+
+    private void HandleAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e) => _onChange();
 }

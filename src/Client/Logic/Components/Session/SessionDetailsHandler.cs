@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Tokens;
@@ -11,7 +13,26 @@ namespace Shared.Client.Logic.Components.Session;
 /// </summary>
 public class SessionDetails
 {
+    [JsonPropertyName("portalBannerShown")]
     public bool PortalBannerShown { get; set; }
+
+    [JsonPropertyName("username")]
+    public string Username { get; set; }
+
+    [JsonPropertyName("claimsTokenExpired")]
+    public bool ClaimsTokenExpired { get; set; }
+
+    [JsonPropertyName("suspended")]
+    public bool Suspended { get; set; }
+
+    [JsonPropertyName("suspendedByPolicy")]
+    public bool SuspendedByPolicy { get; set; }
+
+    [JsonPropertyName("entitlementTokens")]
+    public int EntitlementTokens { get; set; }
+
+    [JsonPropertyName("sites")]
+    public List<Shared.Client.Vpn.Site> Sites { get; set; } = new();
 }
 
 /// <summary>
@@ -20,7 +41,9 @@ public class SessionDetails
 /// </summary>
 public class SessionDetailsHandler
 {
-    public SessionDetails SessionDetails { get; } = new();
+    private AuthorizationData _authorizationData;
+
+    public SessionDetails SessionDetails { get; private set; } = new();
 
     public event Action OnSessionDetailsUpdated;
     public event Action<List<string>, List<string>> OnSitesUnreachableUpdated;
@@ -28,27 +51,37 @@ public class SessionDetailsHandler
 
     public void OnNewClaimsToken(ClaimsToken claimsToken)
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        SessionDetails.Username = claimsToken.Info?.Username;
+        SessionDetails.ClaimsTokenExpired = false;
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public void OnClaimsTokenExpired()
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        SessionDetails.ClaimsTokenExpired = true;
+        OnSessionDetailsUpdated?.Invoke();
     }
 
     public Task OnNewEntitlementTokensAsync(AuthorizationData authorizationData)
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        _authorizationData = authorizationData;
+        SessionDetails.EntitlementTokens = authorizationData.Tokens.Count;
+        OnSessionDetailsUpdated?.Invoke();
+        return Task.CompletedTask;
     }
 
     public void Suspend(bool byPolicy)
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        SessionDetails.Suspended = true;
+        SessionDetails.SuspendedByPolicy = byPolicy;
+        Updated();
     }
 
     public void Resume()
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        SessionDetails.Suspended = false;
+        SessionDetails.SuspendedByPolicy = false;
+        Updated();
     }
 
     public void OnPortalBannerShown()
@@ -57,18 +90,53 @@ public class SessionDetailsHandler
         OnWebStatusUpdated?.Invoke();
     }
 
+    /// <summary>
+    /// Called every tick; only a changed list is published. When the sites' reachability
+    /// changed, the sites that still work are named as fallbacks for those that are unreachable.
+    /// </summary>
     public void UpdateSites(List<Shared.Client.Vpn.Site> sites)
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        if (sites == null || Shared.Client.Vpn.Site.AreSitesEqual(SessionDetails.Sites, sites))
+        {
+            return;
+        }
+
+        var reachabilityChanged = Shared.Client.Vpn.Site.HasReachabilityChanged(SessionDetails.Sites, sites);
+        SessionDetails.Sites = sites;
+        Updated();
+
+        var fallbackSites = sites.Where(site => site.Connected && !site.Unreachable).Select(site => site.Name).ToList();
+        if (reachabilityChanged && fallbackSites.Count > 0)
+        {
+            var unreachableSites = sites.Where(site => site.Unreachable).Select(site => site.Name).ToList();
+            OnSitesUnreachableUpdated?.Invoke(fallbackSites, unreachableSites);
+        }
     }
 
+    /// <summary>
+    /// The entitlements per site, for the support package.
+    /// </summary>
     public object GetEntitlementsContracts()
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        return _authorizationData?.Tokens.Select(token => new
+        {
+            site = token.SiteInfo?.Name,
+            description = token.SiteInfo?.Description,
+            tokenId = token.TokenInfo?.TokenId,
+            entitlements = token.SiteEntitlements?.Entitlements
+        }).ToList();
     }
 
     public void CleanUp()
     {
-        throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+        _authorizationData = null;
+        SessionDetails = new SessionDetails();
+        Updated();
+    }
+
+    private void Updated()
+    {
+        OnSessionDetailsUpdated?.Invoke();
+        OnWebStatusUpdated?.Invoke();
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace Shared.Client.Logic.Components.ClientApps.Types;
 
 /// <summary>
@@ -5,6 +7,16 @@ namespace Shared.Client.Logic.Components.ClientApps.Types;
 /// </summary>
 public class AppShortcut
 {
+    [JsonPropertyName("id")]
+    public string Id { get; set; }
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
+    [JsonPropertyName("site")]
+    public string Site { get; set; }
+
+    [JsonPropertyName("uri")]
     public string Uri { get; set; }
 }
 
@@ -14,6 +26,18 @@ public class AppShortcut
 public class AppShortcutStore
 {
     private readonly List<AppShortcut> _shortcuts = new();
+
+    public AppShortcutStore()
+    {
+    }
+
+    public AppShortcutStore(IEnumerable<AppShortcut> shortcuts)
+    {
+        _shortcuts.AddRange(shortcuts);
+    }
+
+    [JsonPropertyName("shortcuts")]
+    public List<AppShortcut> Shortcuts => GetShortcuts().ToList();
 
     public IEnumerable<AppShortcut> GetShortcuts()
     {
