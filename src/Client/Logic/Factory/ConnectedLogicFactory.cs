@@ -77,7 +77,8 @@ namespace Shared.Client.Logic.Factory
 
         public UserActionLifeCycleLogic CreateUserActionLifeCycleLogic(LoginData loginData)
         {
-            throw new NotImplementedException("Connected session: sites, VPN driver, control channel, token renewal, network and idle");
+            return new UserActionLifeCycleLogic(loginData.IdentityProvider, _actionCenter, _controllerApi,
+                _providerHandlerFactory, _appConfig.Fido2Handler, _appConfig.SettingsManager, _deviceClaimsHandler);
         }
 
         public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,

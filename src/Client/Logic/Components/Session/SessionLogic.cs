@@ -832,6 +832,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             // Consumables that AddConsumableAsync deferred while no user-action logic existed are
             // handed over here, right after it is created.
             await _userActionLifeCycleLogic.ConsumeAsync(_loginData.Consumables);
+            _loginData.Consumables.Clear();
 
             _sitesLogic = _connectedLogicFactory.CreateSitesLogic(_tokenProvider, _userActionLifeCycleLogic, _siteStatusProvider);
             _sitesLogic.OnAllSitesUnavailableAsync += HandleOnCollectiveFailoverTriggeredAsync;

@@ -33,10 +33,13 @@ public class ProfileConfigurationUpdateHandler : UserActionLifeCycleHandler
             return;
         }
 
-        if (_profileConfigurationUpdate is null)
+        // A prompt removed meanwhile (aborted or cancelled) leaves a stored update behind; a new one
+        // is then prompted for again.
+        if (_profileConfigurationUpdate is null || !Logic.GetActionWithLock(ProfileConfigurationUpdateAction.FixedId, out _))
         {
             Log.Info("Creating update profile configuration action");
             _profileConfigurationUpdate = profileConfigurationUpdate;
+            _applyConfigurationTask = null;
             await RequestActionAsync(new ProfileConfigurationUpdateAction(), props).ConfigureAwait(false);
         }
         else

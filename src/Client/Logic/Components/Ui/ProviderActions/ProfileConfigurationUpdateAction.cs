@@ -5,7 +5,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class ProfileConfigurationUpdateAction : UserAction
 {
-    private const string FixedId = "profile-configuration-update";
+    public const string FixedId = "profile-configuration-update";
 
     public ProfileConfigurationUpdateAction()
         : base(FixedId, null)
