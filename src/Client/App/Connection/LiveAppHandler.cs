@@ -82,13 +82,12 @@ namespace Shared.Client.App.Connection {
 			// StartListening() is non-blocking, and a JsonRpc.Disconnected event fires
 			// when the stream ends or any message handler throws. If the last connection ends,
 			// we take DelayedShutdown, shutting down the service after 10 seconds.
-			liveApp.Start();
-			// The handler is attached after Start, so a disconnect raised before this line is not
-			// seen here.
+			// The handler is attached before Start, so a disconnect raised at once is seen too.
 			liveApp.OnDisconnect += () => {
 				Log.Info("UI connection has disconnected.");
 				TearDownLiveApp(liveApp);
 			};
+			liveApp.Start();
 		}
 
 		/// <summary>

@@ -7,9 +7,9 @@ namespace Shared.Client.App.Connection {
 	public class ReadyParams
 	{
 		[JsonPropertyName("autoLogin")]
-		public bool AutoLogin;
+		public bool AutoLogin { get; set; }
 		
 		[JsonPropertyName("storedSettingsBlob")]
-		public string StoredSettingsBlob;
+		public string StoredSettingsBlob { get; set; }
 	}
 }

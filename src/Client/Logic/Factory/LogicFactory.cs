@@ -155,6 +155,7 @@ namespace Shared.Client.Logic.Factory
                     AutoStart = settingsManager.AutoStart,
                     AutoSaml = settingsManager.AutoSaml,
                     PinCaching = settingsManager.PinCaching,
+                    NoIntroMessage = settingsManager.NoIntroMessage,
                     ClientType = clientType
                 }, sessionCollection);
             

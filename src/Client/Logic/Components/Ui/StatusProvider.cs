@@ -150,7 +150,7 @@ namespace Shared.Client.Logic.Components.Ui
         /// </summary>
         private void HandleOnFinishProfileSwitch()
         {
-            if (AppSettings.LastProfileSwitch.SwitchingStatus == ProfileSwitching.Switching)
+            if (AppSettings.LastProfileSwitch?.SwitchingStatus == ProfileSwitching.Switching)
             {
                 AppSettings.LastProfileSwitch =
                     new SwitchingProfileInformation
@@ -467,7 +467,7 @@ namespace Shared.Client.Logic.Components.Ui
             else
             {
                 AppSettings.UpdateClientData.HasError = true;
-                AppSettings.UpdateClientData.ErrorMessage = result.error.Message;
+                AppSettings.UpdateClientData.ErrorMessage = result.error?.Message;
                 // this property should be false in case of errors only.
                 AppSettings.UpdateClientData.IsClientUpdating = false;
             }

@@ -71,7 +71,14 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
 
         public bool HandleUrl(string uri)
         {
-            throw new NotImplementedException("The start: client program, settings and storage, BusinessLogic, and the UI service");
+            // Web links are handed to the UI to open; any other shortcut is not handled here.
+            if (Uri.TryCreate(uri, UriKind.Absolute, out var parsed) && (parsed.Scheme == Uri.UriSchemeHttp || parsed.Scheme == Uri.UriSchemeHttps))
+            {
+                WeblinkActivated?.Invoke(uri);
+                return true;
+            }
+
+            return false;
         }
     }
 }

@@ -27,5 +27,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
     public static class EmpowerJsonRpcReturnCodes
     {
         public static readonly EmpowerJsonRpcResult GeneralSuccess = new() { Success = true };
+        public static readonly EmpowerJsonRpcResult UserActionNotFound = EmpowerJsonRpcResult.CreateErrorWithCustomMessage("No pending user action has this id.");
+        public static readonly EmpowerJsonRpcResult NoLoginAction = EmpowerJsonRpcResult.CreateErrorWithCustomMessage("No sign-in of this kind is pending.");
+        public static readonly EmpowerJsonRpcResult NotSupported = EmpowerJsonRpcResult.CreateErrorWithCustomMessage("Not supported by this client.");
+        public static readonly EmpowerJsonRpcResult Disposed = EmpowerJsonRpcResult.CreateErrorWithCustomMessage("The UI connection is closed.");
     }
 }

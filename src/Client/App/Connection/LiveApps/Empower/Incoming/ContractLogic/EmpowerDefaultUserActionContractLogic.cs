@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
@@ -23,13 +22,21 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
         /// </summary>
         public static bool ValidateUserActionBase(string id, StatusProvider statusProvider, out IUserAction consumer, out EmpowerJsonRpcResult result)
         {
-            throw new NotImplementedException("The start: client program, settings and storage, BusinessLogic, and the UI service");
+            consumer = id == null ? null : statusProvider.GetUserActionFromId(id);
+            result = consumer == null ? EmpowerJsonRpcReturnCodes.UserActionNotFound : null;
+            return consumer != null;
         }
 
-        protected override Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract,
+        protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract,
             ILoginAction loginAction, StatusProvider statusProvider, IActionCenterSession actionCenter)
         {
-            throw new NotImplementedException("The start: client program, settings and storage, BusinessLogic, and the UI service");
+            if (!ValidateUserActionBase(contract?.Id, statusProvider, out var consumer, out var result))
+            {
+                return result;
+            }
+
+            await consumer.SubmitAsync().ConfigureAwait(false);
+            return EmpowerJsonRpcReturnCodes.GeneralSuccess;
         }
     }
 }

@@ -92,4 +92,91 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts
         [JsonPropertyName("name")]
         public string Name { get; set; }
     }
+
+    public class SetNoIntroMessageContract
+    {
+        [JsonPropertyName("noIntroMessage")]
+        public bool NoIntroMessage { get; set; }
+    }
+
+    public class LogoutContract
+    {
+        [JsonPropertyName("clearCredentials")]
+        public bool ClearCredentials { get; set; }
+    }
+
+    public class LaunchAppContract
+    {
+        [JsonPropertyName("uri")]
+        public string Uri { get; set; }
+
+        [JsonPropertyName("source")]
+        public string Source { get; set; }
+    }
+
+    public class ConfirmMessageOfTheDayContract
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("hideMessage")]
+        public bool HideMessage { get; set; }
+    }
+
+    /// <summary>
+    /// The answer to a pending user action that asks for a value (password, pin, reason, OTP).
+    /// </summary>
+    public class RespondValueContract
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; set; }
+
+        [JsonPropertyName("value")]
+        public string Value { get; set; }
+
+        [JsonPropertyName("fido2Pin")]
+        public string Fido2Pin { get; set; }
+    }
+
+    /// <summary>
+    /// The answer to the pending sign-in; only the fields of its kind are read.
+    /// </summary>
+    public class LoginContract
+    {
+        [JsonPropertyName("username")]
+        public string Username { get; set; }
+
+        [JsonPropertyName("password")]
+        public string Password { get; set; }
+
+        [JsonPropertyName("rememberMe")]
+        public bool RememberMe { get; set; }
+
+        [JsonPropertyName("useStoredCredentials")]
+        public bool UseStoredCredentials { get; set; }
+
+        [JsonPropertyName("certificateThumbprint")]
+        public string CertificateThumbprint { get; set; }
+
+        [JsonPropertyName("pin")]
+        public string Pin { get; set; }
+
+        [JsonPropertyName("cancelPin")]
+        public bool CancelPin { get; set; }
+
+        [JsonPropertyName("refresh")]
+        public bool Refresh { get; set; }
+
+        [JsonPropertyName("switchUser")]
+        public bool SwitchUser { get; set; }
+
+        [JsonPropertyName("otp")]
+        public string Otp { get; set; }
+
+        [JsonPropertyName("fido2Pin")]
+        public string Fido2Pin { get; set; }
+
+        [JsonPropertyName("goToLogin")]
+        public bool GoToLogin { get; set; }
+    }
 }

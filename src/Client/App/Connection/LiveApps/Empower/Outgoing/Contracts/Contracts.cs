@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using Shared.Client.App.Connection.LiveApps.Empower.Types;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
 {
@@ -10,6 +13,116 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
     /// </summary>
     public class SetModelContract
     {
+        [JsonPropertyName("view")]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
+        public ModelViewType View { get; set; }
+
+        [JsonPropertyName("connectionStatus")]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
+        public ConnectionStatus ConnectionStatus { get; set; }
+
+        [JsonPropertyName("suspended")]
+        public bool Suspended { get; set; }
+
+        [JsonPropertyName("setup")]
+        public SetupModelContract Setup { get; set; }
+
+        [JsonPropertyName("settings")]
+        public SettingsModelContract Settings { get; set; }
+
+        [JsonPropertyName("update")]
+        public UpdateClientData Update { get; set; }
+
+        [JsonPropertyName("hasPendingVersionUpdate")]
+        public bool HasPendingVersionUpdate { get; set; }
+
+        [JsonPropertyName("clientSettings")]
+        public UiControllerSettingsContract ClientSettings { get; set; }
+
+        [JsonPropertyName("helpUrl")]
+        public string HelpUrl { get; set; }
+
+        /// <summary>
+        /// The pending actions, each as the fields of its kind (never a password or pin).
+        /// </summary>
+        [JsonPropertyName("actions")]
+        public List<Dictionary<string, object>> Actions { get; set; }
+
+        [JsonPropertyName("apps")]
+        public object Apps { get; set; }
+
+        [JsonPropertyName("session")]
+        public object Session { get; set; }
+    }
+
+    public class SetupModelContract
+    {
+        [JsonPropertyName("loading")]
+        public bool Loading { get; set; }
+
+        [JsonPropertyName("userApproval")]
+        public bool UserApproval { get; set; }
+
+        [JsonPropertyName("created")]
+        public bool Created { get; set; }
+
+        [JsonPropertyName("errorMessage")]
+        public string ErrorMessage { get; set; }
+
+        [JsonPropertyName("areScriptsDisabled")]
+        public bool AreScriptsDisabled { get; set; }
+
+        [JsonPropertyName("profiles")]
+        public List<ProfileMetaDataContract> Profiles { get; set; }
+
+        [JsonPropertyName("selectedProfile")]
+        public ProfileOutgoingContract SelectedProfile { get; set; }
+
+        [JsonPropertyName("profileSelectionOngoing")]
+        public bool ProfileSelectionOngoing { get; set; }
+
+        [JsonPropertyName("lastProfileSwitch")]
+        public SwitchingProfileInformation LastProfileSwitch { get; set; }
+
+        [JsonPropertyName("profilesControlledByAdminCollectives")]
+        public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; set; }
+
+        [JsonPropertyName("isSessionFallback")]
+        public bool IsSessionFallback { get; set; }
+
+        [JsonPropertyName("currentCollective")]
+        public string CurrentCollective { get; set; }
+
+        [JsonPropertyName("collectiveFailoverCompleted")]
+        public bool CollectiveFailoverCompleted { get; set; }
+    }
+
+    public class SettingsModelContract
+    {
+        [JsonPropertyName("autoStart")]
+        public bool AutoStart { get; set; }
+
+        [JsonPropertyName("autoSaml")]
+        public bool AutoSaml { get; set; }
+
+        [JsonPropertyName("pinCaching")]
+        public bool PinCaching { get; set; }
+
+        [JsonPropertyName("noIntroMessage")]
+        public bool NoIntroMessage { get; set; }
+
+        [JsonPropertyName("clientType")]
+        [JsonConverter(typeof(JsonStringEnumConverter))]
+        public ClientType ClientType { get; set; }
+
+        [JsonPropertyName("isMultiUser")]
+        public bool IsMultiUser { get; set; }
+
+        [JsonPropertyName("isWeb")]
+        public bool IsWeb { get; set; }
+
+        [JsonPropertyName("browserHost")]
+        public string BrowserHost { get; set; }
     }
 
     /// <summary>
