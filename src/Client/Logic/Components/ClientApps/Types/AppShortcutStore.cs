@@ -1,40 +1,33 @@
-using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json.Serialization;
+namespace Shared.Client.Logic.Components.ClientApps.Types;
 
-namespace Shared.Client.Logic.Components.ClientApps.Types
+/// <summary>
+/// One app shortcut offered to the user.
+/// </summary>
+public class AppShortcut
 {
-	/// <summary>
-	/// The app shortcuts the user may launch; GetShortcuts returns a copy, so a reader never sees
-	/// the list change under it.
-	/// </summary>
-	public class AppShortcutStore
-	{
-		private readonly List<AppShortcut> _shortcuts = new();
+    public string Uri { get; set; }
+}
 
-		public IEnumerable<AppShortcut> GetShortcuts()
-		{
-			lock (_shortcuts)
-			{
-				return _shortcuts.ToList();
-			}
-		}
+/// <summary>
+/// The app shortcuts of a session.
+/// </summary>
+public class AppShortcutStore
+{
+    private readonly List<AppShortcut> _shortcuts = new();
 
-		public void Clear()
-		{
-			lock (_shortcuts)
-			{
-				_shortcuts.Clear();
-			}
-		}
-	}
+    public IEnumerable<AppShortcut> GetShortcuts()
+    {
+        lock (_shortcuts)
+        {
+            return _shortcuts.ToList();
+        }
+    }
 
-	/// <summary>
-	/// One app shortcut; Uri is what is launched.
-	/// </summary>
-	public class AppShortcut
-	{
-		[JsonPropertyName("uri")]
-		public string Uri { get; set; }
-	}
+    public void Clear()
+    {
+        lock (_shortcuts)
+        {
+            _shortcuts.Clear();
+        }
+    }
 }
