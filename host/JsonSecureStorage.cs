@@ -1,0 +1,124 @@
+using System.Text;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Cryptography;
+using Shared.Utility.Json;
+
+namespace Shared.Host;
+
+/// <summary>
+/// What secure-storage.json in the settings folder holds, one map per kind of secret.
+/// This host keeps them as plain JSON (a file only its user should read); a platform build would
+/// use its key store.
+/// </summary>
+public class SecureStorageData
+{
+    public Dictionary<string, string[]> Credentials { get; set; } = new();
+    public Dictionary<string, string> OidcRefreshTokens { get; set; } = new();
+    public Dictionary<string, string> OnBoardingCookies { get; set; } = new();
+    public Dictionary<string, string> CaCertificates { get; set; } = new();
+    public Dictionary<string, string> NextCaCertificates { get; set; } = new();
+    public Dictionary<string, string> ClientCertificates { get; set; } = new();
+    public Dictionary<string, string> Profiles { get; set; } = new();
+    public Dictionary<string, string> ProfileConfigurations { get; set; } = new();
+}
+
+/// <summary>
+/// The secure storage over secure-storage.json in the settings folder; every write is saved at
+/// once.
+/// </summary>
+public class JsonSecureStorage : ISecureStorage
+{
+    public const string FileName = "secure-storage.json";
+    private readonly string _path;
+    private readonly object _lock = new();
+    private SecureStorageData _data;
+
+    public JsonSecureStorage(string settingsFolder)
+    {
+        Directory.CreateDirectory(settingsFolder);
+        _path = Path.Combine(settingsFolder, FileName);
+        _data = File.Exists(_path) ? Serializer.ToObject<SecureStorageData>(File.ReadAllText(_path)) ?? new SecureStorageData() : new SecureStorageData();
+    }
+
+    public event Action OnReload;
+
+    private T Read<T>(Func<SecureStorageData, T> read)
+    {
+        lock (_lock) { return read(_data); }
+    }
+
+    private void Write(Action<SecureStorageData> change)
+    {
+        lock (_lock)
+        {
+            change(_data);
+            var temp = _path + ".tmp";
+            File.WriteAllText(temp, Serializer.ToJson(_data, Serializer.IndentedJson));
+            File.Move(temp, _path, true);
+        }
+    }
+
+    private static string Find(Dictionary<string, string> map, string key) => key != null && map.TryGetValue(key, out var value) ? value : null;
+
+    public void StoreCredentials(Credentials credentials, string profileId) =>
+        Write(d => d.Credentials[profileId] = new[] { credentials.Username, Convert.ToBase64String(credentials.SecurePassword?.ToArray() ?? Array.Empty<byte>()) });
+
+    public Credentials FetchCredentials(string profileId) =>
+        Read(d => profileId != null && d.Credentials.TryGetValue(profileId, out var c) ? new Credentials(c[0], new SecureBytes(Convert.FromBase64String(c[1]))) : null);
+
+    public void RemoveCredentials(string profileId) => Write(d => d.Credentials.Remove(profileId));
+
+    public string FetchOidcRefreshToken(string id) => Read(d => Find(d.OidcRefreshTokens, id));
+    public void StoreOidcRefreshToken(string id, string data) => Write(d => d.OidcRefreshTokens[id] = data);
+    public void RemoveOidcRefreshToken(string id) => Write(d => d.OidcRefreshTokens.Remove(id ?? ""));
+
+    public void StoreOnBoardingCookie(string key, string value) => Write(d => d.OnBoardingCookies[key] = value);
+    public string FetchOnBoardingCookie(string key) => Read(d => Find(d.OnBoardingCookies, key));
+
+    public void StoreCaCertificate(string hostname, string base64EncodedCaCertificate) => Write(d => d.CaCertificates[hostname] = base64EncodedCaCertificate);
+
+    /// <summary>
+    /// This host has no system certificate store to look in, so useSystemStore changes nothing.
+    /// </summary>
+    public string FetchCaCertificate(string hostname, bool useSystemStore) => Read(d => Find(d.CaCertificates, hostname));
+
+    public void StoreNextCaCertificate(string hostname, string base64EncodedCaCertificate) => Write(d => d.NextCaCertificates[hostname] = base64EncodedCaCertificate);
+    public string FetchNextCaCertificate(string hostname) => Read(d => Find(d.NextCaCertificates, hostname));
+
+    /// <summary>
+    /// The pending certificate is kept per host name only, so there is nothing to move between
+    /// on-boarding prefixes.
+    /// </summary>
+    public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix)
+    {
+    }
+
+    public void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12) => Write(d => d.ClientCertificates[distinguishedName] = base64EncodedPkcs12);
+    public string FetchClientCertificate(string distinguishedName) => Read(d => Find(d.ClientCertificates, distinguishedName));
+    public void RemoveClientCertificate(string distinguishedName) => Write(d => d.ClientCertificates.Remove(distinguishedName));
+
+    public List<string> FetchProfileIds() => Read(d => d.Profiles.Keys.ToList());
+    public void StoreProfile(string id, string data) => Write(d => d.Profiles[id] = data);
+    public string LoadProfile(string id) => Read(d => Find(d.Profiles, id));
+    public void RemoveProfile(string id) => Write(d => d.Profiles.Remove(id));
+
+    public void StoreProfileConfiguration(string configuringCollectiveIdentifier, string data) => Write(d => d.ProfileConfigurations[configuringCollectiveIdentifier] = data);
+
+    public IEnumerable<(string profileId, string config)> GetAndDeleteProfileConfigurations()
+    {
+        List<(string, string)> configurations = null;
+        Write(d =>
+        {
+            configurations = d.ProfileConfigurations.Select(kv => (kv.Key, kv.Value)).ToList();
+            d.ProfileConfigurations.Clear();
+        });
+        return configurations;
+    }
+
+    /// <summary>
+    /// OnReload is for a storage that another party reloads (a web UI's blob); this file is only
+    /// written here, so it is never raised.
+    /// </summary>
+    public void Wipe() => Write(d => _data = new SecureStorageData());
+}
