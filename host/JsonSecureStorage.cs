@@ -98,6 +98,11 @@ public class JsonSecureStorage : ISecureStorage
     public string FetchClientCertificate(string distinguishedName) => Read(d => Find(d.ClientCertificates, distinguishedName));
     public void RemoveClientCertificate(string distinguishedName) => Write(d => d.ClientCertificates.Remove(distinguishedName));
 
+    /// <summary>
+    /// This host has no platform certificate store or smart card to read.
+    /// </summary>
+    public List<SecureCertificate> FetchAuthenticationCertificates() => new();
+
     public List<string> FetchProfileIds() => Read(d => d.Profiles.Keys.ToList());
     public void StoreProfile(string id, string data) => Write(d => d.Profiles[id] = data);
     public string LoadProfile(string id) => Read(d => Find(d.Profiles, id));

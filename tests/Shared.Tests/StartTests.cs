@@ -38,8 +38,8 @@ public sealed class StartTests : IDisposable
             var stream = ui._tcp.GetStream();
             ui._rpc = new JsonRpc(new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter()));
             ui._rpc.AddLocalRpcMethod("ping", new Func<bool>(() => { Interlocked.Increment(ref ui.PingsAnswered); return true; }));
-            ui._rpc.AddLocalRpcMethod("setModel", new Action<JsonElement>(m => { lock (ui._lock) ui._models.Add(m.Clone()); }),
-                new JsonRpcMethodAttribute("setModel") { UseSingleObjectParameterDeserialization = true });
+            Action<JsonElement> setModel = m => { lock (ui._lock) ui._models.Add(m.Clone()); };
+            ui._rpc.AddLocalRpcMethod(setModel.Method, setModel.Target, new JsonRpcMethodAttribute("setModel") { UseSingleObjectParameterDeserialization = true });
             ui._rpc.StartListening();
             return ui;
         }

@@ -82,7 +82,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 		public bool Ping() => true;
 
 		[JsonRpcMethod("ready", UseSingleObjectParameterDeserialization = Single)]
-		public Task<RpcResult> ReadyAsync(ReadyParams readyParams) => Run("ready", sp => sp.Ready(readyParams ?? new ReadyParams()));
+		public Task<RpcResult> ReadyAsync(ReadyParams readyParams = null) => Run("ready", sp => sp.Ready(readyParams ?? new ReadyParams()));
 
 		[JsonRpcMethod("setAutoStart", UseSingleObjectParameterDeserialization = Single)]
 		public Task<RpcResult> SetAutoStartAsync(SetAutoStartContract contract) => Run(new SetAutoStartContractLogic(contract));
@@ -127,10 +127,10 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 		public Task<RpcResult> AbortProfileSelectionAsync() => Run("abortProfileSelection", sp => sp.AbortProfileSelection());
 
 		[JsonRpcMethod("verifyUserApproval", UseSingleObjectParameterDeserialization = Single)]
-		public Task<RpcResult> VerifyUserApprovalAsync(VerifyUserApprovalContract contract) => Run(new VerifyUserApprovalContractLogic(contract ?? new VerifyUserApprovalContract()));
+		public Task<RpcResult> VerifyUserApprovalAsync(VerifyUserApprovalContract contract = null) => Run(new VerifyUserApprovalContractLogic(contract ?? new VerifyUserApprovalContract()));
 
 		[JsonRpcMethod("logout", UseSingleObjectParameterDeserialization = Single)]
-		public Task<RpcResult> LogoutAsync(LogoutContract contract) => Run("logout", sp => sp.Logout(contract?.ClearCredentials ?? false));
+		public Task<RpcResult> LogoutAsync(LogoutContract contract = null) => Run("logout", sp => sp.Logout(contract?.ClearCredentials ?? false));
 
 		[JsonRpcMethod("suspend")]
 		public Task<RpcResult> SuspendAsync() => Run("suspend", async sp => { await sp.SuspendAsync().ConfigureAwait(false); return ReturnCodes.GeneralSuccess; });
