@@ -62,7 +62,27 @@ public class SetupLogic
 
     public Task AcceptUserApprovalAsync()
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        _setup.AcceptUserApproval();
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The start-up of the setup (BusinessLogic.WaitForReady): the stored profiles loaded, the
+    /// stored selected profile restored, loading cleared. Default profiles and pending profile
+    /// configurations are left to the profiles issue.
+    /// </summary>
+    public Task StartUpAsync()
+    {
+        _setup.Preload();
+        if (!string.IsNullOrEmpty(_settingsManager.Profile))
+        {
+            _setup.SetProfile(_settingsManager.Profile);
+        }
+
+        _setup.Loading = false;
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
     }
 
     /// <summary>
