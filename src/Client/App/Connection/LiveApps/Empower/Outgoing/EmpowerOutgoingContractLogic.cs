@@ -91,7 +91,15 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing {
 					IsWeb = settings.ClientType == ClientType.Web,
 					BrowserHost = settings.BrowserHost
 				},
-				Update = settings.UpdateClientData,
+				Update = new UpdateModelContract {
+					HasPendingVersionUpdate = settings.UpdateClientData.HasPendingVersionUpdate,
+					IsClientUpdating = settings.UpdateClientData.IsClientUpdating,
+					IsDownloading = settings.UpdateClientData.IsDownloading,
+					HasError = settings.UpdateClientData.HasError,
+					ErrorMessage = settings.UpdateClientData.ErrorMessage,
+					IsUpgradableGnomeSoftware = settings.UpdateClientData.IsUpgradableGnomeSoftware,
+					UpdateLink = settings.UpdateClientData.UpdateLink
+				},
 				HasPendingVersionUpdate = sp.HasPendingVersionUpdate,
 				ClientSettings = UiControllerSettingsContract.FromControllerSettings(sp.ClientSettings),
 				HelpUrl = sp.HelpUrl,

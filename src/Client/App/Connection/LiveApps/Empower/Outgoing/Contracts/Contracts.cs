@@ -31,7 +31,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
         public SettingsModelContract Settings { get; set; }
 
         [JsonPropertyName("update")]
-        public UpdateClientData Update { get; set; }
+        public UpdateModelContract Update { get; set; }
 
         [JsonPropertyName("hasPendingVersionUpdate")]
         public bool HasPendingVersionUpdate { get; set; }
@@ -95,6 +95,30 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
 
         [JsonPropertyName("collectiveFailoverCompleted")]
         public bool CollectiveFailoverCompleted { get; set; }
+    }
+
+    public class UpdateModelContract
+    {
+        [JsonPropertyName("hasPendingVersionUpdate")]
+        public bool HasPendingVersionUpdate { get; set; }
+
+        [JsonPropertyName("isClientUpdating")]
+        public bool IsClientUpdating { get; set; }
+
+        [JsonPropertyName("isDownloading")]
+        public bool IsDownloading { get; set; }
+
+        [JsonPropertyName("hasError")]
+        public bool HasError { get; set; }
+
+        [JsonPropertyName("errorMessage")]
+        public string ErrorMessage { get; set; }
+
+        [JsonPropertyName("isUpgradableGnomeSoftware")]
+        public bool IsUpgradableGnomeSoftware { get; set; }
+
+        [JsonPropertyName("updateLink")]
+        public string UpdateLink { get; set; }
     }
 
     public class SettingsModelContract
