@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Host;
 
 namespace Shared.Tests;
 
@@ -17,15 +18,28 @@ namespace Shared.Tests;
 /// Issue 8, the prompts of a signed-in session: the action center and the user-action logic as
 /// LogicFactory and ConnectedLogicFactory build them for one session.
 /// </summary>
-public sealed class UserActionTests
+public sealed class UserActionTests : IDisposable
 {
-    private readonly ISettingsManager _settings = new MemorySettings();
-    private readonly AppConfiguration _appConfig;
-    private readonly ActionCenter _actionCenter;
+    private readonly string _folder = Directory.CreateTempSubdirectory("user-action-test-").FullName;
+    private ISettingsManager _settings;
+    private AppConfiguration _appConfig;
+    private ActionCenter _actionCenter;
 
-    public UserActionTests()
+    public UserActionTests() => StartClient();
+
+    public void Dispose()
     {
-        _appConfig = new AppConfiguration(_settings, null);
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    /// <summary>
+    /// The client's settings (settings.json in the folder) and one session's action center, as
+    /// host/Program and LogicFactory make them.
+    /// </summary>
+    private void StartClient()
+    {
+        _settings = new JsonSettingsManager(_folder);
+        _appConfig = new AppConfiguration(_settings, new JsonSecureStorage(_folder));
         _actionCenter = new ActionCenter(_appConfig.ShortcutHandler);
         // As SessionLogic binds it for its session.
         _actionCenter.OnMessageOfTheDayConfirmed += _settings.AddOrUpdateConfirmedMessageOfTheDay;
@@ -34,9 +48,11 @@ public sealed class UserActionTests
     /// <summary>
     /// One sign-in: the user-action logic the connected-logic factory makes for the login data.
     /// </summary>
-    private UserActionLifeCycleLogic SignIn() =>
-        new ConnectedLogicFactory(null, null, null, new(null, _appConfig, ClientType.Win), _actionCenter, _appConfig, null, null, null, null, null)
+    private UserActionLifeCycleLogic SignIn()
+    {
+        return new ConnectedLogicFactory(null, null, null, new(null, _appConfig, ClientType.Win), _actionCenter, _appConfig, null, null, null, null, null)
             .CreateUserActionLifeCycleLogic(new LoginData { IdentityProvider = new CredentialProvider { Name = "local" } });
+    }
 
     private List<IUserAction> Pending() => _actionCenter.GetPendingConsumerActions().OfType<IUserAction>().ToList();
 
@@ -61,10 +77,18 @@ public sealed class UserActionTests
 
         await _actionCenter.ConfirmMessageOfTheDayAsync(motd.Id, true);
         Assert.Empty(Pending());
+        Assert.True(_settings.IsConfirmedMessageOfTheDay("ctl.example", "Maintenance at 8"));
+    }
 
-        await logic.DisposeAsync();
-        var next = SignIn();
-        await next.ConsumeAsync(new List<IConsumable> { MotdConsumable.GetFullScreen("ctl.example", "Maintenance at 8") });
+    [Fact]
+    public async Task MessageOfTheDayConfirmedBeforeIsNotShownAfterARestart()
+    {
+        var logic = SignIn();
+        await logic.ConsumeAsync(MotdConsumable.GetFullScreen("ctl.example", "Maintenance at 8"));
+        await _actionCenter.ConfirmMessageOfTheDayAsync(Assert.Single(Pending()).Id, true);
+
+        StartClient();
+        await SignIn().ConsumeAsync(new List<IConsumable> { MotdConsumable.GetFullScreen("ctl.example", "Maintenance at 8") });
         Assert.Empty(Pending());
     }
 
@@ -140,6 +164,22 @@ public sealed class UserActionTests
     }
 
     [Fact]
+    public async Task LaunchingALinkTheClientCannotOpenShowsTheUnsupportedShortcutNotice()
+    {
+        var logic = SignIn();
+        // As SessionLogic binds it: a link the client could not open becomes a notice.
+        _actionCenter.OnAppShortcutLaunchedAsync += (uri, source, succeeded) =>
+            succeeded ? Task.CompletedTask : logic.ConsumeAsync(new UnsupportedShortcutConsumable(source));
+
+        await _actionCenter.LaunchAsync("rdp://files.internal", "File server");
+        var notice = Assert.IsType<UnsupportedShortcutAction>(Assert.Single(Pending()));
+        Assert.Equal("File server", notice.Source);
+
+        await _actionCenter.DeactivateActionAsync(notice.Id);
+        Assert.Empty(Pending());
+    }
+
+    [Fact]
     public async Task UiAnswersRespondBackCancelActivateAndDeactivate()
     {
         var logic = SignIn();
@@ -190,24 +230,5 @@ public sealed class UserActionTests
         await _actionCenter.GetUserActionFromId("a").SubmitAsync();
         await logic.ProcessAsync();
         Assert.Equal("c", Assert.Single(Pending()).Id);
-    }
-
-    /// <summary>
-    /// Settings kept in memory; the confirmed messages of the day are kept as the JSON map the
-    /// interface builds.
-    /// </summary>
-    private sealed class MemorySettings : ISettingsManager
-    {
-        public Shared.Client.TimeoutSettings TimeoutSettings { get; } = new();
-        public Uri ControllerUrl { get; set; }
-        public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; set; }
-        public string ScriptsPath => null;
-        public bool AutoStart { get; set; }
-        public bool AutoSaml { get; set; }
-        public bool HasPendingVersionUpdate { get; set; }
-        public bool HasUserApproval { get; set; }
-        public string Profile { get; set; }
-        public string ConfirmedMessageOfTheDay { get; set; }
-        public void Wipe() { }
     }
 }

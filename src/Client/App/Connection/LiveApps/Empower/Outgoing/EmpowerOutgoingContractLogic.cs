@@ -135,8 +135,29 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing {
 					fields["showSuccessfulCheck"] = user.ShowSuccessfulCheck;
 					fields["notSupported"] = user.NotSupported;
 					fields["prioritized"] = user.Prioritized;
-					if (user is EnterPasswordExternalAction external) {
-						fields["name"] = external.Name;
+					// The fields of the prompt's own kind.
+					switch (user) {
+						case EnterPasswordExternalAction external:
+							fields["name"] = external.Name;
+							break;
+						case MessageOfTheDayAction motd:
+							fields["collective"] = motd.Collective;
+							break;
+						case PasswordExpirationAction expiration:
+							fields["expires"] = expiration.Expires;
+							break;
+						case ReasonAction reason:
+							fields["displayName"] = reason.DisplayName;
+							break;
+						case OtpAction otp:
+							fields["initializing"] = otp.Initializing;
+							fields["push"] = otp.IsPush;
+							fields["waitingPush"] = otp.PushTask is { Canceled: false, HasResult: false };
+							fields["fido2"] = otp.IsFido2;
+							fields["fido2PinRequired"] = otp.Fido2PinRequired;
+							fields["timeout"] = otp.Timeout;
+							fields["extraErrorMessage"] = otp.ExtraErrorMessage?.Message;
+							break;
 					}
 					break;
 				case CredentialsLoginAction credentials:
