@@ -122,7 +122,14 @@ public class SitesLogic : IAsyncDisposable
 
         foreach (var channel in Channels())
         {
-            channel.Process(currentTime, _tokenProvider, _deviceClaimsHandler);
+            try
+            {
+                channel.Process(currentTime, _tokenProvider, _deviceClaimsHandler);
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Control channel of site '{channel.SiteId}' failed: {e.Message}");
+            }
         }
 
         await CheckAllSitesDownAsync(statuses, currentTime).ConfigureAwait(false);
