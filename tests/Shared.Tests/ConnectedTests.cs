@@ -64,6 +64,7 @@ public sealed class ConnectedTests : IDisposable
         _userActions = factory.CreateUserActionLifeCycleLogic(loginData);
         _sites = factory.CreateSitesLogic(_tokens, _userActions, _siteStatus);
         _apps = factory.CreateClientAppLogic(_tokens, _sites, _userActions);
+        _apps.ParseEntitlementToken(_tokens.AuthorizationData.SiteEntitlements);
         _details.OnSitesUnreachableUpdated += _sites.NotifySitesUnreachableUpdated;
         _siteStatus.UpdateSiteConfig();
     }
