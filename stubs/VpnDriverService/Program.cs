@@ -2,6 +2,7 @@
 // driver. It carries no traffic; it keeps the deployed sites, reports their status, and answers
 // each site's control channel as that site's gateway would.
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace VpnDriverService;
 
@@ -39,13 +40,15 @@ public static class Program
     /// <summary>
     /// Commands: push SITE METHOD [JSON] (gateway notification), call SITE METHOD [JSON] (gateway
     /// request, the answer is printed), down SITE, up SITE, pause, resume, idle SECONDS,
-    /// error CODE MESSAGE, sites.
+    /// error CODE MESSAGE, sites. A site name with spaces is written in double quotes.
     /// </summary>
     public static string Run(DriverService service, string line)
     {
-        var parts = line.Trim().Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length == 0) return "";
-        JsonNode Params(int at) => parts.Length > at ? JsonNode.Parse(parts[at]) : null;
+        var parts = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Take(3).Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToList();
+        if (parts.Count == 0) return "";
+        var rest = Regex.Replace(line.Trim(), "^(\\s*(\"[^\"]*\"|\\S+)){" + parts.Count + "}\\s*", "");
+        if (rest.Length > 0) parts.Add(rest);
+        JsonNode Params(int at) => parts.Count > at ? JsonNode.Parse(parts[at]) : null;
         switch (parts[0])
         {
             case "push":
