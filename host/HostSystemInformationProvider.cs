@@ -2,6 +2,8 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Debug;
+using Shared.DeviceNetwork;
+using System.Net.NetworkInformation;
 
 namespace Shared.Host;
 
@@ -12,11 +14,19 @@ namespace Shared.Host;
 public class HostSystemInformationProvider : NullSystemInformationProvider, ISystemInformationProvider
 {
     private readonly JsonSettingsManager _settings;
+    private readonly DefaultNetworkInformationProvider _network = new(new DefaultAdapterFilter());
 
     public HostSystemInformationProvider(JsonSettingsManager settings)
     {
         _settings = settings;
     }
+
+    /// <summary>
+    /// The device's own adapters and DNS suffixes, for the session's network watch.
+    /// </summary>
+    public new IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces() => _network.GetFilteredNetworkInterfaces();
+
+    public new IEnumerable<string> GetDnsSuffixes() => _network.GetDnsSuffixes();
 
     public new string GetLocale() => _settings.Data.Locale ?? base.GetLocale();
 

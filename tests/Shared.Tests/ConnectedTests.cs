@@ -3,7 +3,10 @@ using System.Text.Json.Nodes;
 using Shared.Base.Types;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
+using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
@@ -39,14 +42,25 @@ public sealed class ConnectedTests : IDisposable
     private readonly UserActionLifeCycleLogic _userActions;
     private readonly SitesLogic _sites;
     private readonly ClientAppLogic _apps;
+    private readonly Network _network = new();
+    private readonly IDeviceNetworkLogic _deviceNetwork;
     private Time _now = 1;
+
+    /// <summary>
+    /// The device's DNS suffixes, as the test sets them.
+    /// </summary>
+    private sealed class Network : NullSystemInformationProvider, ISystemInformationProvider
+    {
+        public List<string> Suffixes = new();
+        public new IEnumerable<string> GetDnsSuffixes() => Suffixes;
+    }
 
     public ConnectedTests()
     {
         DbgLog.On();
         var port = _service.Start(0);
         var storage = new JsonSecureStorage(_folder);
-        var appConfig = new AppConfiguration(new JsonSettingsManager(_folder), storage);
+        var appConfig = new AppConfiguration(new JsonSettingsManager(_folder), storage) { SystemInformationProvider = _network };
         _actionCenter = new ActionCenter(appConfig.ShortcutHandler);
         var certificates = new Client.Logic.Provider.CertificateProvider(storage, _tokens) { CaCertificate = "CA" };
         var driver = new VpnDriver(new TcpTextCommunicationFactory("127.0.0.1", port), appConfig.PlatformTools);
@@ -60,6 +74,8 @@ public sealed class ConnectedTests : IDisposable
         certificates.RetrieveVpnCertificate(null, storage, "vpn");
 
         _siteStatus = factory.CreateSiteStatusProvider(loginData);
+        _deviceNetwork = factory.CreateDeviceNetworkLogic(_siteStatus);
+        _deviceNetwork.Initialize();
         _driverLogic = factory.CreateVpnDriverLogic(_siteStatus);
         _userActions = factory.CreateUserActionLifeCycleLogic(loginData);
         _sites = factory.CreateSitesLogic(_tokens, _userActions, _siteStatus);
@@ -72,6 +88,7 @@ public sealed class ConnectedTests : IDisposable
     public void Dispose()
     {
         _service.Dispose();
+        _deviceNetwork.Dispose();
         try { Directory.Delete(_folder, true); } catch (IOException) { }
     }
 
@@ -235,5 +252,29 @@ public sealed class ConnectedTests : IDisposable
         _now = _now + (TimePassed)10;
         await TickAsync();
         Assert.Equal(1, asked);
+    }
+
+    [Fact]
+    public async Task TheTrustedNetworkSuspendsAndLeavingItResumes()
+    {
+        var events = new List<string>();
+        _deviceNetwork.OnSuspendAsync += () =>
+        {
+            events.Add("suspend");
+            _siteStatus.Suspended = true;
+            return Task.CompletedTask;
+        };
+        _deviceNetwork.OnResume += () => events.Add("resume");
+        _tokens.AuthorizationData = new AuthorizationData { TrustedNetworkCheckDnsSuffix = "corp.example" };
+        await _deviceNetwork.ProcessAsync(_now);
+        Assert.Empty(events);
+
+        _network.Suffixes = ["home.example", "CORP.example"];
+        _deviceNetwork.ResetTimeout();
+        await _deviceNetwork.ProcessAsync(_now);
+        _network.Suffixes = ["home.example"];
+        _deviceNetwork.ResetTimeout();
+        await _deviceNetwork.ProcessAsync(_now);
+        Assert.Equal(["suspend", "resume"], events);
     }
 }
