@@ -1,6 +1,7 @@
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
 
 namespace Shared.Client.Logic.Components.ClientIdle;
 
@@ -19,7 +20,9 @@ public class ClientIdleLogic : IClientIdleLogic
     public async Task ProcessAsync(Time currentTime, List<ISessionLogic> sessionLogics)
     {
         var userSecondsIdle = _systemInformationProvider.SystemIdleTime;
-        foreach (var sessionLogic in sessionLogics)
+        // A session that is not signed in (idle or on the sign-in screen) has nothing to sign out
+        // of; asking it again every tick would queue a sign-out and its message each time.
+        foreach (var sessionLogic in sessionLogics.Where(session => session.ConnectionStatus != ConnectionStatus.Idle))
         {
             await sessionLogic.EvaluateIdleTimeoutAsync(userSecondsIdle, currentTime).ConfigureAwait(false);
         }
