@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Shared.Debug;
 using Shared.Service.Headless;
 using Shared.Service.Interfaces;
 
@@ -11,6 +15,8 @@ namespace Shared.Service {
 		private readonly IServiceServerCommunicationFactory _communicationServerFactory;
 		private readonly HeadlessConnectionFactory _connectionFactory;
 		private readonly string _workingDirectory;
+		private readonly CancellationTokenSource _stop = new();
+		private readonly List<IDisposable> _connections = new();
 
 		public ServiceListener(IServiceServerCommunicationFactory communicationServerFactory, HeadlessConnectionFactory connectionFactory, string workingDirectory = null) {
 			_communicationServerFactory = communicationServerFactory;
@@ -19,11 +25,36 @@ namespace Shared.Service {
 		}
 
 		public void Start() {
-			throw new NotImplementedException("Headless service mode: ServiceApp with its configurator channel");
+			_communicationServerFactory.Start();
+			Log.Info($"Listening for configurator connections (working directory '{_workingDirectory ?? Environment.CurrentDirectory}').");
+			_ = AcceptAsync(_stop.Token);
 		}
 
+		private async Task AcceptAsync(CancellationToken token) {
+			while (!token.IsCancellationRequested) {
+				try {
+					var communication = await _communicationServerFactory.AcceptAsync(token).ConfigureAwait(false);
+					lock (_connections) {
+						_connections.Add(_connectionFactory.CreateConnection(communication));
+					}
+				} catch (Exception e) when (token.IsCancellationRequested || e is ObjectDisposedException) {
+					return;
+				} catch (Exception e) {
+					Log.Warn($"Accepting a configurator connection failed: {e.Message}");
+				}
+			}
+		}
+
+		/// <summary>
+		/// Stops accepting and closes the configurator connections.
+		/// </summary>
 		public void Dispose() {
-			throw new NotImplementedException("Headless service mode: ServiceApp with its configurator channel");
+			_stop.Cancel();
+			_communicationServerFactory.Stop();
+			lock (_connections) {
+				_connections.ForEach(connection => connection.Dispose());
+				_connections.Clear();
+			}
 		}
 	}
 }
