@@ -10,13 +10,13 @@ namespace Shared.Host;
 
 /// <summary>
 /// The start of the client:
-/// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web]</c>.
+/// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web|headless]</c>.
 /// The settings folder holds settings.json (the client's settings and the ports of the UI, VPN
 /// driver and configurator channels) and secure-storage.json.
 /// </summary>
 public static class Program
 {
-    public const string Usage = "usage: Host --settings DIR [--mode ui|service] [--client-type win|full|web]";
+    public const string Usage = "usage: Host --settings DIR [--mode ui|service] [--client-type win|full|web|headless]";
 
     public static async Task<int> Main(string[] args)
     {
@@ -34,7 +34,15 @@ public static class Program
             return 2;
         }
 
-        Console.WriteLine($"UI port: {client.UiPort}");
+        Console.WriteLine(client.Stop == null ? $"UI port: {client.UiPort}" : $"Configurator port: {client.UiPort}");
+        if (client.Stop != null)
+        {
+            // A service ends on Ctrl+C or SIGTERM: it signs out first.
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; client.Stop(); };
+            using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; client.Stop(); });
+            await client.Completion.ConfigureAwait(false);
+            return 0;
+        }
         await client.Completion.ConfigureAwait(false);
         return 0;
     }
@@ -44,7 +52,7 @@ public static class Program
     /// </summary>
     public static RunningClient Start(string[] args)
     {
-        string settings = null, mode = "ui", clientTypeName = "win";
+        string settings = null, mode = "ui", clientTypeName = null;
         for (var i = 0; i < args.Length; i++)
         {
             var value = i + 1 < args.Length ? args[i + 1] : throw new ArgumentException($"{args[i]} needs a value");
@@ -62,22 +70,24 @@ public static class Program
         {
             throw new ArgumentException("--settings is required");
         }
-        if (mode == "service")
-        {
-            throw new ArgumentException("--mode service is not available yet (headless service mode comes with ServiceApp)");
-        }
-        if (mode != "ui")
+        if (mode != "ui" && mode != "service")
         {
             throw new ArgumentException($"unknown mode {mode}");
         }
 
-        var clientType = clientTypeName.ToLowerInvariant() switch
+        var clientType = (clientTypeName ?? (mode == "service" ? "headless" : "win")).ToLowerInvariant() switch
         {
+            "headless" => ClientType.Headless,
             "win" => ClientType.Win,
             "full" => ClientType.Full,
             "web" => ClientType.Web,
             _ => throw new ArgumentException($"unknown client type {clientTypeName}")
         };
+
+        if (mode == "service")
+        {
+            return ServiceMode.Start(settings, clientType);
+        }
 
         var settingsManager = new JsonSettingsManager(settings);
         var appConfig = new AppConfiguration(settingsManager, new JsonSecureStorage(settings))
@@ -116,4 +126,7 @@ public static class Program
     }
 }
 
-public record RunningClient(int UiPort, Task Completion);
+/// <summary>
+/// UiPort is the configurator port in service mode; Stop (service mode) signs out and ends the run.
+/// </summary>
+public record RunningClient(int UiPort, Task Completion, Action Stop = null);

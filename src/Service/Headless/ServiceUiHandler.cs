@@ -38,7 +38,7 @@ namespace Shared.Service.Headless {
 		}
 
 		/// <summary>
-		/// A line for the configurator connections: "not-supported: ..." or "error: ...".
+		/// A line for the configurator connections: "not-supported: ..." or "failed: ...".
 		/// </summary>
 		public event Action<string> OnReport;
 
@@ -91,7 +91,7 @@ namespace Shared.Service.Headless {
 					await _statusProvider.SetupLogic.SetProfileAsync(profile.ExtractedId).ConfigureAwait(false);
 				}
 			} catch (Exception e) {
-				Report($"error: the profile of the configured link: {e.Message}");
+				Report($"failed: the profile of the configured link: {e.Message}");
 			} finally {
 				_profileLock.Release();
 			}
@@ -108,7 +108,7 @@ namespace Shared.Service.Headless {
 					// Answered already: its error is reported once and it waits for a new configuration.
 					if (action.ErrorMessage != null && !_failureReported) {
 						_failureReported = true;
-						Report($"error: sign-in failed: {action.ErrorMessage.Message}");
+						Report($"failed: sign-in: {action.ErrorMessage.Message}");
 					}
 
 					return Task.CompletedTask;
@@ -134,7 +134,7 @@ namespace Shared.Service.Headless {
 
 				Report($"not-supported: {e.Message}");
 			} catch (Exception e) {
-				Report($"error: sign-in failed: {e.Message}");
+				Report($"failed: sign-in: {e.Message}");
 			}
 		}
 
