@@ -27,6 +27,7 @@ namespace Shared.Service.Headless {
 		private ILoginAction _answeredAction;
 		private int _answeredVersion;
 		private bool _failureReported;
+		private int _setupLoaded;
 
 		public ServiceUiHandler(StatusProvider statusProvider, IConfiguratorManager configuratorManager, IPlatformTools platformTools) {
 			_statusProvider = statusProvider;
@@ -66,10 +67,11 @@ namespace Shared.Service.Headless {
 		}
 
 		/// <summary>
-		/// The setup has loaded: the configured profile is ensured once loading is over.
+		/// The configured profile is ensured once, when the setup has loaded; later only a change
+		/// of the configuration does it again (a failed creation also raises this event).
 		/// </summary>
 		private void HandleSetupUpdated() {
-			if (!_statusProvider.AppSettings.Setup.Loading) {
+			if (!_statusProvider.AppSettings.Setup.Loading && Interlocked.Exchange(ref _setupLoaded, 1) == 0) {
 				_ = Task.Run(EnsureProfileAsync);
 			}
 		}
@@ -84,11 +86,10 @@ namespace Shared.Service.Headless {
 			try {
 				var authority = UrlFormatter.ValidateControllerUrl(link.ToString(), null, out var config);
 				var profile = _statusProvider.SetupLogic.FindProfile(authority, config.IdentityProviderName);
-				if (profile == null) {
-					Log.Info("Creating the profile of the configured controller link.");
+				if (profile == null || _statusProvider.AppSettings.Setup.SelectedProfile == null) {
+					// Creates the profile, or selects it when it is stored already.
+					Log.Info("Setting up the profile of the configured controller link.");
 					await _statusProvider.SetupLogic.CreateNewProfileAsync(link.ToString()).ConfigureAwait(false);
-				} else if (_statusProvider.AppSettings.Setup.SelectedProfile == null) {
-					await _statusProvider.SetupLogic.SetProfileAsync(profile.ExtractedId).ConfigureAwait(false);
 				}
 			} catch (Exception e) {
 				Report($"failed: the profile of the configured link: {e.Message}");
