@@ -3,13 +3,15 @@ using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
+using Shared.Extensions;
 using Shared.Utility.Json;
 
 namespace Shared.Host;
 
 /// <summary>
 /// What configurator.json in the settings folder holds: the headless service's configuration as
-/// the configurator channel sets it. Like secure-storage.json it is plain JSON that only the
+/// the configurator channel sets it (the authentication certificate itself is kept beside it as
+/// configurator-certificate.p12). Like secure-storage.json it is plain JSON that only the
 /// service's user should read.
 /// </summary>
 public class ConfiguratorData
@@ -17,7 +19,7 @@ public class ConfiguratorData
     public string ControllerUrl { get; set; }
     public string Username { get; set; }
     public string Password { get; set; }
-    public string AuthenticationCertificate { get; set; }
+    public string AuthenticationCertificateName { get; set; }
     public string AuthenticationCertificatePassword { get; set; }
     public string PreferredAuthenticationCertificateName { get; set; }
     public bool UseLocalComputerCertificateStore { get; set; }
@@ -30,7 +32,9 @@ public class ConfiguratorData
 public class JsonConfiguratorManager : IConfiguratorManager
 {
     public const string FileName = "configurator.json";
+    public const string CertificateFileName = "configurator-certificate.p12";
     private readonly string _path;
+    private readonly string _certificatePath;
     private readonly ISettingsManager _settingsManager;
     private readonly ISecureStorage _secureStorage;
     private readonly object _lock = new();
@@ -40,6 +44,7 @@ public class JsonConfiguratorManager : IConfiguratorManager
     {
         Directory.CreateDirectory(settingsFolder);
         _path = Path.Combine(settingsFolder, FileName);
+        _certificatePath = Path.Combine(settingsFolder, CertificateFileName);
         _settingsManager = settingsManager;
         _secureStorage = secureStorage;
         ReloadConfiguration();
@@ -99,14 +104,18 @@ public class JsonConfiguratorManager : IConfiguratorManager
     /// </summary>
     public void RemoveCaCert(string hostname) => _secureStorage.StoreCaCertificate(hostname, null);
 
-    public void RemoveAuthenticationCertificateName() => Write(d => (d.AuthenticationCertificate, d.AuthenticationCertificatePassword) = (null, null));
+    public void RemoveAuthenticationCertificateName()
+    {
+        Write(d => (d.AuthenticationCertificateName, d.AuthenticationCertificatePassword) = (null, null));
+        File.Delete(_certificatePath);
+    }
 
     public void StoreCredentials(Credentials credentials) =>
         Write(d => (d.Username, d.Password) = (credentials.Username, Convert.ToBase64String(credentials.SecurePassword?.ToArray() ?? Array.Empty<byte>())));
 
     /// <summary>
-    /// The PKCS#12 file must open with the password and hold a private key; it is kept in the
-    /// configuration. Returns the certificate's name.
+    /// The PKCS#12 file must open with the password and hold a private key; a copy is kept beside
+    /// the configuration. Returns the certificate's name (its subject's common name).
     /// </summary>
     public string StoreAuthenticationCert(string authenticationCertificatePath, string authenticationCertificatePassword)
     {
@@ -117,41 +126,34 @@ public class JsonConfiguratorManager : IConfiguratorManager
             throw new CryptographicException($"'{authenticationCertificatePath}' holds no private key.");
         }
 
-        Write(d => (d.AuthenticationCertificate, d.AuthenticationCertificatePassword) = (Convert.ToBase64String(bytes), authenticationCertificatePassword));
-        return certificate.GetNameInfo(X509NameType.SimpleName, false);
+        var name = certificate.GetNameInfo(X509NameType.SimpleName, false);
+        File.WriteAllBytes(_certificatePath, bytes);
+        Write(d => (d.AuthenticationCertificateName, d.AuthenticationCertificatePassword) = (name, authenticationCertificatePassword));
+        return name;
     }
 
     public Credentials GetCredentials() =>
         Read(d => d.Username == null ? null : new Credentials(d.Username, new SecureBytes(Convert.FromBase64String(d.Password ?? ""))));
 
+    /// <summary>
+    /// The configured certificate as the certificate sign-in finds it (Id the SHA-256 of its file),
+    /// its password held as the PIN; null when none is configured.
+    /// </summary>
     public SecureCertificate GetAuthenticationCert()
     {
-        var (pkcs12, password) = Read(d => (d.AuthenticationCertificate, d.AuthenticationCertificatePassword));
-        if (pkcs12 == null)
+        var (name, password) = Read(d => (d.AuthenticationCertificateName, d.AuthenticationCertificatePassword));
+        if (name == null || !File.Exists(_certificatePath))
         {
             return null;
         }
 
-        using var certificate = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(pkcs12), password);
-        return new SecureCertificate { Id = certificate.Thumbprint, Name = certificate.GetNameInfo(X509NameType.SimpleName, false) };
-    }
-
-    /// <summary>
-    /// The local computer's certificates with a private key; none where the platform has no such
-    /// store (Linux and macOS).
-    /// </summary>
-    public List<SecureCertificate> GetLocalComputerCertificates()
-    {
-        try
+        var certificate = new SecureCertificate
         {
-            using var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadOnly);
-            return store.Certificates.Where(c => c.HasPrivateKey)
-                .Select(c => new SecureCertificate { Id = c.Thumbprint, Name = c.GetNameInfo(X509NameType.SimpleName, false) }).ToList();
-        }
-        catch (Exception e) when (e is CryptographicException or PlatformNotSupportedException)
-        {
-            return new List<SecureCertificate>();
-        }
+            Id = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(_certificatePath))).ToLowerInvariant(),
+            Name = name,
+            FilePath = _certificatePath
+        };
+        certificate.StoreCertificatePin((password ?? string.Empty).ToSecureString());
+        return certificate;
     }
 }

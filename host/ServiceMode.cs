@@ -12,7 +12,8 @@ namespace Shared.Host;
 
 /// <summary>
 /// The settings of the headless service: those of settings.json, marked as a service, with the
-/// preferred authentication certificate from the configurator.
+/// preferred authentication certificate from the configurator; PINs are always cached, so the
+/// configured certificate's password reaches the certificate sign-in as its PIN.
 /// </summary>
 public class ServiceSettingsManager : JsonSettingsManager, ISettingsManager
 {
@@ -24,12 +25,15 @@ public class ServiceSettingsManager : JsonSettingsManager, ISettingsManager
 
     public bool IsService => true;
 
+    public new bool PinCaching { get => true; set { } }
+
     public string PreferredAuthenticationCertificateName => Configurator?.PreferredAuthenticationCertificateName;
 }
 
 /// <summary>
 /// The secure storage of the headless service: that of secure-storage.json, whose authentication
-/// certificates are the configured one and, with the switch on, the local computer's.
+/// certificates are the configured one and, with the local-computer switch on, those of the
+/// settings folder's certificates folder (this host's stand-in for the computer's store).
 /// </summary>
 public class ServiceSecureStorage : JsonSecureStorage, ISecureStorage
 {
@@ -49,7 +53,7 @@ public class ServiceSecureStorage : JsonSecureStorage, ISecureStorage
 
         if (Configurator?.UseLocalComputerCertificateStore == true)
         {
-            certificates.AddRange(Configurator.GetLocalComputerCertificates());
+            certificates.AddRange(base.FetchAuthenticationCertificates());
         }
 
         return certificates;

@@ -105,7 +105,8 @@ public sealed class HeadlessServiceTests : IDisposable
         Assert.Equal("alice", Configuration().GetProperty("Username").GetString());
         Assert.Equal("s3cret with spaces", Encoding.UTF8.GetString(Convert.FromBase64String(Configuration().GetProperty("Password").GetString())));
         Assert.Equal("ok", await configurator.SendAsync($"certificate {CertificateFile("Alice", "pfx-pw")} pfx-pw"));
-        Assert.False(string.IsNullOrEmpty(Configuration().GetProperty("AuthenticationCertificate").GetString()));
+        Assert.Equal("Alice", Configuration().GetProperty("AuthenticationCertificateName").GetString());
+        Assert.True(File.Exists(Path.Combine(_settings, JsonConfiguratorManager.CertificateFileName)));
         Assert.Equal("Alice", Configuration().GetProperty("PreferredAuthenticationCertificateName").GetString());
         Assert.Equal("ok", await configurator.SendAsync("certificate-name Alice Two"));
         Assert.Equal("Alice Two", Configuration().GetProperty("PreferredAuthenticationCertificateName").GetString());
@@ -113,7 +114,7 @@ public sealed class HeadlessServiceTests : IDisposable
         Assert.True(Configuration().GetProperty("UseLocalComputerCertificateStore").GetBoolean());
         Assert.StartsWith("status: ", await configurator.SendAsync("status"));
 
-        foreach (var (removal, property) in new[] { ("credentials", "Username"), ("certificate", "AuthenticationCertificate"), ("certificate-name", "PreferredAuthenticationCertificateName"), ("controller-url", "ControllerUrl") })
+        foreach (var (removal, property) in new[] { ("credentials", "Username"), ("certificate", "AuthenticationCertificateName"), ("certificate-name", "PreferredAuthenticationCertificateName"), ("controller-url", "ControllerUrl") })
         {
             Assert.Equal("ok", await configurator.SendAsync("remove " + removal));
             Assert.Equal(JsonValueKind.Null, Configuration().GetProperty(property).ValueKind);
