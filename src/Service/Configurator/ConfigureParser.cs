@@ -108,15 +108,15 @@ namespace Shared.Service.Configurator {
 		}
 
 		/// <summary>
-		/// The link is checked before anything changes. Another controller's profiles and CA
-		/// certificate are removed; the service creates the profile of the new link.
+		/// The link is checked before anything changes. The profiles and CA certificate of the
+		/// controller of another link are removed; the service creates the profile of the new link.
 		/// </summary>
 		private void SetControllerUrl(string link) {
 			UrlFormatter.ValidateControllerUrl(link, null, out _);
 			var authority = UrlFormatter.NormalizedControllerUrl(link, out var config);
 			var url = new Uri(authority, config);
 			var previous = _configuratorManager.ControllerUrl;
-			if (previous != null && UrlFormatter.NormalizedControllerUrl(previous.ToString()) != authority) {
+			if (previous != null && previous != url) {
 				RemoveProfilesOf(previous);
 			}
 
