@@ -86,7 +86,7 @@ namespace Shared.Service.Headless {
 			try {
 				var authority = UrlFormatter.ValidateControllerUrl(link.ToString(), null, out var config);
 				var profile = _statusProvider.SetupLogic.FindProfile(authority, config.IdentityProviderName);
-				if (profile == null || _statusProvider.AppSettings.Setup.SelectedProfile == null) {
+				if (profile == null || _statusProvider.AppSettings.Setup.SelectedProfile?.ExtractedId != profile.ExtractedId) {
 					// Creates the profile, or selects it when it is stored already.
 					Log.Info("Setting up the profile of the configured controller link.");
 					await _statusProvider.SetupLogic.CreateNewProfileAsync(link.ToString()).ConfigureAwait(false);
