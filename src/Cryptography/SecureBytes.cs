@@ -16,6 +16,11 @@ public class SecureBytes(byte[] bytes) : IDisposable
 
     public SecureBytes Clone() => new((byte[])_bytes.Clone());
 
+    /// <summary>
+    /// A copy of the bytes, for a storage that keeps them.
+    /// </summary>
+    public byte[] ToArray() => (byte[])_bytes.Clone();
+
     public void Dispose() => CryptographicOperations.ZeroMemory(_bytes);
 }
 

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Shared.Client.Resources;
 
 /// <summary>
@@ -29,6 +31,10 @@ public static class DisplayMessages
     public static string LoginValidationFailed => "The profile link is not valid.";
     public static string NoEntitlementToken => "You are not entitled to any site.";
     public static string NotAController => "The address does not belong to a controller.";
+    public static string OtpFailed => "The one-time password could not be checked. Please try again.";
+    public static string OtpInvalid => "The one-time password is not correct.";
+    public static string OtpPushFailed => "The sign-in request could not be sent to your device. Please try again.";
+    public static string OtpPushRejected => "The sign-in request was rejected or has expired.";
     public static string OnBoardingFailedError => "Setting up the second factor failed.";
     public static string OnBoardingLoginFailed => "The sign-in has expired. Please sign in again.";
     public static string PleaseContactYourAdministrator => "Please contact your administrator.";
@@ -55,17 +61,25 @@ public class CertificateAuthenticationDisplayMessages : AuthenticationDisplayMes
 }
 
 /// <summary>
-/// Looks up texts by key in the language set from the user's locale.
+/// Looks up texts by key. The texts are kept in English only, so every locale gets them; an
+/// unknown key is given back as it is.
 /// </summary>
 public static class I18NHelper
 {
+    private static readonly Dictionary<string, string> Texts = new()
+    {
+        ["Warning.SignOutAfterIdle"] = "You have been signed out because the device was idle."
+    };
+
+    public static string Locale { get; private set; } = "en";
+
     public static string Localize(string key)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        return Texts.TryGetValue(key, out var text) ? text : key;
     }
 
     public static void SetLanguageFromLocale(string locale)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        Locale = string.IsNullOrEmpty(locale) ? "en" : locale;
     }
 }

@@ -15,11 +15,11 @@ public class SpaConfig
     public string Key { get; set; }
 
     /// <summary>
-    /// The configuration used when a profile brings none of its own.
+    /// The configuration used when a profile brings none of its own: no key, so no knock is sent.
     /// </summary>
     public static SpaConfig BuiltIn()
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        return new SpaConfig { Name = "built-in" };
     }
 }
 

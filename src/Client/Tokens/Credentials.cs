@@ -30,8 +30,7 @@ public class Credentials
     /// <summary>
     /// The password as plain text, for the request body.
     /// </summary>
-    public string Password =>
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+    public string Password => SecurePassword == null ? null : Encoding.UTF8.GetString(SecurePassword.ToArray());
 
     public bool IsNullOrEmpty()
     {
@@ -52,6 +51,8 @@ public enum SecureCertificatePurpose
 /// </summary>
 public class SecureCertificate
 {
+    private SecureString _pin;
+
     /// <summary>
     /// The certificate's thumbprint.
     /// </summary>
@@ -61,19 +62,24 @@ public class SecureCertificate
 
     public SecureCertificatePurpose Purpose { get; set; }
 
+    /// <summary>
+    /// The PIN kept in memory for this certificate, or null.
+    /// </summary>
     public SecureString FetchCertificatePin()
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        return _pin?.Copy();
     }
 
     public void StoreCertificatePin(SecureString pin)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        _pin?.Dispose();
+        _pin = pin?.Copy();
     }
 
     public void RemoveCertificatePin()
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        _pin?.Dispose();
+        _pin = null;
     }
 }
 

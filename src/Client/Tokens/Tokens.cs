@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -11,6 +12,28 @@ public enum TokenValidity
     Valid,
     Expiring,
     Expired
+}
+
+/// <summary>
+/// The validity a token's times give: Expiring in the last quarter of its lifetime, Expired from
+/// its expiry on. A token without an expiry stays Valid.
+/// </summary>
+public static class TokenValidityRule
+{
+    public static TokenValidity At(DateTimeOffset issuedAt, DateTimeOffset expires, DateTimeOffset now)
+    {
+        if (expires <= DateTimeOffset.UnixEpoch)
+        {
+            return TokenValidity.Valid;
+        }
+
+        if (now >= expires)
+        {
+            return TokenValidity.Expired;
+        }
+
+        return now >= expires - (expires - issuedAt) / 4 ? TokenValidity.Expiring : TokenValidity.Valid;
+    }
 }
 
 /// <summary>
@@ -35,9 +58,13 @@ public class ClaimsTokenInfo
 
     public string DistinguishedName { get; set; }
 
+    public DateTimeOffset IssuedAt { get; set; }
+
+    public DateTimeOffset Expires { get; set; }
+
     public override string ToString()
     {
-        return $"TokenId: {TokenId}, Username: {Username}, DistinguishedName: {DistinguishedName}";
+        return $"TokenId: {TokenId}, Username: {Username}, DistinguishedName: {DistinguishedName}, Expires: {Expires:u}";
     }
 }
 
@@ -66,6 +93,10 @@ public class EntitlementTokenInfo
     public string AllocatedIpv4 { get; set; }
 
     public string AllocatedIpv6 { get; set; }
+
+    public DateTimeOffset IssuedAt { get; set; }
+
+    public DateTimeOffset Expires { get; set; }
 }
 
 /// <summary>

@@ -2,6 +2,8 @@ using System;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Cryptography;
 
 namespace Shared.Client.Logic.Components.Controller;
 
@@ -17,22 +19,35 @@ public delegate bool RefreshSelectedProfileDelegate();
 public static class ControllerOnBoarding
 {
     /// <summary>
-    /// Null when the provider has no username yet.
+    /// Null when the provider has no username yet (a certificate, or SAML/OIDC before the first
+    /// sign-in); the caller then keys the cookie by the username in the claims token.
     /// </summary>
     public static string? DistinguishedOnBoardingCookieKey(string caCertificate, IdentityProvider provider,
         DeviceInfo device)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        var username = provider switch
+        {
+            CredentialProvider credentialProvider => credentialProvider.Credentials?.Username,
+            SamlProvider samlProvider => samlProvider.Username,
+            OidcProvider oidcProvider => oidcProvider.Username,
+            _ => null
+        };
+        return DistinguishedOnBoardingCookieKey(caCertificate, username, device);
     }
 
     public static string? DistinguishedOnBoardingCookieKey(string caCertificate, string username, DeviceInfo device)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(caCertificate))
+        {
+            return null;
+        }
+
+        return GetOnBoardingPrefix(caCertificate) + username.ToLowerInvariant() + "." + device?.DeviceId;
     }
 
     public static string GetOnBoardingPrefix(string caCertificate)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        return string.IsNullOrEmpty(caCertificate) ? string.Empty : caCertificate.GetSha256ThumbprintLower() + ".";
     }
 }
 
@@ -42,11 +57,11 @@ public static class ControllerOnBoarding
 public static class ControllerCertificate
 {
     /// <summary>
-    /// One name per controller and user.
+    /// One name per controller and user: "host:port/distinguished name".
     /// </summary>
     public static string CreateCertificateStorageName(ControllerUrl controllerUrl, string distinguishedName)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        return $"{controllerUrl.Url.Host}:{controllerUrl.Url.Port}/{distinguishedName}";
     }
 }
 
@@ -57,6 +72,16 @@ public static class ControllerOtp
 {
     public static string GetOtpErrorMessage(bool push, bool fido2, bool invalidInput)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        if (fido2)
+        {
+            return DisplayMessages.FIDO2InternalError;
+        }
+
+        if (push)
+        {
+            return invalidInput ? DisplayMessages.OtpPushRejected : DisplayMessages.OtpPushFailed;
+        }
+
+        return invalidInput ? DisplayMessages.OtpInvalid : DisplayMessages.OtpFailed;
     }
 }

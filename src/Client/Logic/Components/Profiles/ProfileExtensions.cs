@@ -41,18 +41,34 @@ public static class ProfileExtensions
     }
 
     /// <summary>
-    /// Gives the profile a name that none of the other profiles has.
+    /// Gives the profile a name that none of the other profiles has, by adding " (2)", " (3)" ...
+    /// A stored profile with the same id is the same profile and does not count.
     /// </summary>
     public static void RenameIfExists(this Profile profile, List<Profile> profiles)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        var names = profiles.Where(other => other.ExtractedId != profile.ExtractedId)
+            .Select(other => other.Name)
+            .ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+        var name = profile.Name;
+        for (var number = 2; names.Contains(name); number++)
+        {
+            name = $"{profile.Name} ({number})";
+        }
+
+        profile.Name = name;
     }
 
     /// <summary>
-    /// True when the session of this profile has to be built again for the other one.
+    /// True when the session of this profile has to be built again for the other one: the way to
+    /// reach the controller (address, SPA) or the identity provider changed.
     /// </summary>
     public static bool SessionNeedsReload(this Profile profile, Profile other)
     {
-        throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");
+        return !Equals(profile.ControllerUrl, other.ControllerUrl) ||
+               profile.ControllerUrl.Spa?.Name != other.ControllerUrl.Spa?.Name ||
+               profile.ControllerUrl.Spa?.Key != other.ControllerUrl.Spa?.Key ||
+               profile.IdentityProvider.GetType() != other.IdentityProvider.GetType() ||
+               profile.IdentityProvider.Name != other.IdentityProvider.Name ||
+               profile.IdentityProvider.Id != other.IdentityProvider.Id;
     }
 }
