@@ -1,0 +1,74 @@
+// Stand-in controller (not the product's controller): the data it serves, read from a JSON file.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Stubs.Controller;
+
+/// <summary>
+/// Users, identity providers and sites of the stand-in controller. Property names are the
+/// camelCase keys of the data file (see stubs/Controller/controller-data.json).
+/// </summary>
+public class ControllerData
+{
+    /// <summary>API versions the controller speaks; a request with another "Api-Version" gets 406.</summary>
+    public List<int> ApiVersions { get; set; } = [1];
+
+    public int TokenLifetimeSeconds { get; set; } = 3600;
+
+    /// <summary>Whether a next CA exists (served at /api/ca-certificate/next, used by "rollover").</summary>
+    public bool NextCa { get; set; }
+
+    /// <summary>More distinct users than this get 402 on authorization; 0 = no limit.</summary>
+    public int LicensedUsers { get; set; }
+
+    public List<IdentityProviderData> IdentityProviders { get; set; } = [];
+
+    public List<UserData> Users { get; set; } = [];
+
+    public List<SiteData> Sites { get; set; } = [];
+
+    /// <summary>Sent with every authorization as "profileSettings" when set (an administrator's profiles).</summary>
+    public JsonObject ProfileSettings { get; set; }
+
+    public static ControllerData Load(string path) =>
+        JsonSerializer.Deserialize<ControllerData>(File.ReadAllText(path), Json.Options);
+}
+
+public class IdentityProviderData
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; }
+    /// <summary>credentials, certificate, saml or oidc.</summary>
+    public string Type { get; set; } = "credentials";
+    public string RedirectUrl { get; set; }
+}
+
+public class UserData
+{
+    public string Username { get; set; }
+    public string Password { get; set; }
+    /// <summary>The identity provider the user signs in with.</summary>
+    public string Provider { get; set; }
+    public List<string> Groups { get; set; } = [];
+}
+
+public class SiteData
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString();
+    public string Name { get; set; }
+    public string Description { get; set; }
+    public string SpaKey { get; set; }
+    public string SpaKeyName { get; set; }
+    /// <summary>Gateways with "host" as host:port.</summary>
+    public List<JsonObject> Gateways { get; set; } = [];
+    public List<string> Routes { get; set; } = [];
+    public List<string> ExcludedRoutes { get; set; } = [];
+    /// <summary>Only these groups are entitled to the site; empty = every user.</summary>
+    public List<string> Groups { get; set; } = [];
+    public List<JsonObject> Entitlements { get; set; } = [];
+}
+
+public static class Json
+{
+    public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+}
