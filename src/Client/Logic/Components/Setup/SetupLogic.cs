@@ -148,6 +148,24 @@ public class SetupLogic
     }
 
     /// <summary>
+    /// The start-up of the setup (BusinessLogic.WaitForReady): the stored profiles loaded, the
+    /// stored selected profile restored, loading cleared. Stored profile configurations wait for
+    /// the user's "apply" or the next sign-out (ApplyProfileConfigurationsFromDiskAsync).
+    /// </summary>
+    public Task StartUpAsync()
+    {
+        _setup.Preload();
+        if (!string.IsNullOrEmpty(_settingsManager.Profile))
+        {
+            _setup.SetProfile(_settingsManager.Profile);
+        }
+
+        _setup.Loading = false;
+        OnSetupUpdated?.Invoke();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
     /// Stores the controller's profile configuration; true when the user should be offered to apply it.
     /// A configuration not controlled by the administrator hands the collective's profiles back to
     /// the user. Applied directly, it is applied at once and nothing is offered.
