@@ -13,6 +13,7 @@ namespace Shared.Client.Logic.Provider;
 public class TokenProvider : ITokenProvider
 {
     private ClaimsToken _claimsToken;
+    private AuthenticationData _authenticationData;
     private AuthorizationData _authorizationData;
     private TokenValidity _claimsTokenValidity;
     private TokenValidity _entitlementTokensValidity;
@@ -35,7 +36,21 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    public AuthenticationData AuthenticationData { get; set; }
+    /// <summary>
+    /// Setting what an authentication returned also sets its claims token.
+    /// </summary>
+    public AuthenticationData AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            if (value?.ClaimsToken != null)
+            {
+                ClaimsToken = value.ClaimsToken;
+            }
+        }
+    }
 
     public AuthorizationData AuthorizationData
     {
