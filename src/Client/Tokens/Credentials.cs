@@ -63,6 +63,12 @@ public class SecureCertificate
     public SecureCertificatePurpose Purpose { get; set; }
 
     /// <summary>
+    /// The PKCS#12 file the secure storage found the certificate in; its password is the PIN.
+    /// </summary>
+    [JsonIgnore]
+    public string FilePath { get; set; }
+
+    /// <summary>
     /// The PIN kept in memory for this certificate, or null.
     /// </summary>
     public SecureString FetchCertificatePin()
