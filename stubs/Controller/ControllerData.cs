@@ -21,6 +21,14 @@ public class ControllerData
     /// <summary>More distinct users than this get 402 on authorization; 0 = no limit.</summary>
     public int LicensedUsers { get; set; }
 
+    /// <summary>
+    /// Idle sign-out the controller asks of its clients: minutes (0 = none), and whether network
+    /// idle counts too.
+    /// </summary>
+    public int InactivityTimeoutMinutes { get; set; }
+
+    public bool NetworkInactivityTimeoutEnabled { get; set; }
+
     public List<IdentityProviderData> IdentityProviders { get; set; } = [];
 
     public List<UserData> Users { get; set; } = [];

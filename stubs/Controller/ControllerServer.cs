@@ -162,8 +162,8 @@ public sealed class ControllerServer : IAsyncDisposable
             claimsToken = MintClaimsToken(user.Username, provider.Name),
             onDemandClaims = Array.Empty<object>(),
             deviceScripts = Array.Empty<object>(),
-            inactivityTimeoutMinutes = 0,
-            networkInactivityTimeoutEnabled = false
+            inactivityTimeoutMinutes = _data.InactivityTimeoutMinutes,
+            networkInactivityTimeoutEnabled = _data.NetworkInactivityTimeoutEnabled
         }).ExecuteAsync(context);
     }
 

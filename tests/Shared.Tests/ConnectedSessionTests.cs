@@ -1,0 +1,92 @@
+using System.Text.Json;
+using Shared.Host;
+using Stubs.Controller;
+using VpnDriverService;
+using Program = Shared.Host.Program;
+
+namespace Shared.Tests;
+
+/// <summary>
+/// Issue 9 from the start: Program signs alice in through the UI's calls against the stand-in
+/// controller and connects through the stand-in VPN driver service, both on free ports.
+/// </summary>
+public sealed class ConnectedSessionTests : IAsyncLifetime
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    private readonly string _settings = Directory.CreateTempSubdirectory("connected-session-test-").FullName;
+    private readonly DriverService _driver = new();
+    private ControllerServer _controller;
+    private RunningClient _client;
+    private StartTests.Ui _ui;
+
+    public async Task InitializeAsync()
+    {
+        var data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+        data.InactivityTimeoutMinutes = 15;
+        data.NetworkInactivityTimeoutEnabled = true;
+        _controller = await ControllerServer.StartAsync(data);
+        File.WriteAllText(Path.Combine(_settings, "settings.json"), JsonSerializer.Serialize(new { VpnDriverPort = _driver.Start(0) }));
+        _client = Program.Start(new[] { "--settings", _settings });
+        _ui = await StartTests.Ui.ConnectAsync(_client.UiPort);
+        await _ui.CallAsync("ready", new { autoLogin = false });
+        await _ui.CallAsync("setMimeUrl", new { url = _controller.Link("local") });
+        await _ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "loginCredentials"));
+        await _ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password", rememberMe = true });
+        await _ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+    }
+
+    public async Task DisposeAsync()
+    {
+        try { await _ui.CallAsync("shutdown"); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
+        await _ui.DisposeAsync();
+        _driver.Dispose();
+        await _controller.DisposeAsync();
+        try { Directory.Delete(_settings, true); } catch (IOException) { }
+    }
+
+    private List<string> Received()
+    {
+        var session = _driver.Sessions.Single();
+        lock (session.Received) return session.Received.ToList();
+    }
+
+    private static async Task UntilAsync(Func<bool> done)
+    {
+        for (var until = DateTime.UtcNow + Wait; !done() && DateTime.UtcNow < until;) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public async Task SignInConnectsAndShowsTheSitesOfTheTokens()
+    {
+        var model = await _ui.ModelAsync(m => m.GetProperty("session").GetProperty("sites").GetArrayLength() == 2);
+        var sites = model.GetProperty("session").GetProperty("sites").EnumerateArray().ToList();
+        Assert.Equal(["Head office", "Lab"], sites.Select(s => s.GetProperty("Name").GetString()));
+        Assert.Equal("Servers of the head office", sites[0].GetProperty("Description").GetString());
+        Assert.All(sites, s => Assert.Equal(1, s.GetProperty("EntitlementCount").GetInt32()));
+        Assert.Equal(["deploy Head office,Lab", "login Head office", "login Lab"], Received().Where(r => r != "setLogLevel Debug").Order());
+    }
+
+    [Fact]
+    public async Task ADriverErrorSignsOutAndKeepsTheCredentials()
+    {
+        _driver.Notify("error", new System.Text.Json.Nodes.JsonObject { ["code"] = 0, ["message"] = "tunnel device lost" });
+        await _ui.ModelAsync(m => m.GetProperty("view").GetString() == "Login" && m.ToString().Contains("tunnel device lost"));
+        await UntilAsync(() => Received().Contains("undeploy"));
+        using var storage = JsonDocument.Parse(File.ReadAllText(Path.Combine(_settings, "secure-storage.json")));
+        Assert.NotEmpty(storage.RootElement.GetProperty("Credentials").EnumerateObject());
+    }
+
+    [Fact]
+    public async Task NetworkIdleJustUnderTheLimitStaysAndJustOverSignsOut()
+    {
+        // The idle clock runs on between two reports, so "under" leaves the second of waiting below.
+        _driver.Notify("networkIdleStatus", new System.Text.Json.Nodes.JsonObject { ["secondsIdle"] = 15 * 60 - 3 });
+        await Task.Delay(1000);
+        Assert.DoesNotContain("undeploy", Received());
+
+        _driver.Notify("networkIdleStatus", new System.Text.Json.Nodes.JsonObject { ["secondsIdle"] = 15 * 60 + 1 });
+        await _ui.ModelAsync(m => m.ToString().Contains("signed out because the device was idle"));
+        await UntilAsync(() => Received().Contains("undeploy"));
+    }
+}
