@@ -72,7 +72,7 @@ public class DriverService : IDisposable
 
     /// <summary>
     /// The gateway of the site sends a request to the first session that has the site deployed
-    /// and returns the answer (its result or error object).
+    /// and returns the client's whole answer message.
     /// </summary>
     public Task<JsonNode> CallAsync(string site, string method, JsonNode parameters)
     {

@@ -52,7 +52,7 @@ public class Gateway
             {
                 _calls.Remove(id?.ToString() ?? "", out call);
             }
-            call?.TrySetResult(message?["result"] ?? message?["error"]);
+            call?.TrySetResult(message);
             return;
         }
 

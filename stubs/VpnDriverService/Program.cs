@@ -54,7 +54,7 @@ public static class Program
             case "push":
                 return $"pushed to {service.Push(parts[1], parts[2], Params(3))} session(s)";
             case "call":
-                return service.CallAsync(parts[1], parts[2], Params(3)).GetAwaiter().GetResult()?.ToJsonString() ?? "no answer";
+                return service.CallAsync(parts[1], parts[2], Params(3)).GetAwaiter().GetResult()?.ToJsonString();
             case "down":
             case "up":
                 service.SetSiteUp(parts[1], parts[0] == "up");

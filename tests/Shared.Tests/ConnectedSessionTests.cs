@@ -89,4 +89,22 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.ModelAsync(m => m.ToString().Contains("signed out because the device was idle"));
         await UntilAsync(() => Received().Contains("undeploy"));
     }
+
+    [Fact]
+    public async Task AGatewayAsksForTheLogsAndTheyReachTheController()
+    {
+        var answer = await _driver.CallAsync("Head office", "send-logs", new System.Text.Json.Nodes.JsonObject { ["id"] = "req-1", ["hostname"] = "gateway-1" });
+        Assert.Null(answer?["error"]);
+        Assert.True(answer.AsObject().ContainsKey("result"));
+    }
+
+    [Fact]
+    public async Task SuspendTakesTheSitesDownAndResumeBringsThemBack()
+    {
+        await _ui.CallAsync("suspend");
+        await UntilAsync(() => Received().Contains("undeploy"));
+        await _ui.CallAsync("resume");
+        await UntilAsync(() => Received().Count(r => r.StartsWith("deploy")) == 2);
+        await UntilAsync(() => Received().Count(r => r == "login Lab") == 2);
+    }
 }
