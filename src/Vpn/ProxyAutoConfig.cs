@@ -1,3 +1,5 @@
+using Shared.Debug;
+
 namespace Shared.Vpn
 {
     /// <summary>
@@ -31,7 +33,24 @@ namespace Shared.Vpn
                 return string.Empty;
             }
 
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+            // The script is read from the URL (http, https or file); one that cannot be read
+            // counts as no script.
+            try
+            {
+                var uri = new Uri(AutoConfigUrl);
+                if (uri.IsFile)
+                {
+                    return File.ReadAllText(uri.LocalPath);
+                }
+
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+                return http.GetStringAsync(uri).GetAwaiter().GetResult();
+            }
+            catch (Exception e) when (e is UriFormatException or IOException or HttpRequestException or TaskCanceledException or UnauthorizedAccessException)
+            {
+                Log.Warn($"Proxy auto config script '{AutoConfigUrl}' could not be read: {e.Message}");
+                return string.Empty;
+            }
         }
     }
 

@@ -1,4 +1,7 @@
+using System.Text;
+using Shared.Debug;
 using Shared.Proxy;
+using Shared.Utility.Json;
 
 namespace Shared.Vpn
 {
@@ -10,6 +13,7 @@ namespace Shared.Vpn
     {
         private readonly VpnSite _site;
         private readonly ProxyVpnDevice _device;
+        private IntPtr _tunnel;
 
         public VpnProxySite(VpnSite site, ProxyVpnDevice device)
         {
@@ -29,35 +33,74 @@ namespace Shared.Vpn
         public IEnumerable<string> Routes => _site.Routes ?? new List<string>();
         public IEnumerable<string> ExcludedRoutes => _site.ExcludedRoutes ?? new List<string>();
 
-        public IEnumerable<string> DynamicRoutes =>
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+        /// <summary>
+        /// Routes the gateway hands out for an entitlement-based site; this tunnel learns none, so
+        /// the list stays empty.
+        /// </summary>
+        public IEnumerable<string> DynamicRoutes => Array.Empty<string>();
 
-        public IntPtr Tunnel =>
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+        public IntPtr Tunnel => _tunnel;
 
+        /// <summary>
+        /// Opens the tunnel to the site's gateway with the highest weight and reports the site
+        /// connecting, then up; the error code says why it failed.
+        /// </summary>
         public VpnErrorCode Connect(string p12, string ca)
         {
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+            var gateway = _site.Gateways.OrderByDescending(g => g.Weight).FirstOrDefault();
+            _device.SetSiteStatus(Name!, gateway?.Name, gateway?.Host, null, VpnSiteStatus.Connecting, VpnErrorCode.None);
+            _tunnel = SdpProxyWrapper.sdp_tunnel_open(Serializer.ToJson(_site), p12, ca, out var error);
+            if (_tunnel == IntPtr.Zero)
+            {
+                Log.Warn($"Tunnel to site '{Name}' failed: {(VpnErrorCode)error}");
+                return (VpnErrorCode)error;
+            }
+
+            _device.SetSiteStatus(Name!, gateway?.Name, gateway?.Host, gateway?.Host, VpnSiteStatus.Up, VpnErrorCode.None);
+            return VpnErrorCode.None;
         }
 
         public void CloseTunnel(bool wait)
         {
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+            var tunnel = _tunnel;
+            _tunnel = IntPtr.Zero;
+            if (tunnel != IntPtr.Zero)
+            {
+                SdpProxyWrapper.sdp_tunnel_close(tunnel);
+            }
         }
 
+        /// <summary>
+        /// Ends the session with the gateway; the tunnel stays until CloseTunnel.
+        /// </summary>
         public void Logout()
         {
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+            SdpProxyWrapper.sdp_tunnel_logout(_tunnel);
         }
 
+        /// <summary>
+        /// A control channel message to the site's gateway; false when the tunnel did not take it.
+        /// </summary>
         public bool SendTo(string message)
         {
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+            return SdpProxyWrapper.sdp_tunnel_send(_tunnel, message);
         }
 
+        /// <summary>
+        /// A control packet of the tunnel: from the server it is a control channel message for the
+        /// session, otherwise it goes to the server.
+        /// </summary>
         public void HandleControlPacket(byte[] packet, int len, bool fromServer)
         {
-            throw new NotImplementedException("Proxy (Lite) mode: ProxyVpnDevice joined as the session's driver");
+            var message = Encoding.UTF8.GetString(packet, 0, len);
+            if (fromServer)
+            {
+                _device.SendTo(Name!, message);
+            }
+            else
+            {
+                SendTo(message);
+            }
         }
     }
 }

@@ -16,7 +16,8 @@ namespace Shared.Vpn
         BadCACertificate,
         ServerNameError,
         CrlMissing,
-        CrlCertRevoked
+        CrlCertRevoked,
+        GatewayUnreachable
     }
 
     public enum VpnSiteStatus
@@ -63,6 +64,24 @@ namespace Shared.Vpn
 
         [JsonPropertyName("excludedRoutes")]
         public List<string> ExcludedRoutes { get; set; } = new();
+
+        [JsonPropertyName("gateways")]
+        public List<VpnGateway> Gateways { get; set; } = new();
+    }
+
+    /// <summary>
+    /// One gateway of a deployed site; the tunnel goes to the one with the highest weight.
+    /// </summary>
+    public class VpnGateway
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+
+        [JsonPropertyName("host")]
+        public string? Host { get; set; }
+
+        [JsonPropertyName("weight")]
+        public int Weight { get; set; }
     }
 
     /// <summary>
