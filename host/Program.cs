@@ -4,19 +4,20 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using Shared.Proxy;
 using Shared.Service;
 
 namespace Shared.Host;
 
 /// <summary>
 /// The start of the client:
-/// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web]</c>.
+/// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web|lite]</c>.
 /// The settings folder holds settings.json (the client's settings and the ports of the UI, VPN
 /// driver and configurator channels) and secure-storage.json.
 /// </summary>
 public static class Program
 {
-    public const string Usage = "usage: Host --settings DIR [--mode ui|service] [--client-type win|full|web]";
+    public const string Usage = "usage: Host --settings DIR [--mode ui|service] [--client-type win|full|web|lite]";
 
     public static async Task<int> Main(string[] args)
     {
@@ -76,6 +77,7 @@ public static class Program
             "win" => ClientType.Win,
             "full" => ClientType.Full,
             "web" => ClientType.Web,
+            "lite" => ClientType.Lite,
             _ => throw new ArgumentException($"unknown client type {clientTypeName}")
         };
 
@@ -90,6 +92,7 @@ public static class Program
         {
             ClientType.Full => LogicFactory.Mobile(appConfig, () => new VpnDriver(driver, appConfig.PlatformTools)),
             ClientType.Web => LogicFactory.Web(appConfig, driver),
+            ClientType.Lite => LiteClient(appConfig, settings, settingsManager.Data.VpnDriverPort),
             _ => new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType)
         };
 
@@ -98,6 +101,18 @@ public static class Program
         var app = new Client.App.App(logicFactory, new LiveAppServiceListenerFactory(uiServer, logicFactory));
         Log.Info($"Client ({clientType}) listening for the UI on 127.0.0.1:{uiServer.Port}, settings in '{Path.GetFullPath(settings)}'.");
         return new RunningClient(uiServer.Port, RunAsync(app, uiServer));
+    }
+
+    /// <summary>
+    /// The Lite client: every session's driver is the one proxy device (a local HTTP proxy with a
+    /// PAC file), made when the first session needs it. Its gateways are reached through the
+    /// stand-in at VpnDriverPort.
+    /// </summary>
+    private static LogicFactory LiteClient(AppConfiguration appConfig, string settings, int gatewayPort)
+    {
+        SdpProxyWrapper.GatewayRelayPort = gatewayPort;
+        var device = new Lazy<ProxyVpnDevice>(() => new ProxyVpnDevice(new FileProxyAutoConfig(settings)));
+        return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new NullVersionUpdateLogic());
     }
 
     private static async Task RunAsync(Client.App.App app, TcpServiceServerCommunicationFactory uiServer)
