@@ -28,7 +28,20 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
         _certificateProvider.OnCaCertificateUpdated += UpdateSiteConfig;
     }
 
-    public bool Suspended { get; set; }
+    private bool _suspended;
+
+    /// <summary>
+    /// Suspending takes every site out of the wanted config at once; resuming puts them back.
+    /// </summary>
+    public bool Suspended
+    {
+        get => _suspended;
+        set
+        {
+            _suspended = value;
+            UpdateSiteConfig();
+        }
+    }
 
     /// <summary>
     /// The config the VPN driver should have; rebuilt from the tokens and certificates.
