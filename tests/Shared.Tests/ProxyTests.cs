@@ -3,7 +3,21 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text;
+using Shared.Base.Types;
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Gateway.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Tokens;
+using Shared.Host;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Proxy;
@@ -18,6 +32,7 @@ namespace Shared.Tests;
 /// Proxy (Lite) mode: the session's driver (ProxyVpnDriver) over ProxyVpnDevice and the stand-in
 /// engine, with the gateways of the VPN driver stand-in behind the tunnels.
 /// </summary>
+[Collection("proxy device")]
 public sealed class ProxyTests : IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
@@ -63,7 +78,7 @@ public sealed class ProxyTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
-    private string ClientCertificate(DateTimeOffset notBefore)
+    internal string ClientCertificate(DateTimeOffset notBefore)
     {
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest("CN=user@proxy.test", key, HashAlgorithmName.SHA256);
@@ -200,5 +215,107 @@ public sealed class ProxyTests : IDisposable
         _driver.SynchronizeSiteConfig(Config(NewSite("alpha", "100.64.0.2", "10.1.0.0/16")));
         await Until(() => { lock (Engine) return Engine.Gateways.Count == 1 && Engine.Gateways.ContainsValue("alpha"); });
         Assert.DoesNotContain(Routes(), r => r.Address == "10.2.0.0");
+    }
+}
+
+/// <summary>
+/// A signed-in Lite session: the parts ConnectedLogicFactory builds, ticked as SessionLogic ticks
+/// them, with the session's driver joined to a proxy device.
+/// </summary>
+[Collection("proxy device")]
+public sealed class ProxySessionTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("proxy-session-").FullName;
+    private readonly DriverService _gateways = new();
+    private readonly TokenProvider _tokens = new();
+    private readonly SessionDetailsHandler _details = new();
+    private readonly SiteStatusProvider _siteStatus;
+    private readonly VpnDriverLogic _driverLogic;
+    private readonly UserActionLifeCycleLogic _userActions;
+    private readonly Client.Logic.Components.Sites.SitesLogic _sites;
+    private readonly ClientAppLogic _apps;
+    private readonly FileProxyAutoConfig _os;
+    private readonly SdpProxyWrapper.ProxyState _engine;
+    private Time _now = 1;
+
+    public ProxySessionTests()
+    {
+        SdpProxyWrapper.GatewayRelayPort = _gateways.Start(0);
+        var ca = TestTlsServer.CreateCa("session CA");
+        var storage = new JsonSecureStorage(_folder);
+        var appConfig = new AppConfiguration(new JsonSettingsManager(_folder), storage);
+        var certificates = new Client.Logic.Provider.CertificateProvider(storage, _tokens) { CaCertificate = ca.ExportCertificatePem() };
+        _os = new FileProxyAutoConfig(_folder);
+        var driver = new ProxyVpnDriver(new ProxyVpnDevice(_os));
+        _engine = SdpProxyWrapper.Proxies.Last();
+        var factory = new ConnectedLogicFactory(_tokens, certificates, null, new DeviceClaimsHandler(null, appConfig, ClientType.Lite),
+            new Client.Logic.Components.Ui.ActionCenter(appConfig.ShortcutHandler), appConfig, driver, null, _details, null, null);
+        var loginData = new LoginData { IdentityProvider = new CredentialProvider { Name = "local" } };
+
+        _tokens.ClaimsToken = new ClaimsToken { Token = Jwt("claims-1"), Info = new ClaimsTokenInfo { TokenId = "claims-1", Username = "alice", DistinguishedName = "CN=alice" } };
+        _tokens.AuthorizationData = new AuthorizationData { Tokens = new[] { "alpha", "beta" }.Select(Entitlement).ToList() };
+        using var client = TestTlsServer.CreateServerCertificate(ca);
+        storage.StoreClientCertificate("vpn", Convert.ToBase64String(client.Export(X509ContentType.Pkcs12)));
+        certificates.RetrieveVpnCertificate(null, storage, "vpn");
+
+        _siteStatus = factory.CreateSiteStatusProvider(loginData);
+        _driverLogic = factory.CreateVpnDriverLogic(_siteStatus);
+        _userActions = factory.CreateUserActionLifeCycleLogic(loginData);
+        _sites = factory.CreateSitesLogic(_tokens, _userActions, _siteStatus);
+        _apps = factory.CreateClientAppLogic(_tokens, _sites, _userActions);
+        _siteStatus.UpdateSiteConfig();
+    }
+
+    public void Dispose()
+    {
+        _driverLogic.Dispose();
+        _gateways.Dispose();
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
+
+    private static string Jwt(string id) =>
+        "eyJhbGciOiJIUzI1NiJ9." + Convert.ToBase64String(Encoding.UTF8.GetBytes(new JsonObject { ["jti"] = id, ["exp"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600 }.ToJsonString()))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".c2ln";
+
+    private static EntitlementToken Entitlement(string site) => new()
+    {
+        Raw = Jwt("ent-" + site),
+        TokenInfo = new EntitlementTokenInfo { TokenId = "ent-" + site, AllocatedIpv4 = "100.64.0.2" },
+        SiteInfo = new Client.Tokens.SiteInfo
+        {
+            Id = site, Name = site, Routes = [$"10.{site.Length}.0.0/16"],
+            Gateways = [new GatewayInfo { Name = "gw-" + site, Host = "127.0.0.1", VpnProtocol = "Udp", Weight = 1 }], ConnectionBrokers = []
+        }
+    };
+
+    private async Task TickUntilAsync(Func<bool> done)
+    {
+        for (var i = 0; i < 300 && !done(); i++)
+        {
+            _now = _now + (TimePassed)1;
+            await _userActions.ProcessAsync();
+            _driverLogic.Process(_now);
+            var changed = _siteStatus.GetSitesOnChange(out var sites);
+            await _sites.SynchronizeSitesAsync(sites, changed, _now);
+            await _apps.ProcessAsync();
+            await Task.Delay(50);
+        }
+        Assert.True(done(), "not reached in time");
+    }
+
+    [Fact]
+    public async Task The_session_connects_through_the_proxy_device_and_a_suspend_takes_its_sites_out()
+    {
+        await TickUntilAsync(() => _sites.GetConnectedSites() == SessionLogic.ConnectedSitesStatus.All);
+        lock (_engine) Assert.Equal(["alpha", "beta"], _engine.Gateways.Values.Order());
+        Assert.Equal(_engine.PacUrl, _os.GetOsProxyConfig().AutoConfigUrl);
+
+        _siteStatus.Suspended = true;
+        await TickUntilAsync(() => _sites.GetConnectedSites() == SessionLogic.ConnectedSitesStatus.None && _gateways.Sessions.Count == 0);
+        lock (_engine) Assert.Empty(_engine.Gateways);
+        Assert.Equal("", _os.GetOsProxyConfig().AutoConfigUrl);
+
+        _siteStatus.Suspended = false;
+        await TickUntilAsync(() => _sites.GetConnectedSites() == SessionLogic.ConnectedSitesStatus.All);
     }
 }
