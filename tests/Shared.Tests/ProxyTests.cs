@@ -303,10 +303,12 @@ public sealed class ProxySessionTests : IDisposable
         Assert.True(done(), "not reached in time");
     }
 
+    private bool GatewaysLoggedIn() => _gateways.Sessions.Count == 2 && _gateways.Sessions.All(s => { lock (s.Received) return s.Received.Any(r => r.StartsWith("login")); });
+
     [Fact]
-    public async Task The_session_connects_through_the_proxy_device_and_a_suspend_takes_its_sites_out()
+    public async Task The_session_connects_and_signs_in_at_its_gateways_through_the_proxy_device_and_a_suspend_takes_its_sites_out()
     {
-        await TickUntilAsync(() => _sites.GetConnectedSites() == SessionLogic.ConnectedSitesStatus.All);
+        await TickUntilAsync(() => _sites.GetConnectedSites() == SessionLogic.ConnectedSitesStatus.All && GatewaysLoggedIn());
         lock (_engine) Assert.Equal(["alpha", "beta"], _engine.Gateways.Values.Order());
         Assert.Equal(_engine.PacUrl, _os.GetOsProxyConfig().AutoConfigUrl);
 
