@@ -31,32 +31,48 @@ public class JsonSecureStorage : ISecureStorage
 {
     public const string FileName = "secure-storage.json";
     private readonly string _path;
-    private readonly object _lock = new();
-    private SecureStorageData _data;
+    protected readonly object Lock = new();
+    protected SecureStorageData Data;
 
     public JsonSecureStorage(string settingsFolder)
     {
         Directory.CreateDirectory(settingsFolder);
         _path = Path.Combine(settingsFolder, FileName);
-        _data = File.Exists(_path) ? Serializer.ToObject<SecureStorageData>(File.ReadAllText(_path)) ?? new SecureStorageData() : new SecureStorageData();
+        Data = File.Exists(_path) ? Serializer.ToObject<SecureStorageData>(File.ReadAllText(_path)) ?? new SecureStorageData() : new SecureStorageData();
+    }
+
+    /// <summary>
+    /// A storage without a file of its own; a subclass keeps the content elsewhere (Save).
+    /// </summary>
+    protected JsonSecureStorage()
+    {
+        Data = new SecureStorageData();
     }
 
     public event Action OnReload;
 
     private T Read<T>(Func<SecureStorageData, T> read)
     {
-        lock (_lock) { return read(_data); }
+        lock (Lock) { return read(Data); }
     }
 
     private void Write(Action<SecureStorageData> change)
     {
-        lock (_lock)
+        lock (Lock)
         {
-            change(_data);
-            var temp = _path + ".tmp";
-            File.WriteAllText(temp, Serializer.ToJson(_data, Serializer.IndentedJson));
-            File.Move(temp, _path, true);
+            change(Data);
+            Save();
         }
+    }
+
+    /// <summary>
+    /// Keeps the content after a change (called under Lock): here, secure-storage.json.
+    /// </summary>
+    protected virtual void Save()
+    {
+        var temp = _path + ".tmp";
+        File.WriteAllText(temp, Serializer.ToJson(Data, Serializer.IndentedJson));
+        File.Move(temp, _path, true);
     }
 
     private static string Find(Dictionary<string, string> map, string key) => key != null && map.TryGetValue(key, out var value) ? value : null;
@@ -125,5 +141,5 @@ public class JsonSecureStorage : ISecureStorage
     /// OnReload is for a storage that another party reloads (a web UI's blob); this file is only
     /// written here, so it is never raised.
     /// </summary>
-    public void Wipe() => Write(d => _data = new SecureStorageData());
+    public void Wipe() => Write(d => Data = new SecureStorageData());
 }

@@ -57,6 +57,11 @@ public class JsonSettingsManager : ISettingsManager
 
     [JsonIgnore] public HostSettings Data => _data;
 
+    /// <summary>
+    /// Set for the web client (its UI keeps the secure storage).
+    /// </summary>
+    public bool IsWeb { get; init; }
+
     private T Get<T>(Func<HostSettings, T> get)
     {
         lock (_lock) { return get(_data); }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
@@ -12,7 +13,8 @@ namespace Shared.Host;
 /// The start of the client:
 /// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web]</c>.
 /// The settings folder holds settings.json (the client's settings and the ports of the UI, VPN
-/// driver and configurator channels) and secure-storage.json.
+/// driver and configurator channels) and secure-storage.json (not the web client: its secure
+/// storage is the blob its UI keeps).
 /// </summary>
 public static class Program
 {
@@ -79,10 +81,13 @@ public static class Program
             _ => throw new ArgumentException($"unknown client type {clientTypeName}")
         };
 
-        var settingsManager = new JsonSettingsManager(settings);
-        var appConfig = new AppConfiguration(settingsManager, new JsonSecureStorage(settings))
+        // The web client keeps its secure storage in the UI's blob and takes its system
+        // information from the browser.
+        var web = clientType == ClientType.Web;
+        var settingsManager = new JsonSettingsManager(settings) { IsWeb = web };
+        var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = new HostSystemInformationProvider(settingsManager)
+            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager)
         };
 
         var driver = new TcpTextCommunicationFactory("127.0.0.1", settingsManager.Data.VpnDriverPort);
@@ -92,6 +97,10 @@ public static class Program
             ClientType.Web => LogicFactory.Web(appConfig, driver),
             _ => new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType)
         };
+        if (appConfig.SecureStorage is WebSecureStorage webStorage)
+        {
+            webStorage.StatusProvider = logicFactory.StatusProvider;
+        }
 
         var uiServer = new TcpServiceServerCommunicationFactory("127.0.0.1", settingsManager.Data.UiPort);
         uiServer.Start();
