@@ -30,6 +30,17 @@ public sealed class StartTests : IDisposable
         private readonly List<JsonElement> _models = new();
         private JsonRpc _rpc;
         public int PingsAnswered;
+        private readonly List<string> _stored = new();
+
+        /// <summary>
+        /// The blobs of the storedSettings received so far.
+        /// </summary>
+        public string[] StoredSettings() { lock (_lock) return _stored.ToArray(); }
+
+        /// <summary>
+        /// Every setModel received so far, the last one last.
+        /// </summary>
+        public JsonElement[] Models() { lock (_lock) return _models.ToArray(); }
 
         public static async Task<Ui> ConnectAsync(int port)
         {
@@ -40,6 +51,8 @@ public sealed class StartTests : IDisposable
             ui._rpc.AddLocalRpcMethod("ping", new Func<bool>(() => { Interlocked.Increment(ref ui.PingsAnswered); return true; }));
             Action<JsonElement> setModel = m => { lock (ui._lock) ui._models.Add(m.Clone()); };
             ui._rpc.AddLocalRpcMethod(setModel.Method, setModel.Target, new JsonRpcMethodAttribute("setModel") { UseSingleObjectParameterDeserialization = true });
+            Action<JsonElement> stored = s => { lock (ui._lock) ui._stored.Add(s.GetProperty("storedSettingsBlob").GetString()); };
+            ui._rpc.AddLocalRpcMethod(stored.Method, stored.Target, new JsonRpcMethodAttribute("storedSettings") { UseSingleObjectParameterDeserialization = true });
             ui._rpc.StartListening();
             return ui;
         }
