@@ -86,9 +86,7 @@ public sealed class WebClientTests : IDisposable
             { Locale = "de-DE", Os = "Ubuntu 24.04", Version = "1.0", DeviceId = "device-42", Browser = browser, Host = "portal.example.test" });
 
         Assert.True(result.Success, result.Message);
-        var handler = appConfig.CreateDeviceClaimsHandler(null, appConfig, ClientType.Web);
-        await handler.StartDeviceClaimsUpdateAsync([], [], _ => []);
-        var claims = handler.DeviceClaimsToken.Plain;
+        var claims = appConfig.SystemInformationProvider.GetSystemClaims(ClientType.Web);
         Assert.Equal(browser, claims["browser"]);
         Assert.Equal("de-de", claims["language"]);
         Assert.Equal("web", claims["clientType"]);
