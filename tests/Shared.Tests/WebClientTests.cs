@@ -11,6 +11,7 @@ using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Host;
 using Shared.Service;
+using Stubs.Controller;
 
 namespace Shared.Tests;
 
@@ -112,6 +113,27 @@ public sealed class WebClientTests : IDisposable
         client = Start();
         ui = await ReadyUiAsync(client, null);
         Assert.Empty(ProfileNames(await ui.ModelAsync(m => !m.GetProperty("setup").GetProperty("loading").GetBoolean())));
+        await StopAsync(client, ui);
+    }
+
+    [Fact]
+    public async Task AddingAProfileSendsStoredSettingsThatTheNextStartLoads()
+    {
+        await using var controller = await ControllerServer.StartAsync(new ControllerData { IdentityProviders = [new() { Name = "local" }] });
+        var client = Start();
+        var ui = await ReadyUiAsync(client, null);
+
+        var added = await ui.CallAsync("setMimeUrl", new { url = controller.Link("local", "Office"), autoLogin = false });
+        AssertSuccess(added);
+        await Until(() => ui.StoredSettings().Any(b => b.Contains("Office")));
+        var blob = ui.StoredSettings().Last();
+        await StopAsync(client, ui);
+
+        client = Start();
+        ui = await ReadyUiAsync(client, blob);
+        var id = added.GetProperty("result").GetProperty("id").GetString();
+        await ui.ModelAsync(m => ProfileNames(m).Contains("Office") &&
+            m.GetProperty("setup").GetProperty("selectedProfile") is { ValueKind: JsonValueKind.Object } selected && selected.GetProperty("id").GetString() == id);
         await StopAsync(client, ui);
     }
 
