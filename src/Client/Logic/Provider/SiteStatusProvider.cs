@@ -31,7 +31,7 @@ public class SiteStatusProvider : ISiteStatusProvider, IDisposable
     private bool _suspended;
 
     /// <summary>
-    /// Setting it rebuilds the wanted config, so a suspend takes the sites down on the next sync.
+    /// Suspending takes every site out of the wanted config at once; resuming puts them back.
     /// </summary>
     public bool Suspended
     {
