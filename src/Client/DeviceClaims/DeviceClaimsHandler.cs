@@ -214,7 +214,7 @@ namespace Shared.Client.DeviceClaims
                     else
                     {
                         // run device script.
-                        var scriptName = onDemandClaim.Parameters["name"];
+                        var scriptName = onDemandClaim.Parameters.GetValueOrDefault("name", "");
 
                         // If running elevated or user can't run device scripts, skip processing the script and move to the next claim to process.
                         if (!canRunDeviceScripts)

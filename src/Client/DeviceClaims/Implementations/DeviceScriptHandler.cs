@@ -23,6 +23,7 @@ public class DeviceScriptHandler : Interfaces.IDeviceScriptHandler
     private readonly Dictionary<string, ScriptExtensionHandler> _extensionHandlers;
 
     private readonly List<FileStream> _lockedFiles = new();
+    private readonly Dictionary<string, string> _checksums = new();
 
     public DeviceScriptHandler(ISettingsManager settingsManager, List<ScriptExtensionHandler> extensionHandlers = null)
     {
@@ -45,6 +46,7 @@ public class DeviceScriptHandler : Interfaces.IDeviceScriptHandler
         scriptsAlreadyExist = new Dictionary<string, string>();
         foreach (var scriptChecksum in scriptChecksums)
         {
+            _checksums[scriptChecksum.Name] = scriptChecksum.ChecksumSha256;
             if (!TryGetScriptPath(scriptChecksum.Filename, out string filePath))
             {
                 Log.Warn($"Device script file name '{scriptChecksum.Filename}' does not resolve inside the scripts folder. Skipping it.");
@@ -65,6 +67,8 @@ public class DeviceScriptHandler : Interfaces.IDeviceScriptHandler
                 Log.Warn($"Checksum of local file '{scriptChecksum.Filename}' is invalid - trigger re-download");
                 _lockedFiles.Remove(fs);
                 fs.Close();
+                // Deleted, so it cannot run if the download does not bring it again.
+                File.Delete(filePath);
             }
             scriptsToDownload.Add(scriptChecksum.Name, filePath);
         }
@@ -142,6 +146,16 @@ public class DeviceScriptHandler : Interfaces.IDeviceScriptHandler
                     if (!readFile.SequenceEqual(deviceScript.File))
                     {
                         Log.Warn($"Device script '{deviceScript.Name}' is tampered before execution. Skipping it.");
+                        fileStream.Dispose();
+                        _lockedFiles.Remove(fileStream);
+                        File.Delete(filePath);
+                        continue;
+                    }
+
+                    fileStream.Position = 0;
+                    if (!_checksums.TryGetValue(deviceScript.Name, out var checksum) || !CalculateHashAndCompare(fileStream, checksum))
+                    {
+                        Log.Warn($"Device script '{deviceScript.Name}' does not match its checksum. Skipping it.");
                         fileStream.Dispose();
                         _lockedFiles.Remove(fileStream);
                         File.Delete(filePath);

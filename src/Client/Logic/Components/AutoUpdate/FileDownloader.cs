@@ -31,9 +31,13 @@ public class FileDownloader
     public FileDownloader(string downloadDestinationPath)
     {
         _downloadDestinationPath = downloadDestinationPath;
-        
+    }
+
+    // The one client of the process is set up once: it refuses changes after its first request.
+    static FileDownloader()
+    {
         Client.MaxResponseContentBufferSize = 450000000L;
-        Client.Timeout = _timeout;
+        Client.Timeout = TimeSpan.FromMinutes(15.0);
         
         var applicationVersion = "";
         if (ApplicationVersion.Current() != null)
@@ -65,6 +69,7 @@ public class FileDownloader
     {
         if (filePath == null) return;
         string previousFilePath = null;
+        var fileCreated = false;
         try
         {
             if (_lastETag != null)
@@ -96,6 +101,7 @@ public class FileDownloader
                         $"Download failed with status code '{(int)response.StatusCode} {response.StatusCode}'.");
                 }
 
+                fileCreated = true;
                 await using (var fs = new FileStream(filePath, FileMode.CreateNew))
                 {
                     var task = response.Content.CopyToAsync(fs);
@@ -135,7 +141,8 @@ public class FileDownloader
 
             try
             {
-                File.Delete(filePath);
+                // A failure before the download began (the HEAD check) leaves the earlier file.
+                if (fileCreated) File.Delete(filePath);
                 if (previousFilePath != null)
                 {
                     File.Move(previousFilePath, filePath);
