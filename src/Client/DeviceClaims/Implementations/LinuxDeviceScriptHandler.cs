@@ -24,6 +24,7 @@ public class ShellScriptExtensionHandler : ScriptExtensionHandler
 /// Device scripts on Linux: shell scripts through /bin/sh; a saved script is made executable by
 /// its owner only, so one with another extension can be started directly.
 /// </summary>
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public class LinuxDeviceScriptHandler : DeviceScriptHandler
 {
     public LinuxDeviceScriptHandler(ISettingsManager settingsManager, List<ScriptExtensionHandler> extensionHandlers = null)

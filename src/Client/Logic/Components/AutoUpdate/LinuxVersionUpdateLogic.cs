@@ -14,6 +14,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 /// with /bin/sh, any other file made executable and started directly. The client does not wait
 /// for it.
 /// </summary>
+[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public class LinuxVersionUpdateLogic : VersionUpdateLogic
 {
     private string _installer;
