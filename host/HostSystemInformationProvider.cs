@@ -6,14 +6,14 @@ using Shared.Debug;
 namespace Shared.Host;
 
 /// <summary>
-/// The null provider, except that what a UI reports through setSystemInformation (locale, OS
+/// The Linux provider, except that what a UI reports through setSystemInformation (locale, OS
 /// name, device id, browser) is kept in settings.json and reported back, across restarts.
 /// </summary>
-public class HostSystemInformationProvider : NullSystemInformationProvider, ISystemInformationProvider
+public class HostSystemInformationProvider : LinuxSystemInformationProvider, ISystemInformationProvider
 {
     private readonly JsonSettingsManager _settings;
 
-    public HostSystemInformationProvider(JsonSettingsManager settings)
+    public HostSystemInformationProvider(JsonSettingsManager settings) : base(settings)
     {
         _settings = settings;
     }

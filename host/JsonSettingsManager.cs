@@ -92,7 +92,7 @@ public class JsonSettingsManager : ISettingsManager
         get => Get(d => d.ProfilesControlledByAdminCollectives.ToList());
         set => Update(d => d.ProfilesControlledByAdminCollectives = value?.ToList() ?? new List<string>());
     }
-    public string ScriptsPath => Get(d => d.ScriptsPath);
+    public string ScriptsPath => Get(d => d.ScriptsPath) ?? Path.Combine(Path.GetDirectoryName(_path), "scripts");
     public bool AutoStart { get => Get(d => d.AutoStart); set => Update(d => d.AutoStart = value); }
     public bool AutoSaml { get => Get(d => d.AutoSaml); set => Update(d => d.AutoSaml = value); }
     public bool HasPendingVersionUpdate { get => Get(d => d.HasPendingVersionUpdate); set => Update(d => d.HasPendingVersionUpdate = value); }

@@ -1,5 +1,6 @@
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
@@ -82,7 +83,8 @@ public static class Program
         var settingsManager = new JsonSettingsManager(settings);
         var appConfig = new AppConfiguration(settingsManager, new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = new HostSystemInformationProvider(settingsManager)
+            SystemInformationProvider = new HostSystemInformationProvider(settingsManager),
+            DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager)
         };
 
         var driver = new TcpTextCommunicationFactory("127.0.0.1", settingsManager.Data.VpnDriverPort);
@@ -90,7 +92,7 @@ public static class Program
         {
             ClientType.Full => LogicFactory.Mobile(appConfig, () => new VpnDriver(driver, appConfig.PlatformTools)),
             ClientType.Web => LogicFactory.Web(appConfig, driver),
-            _ => new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType)
+            _ => new LogicFactory(appConfig, driver, new LinuxVersionUpdateLogic(settingsManager, Path.Combine(settings, "updates")), clientType)
         };
 
         var uiServer = new TcpServiceServerCommunicationFactory("127.0.0.1", settingsManager.Data.UiPort);

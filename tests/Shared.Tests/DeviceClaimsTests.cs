@@ -4,9 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Shared.Base.Types;
-using Shared.Client;
 using Shared.Client.App.Configuration;
-using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
@@ -14,6 +12,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
+using Shared.Host;
 
 namespace Shared.Tests;
 
@@ -25,30 +24,16 @@ public sealed class DeviceClaimsTests : IDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _dir = Directory.CreateTempSubdirectory("claims-test-").FullName;
-    private readonly Settings _settings;
+    private readonly JsonSettingsManager _settings;
 
     public DeviceClaimsTests()
     {
-        _settings = new Settings { ScriptsPath = Path.Combine(_dir, "scripts") };
+        _settings = new JsonSettingsManager(_dir);
     }
 
     public void Dispose()
     {
         try { Directory.Delete(_dir, true); } catch (IOException) { }
-    }
-
-    private sealed class Settings : ISettingsManager
-    {
-        public TimeoutSettings TimeoutSettings => TimeoutSettings.DefaultTimeouts;
-        public Uri ControllerUrl { get; set; }
-        public IReadOnlyList<string> ProfilesControlledByAdminCollectives { get; set; } = [];
-        public string ScriptsPath { get; init; }
-        public bool AutoStart { get; set; }
-        public bool AutoSaml { get; set; }
-        public bool HasPendingVersionUpdate { get; set; }
-        public bool HasUserApproval { get; set; }
-        public string Profile { get; set; }
-        public void Wipe() { }
     }
 
     /// <summary>
@@ -63,7 +48,7 @@ public sealed class DeviceClaimsTests : IDisposable
 
     private DeviceClaimsHandler Handler(ISystemInformationProvider provider = null, ClientType clientType = ClientType.Win)
     {
-        var appConfig = new AppConfiguration(_settings, null) { DeviceScriptHandler = new LinuxDeviceScriptHandler(_settings) };
+        var appConfig = new AppConfiguration(_settings, new JsonSecureStorage(_dir)) { DeviceScriptHandler = new LinuxDeviceScriptHandler(_settings) };
         if (provider != null)
         {
             appConfig.SystemInformationProvider = provider;

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -24,7 +25,6 @@ public class ShellScriptExtensionHandler : ScriptExtensionHandler
 /// Device scripts on Linux: shell scripts through /bin/sh; a saved script is made executable by
 /// its owner only, so one with another extension can be started directly.
 /// </summary>
-[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public class LinuxDeviceScriptHandler : DeviceScriptHandler
 {
     public LinuxDeviceScriptHandler(ISettingsManager settingsManager, List<ScriptExtensionHandler> extensionHandlers = null)
@@ -34,6 +34,6 @@ public class LinuxDeviceScriptHandler : DeviceScriptHandler
 
     protected override void SetFilePermissions(string filePath)
     {
-        File.SetUnixFileMode(filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(filePath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 }

@@ -14,7 +14,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 /// with /bin/sh, any other file made executable and started directly. The client does not wait
 /// for it.
 /// </summary>
-[System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
 public class LinuxVersionUpdateLogic : VersionUpdateLogic
 {
     private string _installer;
@@ -62,7 +61,7 @@ public class LinuxVersionUpdateLogic : VersionUpdateLogic
             }
             else
             {
-                File.SetUnixFileMode(installer, File.GetUnixFileMode(installer) | UnixFileMode.UserExecute);
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(installer, File.GetUnixFileMode(installer) | UnixFileMode.UserExecute);
                 startInfo = new ProcessStartInfo(installer);
             }
 
