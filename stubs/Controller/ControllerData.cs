@@ -30,6 +30,17 @@ public class ControllerData
     /// <summary>Sent with every authorization as "profileSettings" when set (an administrator's profiles).</summary>
     public JsonObject ProfileSettings { get; set; }
 
+    /// <summary>On-demand checks sent with every authentication as "onDemandClaims" ({claimName, command, parameters}).</summary>
+    public List<JsonObject> OnDemandClaims { get; set; } = [];
+
+    /// <summary>Device scripts: their checksums go with every authentication, their files to /api/device-scripts.</summary>
+    public List<DeviceScriptData> DeviceScripts { get; set; } = [];
+
+    /// <summary>Sent with every authorization when set: the client downloads its update from there.</summary>
+    public string ClientUpdateUrl { get; set; }
+
+    public bool ForceClientUpdate { get; set; }
+
     public static ControllerData Load(string path) =>
         JsonSerializer.Deserialize<ControllerData>(File.ReadAllText(path), Json.Options);
 }
@@ -66,6 +77,17 @@ public class SiteData
     /// <summary>Only these groups are entitled to the site; empty = every user.</summary>
     public List<string> Groups { get; set; } = [];
     public List<JsonObject> Entitlements { get; set; } = [];
+}
+
+public class DeviceScriptData
+{
+    public string Name { get; set; }
+    public string Filename { get; set; }
+    public string Content { get; set; }
+    /// <summary>Announced checksum; by default the SHA-256 of Content (another value makes the client refuse the script).</summary>
+    public string ChecksumSha256 { get; set; }
+
+    public string Checksum() => ChecksumSha256 ?? Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Content ?? "")));
 }
 
 public static class Json

@@ -24,6 +24,7 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly Authority _authority;
     private readonly HashSet<string> _licensedUsers = [];
     private readonly WebApplication _app;
+    private readonly List<JsonObject> _deviceClaims = [];
 
     private ControllerServer(ControllerData data, int port)
     {
@@ -42,6 +43,14 @@ public sealed class ControllerServer : IAsyncDisposable
     }
 
     public int Port { get; private set; }
+
+    /// <summary>
+    /// The device claims of every authorization, in the order they came.
+    /// </summary>
+    public List<JsonObject> DeviceClaims
+    {
+        get { lock (_deviceClaims) return _deviceClaims.ToList(); }
+    }
 
     public string CaFingerprint => Authority.Fingerprint(_authority.Ca);
 
@@ -106,7 +115,12 @@ public sealed class ControllerServer : IAsyncDisposable
                 body?["publicKey"]?.GetValue<string>());
             await Results.Json(new { certificate }).ExecuteAsync(context);
         }));
-        _app.MapPost("/api/device-scripts", (HttpContext context) => WithClaims(context, _ => Results.Json(Array.Empty<object>()).ExecuteAsync(context)));
+        _app.MapPost("/api/device-scripts", (HttpContext context) => WithClaims(context, async _ =>
+        {
+            var names = (await ReadAsync(context))?["names"]?.AsArray().Select(n => n?.GetValue<string>()).ToList() ?? [];
+            await Results.Json(_data.DeviceScripts.Where(s => names.Contains(s.Name))
+                .Select(s => new { name = s.Name, filename = s.Filename, file = System.Text.Encoding.UTF8.GetBytes(s.Content ?? "") })).ExecuteAsync(context);
+        }));
         _app.MapPost("/api/logs", (HttpContext context) => WithClaims(context, async _ =>
         {
             using var sink = new MemoryStream();
@@ -160,8 +174,8 @@ public sealed class ControllerServer : IAsyncDisposable
         await Results.Json(new
         {
             claimsToken = MintClaimsToken(user.Username, provider.Name),
-            onDemandClaims = Array.Empty<object>(),
-            deviceScripts = Array.Empty<object>(),
+            onDemandClaims = _data.OnDemandClaims,
+            deviceScripts = _data.DeviceScripts.Select(s => new { name = s.Name, filename = s.Filename, checksumSha256 = s.Checksum() }),
             inactivityTimeoutMinutes = 0,
             networkInactivityTimeoutEnabled = false
         }).ExecuteAsync(context);
@@ -174,6 +188,16 @@ public sealed class ControllerServer : IAsyncDisposable
     private async Task AuthorizeAsync(HttpContext context, JsonObject claims)
     {
         var username = claims["username"]!.GetValue<string>();
+        // The device claims token is unsigned: "header.payload." with a base64url JSON payload.
+        var deviceClaims = (await ReadAsync(context))?["deviceClaimsToken"]?.GetValue<string>()?.Split('.') is { Length: 3 } parts
+            ? JsonNode.Parse(Convert.FromBase64String(parts[1].Replace('-', '+').Replace('_', '/').PadRight((parts[1].Length + 3) / 4 * 4, '=')))?.AsObject()
+            : null;
+        if (deviceClaims != null)
+        {
+            lock (_deviceClaims) _deviceClaims.Add(deviceClaims);
+            Console.WriteLine($"Device claims from '{username}': {deviceClaims.ToJsonString()}");
+        }
+
         bool licensed;
         lock (_licensedUsers)
         {
@@ -208,7 +232,11 @@ public sealed class ControllerServer : IAsyncDisposable
                 ["entitlements"] = new JsonArray(site.Entitlements.Select(e => e.DeepClone()).ToArray())
             }, _data.TokenLifetimeSeconds))
             .ToList();
-        await Results.Json(new { entitlementTokens = tokens, profileSettings = _data.ProfileSettings }).ExecuteAsync(context);
+        await Results.Json(new
+        {
+            entitlementTokens = tokens, profileSettings = _data.ProfileSettings,
+            clientUpdateUrl = _data.ClientUpdateUrl, forceClientUpdate = _data.ForceClientUpdate
+        }).ExecuteAsync(context);
     }
 
     private string MintClaimsToken(string username, string provider) => _authority.Mint(new JsonObject

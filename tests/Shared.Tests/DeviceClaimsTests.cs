@@ -3,16 +3,27 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Nodes;
 using Shared.Base.Types;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
+using Shared.Cryptography;
 using Shared.Host;
+using Stubs.Controller;
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
+using SetupType = Shared.Client.Logic.Components.Setup.Setup;
 
 namespace Shared.Tests;
 
@@ -20,7 +31,7 @@ namespace Shared.Tests;
 /// Issue 10: device claims, device scripts and the client update, through the handler that the
 /// AppConfiguration builds and the update logic the start hands to LogicFactory.
 /// </summary>
-public sealed class DeviceClaimsTests : IDisposable
+public sealed class DeviceClaimsTests : IAsyncDisposable
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
     private readonly string _dir = Directory.CreateTempSubdirectory("claims-test-").FullName;
@@ -31,8 +42,11 @@ public sealed class DeviceClaimsTests : IDisposable
         _settings = new JsonSettingsManager(_dir);
     }
 
-    public void Dispose()
+    private ControllerServer _controller;
+
+    public async ValueTask DisposeAsync()
     {
+        if (_controller != null) await _controller.DisposeAsync();
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
@@ -62,59 +76,99 @@ public sealed class DeviceClaimsTests : IDisposable
 
     private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
+    // ---- the session's controller API as SessionLogicFactory joins it, against the stand-in controller ----
+
+    private async Task<ControllerServer> StartControllerAsync(Action<ControllerData> change = null)
+    {
+        var data = new ControllerData
+        {
+            IdentityProviders = [new() { Name = "local" }],
+            Users = [new() { Username = "alice", Password = "alice-password", Provider = "local" }],
+            Sites = [new() { Name = "Lab", Gateways = [new JsonObject { ["name"] = "gw", ["host"] = "127.0.0.1:4433" }] }]
+        };
+        change?.Invoke(data);
+        return _controller = await ControllerServer.StartAsync(data);
+    }
+
+    /// <summary>
+    /// Signs alice in with a controller API composed as a session's, and authorizes once.
+    /// </summary>
+    private async Task<(ControllerApi Api, DeviceClaimsHandler Handler, AuthorizationData Authorization)> SignInAsync(ISystemInformationProvider provider)
+    {
+        var storage = new JsonSecureStorage(_dir);
+        var appConfig = new AppConfiguration(_settings, storage) { DeviceScriptHandler = new LinuxDeviceScriptHandler(_settings) };
+        appConfig.SystemInformationProvider = provider ?? appConfig.SystemInformationProvider;
+        var setup = new SetupType(_settings, storage, new SessionCollection());
+        var tokens = new TokenProvider();
+        var certificates = new CertificateProvider(storage, tokens);
+        var handler = appConfig.CreateDeviceClaimsHandler(setup, appConfig, ClientType.Win);
+        var api = new ControllerApi(storage, appConfig.SystemInformationProvider, certificates, tokens, setup, handler, new OverrideSrcIpProvider(), 5);
+        var loginApi = new ControllerLoginApi(api, certificates, storage, tokens, false);
+        var url = new ControllerUrl(new Uri($"https://127.0.0.1:{_controller.Port}/"), null);
+        loginApi.InitializeController(url, _controller.CaFingerprint, "local", null, out var identityProvider, out var certificate, out _);
+        setup.StoreProfile(new Profile("Office", url, _controller.CaFingerprint, identityProvider), certificate);
+        ((CredentialProvider)identityProvider).Credentials = new Credentials("alice", new SecureBytes(Encoding.UTF8.GetBytes("alice-password")));
+        await api.UpdateClaimsTokenAsync(identityProvider);
+        return (api, handler, await api.UpdateEntitlementTokensAsync());
+    }
+
+    private static JsonObject OnDemand(string name, string command, string key = null, string value = null) => new()
+    {
+        ["claimName"] = name, ["command"] = command,
+        ["parameters"] = key == null ? new JsonObject() : new JsonObject { [key] = value }
+    };
+
     [Fact]
-    public async Task SignInClaimsHoldThisMachineAndTheOnDemandChecks()
+    public async Task SignInSendsThisMachinesClaimsAndTheOnDemandChecksWithTheAuthorization()
     {
         var file = Path.Combine(_dir, "probe.txt");
         await File.WriteAllTextAsync(file, "probe");
-        var handler = Handler(new LinuxSystemInformationProvider(_settings));
-        DeviceClaimsToken updated = null;
-        handler.DeviceClaimsUpdated += token => updated = token;
-
-        await handler.StartDeviceClaimsUpdateAsync(
+        await StartControllerAsync(data => data.OnDemandClaims =
         [
-            Claim("probeExists", "fileExists", ("path", file)),
-            Claim("probeSize", "fileSize", ("path", file)),
-            Claim("probeSha", "fileSha512", ("path", file)),
-            Claim("selfRunning", "processRunning", ("name", Process.GetCurrentProcess().ProcessName)),
-            Claim("absentSize", "fileSize", ("path", file + ".absent"))
-        ], [], _ => []);
+            OnDemand("probeExists", "fileExists", "path", file),
+            OnDemand("probeSize", "fileSize", "path", file),
+            OnDemand("probeSha", "fileSha512", "path", file),
+            OnDemand("selfRunning", "processRunning", "name", Process.GetCurrentProcess().ProcessName),
+            OnDemand("absentSize", "fileSize", "path", file + ".absent")
+        ]);
 
-        var claims = handler.DeviceClaimsToken.Plain;
-        Assert.Same(handler.DeviceClaimsToken, updated);
-        var os = Assert.IsType<Os>(claims["os"]);
-        Assert.Equal("linux", os.Family);
-        Assert.Equal(Environment.MachineName, os.Hostname);
-        Assert.Equal(Environment.UserName, claims["currentUser"]);
-        Assert.Equal("win", claims["clientType"]);
-        Assert.NotNull(claims["clientVersion"]);
-        Assert.IsType<ComparableList>(claims["macAddresses"]);
-        Assert.IsType<ComparableList>(claims["dnsSuffixes"]);
-        Assert.IsType<ComparableList>(claims["clientIPs"]);
-        Assert.Equal(true, claims["probeExists"]);
-        Assert.Equal(5L, claims["probeSize"]);
-        Assert.Equal(Convert.ToHexString(SHA512.HashData("probe"u8.ToArray())).ToLowerInvariant(), claims["probeSha"]);
-        Assert.Equal(true, claims["selfRunning"]);
-        Assert.Equal(-1L, claims["absentSize"]);
+        await SignInAsync(new HostSystemInformationProvider(_settings));
+
+        var claims = Assert.Single(_controller.DeviceClaims);
+        Assert.Equal("linux", (string)claims["os"]!["family"]);
+        Assert.Equal(Environment.MachineName, (string)claims["os"]!["hostname"]);
+        Assert.Equal(Environment.UserName, (string)claims["currentUser"]);
+        Assert.Equal("win", (string)claims["clientType"]);
+        Assert.False(string.IsNullOrEmpty((string)claims["clientVersion"]));
+        Assert.Equal(DeviceClaimCollector.GetMacAddresses(new LinuxSystemInformationProvider().GetFilteredNetworkInterfaces).Order(),
+            claims["macAddresses"]!.AsArray().Select(m => (string)m).Order());
+        Assert.NotNull(claims["dnsSuffixes"]);
+        Assert.NotNull(claims["clientIPs"]);
+        Assert.True((bool)claims["probeExists"]);
+        Assert.Equal(5, (long)claims["probeSize"]);
+        Assert.Equal(Convert.ToHexStringLower(SHA512.HashData("probe"u8.ToArray())), (string)claims["probeSha"]);
+        Assert.True((bool)claims["selfRunning"]);
+        Assert.Equal(-1, (long)claims["absentSize"]);
     }
 
     [Fact]
-    public async Task RefreshRaisesAnUpdateOnlyWhenAClaimChangedAndNotForAnotherOrder()
+    public async Task ScheduledRefreshRaisesAnUpdateOnlyWhenAClaimChangedNotForAnotherOrder()
     {
         var file = Path.Combine(_dir, "flag");
-        var handler = Handler(new ReorderingProvider());
+        await StartControllerAsync(data => data.OnDemandClaims = [OnDemand("flag", "fileExists", "path", file)]);
+        var (api, handler, _) = await SignInAsync(new ReorderingProvider());
         var updates = new List<DeviceClaimsToken>();
         handler.DeviceClaimsUpdated += updates.Add;
-        List<OnDemandClaimContract> onDemand = [Claim("flag", "fileExists", ("path", file))];
 
-        await handler.StartDeviceClaimsUpdateAsync(onDemand, [], _ => []);
-        await handler.StartDeviceClaimsUpdateAsync(onDemand, [], _ => []);
-        Assert.Single(updates);
+        await api.StartScheduledDeviceClaimUpdateAsync();
+        Assert.Empty(updates);
 
         await File.WriteAllTextAsync(file, "");
-        await handler.StartDeviceClaimsUpdateAsync(onDemand, [], _ => []);
-        Assert.Equal(2, updates.Count);
-        Assert.Equal(true, updates[1].Plain["flag"]);
+        await api.StartScheduledDeviceClaimUpdateAsync();
+        Assert.Equal(true, Assert.Single(updates).Plain["flag"]);
+
+        await api.UpdateEntitlementTokensAsync();
+        Assert.Equal([false, true], _controller.DeviceClaims.Select(c => (bool)c["flag"]));
     }
 
     [Fact]
@@ -141,29 +195,27 @@ public sealed class DeviceClaimsTests : IDisposable
     public async Task DeviceScriptIsDownloadedCheckedAndRunAndAMismatchingOneIsNotRun()
     {
         var marker = Path.Combine(_dir, "ran");
-        var good = Encoding.UTF8.GetBytes("echo \"hello $1\"\n");
-        var bad = Encoding.UTF8.GetBytes($"touch '{marker}'\necho bad\n");
-        var served = new List<DeviceScriptFileContract>
+        await StartControllerAsync(data =>
         {
-            new() { Name = "hello", Filename = "hello.sh", File = good },
-            new() { Name = "evil", Filename = "evil.sh", File = bad }
-        };
-        var requested = new List<string>();
-        // The null provider is not elevated, so scripts may run even when the tests run as root.
-        var handler = Handler();
-
-        await handler.StartDeviceClaimsUpdateAsync(
-            [Claim("greeting", "runScript", ("name", "hello"), ("args", "world")), Claim("evilOutput", "runScript", ("name", "evil"))],
+            data.DeviceScripts =
             [
-                new() { Name = "hello", Filename = "hello.sh", ChecksumSha256 = Sha256(good) },
-                new() { Name = "evil", Filename = "evil.sh", ChecksumSha256 = Sha256(good) }
-            ],
-            names => { requested.AddRange(names); return served; });
+                new() { Name = "hello", Filename = "hello.sh", Content = "echo \"hello $1\"\n" },
+                new() { Name = "evil", Filename = "evil.sh", Content = $"touch '{marker}'\necho bad\n", ChecksumSha256 = new string('0', 64) }
+            ];
+            data.OnDemandClaims =
+            [
+                new JsonObject { ["claimName"] = "greeting", ["command"] = "runScript", ["parameters"] = new JsonObject { ["name"] = "hello", ["args"] = "world" } },
+                OnDemand("evilOutput", "runScript", "name", "evil")
+            ];
+        });
 
-        var claims = handler.DeviceClaimsToken.Plain;
-        Assert.Equal(["evil", "hello"], requested.Order());
+        // The null provider (AppConfiguration's default) is not elevated, so scripts run even when
+        // the tests run as root.
+        var (_, handler, _) = await SignInAsync(null);
+
+        var claims = Assert.Single(_controller.DeviceClaims);
         Assert.Equal("hello world", ((string)claims["greeting"]).Trim());
-        Assert.False(claims.ContainsKey("evilOutput"));
+        Assert.Null(claims["evilOutput"]);
         Assert.False(File.Exists(marker));
         Assert.False(File.Exists(Path.Combine(_settings.ScriptsPath, "evil.sh")));
         Assert.True(File.GetUnixFileMode(Path.Combine(_settings.ScriptsPath, "hello.sh")).HasFlag(UnixFileMode.UserExecute));
@@ -175,8 +227,8 @@ public sealed class DeviceClaimsTests : IDisposable
     private sealed class UpdateServer : IDisposable
     {
         private readonly HttpListener _listener = new();
-        public byte[] Content = [];
-        public bool Fail;
+        public byte[] Content { get; set; } = [];
+        public bool Fail { get; set; }
         public string Url { get; }
 
         public UpdateServer(string fileName)
@@ -232,31 +284,36 @@ public sealed class DeviceClaimsTests : IDisposable
     }
 
     [Fact]
-    public async Task UpdateIsDownloadedIntoTheUpdateFolderThenStartedAndAFailedOneShowsTheError()
+    public async Task UpdateFromTheControllersUrlIsDownloadedAndTheUiStartsItAndAFailedOneShowsTheError()
     {
         var marker = Path.Combine(_dir, "updated");
-        using var server = new UpdateServer("client-update.sh") { Fail = true };
-        server.Content = Encoding.UTF8.GetBytes($"echo done > '{marker}'\n");
-        var updates = Path.Combine(_dir, "updates");
-        var logic = new LinuxVersionUpdateLogic(_settings, updates);
+        using var server = new UpdateServer("client-update.sh") { Fail = true, Content = Encoding.UTF8.GetBytes($"echo done > '{marker}'\n") };
+        await StartControllerAsync(data => data.ClientUpdateUrl = server.Url);
+        var (_, _, authorization) = await SignInAsync(null);
+        // As Program makes it, over the settings folder; SessionLogic triggers it with the authorization.
+        var logic = new LinuxVersionUpdateLogic(_settings, Path.Combine(_dir, "updates"));
         var states = new States(logic);
 
-        Assert.True(await logic.TriggerVersionUpdateAsync(server.Url, false));
+        Assert.True(await logic.TriggerVersionUpdateAsync(authorization.ClientUpdateUrl, authorization.ForceClientUpdate));
         Assert.Equal([UpdateClientState.Downloading, UpdateClientState.Error], await states.UntilAsync(UpdateClientState.Error, 1));
         Assert.False(logic.HasPendingVersionUpdate());
 
         server.Fail = false;
-        Assert.True(await logic.TriggerVersionUpdateAsync(server.Url, false));
-        Assert.Equal(UpdateClientState.Complete, (await states.UntilAsync(UpdateClientState.Complete, 1))[^1]);
-        Assert.Equal(server.Content, await File.ReadAllBytesAsync(Path.Combine(updates, "client-update.sh")));
-        Assert.True(logic.HasPendingVersionUpdate());
+        Assert.True(await logic.TriggerVersionUpdateAsync(authorization.ClientUpdateUrl, authorization.ForceClientUpdate));
+        Assert.Equal([UpdateClientState.Downloading, UpdateClientState.Complete], (await states.UntilAsync(UpdateClientState.Complete, 1))[2..]);
+        Assert.Equal(server.Content, await File.ReadAllBytesAsync(Path.Combine(_dir, "updates", "client-update.sh")));
 
-        var (success, error) = await logic.StartUpdatingAsync();
-        Assert.True(success, error?.Message);
+        var client = Program.Start(["--settings", _dir]);
+        var ui = await StartTests.Ui.ConnectAsync(client.UiPort);
+        await ui.CallAsync("ready", new { autoLogin = false });
+        await ui.ModelAsync(m => m.GetProperty("hasPendingVersionUpdate").GetBoolean());
+        Assert.True((await ui.CallAsync("startUpdating")).GetProperty("success").GetBoolean());
         var until = DateTime.UtcNow + Wait;
         while (!File.Exists(marker) && DateTime.UtcNow < until) await Task.Delay(20);
         Assert.True(File.Exists(marker));
-        Assert.False(logic.HasPendingVersionUpdate());
+        await ui.CallAsync("shutdown");
+        await client.Completion.WaitAsync(Wait);
+        await ui.DisposeAsync();
     }
 
     [Fact]
