@@ -47,7 +47,7 @@ public static class ProcessExecution
 {
     /// <summary>
     /// Runs the file (or the given start info) and gives what it wrote to its standard output; a run
-    /// that outlasts the time-out is killed.
+    /// that outlasts the time-out is killed. The line end after the last line is dropped.
     /// </summary>
     public static string RunProcessAndGetOutput(string filePath, string args, ProcessStartInfo? startInfo, int timeoutMs, bool waitForExit)
     {
@@ -62,6 +62,6 @@ public static class ProcessExecution
             throw new TimeoutException($"'{filePath}' did not finish within {timeoutMs} ms.");
         }
 
-        return output.Result;
+        return output.Result?.TrimEnd('\r', '\n');
     }
 }

@@ -214,7 +214,7 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
         var (_, handler, _) = await SignInAsync(null);
 
         var claims = Assert.Single(_controller.DeviceClaims);
-        Assert.Equal("hello world", ((string)claims["greeting"]).Trim());
+        Assert.Equal("hello world", (string)claims["greeting"]);
         Assert.Null(claims["evilOutput"]);
         Assert.False(File.Exists(marker));
         Assert.False(File.Exists(Path.Combine(_settings.ScriptsPath, "evil.sh")));
