@@ -5,19 +5,20 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using Shared.Proxy;
 using Shared.Service;
 
 namespace Shared.Host;
 
 /// <summary>
 /// The start of the client:
-/// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web]</c>.
+/// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web|headless|lite]</c>.
 /// The settings folder holds settings.json (the client's settings and the ports of the UI, VPN
 /// driver and configurator channels) and secure-storage.json.
 /// </summary>
 public static class Program
 {
-    public const string Usage = "usage: Host --settings DIR [--mode ui|service] [--client-type win|full|web]";
+    public const string Usage = "usage: Host --settings DIR [--mode ui|service] [--client-type win|full|web|headless|lite]";
 
     public static async Task<int> Main(string[] args)
     {
@@ -35,7 +36,15 @@ public static class Program
             return 2;
         }
 
-        Console.WriteLine($"UI port: {client.UiPort}");
+        Console.WriteLine(client.Stop == null ? $"UI port: {client.UiPort}" : $"Configurator port: {client.UiPort}");
+        if (client.Stop != null)
+        {
+            // A service ends on Ctrl+C or SIGTERM: it signs out first.
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; client.Stop(); };
+            using var term = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; client.Stop(); });
+            await client.Completion.ConfigureAwait(false);
+            return 0;
+        }
         await client.Completion.ConfigureAwait(false);
         return 0;
     }
@@ -45,7 +54,7 @@ public static class Program
     /// </summary>
     public static RunningClient Start(string[] args)
     {
-        string settings = null, mode = "ui", clientTypeName = "win";
+        string settings = null, mode = "ui", clientTypeName = null;
         for (var i = 0; i < args.Length; i++)
         {
             var value = i + 1 < args.Length ? args[i + 1] : throw new ArgumentException($"{args[i]} needs a value");
@@ -63,22 +72,25 @@ public static class Program
         {
             throw new ArgumentException("--settings is required");
         }
-        if (mode == "service")
-        {
-            throw new ArgumentException("--mode service is not available yet (headless service mode comes with ServiceApp)");
-        }
-        if (mode != "ui")
+        if (mode != "ui" && mode != "service")
         {
             throw new ArgumentException($"unknown mode {mode}");
         }
 
-        var clientType = clientTypeName.ToLowerInvariant() switch
+        var clientType = (clientTypeName ?? (mode == "service" ? "headless" : "win")).ToLowerInvariant() switch
         {
+            "headless" => ClientType.Headless,
             "win" => ClientType.Win,
             "full" => ClientType.Full,
             "web" => ClientType.Web,
+            "lite" => ClientType.Lite,
             _ => throw new ArgumentException($"unknown client type {clientTypeName}")
         };
+
+        if (mode == "service")
+        {
+            return ServiceMode.Start(settings, clientType);
+        }
 
         var settingsManager = new JsonSettingsManager(settings);
         var appConfig = new AppConfiguration(settingsManager, new JsonSecureStorage(settings))
@@ -92,6 +104,7 @@ public static class Program
         {
             ClientType.Full => LogicFactory.Mobile(appConfig, () => new VpnDriver(driver, appConfig.PlatformTools)),
             ClientType.Web => LogicFactory.Web(appConfig, driver),
+            ClientType.Lite => LiteClient(appConfig, settings, settingsManager.Data.VpnDriverPort),
             _ => new LogicFactory(appConfig, driver, new LinuxVersionUpdateLogic(settingsManager, Path.Combine(settings, "updates")), clientType)
         };
 
@@ -100,6 +113,18 @@ public static class Program
         var app = new Client.App.App(logicFactory, new LiveAppServiceListenerFactory(uiServer, logicFactory));
         Log.Info($"Client ({clientType}) listening for the UI on 127.0.0.1:{uiServer.Port}, settings in '{Path.GetFullPath(settings)}'.");
         return new RunningClient(uiServer.Port, RunAsync(app, uiServer));
+    }
+
+    /// <summary>
+    /// The Lite client: every session's driver is the one proxy device (a local HTTP proxy with a
+    /// PAC file), made when the first session needs it. Its gateways are reached through the
+    /// stand-in at VpnDriverPort.
+    /// </summary>
+    private static LogicFactory LiteClient(AppConfiguration appConfig, string settings, int gatewayPort)
+    {
+        SdpProxyWrapper.GatewayRelayPort = gatewayPort;
+        var device = new Lazy<ProxyVpnDevice>(() => new ProxyVpnDevice(new FileProxyAutoConfig(settings)));
+        return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new LinuxVersionUpdateLogic(appConfig.SettingsManager, Path.Combine(settings, "updates")));
     }
 
     private static async Task RunAsync(Client.App.App app, TcpServiceServerCommunicationFactory uiServer)
@@ -118,4 +143,7 @@ public static class Program
     }
 }
 
-public record RunningClient(int UiPort, Task Completion);
+/// <summary>
+/// UiPort is the configurator port in service mode; Stop (service mode) signs out and ends the run.
+/// </summary>
+public record RunningClient(int UiPort, Task Completion, Action Stop = null);
