@@ -14,7 +14,8 @@ namespace Shared.Host;
 /// The start of the client:
 /// <c>Host --settings DIR [--mode ui|service] [--client-type win|full|web|headless|lite]</c>.
 /// The settings folder holds settings.json (the client's settings and the ports of the UI, VPN
-/// driver and configurator channels) and secure-storage.json.
+/// driver and configurator channels) and secure-storage.json (not the web client: its secure
+/// storage is the blob its UI keeps).
 /// </summary>
 public static class Program
 {
@@ -92,10 +93,13 @@ public static class Program
             return ServiceMode.Start(settings, clientType);
         }
 
-        var settingsManager = new JsonSettingsManager(settings);
-        var appConfig = new AppConfiguration(settingsManager, new JsonSecureStorage(settings))
+        // The web client keeps its secure storage in the UI's blob and takes its system
+        // information from the browser.
+        var web = clientType == ClientType.Web;
+        var settingsManager = new JsonSettingsManager(settings) { IsWeb = web };
+        var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = new HostSystemInformationProvider(settingsManager),
+            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager),
             DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager)
         };
 
@@ -107,6 +111,10 @@ public static class Program
             ClientType.Lite => LiteClient(appConfig, settings, settingsManager.Data.VpnDriverPort),
             _ => new LogicFactory(appConfig, driver, new LinuxVersionUpdateLogic(settingsManager, Path.Combine(settings, "updates")), clientType)
         };
+        if (appConfig.SecureStorage is WebSecureStorage webStorage)
+        {
+            webStorage.StatusProvider = logicFactory.StatusProvider;
+        }
 
         var uiServer = new TcpServiceServerCommunicationFactory("127.0.0.1", settingsManager.Data.UiPort);
         uiServer.Start();
