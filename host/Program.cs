@@ -99,7 +99,8 @@ public static class Program
         var settingsManager = new JsonSettingsManager(settings) { IsWeb = web };
         var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager)
+            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager),
+            DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager)
         };
 
         var driver = new TcpTextCommunicationFactory("127.0.0.1", settingsManager.Data.VpnDriverPort);
@@ -108,7 +109,7 @@ public static class Program
             ClientType.Full => LogicFactory.Mobile(appConfig, () => new VpnDriver(driver, appConfig.PlatformTools)),
             ClientType.Web => LogicFactory.Web(appConfig, driver),
             ClientType.Lite => LiteClient(appConfig, settings, settingsManager.Data.VpnDriverPort),
-            _ => new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType)
+            _ => new LogicFactory(appConfig, driver, new LinuxVersionUpdateLogic(settingsManager, Path.Combine(settings, "updates")), clientType)
         };
         if (appConfig.SecureStorage is WebSecureStorage webStorage)
         {
@@ -131,7 +132,7 @@ public static class Program
     {
         SdpProxyWrapper.GatewayRelayPort = gatewayPort;
         var device = new Lazy<ProxyVpnDevice>(() => new ProxyVpnDevice(new FileProxyAutoConfig(settings)));
-        return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new NullVersionUpdateLogic());
+        return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new LinuxVersionUpdateLogic(appConfig.SettingsManager, Path.Combine(settings, "updates")));
     }
 
     private static async Task RunAsync(Client.App.App app, TcpServiceServerCommunicationFactory uiServer)
