@@ -70,4 +70,12 @@ public static class SecureStringExtensions
         secure.MakeReadOnly();
         return secure;
     }
+
+    /// <summary>
+    /// The characters of a secure string as plain text; null stays null.
+    /// </summary>
+    public static string? ToPlainString(this SecureString? value)
+    {
+        return value == null ? null : new System.Net.NetworkCredential(string.Empty, value).Password;
+    }
 }

@@ -61,6 +61,12 @@ public class SecureCertificate
 
     public SecureCertificatePurpose Purpose { get; set; }
 
+    /// <summary>
+    /// The PKCS#12 file the secure storage found the certificate in; its password is the PIN.
+    /// </summary>
+    [JsonIgnore]
+    public string FilePath { get; set; }
+
     public SecureString FetchCertificatePin()
     {
         throw new NotImplementedException("Profiles and the controller: links, tokens, ControllerCoreApi, SetupLogic, stand-in controller");

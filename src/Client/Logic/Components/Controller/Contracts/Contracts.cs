@@ -106,17 +106,30 @@ public class OtpInitializationResponseContract
 }
 
 /// <summary>
-/// A rule of the certificate identity provider that orders the user's certificates. No file
-/// reads its fields yet.
+/// A rule of the certificate identity provider that orders the user's certificates: those whose
+/// name contains Subject come first, the lowest Priority first.
 /// </summary>
 public class CertificatePrioritiesContract
 {
+    [JsonPropertyName("subject")]
+    public string Subject { get; set; }
+
+    [JsonPropertyName("priority")]
+    public int Priority { get; set; }
 }
 
 /// <summary>
-/// Data signed with the user's certificate, sent to prove possession of its private key. No
-/// file reads its fields yet.
+/// Data signed with the user's certificate, sent to prove possession of its private key: the
+/// certificate (base64 DER), the text signed and the signature (base64, SHA-256).
 /// </summary>
 public class SignedData
 {
+    [JsonPropertyName("certificate")]
+    public string Certificate { get; set; }
+
+    [JsonPropertyName("data")]
+    public string Data { get; set; }
+
+    [JsonPropertyName("signature")]
+    public string Signature { get; set; }
 }

@@ -31,12 +31,15 @@ public class SecretOtp(string secret, string barcode, string otpAuthUrl, string 
 
     public void DefaultActionData(OnBoardingOtpAction action)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.Secret = Secret;
+        action.Barcode = Barcode;
+        action.OtpAuthUrl = OtpAuthUrl;
+        action.InputType = InputType;
     }
 
     public Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        return Task.CompletedTask;
     }
 }
 
@@ -62,22 +65,26 @@ public class RadiusChallenge(string responseMessage, string state, int timeout, 
     public string State { get; } = state;
     public string InputType { get; } = inputType;
 
+    private const string RadiusMessagePlaceholder = "%RADIUS_MESSAGE%";
+
     /// <summary>
     /// Puts the challenge message of the seed in place of the %RADIUS_MESSAGE% placeholder.
     /// </summary>
     public static string ReplaceRadiusMessagePlaceholder(string originalMessage, IOtpSeed seed)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        return originalMessage?.Replace(RadiusMessagePlaceholder, (seed as RadiusChallenge)?.ResponseMessage ?? string.Empty);
     }
 
     public override void DefaultActionData(OnBoardingOtpAction action)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.InputType = InputType;
     }
 
     public override Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.RadiusState = State;
+        action.Timeout = Timeout;
+        return Task.CompletedTask;
     }
 }
 
@@ -90,12 +97,16 @@ public class PushOtp(bool sendPassword, int timeout) : OtpSeedWithTimeout(timeou
 
     public override void DefaultActionData(OnBoardingOtpAction action)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.Push = true;
     }
 
     public override Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.IsPush = true;
+        action.Timeout = Timeout;
+        action.SendPassword = SendPassword;
+        handler.StartOtpTask(action);
+        return Task.CompletedTask;
     }
 }
 
@@ -109,12 +120,14 @@ public class FIDO2Otp(string challenge, bool isRegistrationFlow) : IOtpSeed
 
     public void DefaultActionData(OnBoardingOtpAction action)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.FIDO2 = true;
     }
 
     public Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.IsFido2 = true;
+        handler.StartFido2OtpTask(action, this);
+        return Task.CompletedTask;
     }
 }
 
@@ -127,11 +140,11 @@ public class NoSeed(string inputType) : IOtpSeed
 
     public void DefaultActionData(OnBoardingOtpAction action)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        action.InputType = InputType;
     }
 
     public Task InitializeActionAsync(OtpAction action, OtpRemedyHandler handler)
     {
-        throw new System.NotImplementedException("Sign-in: identity providers, login handlers, provider handlers, second factor");
+        return Task.CompletedTask;
     }
 }
