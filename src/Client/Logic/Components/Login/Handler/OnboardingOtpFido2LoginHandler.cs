@@ -59,6 +59,7 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
 
     protected override async Task CleanUpAsync(OnBoardingOtpAction action)
     {
+        _fido2Handler.OnStateChangeAsync -= HandleFido2StateChangeAsync;
         await _fido2Handler.CleanUpAsync().ConfigureAwait(false);
         _action = null;
     }
@@ -99,10 +100,10 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
         }
 
         _action = action;
-        await _fido2Handler.InitiateAsync(fido2Otp).ConfigureAwait(false);
-        // The subscription is added after InitiateAsync returns, so state changes raised while it
-        // runs are not seen through this callback.
+        // Subscribed once and before InitiateAsync, so a PIN request raised while it runs is seen.
+        _fido2Handler.OnStateChangeAsync -= HandleFido2StateChangeAsync;
         _fido2Handler.OnStateChangeAsync += HandleFido2StateChangeAsync;
+        await _fido2Handler.InitiateAsync(fido2Otp).ConfigureAwait(false);
     }
 
     /// <summary>
