@@ -35,6 +35,8 @@ public static class DisplayMessages
     public static string ProfilesControlledByAdmin => "Profiles for this controller are managed by your administrator.";
     public static string RadiusReEnter => "Please enter the new code.";
     public static string SamlFailed => "Single sign-on failed.";
+    public static string SignInAgain => "Your sign-in has expired. Please sign in again.";
+    public static string SignInCompleted => "The sign-in is complete. You can close this window.";
     public static string UnsupportedUrl => "The profile link is not supported.";
 }
 
