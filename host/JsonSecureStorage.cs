@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
@@ -30,6 +31,7 @@ public class SecureStorageData
 public class JsonSecureStorage : ISecureStorage
 {
     public const string FileName = "secure-storage.json";
+    public const string CertificatesFolder = "certificates";
     private readonly string _path;
     private readonly object _lock = new();
     private SecureStorageData _data;
@@ -99,9 +101,29 @@ public class JsonSecureStorage : ISecureStorage
     public void RemoveClientCertificate(string distinguishedName) => Write(d => d.ClientCertificates.Remove(distinguishedName));
 
     /// <summary>
-    /// This host has no platform certificate store or smart card to read.
+    /// The user's certificates are the PKCS#12 files (*.p12, *.pfx) in the settings folder's
+    /// "certificates" folder; a file's password is the certificate's PIN. Name is the file name,
+    /// Id the SHA-256 of the file.
     /// </summary>
-    public List<SecureCertificate> FetchAuthenticationCertificates() => new();
+    public List<SecureCertificate> FetchAuthenticationCertificates()
+    {
+        var folder = Path.Combine(Path.GetDirectoryName(_path)!, CertificatesFolder);
+        if (!Directory.Exists(folder))
+        {
+            return new List<SecureCertificate>();
+        }
+
+        return Directory.EnumerateFiles(folder)
+            .Where(file => file.EndsWith(".p12", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase))
+            .OrderBy(file => file, StringComparer.Ordinal)
+            .Select(file => new SecureCertificate
+            {
+                Id = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant(),
+                Name = Path.GetFileNameWithoutExtension(file),
+                FilePath = file
+            })
+            .ToList();
+    }
 
     public List<string> FetchProfileIds() => Read(d => d.Profiles.Keys.ToList());
     public void StoreProfile(string id, string data) => Write(d => d.Profiles[id] = data);

@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using Shared.FIDO2;
 using Shared.Service;
 
 namespace Shared.Host;
@@ -82,7 +83,9 @@ public static class Program
         var settingsManager = new JsonSettingsManager(settings);
         var appConfig = new AppConfiguration(settingsManager, new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = new HostSystemInformationProvider(settingsManager)
+            SystemInformationProvider = new HostSystemInformationProvider(settingsManager),
+            // Security keys through the FIDO2 shim (here its software authenticator).
+            Fido2Handler = new Fido2Handler(new Fido2ShimCommunication())
         };
 
         var driver = new TcpTextCommunicationFactory("127.0.0.1", settingsManager.Data.VpnDriverPort);
