@@ -163,11 +163,11 @@ public class SamlHandler : ProviderHandler, IAutoAuth
     }
 
     /// <summary>
-    /// The token's first part is base64url JSON naming the user; null when it cannot be read.
+    /// The token's payload (its second part) is base64url JSON naming the user; null when it cannot be read.
     /// </summary>
     private static string ReadUsername(string token)
     {
-        return ExternalAuthenticationHandler.ReadClaim(token, 0, "username");
+        return ExternalAuthenticationHandler.ReadClaim(token, 1, "username");
     }
 }
 
