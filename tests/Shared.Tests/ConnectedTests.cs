@@ -43,7 +43,6 @@ public sealed class ConnectedTests : IDisposable
 
     public ConnectedTests()
     {
-        DbgLog.On();
         var port = _service.Start(0);
         var storage = new JsonSecureStorage(_folder);
         var appConfig = new AppConfiguration(new JsonSettingsManager(_folder), storage);
