@@ -35,7 +35,23 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    public AuthenticationData AuthenticationData { get; set; }
+    private AuthenticationData _authenticationData;
+
+    /// <summary>
+    /// The answer of a sign-in; its claims token becomes the current one.
+    /// </summary>
+    public AuthenticationData AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            if (value?.ClaimsToken != null)
+            {
+                ClaimsToken = value.ClaimsToken;
+            }
+        }
+    }
 
     public AuthorizationData AuthorizationData
     {
