@@ -25,7 +25,12 @@ public class HostSystemInformationProvider : NullSystemInformationProvider, ISys
         get
         {
             var info = base.DeviceInfo;
-            info.DeviceId = _settings.Data.DeviceId ?? info.DeviceId;
+            // The device keeps one id (the controller ties on-boarding to it): made once, then kept.
+            if (_settings.Data.DeviceId == null)
+            {
+                _settings.Update(d => d.DeviceId ??= info.DeviceId);
+            }
+            info.DeviceId = _settings.Data.DeviceId;
             return info;
         }
     }

@@ -37,6 +37,8 @@ public sealed partial class ControllerServer : IAsyncDisposable
             listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => _authority.ServerCertificate);
         }));
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0));
+        // Connections kept alive (a browser's, a token endpoint client's) do not hold up a stop.
+        builder.WebHost.UseShutdownTimeout(TimeSpan.FromSeconds(1));
         _app = builder.Build();
         _app.Use(CheckApiVersionAsync);
         Map();
