@@ -25,8 +25,6 @@ public sealed class SignInTests : IAsyncLifetime
     private RunningClient _client;
     private Ui _ui;
 
-    class FileLog : Shared.Debug.Interfaces.ILogTarget { public void Log(DateTime t, Shared.Debug.LogLevel l, string m) { lock (typeof(FileLog)) File.AppendAllText("/tmp/x/log.txt", $"{t:HH:mm:ss.fff} {l} {m}\n"); } }
-    static SignInTests() { if (Environment.GetEnvironmentVariable("SIGNIN_LOG") != null) Shared.Debug.Log.AddTarget(new FileLog()); }
     public Task InitializeAsync() => StartControllerAsync(_ => { });
 
     public async Task DisposeAsync()
