@@ -5,8 +5,7 @@ namespace Stubs.Controller;
 // Prints the port, the CA fingerprint and one profile link per identity provider, then serves until
 // stdin closes or "quit" is typed; "rollover" switches the TLS certificate to the next CA,
 // "approve USER" approves the user's waiting push sign-in, "revoke" ends every OIDC refresh token.
-// (A class of its own rather than top-level statements, so no global Program meets the host's in the tests.)
-public static class Program
+public static class ControllerProgram
 {
     public static async Task Main(string[] args)
     {

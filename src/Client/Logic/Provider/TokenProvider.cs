@@ -13,6 +13,7 @@ namespace Shared.Client.Logic.Provider;
 public class TokenProvider : ITokenProvider
 {
     private ClaimsToken _claimsToken;
+    private AuthenticationData _authenticationData;
     private AuthorizationData _authorizationData;
     private TokenValidity _claimsTokenValidity;
     private TokenValidity _entitlementTokensValidity;
@@ -35,10 +36,8 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    private AuthenticationData _authenticationData;
-
     /// <summary>
-    /// The answer of a sign-in; its claims token becomes the current one.
+    /// Setting what an authentication returned also sets its claims token.
     /// </summary>
     public AuthenticationData AuthenticationData
     {
