@@ -2,21 +2,31 @@ using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Debug;
+using Shared.DeviceNetwork;
+using System.Net.NetworkInformation;
 
 namespace Shared.Host;
 
 /// <summary>
-/// The null provider, except that what a UI reports through setSystemInformation (locale, OS
+/// The Linux provider, except that what a UI reports through setSystemInformation (locale, OS
 /// name, device id, browser) is kept in settings.json and reported back, across restarts.
 /// </summary>
-public class HostSystemInformationProvider : NullSystemInformationProvider, ISystemInformationProvider
+public class HostSystemInformationProvider : LinuxSystemInformationProvider, ISystemInformationProvider
 {
     private readonly JsonSettingsManager _settings;
+    private readonly DefaultNetworkInformationProvider _network = new(new DefaultAdapterFilter());
 
-    public HostSystemInformationProvider(JsonSettingsManager settings)
+    public HostSystemInformationProvider(JsonSettingsManager settings) : base(settings)
     {
         _settings = settings;
     }
+
+    /// <summary>
+    /// The device's own adapters and DNS suffixes, for the session's network watch.
+    /// </summary>
+    public new IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces() => _network.GetFilteredNetworkInterfaces();
+
+    public new IEnumerable<string> GetDnsSuffixes() => _network.GetDnsSuffixes();
 
     public new string GetLocale() => _settings.Data.Locale ?? base.GetLocale();
 

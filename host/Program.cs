@@ -101,6 +101,7 @@ public static class Program
         var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
             SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager),
+            DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager),
             // Security keys through the FIDO2 shim (here its software authenticator).
             Fido2Handler = new Fido2Handler(new Fido2ShimCommunication())
         };
@@ -111,7 +112,7 @@ public static class Program
             ClientType.Full => LogicFactory.Mobile(appConfig, () => new VpnDriver(driver, appConfig.PlatformTools)),
             ClientType.Web => LogicFactory.Web(appConfig, driver),
             ClientType.Lite => LiteClient(appConfig, settings, settingsManager.Data.VpnDriverPort),
-            _ => new LogicFactory(appConfig, driver, new NullVersionUpdateLogic(), clientType)
+            _ => new LogicFactory(appConfig, driver, new LinuxVersionUpdateLogic(settingsManager, Path.Combine(settings, "updates")), clientType)
         };
         if (appConfig.SecureStorage is WebSecureStorage webStorage)
         {
@@ -134,7 +135,7 @@ public static class Program
     {
         SdpProxyWrapper.GatewayRelayPort = gatewayPort;
         var device = new Lazy<ProxyVpnDevice>(() => new ProxyVpnDevice(new FileProxyAutoConfig(settings)));
-        return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new NullVersionUpdateLogic());
+        return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new LinuxVersionUpdateLogic(appConfig.SettingsManager, Path.Combine(settings, "updates")));
     }
 
     private static async Task RunAsync(Client.App.App app, TcpServiceServerCommunicationFactory uiServer)

@@ -128,8 +128,10 @@ public sealed partial class ControllerServer
         Results.Json(new
         {
             claimsToken = MintClaimsToken(user.Username, provider.Name), onBoardingCookie,
-            onDemandClaims = Array.Empty<object>(), deviceScripts = Array.Empty<object>(),
-            inactivityTimeoutMinutes = 0, networkInactivityTimeoutEnabled = false
+            onDemandClaims = _data.OnDemandClaims,
+            deviceScripts = _data.DeviceScripts.Select(s => new { name = s.Name, filename = s.Filename, checksumSha256 = s.Checksum() }),
+            inactivityTimeoutMinutes = _data.InactivityTimeoutMinutes,
+            networkInactivityTimeoutEnabled = _data.NetworkInactivityTimeoutEnabled
         }).ExecuteAsync(context);
 
     /// <summary>
