@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Factory;
 using Shared.Debug;
+using Shared.FIDO2;
 using Shared.Proxy;
 using Shared.Service;
 
@@ -100,7 +101,9 @@ public static class Program
         var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
             SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager),
-            DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager)
+            DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager),
+            // Security keys through the FIDO2 shim (here its software authenticator).
+            Fido2Handler = new Fido2Handler(new Fido2ShimCommunication())
         };
 
         var driver = new TcpTextCommunicationFactory("127.0.0.1", settingsManager.Data.VpnDriverPort);

@@ -15,6 +15,9 @@ public class ControllerData
 
     public int TokenLifetimeSeconds { get; set; } = 3600;
 
+    /// <summary>How long a first sign-in waits for its second factor (else 401 failureType Login).</summary>
+    public int OnBoardingSeconds { get; set; } = 300;
+
     /// <summary>Whether a next CA exists (served at /api/ca-certificate/next, used by "rollover").</summary>
     public bool NextCa { get; set; }
 
@@ -60,6 +63,8 @@ public class IdentityProviderData
     /// <summary>credentials, certificate, saml or oidc.</summary>
     public string Type { get; set; } = "credentials";
     public string RedirectUrl { get; set; }
+    /// <summary>Certificate providers: rules that order the user's certificates ({subject, priority}).</summary>
+    public List<JsonObject> CertificatePriorities { get; set; }
 }
 
 public class UserData
@@ -69,6 +74,12 @@ public class UserData
     /// <summary>The identity provider the user signs in with.</summary>
     public string Provider { get; set; }
     public List<string> Groups { get; set; } = [];
+    /// <summary>Second factor on first sign-in from a device: otp, push, radius or fido2; null for none.</summary>
+    public string SecondFactor { get; set; }
+    /// <summary>TOTP secret (base32) for otp and radius; an otp user without one is given one on first sign-in.</summary>
+    public string OtpSecret { get; set; }
+    /// <summary>The registered security key (SPKI, base64), kept after its registration.</summary>
+    public string Fido2PublicKey { get; set; }
 }
 
 public class SiteData

@@ -14,11 +14,11 @@ namespace Stubs.Controller;
 /// The controller's REST API over HTTPS (TLS certificate from the Authority). Paths:
 /// GET /api/version, /api/ca-certificate, /api/ca-certificate/next, /api/identity-providers;
 /// POST /api/authentication, /api/authentication/refresh, /api/authorization, /api/vpn-certificate,
-/// /api/device-scripts, /api/logs, /api/logout; and, answered with 404 until the sign-in issue fills
-/// them in: /api/otp/initialize, /api/authentication/otp/initialize, /api/authentication/otp,
-/// /api/claims-token/otp, /api/claims-token/password.
+/// /api/device-scripts, /api/logs, /api/logout; and the sign-in answers of SignIn.cs:
+/// /api/otp/initialize, /api/authentication/otp/initialize, /api/authentication/otp,
+/// /api/claims-token/otp, /api/claims-token/password, with the SAML and OIDC pages on SignInPort.
 /// </summary>
-public sealed class ControllerServer : IAsyncDisposable
+public sealed partial class ControllerServer : IAsyncDisposable
 {
     private readonly ControllerData _data;
     private readonly Authority _authority;
@@ -37,6 +37,9 @@ public sealed class ControllerServer : IAsyncDisposable
             listen.Protocols = HttpProtocols.Http1;
             listen.UseHttps(https => https.ServerCertificateSelector = (_, _) => _authority.ServerCertificate);
         }));
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 0));
+        // Connections kept alive (a browser's, a token endpoint client's) do not hold up a stop.
+        builder.WebHost.UseShutdownTimeout(TimeSpan.FromSeconds(1));
         _app = builder.Build();
         _app.Use(CheckApiVersionAsync);
         Map();
@@ -62,7 +65,8 @@ public sealed class ControllerServer : IAsyncDisposable
     {
         var server = new ControllerServer(data, port);
         await server._app.StartAsync();
-        server.Port = new Uri(server._app.Urls.First()).Port;
+        server.Port = new Uri(server._app.Urls.First(url => url.StartsWith("https:"))).Port;
+        server.SignInPort = new Uri(server._app.Urls.First(url => url.StartsWith("http:"))).Port;
         return server;
     }
 
@@ -99,10 +103,7 @@ public sealed class ControllerServer : IAsyncDisposable
             NextCaCertificate == null
                 ? Error(context, 404, "There is no next CA certificate.")
                 : Results.Json(new { certificate = NextCaCertificate }).ExecuteAsync(context)));
-        _app.MapGet("/api/identity-providers", () => Results.Json(_data.IdentityProviders.Select(provider => new
-        {
-            name = provider.Name, id = provider.Id, type = provider.Type, redirectUrl = provider.RedirectUrl
-        })));
+        _app.MapGet("/api/identity-providers", () => Results.Json(_data.IdentityProviders.Select(ListProvider)));
         _app.MapPost("/api/authentication", AuthenticateAsync);
         _app.MapPost("/api/authentication/refresh", (HttpContext context) => WithClaims(context, claims =>
             Results.Json(new { claimsToken = MintClaimsToken(claims["username"]!.GetValue<string>(), claims["provider"]?.GetValue<string>()) })
@@ -128,57 +129,7 @@ public sealed class ControllerServer : IAsyncDisposable
             Console.WriteLine($"Log package from '{context.Request.Query["hostname"]}': {sink.Length} bytes.");
         }));
         _app.MapPost("/api/logout", (HttpContext context) => WithClaims(context, _ => Task.CompletedTask));
-        foreach (var path in new[] { "/api/otp/initialize", "/api/authentication/otp/initialize", "/api/authentication/otp",
-                     "/api/claims-token/otp", "/api/claims-token/password" })
-        {
-            _app.MapPost(path, (HttpContext context) => Error(context, 404, "Not available in the stand-in controller."));
-        }
-    }
-
-    /// <summary>
-    /// Username and password of the credentials provider are checked for real; a SAML sign-in
-    /// without a token is sent to the browser (303); every other kind is refused (401) until the
-    /// sign-in issue fills it in.
-    /// </summary>
-    private async Task AuthenticateAsync(HttpContext context)
-    {
-        var body = await ReadAsync(context);
-        var providerName = body?["providerName"]?.GetValue<string>();
-        var provider = _data.IdentityProviders.FirstOrDefault(p => p.Name == providerName);
-        if (provider == null)
-        {
-            await Error(context, 401, $"Unknown identity provider '{providerName}'.", "Provider");
-            return;
-        }
-
-        if (provider.Type == "saml" && string.IsNullOrEmpty(body?["samlToken"]?.GetValue<string>()))
-        {
-            context.Response.Headers.Location = provider.RedirectUrl;
-            await Error(context, 303, "Sign in through the browser.");
-            return;
-        }
-
-        var username = body?["username"]?.GetValue<string>();
-        var password = body?["password"]?.GetValue<string>();
-        var user = provider.Type == "credentials"
-            ? _data.Users.FirstOrDefault(u => u.Provider == provider.Name &&
-                                              string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase) &&
-                                              u.Password == password)
-            : null;
-        if (user == null)
-        {
-            await Error(context, 401, "Invalid username or password.", "Credentials");
-            return;
-        }
-
-        await Results.Json(new
-        {
-            claimsToken = MintClaimsToken(user.Username, provider.Name),
-            onDemandClaims = _data.OnDemandClaims,
-            deviceScripts = _data.DeviceScripts.Select(s => new { name = s.Name, filename = s.Filename, checksumSha256 = s.Checksum() }),
-            inactivityTimeoutMinutes = _data.InactivityTimeoutMinutes,
-            networkInactivityTimeoutEnabled = _data.NetworkInactivityTimeoutEnabled
-        }).ExecuteAsync(context);
+        MapSignIn();
     }
 
     /// <summary>
