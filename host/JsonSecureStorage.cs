@@ -105,12 +105,21 @@ public class JsonSecureStorage : ISecureStorage
     public string FetchNextCaCertificate(string hostname) => Read(d => Find(d.NextCaCertificates, hostname));
 
     /// <summary>
-    /// The pending certificate is kept per host name only, so there is nothing to move between
-    /// on-boarding prefixes.
+    /// The pending certificate becomes the host's CA certificate, and the on-boarding cookies kept
+    /// under the old CA's prefix move to the new one's.
     /// </summary>
-    public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix)
+    public void MigrateNextCaCertificate(string hostname, string previousOnBoardingPrefix, string nextOnBoardingPrefix) => Write(d =>
     {
-    }
+        if (d.NextCaCertificates.Remove(hostname, out var next))
+        {
+            d.CaCertificates[hostname] = next;
+        }
+        foreach (var key in d.OnBoardingCookies.Keys.Where(k => !string.IsNullOrEmpty(previousOnBoardingPrefix) && k.StartsWith(previousOnBoardingPrefix, StringComparison.Ordinal)).ToList())
+        {
+            d.OnBoardingCookies.Remove(key, out var cookie);
+            d.OnBoardingCookies[nextOnBoardingPrefix + key[previousOnBoardingPrefix.Length..]] = cookie;
+        }
+    });
 
     public void StoreClientCertificate(string distinguishedName, string base64EncodedPkcs12) => Write(d => d.ClientCertificates[distinguishedName] = base64EncodedPkcs12);
     public string FetchClientCertificate(string distinguishedName) => Read(d => Find(d.ClientCertificates, distinguishedName));

@@ -1,5 +1,6 @@
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Resources;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -119,11 +120,16 @@ public static class Program
             webStorage.StatusProvider = logicFactory.StatusProvider;
         }
 
+        // The UI's locale (setLocale) is kept in settings.json across a restart.
+        I18NHelper.SetLanguageFromLocale(settingsManager.Data.Locale);
+        Action<string> keepLocale = locale => settingsManager.Update(d => d.Locale = locale);
+        I18NHelper.OnLocaleChanged += keepLocale;
+
         var uiServer = new TcpServiceServerCommunicationFactory("127.0.0.1", settingsManager.Data.UiPort);
         uiServer.Start();
         var app = new Client.App.App(logicFactory, new LiveAppServiceListenerFactory(uiServer, logicFactory));
         Log.Info($"Client ({clientType}) listening for the UI on 127.0.0.1:{uiServer.Port}, settings in '{Path.GetFullPath(settings)}'.");
-        return new RunningClient(uiServer.Port, RunAsync(app, uiServer));
+        return new RunningClient(uiServer.Port, RunAsync(app, uiServer, keepLocale));
     }
 
     /// <summary>
@@ -138,7 +144,7 @@ public static class Program
         return LogicFactory.Proxy(appConfig, () => new ProxyVpnDriver(device.Value), new LinuxVersionUpdateLogic(appConfig.SettingsManager, Path.Combine(settings, "updates")));
     }
 
-    private static async Task RunAsync(Client.App.App app, TcpServiceServerCommunicationFactory uiServer)
+    private static async Task RunAsync(Client.App.App app, TcpServiceServerCommunicationFactory uiServer, Action<string> keepLocale)
     {
         await Task.Yield();
         try
@@ -149,6 +155,7 @@ public static class Program
         {
             await app.DisposeAsync().ConfigureAwait(false);
             uiServer.Dispose();
+            I18NHelper.OnLocaleChanged -= keepLocale;
             Log.Info("Client stopped.");
         }
     }

@@ -75,6 +75,12 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await UntilAsync(() => Received().Contains("undeploy"));
         using var storage = JsonDocument.Parse(File.ReadAllText(Path.Combine(_settings, "secure-storage.json")));
         Assert.NotEmpty(storage.RootElement.GetProperty("Credentials").EnumerateObject());
+
+        // The sign-out message is shown once, at this login: the next prompt (a wrong password) no longer has it.
+        var seen = _ui.Models().Length;
+        await _ui.CallAsync("loginCredentials", new { username = "alice", password = "wrong", rememberMe = true });
+        await UntilAsync(() => _ui.Models().Skip(seen).Any(m => m.ToString().Contains("Authentication failed")));
+        Assert.DoesNotContain(_ui.Models().Skip(seen), m => m.ToString().Contains("tunnel device lost"));
     }
 
     [Fact]

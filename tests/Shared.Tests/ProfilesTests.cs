@@ -328,6 +328,8 @@ public sealed class ProfilesTests : IAsyncDisposable
         // The next request fails the pinned CA, moves to the next CA and is retried.
         Assert.Equal("alice", api.RefreshClaimsToken().Info.Username);
         Assert.Equal(nextCa, certificates.CaCertificate);
+        Assert.Equal(nextCa, storage.FetchCaCertificate("127.0.0.1", false));
+        Assert.Null(storage.FetchNextCaCertificate("127.0.0.1"));
         Assert.Equal(controller.CaFingerprint, Profile.CreateFromJson(storage.LoadProfile(profile.ExtractedId)).CaFingerprint);
 
         Assert.True(api.UpdateVpnCertificate());

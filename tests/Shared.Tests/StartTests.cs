@@ -168,9 +168,8 @@ public sealed class StartTests : IDisposable
         AssertSuccess(await ui.CallAsync("setAutoSaml", new { autoSaml = true }));
         AssertSuccess(await ui.CallAsync("setPinCaching", new { pinCaching = true }));
         AssertSuccess(await ui.CallAsync("setNoIntroMessage", new { noIntroMessage = true }));
-        // Answered either way; the language itself belongs to the resources.
-        Assert.Equal(JsonValueKind.Object, (await ui.CallAsync("setLocale", new { locale = "de_DE" })).ValueKind);
         AssertSuccess(await ui.CallAsync("setSystemInformation", new { locale = "de_DE", os = "TestOS", version = "1", deviceId = "device-1", host = "ui.example", browser = new { name = "TestBrowser" } }));
+        AssertSuccess(await ui.CallAsync("setLocale", new { locale = "fr_FR" }));
         await StopAsync(client, ui);
 
         client = Start();
@@ -178,8 +177,8 @@ public sealed class StartTests : IDisposable
         var settings = (await ui.ModelAsync(Loaded)).GetProperty("settings");
         foreach (var name in new[] { "autoStart", "autoSaml", "pinCaching", "noIntroMessage" })
             Assert.True(settings.GetProperty(name).GetBoolean(), name);
+        Assert.Equal("fr_FR", settings.GetProperty("locale").GetString());
         var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(_settings, JsonSettingsManager.FileName))).RootElement;
-        Assert.Equal("de_DE", stored.GetProperty("Locale").GetString());
         Assert.Equal("TestOS", stored.GetProperty("OsName").GetString());
         Assert.Equal("TestBrowser", stored.GetProperty("Browser").GetProperty("name").GetString());
         await StopAsync(client, ui);

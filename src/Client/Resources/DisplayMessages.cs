@@ -75,6 +75,11 @@ public static class I18NHelper
 
     public static string Locale { get; private set; } = "en";
 
+    /// <summary>
+    /// Raised with the new locale, for a host that keeps it across a restart.
+    /// </summary>
+    public static event Action<string> OnLocaleChanged;
+
     public static string Localize(string key)
     {
         return Texts.TryGetValue(key, out var text) ? text : key;
@@ -83,5 +88,6 @@ public static class I18NHelper
     public static void SetLanguageFromLocale(string locale)
     {
         Locale = string.IsNullOrEmpty(locale) ? "en" : locale;
+        OnLocaleChanged?.Invoke(Locale);
     }
 }

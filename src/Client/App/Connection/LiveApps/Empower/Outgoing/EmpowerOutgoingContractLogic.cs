@@ -89,7 +89,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing {
 					ClientType = settings.ClientType,
 					IsMultiUser = settings.IsMultiUser,
 					IsWeb = settings.ClientType == ClientType.Web,
-					BrowserHost = settings.BrowserHost
+					BrowserHost = settings.BrowserHost,
+					Locale = Resources.I18NHelper.Locale
 				},
 				Update = new UpdateModelContract {
 					HasPendingVersionUpdate = settings.UpdateClientData.HasPendingVersionUpdate,

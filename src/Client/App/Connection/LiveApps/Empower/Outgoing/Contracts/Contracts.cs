@@ -147,6 +147,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
 
         [JsonPropertyName("browserHost")]
         public string BrowserHost { get; set; }
+
+        [JsonPropertyName("locale")]
+        public string Locale { get; set; }
     }
 
     /// <summary>
