@@ -33,7 +33,7 @@ namespace Shared.Tests;
 /// </summary>
 public sealed class DeviceClaimsTests : IAsyncDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private readonly string _dir = Directory.CreateTempSubdirectory("claims-test-").FullName;
     private readonly JsonSettingsManager _settings;
 

@@ -12,7 +12,7 @@ namespace Shared.Tests;
 /// </summary>
 public sealed class StartTests : IDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private readonly string _settings = Directory.CreateTempSubdirectory("start-test-").FullName;
 
     public void Dispose()

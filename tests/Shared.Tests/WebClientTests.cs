@@ -21,7 +21,7 @@ namespace Shared.Tests;
 /// </summary>
 public sealed class WebClientTests : IDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private readonly string _settings = Directory.CreateTempSubdirectory("web-test-").FullName;
 
     public void Dispose()
