@@ -52,6 +52,9 @@ public class ControllerData
 
     public bool ForceClientUpdate { get; set; }
 
+    /// <summary>Sent with every authorization as "messageOfTheDay" when set.</summary>
+    public string MessageOfTheDay { get; set; }
+
     public static ControllerData Load(string path) =>
         JsonSerializer.Deserialize<ControllerData>(File.ReadAllText(path), Json.Options);
 }
@@ -80,6 +83,8 @@ public class UserData
     public string OtpSecret { get; set; }
     /// <summary>The registered security key (SPKI, base64), kept after its registration.</summary>
     public string Fido2PublicKey { get; set; }
+    /// <summary>When the password expires: every authentication of the user then carries a "passwordWarning".</summary>
+    public DateTime? PasswordExpires { get; set; }
 }
 
 public class SiteData

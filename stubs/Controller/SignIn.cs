@@ -131,7 +131,8 @@ public sealed partial class ControllerServer
             onDemandClaims = _data.OnDemandClaims,
             deviceScripts = _data.DeviceScripts.Select(s => new { name = s.Name, filename = s.Filename, checksumSha256 = s.Checksum() }),
             inactivityTimeoutMinutes = _data.InactivityTimeoutMinutes,
-            networkInactivityTimeoutEnabled = _data.NetworkInactivityTimeoutEnabled
+            networkInactivityTimeoutEnabled = _data.NetworkInactivityTimeoutEnabled,
+            passwordWarning = user.PasswordExpires is { } expires ? new { message = $"The password of {user.Username} expires on {expires:yyyy-MM-dd}.", expires } : null
         }).ExecuteAsync(context);
 
     /// <summary>
