@@ -11,26 +11,27 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Host;
+using Stubs.Controller;
+using VpnDriverService;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Program = Shared.Host.Program;
 
 namespace Shared.Tests;
 
 /// <summary>
-/// Issue 8, the prompts of a signed-in session: the action center and the user-action logic as
-/// LogicFactory and ConnectedLogicFactory build them for one session.
+/// Issue 8, the prompts of a signed-in session. The jobs run from the start: Program signs alice in
+/// through the UI's JSON-RPC calls against the stand-in controller, connected through the stand-in
+/// VPN driver service. The rules below them run on the user-action logic as ConnectedLogicFactory
+/// builds it for one session.
 /// </summary>
-public sealed class UserActionTests : IDisposable
+public sealed class UserActionTests : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("user-action-test-").FullName;
     private ISettingsManager _settings;
     private AppConfiguration _appConfig;
     private ActionCenter _actionCenter;
 
-    public UserActionTests() => StartClient();
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_folder, true); } catch (IOException) { }
-    }
 
     /// <summary>
     /// The client's settings (settings.json in the folder) and one session's action center, as
@@ -50,6 +51,7 @@ public sealed class UserActionTests : IDisposable
     /// </summary>
     private UserActionLifeCycleLogic SignIn()
     {
+        if (_settings == null) StartClient();
         return new ConnectedLogicFactory(null, null, null, new(null, _appConfig, ClientType.Win), _actionCenter, _appConfig, null, null, null, null, null)
             .CreateUserActionLifeCycleLogic(new LoginData { IdentityProvider = new CredentialProvider { Name = "local" } });
     }
@@ -65,32 +67,192 @@ public sealed class UserActionTests : IDisposable
         }
     }
 
-    [Fact]
-    public async Task MessageOfTheDayIsShownFullScreenAndConfirmingWithHideKeepsItAway()
+    // ---- The jobs from the start: Program, the stand-in controller and VPN driver, the UI over JSON-RPC ----
+
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    private readonly DriverService _driver = new();
+    private ControllerServer _controller;
+    private ControllerData _data;
+    private RunningClient _client;
+    private StartTests.Ui _ui;
+
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
-        var logic = SignIn();
-        await logic.ConsumeAsync(new List<IConsumable> { MotdConsumable.GetFullScreen("ctl.example", "Maintenance at 8") });
+        await StopAsync();
+        _driver.Dispose();
+        if (_controller != null) await _controller.DisposeAsync();
+        try { Directory.Delete(_folder, true); } catch (IOException) { }
+    }
 
-        var motd = Assert.IsType<MessageOfTheDayAction>(Assert.Single(Pending()));
-        Assert.True(motd.ShowFullscreen);
-        Assert.Equal("ctl.example", motd.Collective);
+    private async Task StartAsync(Action<ControllerData> change)
+    {
+        var data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+        change(_data = data);
+        _controller = await ControllerServer.StartAsync(data);
+        File.WriteAllText(Path.Combine(_folder, "settings.json"), JsonSerializer.Serialize(new { VpnDriverPort = _driver.Start(0) }));
+        await RestartAsync();
+        await _ui.CallAsync("setMimeUrl", new { url = _controller.Link("local") });
+    }
 
-        await _actionCenter.ConfirmMessageOfTheDayAsync(motd.Id, true);
-        Assert.Empty(Pending());
-        Assert.True(_settings.IsConfirmedMessageOfTheDay("ctl.example", "Maintenance at 8"));
+    private async Task RestartAsync()
+    {
+        await StopAsync();
+        _client = Program.Start(new[] { "--settings", _folder });
+        _ui = await StartTests.Ui.ConnectAsync(_client.UiPort);
+        await _ui.CallAsync("ready", new { autoLogin = false });
+    }
+
+    private async Task StopAsync()
+    {
+        if (_client == null) return;
+        try { await _ui.CallAsync("shutdown"); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
+        await _ui.DisposeAsync();
+        _client = null;
+    }
+
+    /// <summary>
+    /// The latest setModel once it matches.
+    /// </summary>
+    private async Task<JsonElement> LatestAsync(Func<JsonElement, bool> match)
+    {
+        for (var until = DateTime.UtcNow + Wait; DateTime.UtcNow < until; await Task.Delay(50))
+            if (_ui.Models().LastOrDefault() is { ValueKind: JsonValueKind.Object } model && match(model)) return model;
+        throw new TimeoutException("no matching setModel; the last: " + _ui.Models().LastOrDefault());
+    }
+
+    private static List<JsonElement> Actions(JsonElement model) => model.GetProperty("actions").EnumerateArray().ToList();
+
+    private static Func<JsonElement, bool> Showing(string type) => m => Actions(m).Any(a => a.GetProperty("type").GetString() == type);
+
+    private async Task<JsonElement> RpcAsync(string method, object args)
+    {
+        var result = await _ui.CallAsync(method, args);
+        Assert.True(result.GetProperty("success").GetBoolean(), method + ": " + result);
+        return result;
+    }
+
+    private async Task<JsonElement> SignInAsync()
+    {
+        await LatestAsync(Showing("loginCredentials"));
+        await RpcAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        return await LatestAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+    }
+
+    private async Task<JsonElement> ActionAsync(string type) =>
+        Actions(await LatestAsync(Showing(type))).Single(a => a.GetProperty("type").GetString() == type);
+
+    private Task GoneAsync(string type) => LatestAsync(m => !Showing(type)(m));
+
+    [Fact]
+    public async Task MessageOfTheDayIsShownFullScreenAndConfirmedWithHideNotAgainAfterARestart()
+    {
+        await StartAsync(data => data.MessageOfTheDay = "Maintenance at 8");
+        await SignInAsync();
+        var motd = await ActionAsync("messageOfTheDay");
+        Assert.Equal("Maintenance at 8", motd.GetProperty("message").GetString());
+        Assert.True(motd.GetProperty("showFullscreen").GetBoolean());
+        Assert.Equal("127.0.0.1", motd.GetProperty("collective").GetString());
+
+        await RpcAsync("confirmMessageOfTheDay", new { id = motd.GetProperty("id").GetString(), hideMessage = true });
+        await GoneAsync("messageOfTheDay");
+
+        await RestartAsync();
+        Assert.False(Showing("messageOfTheDay")(await SignInAsync()));
+        await _ui.CallAsync("ping");
+        Assert.False(Showing("messageOfTheDay")(_ui.Models().Last()));
     }
 
     [Fact]
-    public async Task MessageOfTheDayConfirmedBeforeIsNotShownAfterARestart()
+    public async Task PasswordExpiryWarningGivenAtSignInStaysUntilAcknowledged()
     {
-        var logic = SignIn();
-        await logic.ConsumeAsync(MotdConsumable.GetFullScreen("ctl.example", "Maintenance at 8"));
-        await _actionCenter.ConfirmMessageOfTheDayAsync(Assert.Single(Pending()).Id, true);
+        await StartAsync(data => data.Users.Single(u => u.Username == "alice").PasswordExpires = new DateTime(2030, 1, 2, 0, 0, 0, DateTimeKind.Utc));
+        await SignInAsync();
+        var warning = await ActionAsync("passwordExpiration");
+        Assert.Equal("2030-01-02T00:00:00Z", warning.GetProperty("expires").GetString());
 
-        StartClient();
-        await SignIn().ConsumeAsync(new List<IConsumable> { MotdConsumable.GetFullScreen("ctl.example", "Maintenance at 8") });
-        Assert.Empty(Pending());
+        await RpcAsync("deactivateUserAction", new { id = "password-expiration" });
+        await _ui.CallAsync("ping");
+        Assert.True(Showing("passwordExpiration")(_ui.Models().Last()));
+
+        await RpcAsync("respondUserAction", new { id = "password-expiration" });
+        await GoneAsync("passwordExpiration");
     }
+
+    [Fact]
+    public async Task ProfileConfigurationPushedByTheAdministratorIsPromptedAndAppliedWhenAccepted()
+    {
+        await StartAsync(_ => { });
+        _data.ProfileSettings = JsonNode.Parse(JsonSerializer.Serialize(new
+        {
+            controlledByAdmin = true,
+            profiles = new[] { new { name = "Office", controllerUrl = $"https://127.0.0.1:{_controller.Port}", identityProviderName = "local", caFingerprint = _controller.CaFingerprint } }
+        })).AsObject();
+        await SignInAsync();
+        await ActionAsync("profileConfigurationUpdate");
+        Assert.False(_ui.Models().Last().GetProperty("setup").GetProperty("profiles")[0].GetProperty("configuredByAdmin").GetBoolean());
+
+        await RpcAsync("respondUserAction", new { id = "profile-configuration-update" });
+        await LatestAsync(m => !Showing("profileConfigurationUpdate")(m) &&
+                               m.GetProperty("setup").GetProperty("profiles")[0].GetProperty("configuredByAdmin").GetBoolean());
+        var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(_folder, JsonSecureStorage.FileName))).RootElement.GetProperty("Profiles");
+        Assert.Equal("Office", JsonDocument.Parse(Assert.Single(stored.EnumerateObject()).Value.GetString()).RootElement.GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task LaunchingALinkTheClientCannotOpenShowsTheUnsupportedShortcutNotice()
+    {
+        await StartAsync(_ => { });
+        // Before the sign-in has completed, the notice waits for it.
+        await LatestAsync(Showing("loginCredentials"));
+        await RpcAsync("launchApp", new { uri = "rdp://files.internal", source = "File server" });
+        await SignInAsync();
+        var notice = await ActionAsync("unsupportedShortcut");
+        Assert.Equal("File server", notice.GetProperty("source").GetString());
+        await RpcAsync("cancelUserAction", new { id = notice.GetProperty("id").GetString() });
+        await GoneAsync("unsupportedShortcut");
+
+        await RpcAsync("launchApp", new { uri = "rdp://wiki.internal", source = "Wiki" });
+        Assert.Equal("Wiki", (await ActionAsync("unsupportedShortcut")).GetProperty("source").GetString());
+    }
+
+    [Fact]
+    public async Task UiAnswersActivateDeactivateRespondBackAndCancelAGatewaysPrompts()
+    {
+        await StartAsync(_ => { });
+        await SignInAsync();
+        // One of two remedies, as a gateway asks for them: the password again or a reason.
+        _driver.Push("Head office", "remedy-actions-one-of", JsonNode.Parse(JsonSerializer.Serialize(new
+        {
+            groupId = "g1", displayName = "Finance", actions = new object[]
+            {
+                new { type = "password-authentication", message = "Enter your password", actionIdentifier = "pw", providerId = _data.IdentityProviders[0].Id.ToString(), claimSuffix = "pw" },
+                new { type = "reason", message = "Why?", actionIdentifier = "why", claimSuffix = "why" }
+            }
+        })));
+        await ActionAsync("reason");
+        await RpcAsync("activateUserAction", new { id = "pw" });
+        await RpcAsync("deactivateUserAction", new { id = "pw" });
+
+        await RpcAsync("respondPassword", new { id = "pw", value = "not-the-password" });
+        var error = await LatestAsync(m => Actions(m).Any(a => a.GetProperty("id").GetString() == "pw" && a.GetProperty("errorMessage").ValueKind == JsonValueKind.Object));
+        Assert.Equal(2, Actions(error).Count);
+        await RpcAsync("respondUserActionBack", new { id = "pw" });
+        await LatestAsync(m => Actions(m).Any(a => a.GetProperty("id").GetString() == "pw" && a.GetProperty("errorMessage").ValueKind == JsonValueKind.Null));
+
+        // Answering one prompt of the group removes the group; an answer for it afterwards is refused.
+        await RpcAsync("respondReason", new { id = "why", value = "Month end" });
+        await LatestAsync(m => Actions(m).Count == 0);
+        Assert.False((await _ui.CallAsync("respondUserAction", new { id = "pw" })).GetProperty("success").GetBoolean());
+
+        _driver.Push("Head office", "display-message", JsonNode.Parse("""{"message":"Patch your laptop","actionIdentifier":"note"}"""));
+        await ActionAsync("displayMessage");
+        await RpcAsync("cancelUserAction", new { id = "note" });
+        await LatestAsync(m => Actions(m).Count == 0);
+    }
+
+    // ---- The rules the jobs rest on ----
 
     [Fact]
     public async Task MessageOfTheDayConfirmedWithoutHideOrChangedComesBack()
@@ -111,40 +273,6 @@ public sealed class UserActionTests : IDisposable
     }
 
     [Fact]
-    public async Task PasswordExpiryWarningStaysUntilAcknowledged()
-    {
-        var logic = SignIn();
-        var expires = new DateTime(2030, 1, 2, 0, 0, 0, DateTimeKind.Utc);
-        await logic.ConsumeAsync(new List<IConsumable> { new PasswordWarningConsumable("Your password expires soon", expires) });
-        var warning = Assert.IsType<PasswordExpirationAction>(Assert.Single(Pending()));
-        Assert.Equal(expires, warning.Expires);
-
-        await _actionCenter.DeactivateActionAsync(warning.Id);
-        await logic.ProcessAsync();
-        Assert.Single(Pending());
-
-        await warning.SubmitAsync();
-        await logic.ProcessAsync();
-        Assert.Empty(Pending());
-    }
-
-    [Fact]
-    public async Task ProfileConfigurationPromptAppliesTheConfigurationWhenAccepted()
-    {
-        var logic = SignIn();
-        var applied = 0;
-        await logic.ConsumeAsync(new ProfileConfigurationUpdateConsumable(async () => { await Task.Delay(50); applied++; }));
-        var prompt = Assert.IsType<ProfileConfigurationUpdateAction>(Assert.Single(Pending()));
-        Assert.Equal(0, applied);
-
-        await prompt.SubmitAsync();
-        Assert.True(prompt.Processing);
-        await TicksAsync(logic, () => Pending().Count == 0);
-        Assert.Empty(Pending());
-        Assert.Equal(1, applied);
-    }
-
-    [Fact]
     public async Task ProfileConfigurationWithdrawnBeforeTheTickIsNotAppliedAndANewOneIsPromptedAgain()
     {
         var logic = SignIn();
@@ -161,74 +289,5 @@ public sealed class UserActionTests : IDisposable
         await Assert.Single(Pending()).SubmitAsync();
         await TicksAsync(logic, () => Pending().Count == 0);
         Assert.Equal(["second"], applied);
-    }
-
-    [Fact]
-    public async Task LaunchingALinkTheClientCannotOpenShowsTheUnsupportedShortcutNotice()
-    {
-        var logic = SignIn();
-        // As SessionLogic binds it: a link the client could not open becomes a notice.
-        _actionCenter.OnAppShortcutLaunchedAsync += (uri, source, succeeded) =>
-            succeeded ? Task.CompletedTask : logic.ConsumeAsync(new UnsupportedShortcutConsumable(source));
-
-        await _actionCenter.LaunchAsync("rdp://files.internal", "File server");
-        var notice = Assert.IsType<UnsupportedShortcutAction>(Assert.Single(Pending()));
-        Assert.Equal("File server", notice.Source);
-
-        await _actionCenter.DeactivateActionAsync(notice.Id);
-        Assert.Empty(Pending());
-    }
-
-    [Fact]
-    public async Task UiAnswersRespondBackCancelActivateAndDeactivate()
-    {
-        var logic = SignIn();
-        await logic.ConsumeAsync(new RemedyDisplayMessage("Read me", "note", null));
-        await logic.ConsumeAsync(new PasswordWarningConsumable("Expires", DateTime.UtcNow));
-        var note = (DisplayMessageAction)_actionCenter.GetUserActionFromId("note");
-        var warning = _actionCenter.GetUserActionFromId("password-expiration");
-
-        // back: the error goes, the prompt stays
-        warning.ErrorMessage = new ErrorMessage("bad", 7);
-        warning.RemoveErrorMessage();
-        Assert.Null(warning.ErrorMessage);
-
-        // activate and deactivate reach the prompt's handlers; a not-supported prompt leaves on deactivate
-        var events = new List<string>();
-        note.OnActivateAsync += () => { events.Add("activate"); return Task.CompletedTask; };
-        note.OnDeactivateAsync += () => { events.Add("deactivate"); return Task.CompletedTask; };
-        await _actionCenter.ActivateActionAsync("note");
-        await _actionCenter.DeactivateActionAsync("note");
-        Assert.Equal(["activate", "deactivate"], events);
-        Assert.Equal(2, Pending().Count);
-        warning.NotSupported = true;
-        await _actionCenter.DeactivateActionAsync("password-expiration");
-        Assert.Same(note, Assert.Single(Pending()));
-
-        // respond: handled on the session's next tick
-        await note.SubmitAsync();
-        Assert.True(note.Processing);
-        await logic.ProcessAsync();
-        Assert.Empty(Pending());
-        Assert.Equal(ActionState.Done, note.State);
-
-        // cancel
-        await logic.ConsumeAsync(new RemedyDisplayMessage("Again", "note2", null));
-        await _actionCenter.GetUserActionFromId("note2").CancelAsync();
-        Assert.Empty(Pending());
-    }
-
-    [Fact]
-    public async Task AnsweringOnePromptOfAGroupRemovesTheGroup()
-    {
-        var logic = SignIn();
-        await logic.ConsumeAsync(new RemedyDisplayMessage("Either this", "a", "group-1"));
-        await logic.ConsumeAsync(new RemedyDisplayMessage("or that", "b", "group-1"));
-        await logic.ConsumeAsync(new RemedyDisplayMessage("Unrelated", "c", "group-2"));
-        Assert.Equal(3, Pending().Count);
-
-        await _actionCenter.GetUserActionFromId("a").SubmitAsync();
-        await logic.ProcessAsync();
-        Assert.Equal("c", Assert.Single(Pending()).Id);
     }
 }

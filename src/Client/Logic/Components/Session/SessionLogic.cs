@@ -473,7 +473,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     {
         if (!succeeded)
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
+            await AddConsumableAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
         }
     }
 
