@@ -246,10 +246,13 @@ public sealed class UserActionTests : IAsyncLifetime
         await LatestAsync(m => Actions(m).Count == 0);
         Assert.False((await _ui.CallAsync("respondUserAction", new { id = "pw" })).GetProperty("success").GetBoolean());
 
-        _driver.Push("Head office", "display-message", JsonNode.Parse("""{"message":"Patch your laptop","actionIdentifier":"note"}"""));
-        await ActionAsync("displayMessage");
-        await RpcAsync("cancelUserAction", new { id = "note" });
+        // cancel: a code prompt with no push pending leaves.
+        _driver.Push("Head office", "otp-authentication", JsonNode.Parse(JsonSerializer.Serialize(new { message = "Enter the code", actionIdentifier = "code", providerId = _data.IdentityProviders[0].Id.ToString(), claimSuffix = "otp" })));
+        await ActionAsync("otp");
+        await RpcAsync("cancelUserAction", new { id = "code" });
         await LatestAsync(m => Actions(m).Count == 0);
+        await _ui.CallAsync("ping");
+        Assert.Empty(Actions(_ui.Models().Last()));
     }
 
     // ---- The rules the jobs rest on ----
