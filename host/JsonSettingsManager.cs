@@ -16,6 +16,8 @@ public class HostSettings
     public int UiPort { get; set; }
     public int VpnDriverPort { get; set; }
     public int ConfiguratorPort { get; set; }
+    /// <summary>How often the device claims are refreshed, in milliseconds; 0 = the default (5 minutes).</summary>
+    public int DeviceClaimsUpdateInterval { get; set; }
     public string ControllerUrl { get; set; }
     public List<string> ProfilesControlledByAdminCollectives { get; set; } = new();
     public string ScriptsPath { get; set; }
@@ -86,7 +88,8 @@ public class JsonSettingsManager : ISettingsManager
         File.Move(temp, _path, true);
     }
 
-    public TimeoutSettings TimeoutSettings => TimeoutSettings.DefaultTimeouts;
+    public TimeoutSettings TimeoutSettings => Get(d => d.DeviceClaimsUpdateInterval) is > 0 and var interval
+        ? TimeoutSettings.DefaultTimeouts with { DeviceClaimsUpdateInterval = interval } : TimeoutSettings.DefaultTimeouts;
     public Uri ControllerUrl
     {
         get => Get(d => d.ControllerUrl is { } url ? new Uri(url) : null);

@@ -145,6 +145,8 @@ public class ClientSession : IDisposable
         _service.Output(what);
     }
 
+    internal void Print(string what) => _service.Output(what);
+
     [JsonRpcMethod("version")]
     public int Version() => DriverService.ApiVersion;
 

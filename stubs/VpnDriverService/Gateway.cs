@@ -81,6 +81,7 @@ public class Gateway
                 if (login && string.IsNullOrEmpty(device)) return (null, UntrustedClaimsTokenInvalid, "no device claims");
                 ClaimsToken = claims ?? ClaimsToken;
                 EntitlementToken = entitlement ?? EntitlementToken;
+                if (device != null && device != DeviceClaimsToken) _session.Print($"device claims at {_site}: {Payload(device)?.ToJsonString()}");
                 DeviceClaimsToken = device ?? DeviceClaimsToken;
                 LoggedIn = true;
                 return (true, null, null);
@@ -104,15 +105,23 @@ public class Gateway
         if (parts.Length != 3) return null;
         try
         {
-            var payload = parts[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            var exp = JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)))?["exp"];
+            var exp = Payload(token)?["exp"];
             return exp != null && (long)exp < DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? expired : null;
         }
         catch (Exception)
         {
             return invalid;
         }
+    }
+
+    /// <summary>
+    /// The JSON payload of a "header.payload.signature" token (throws when it is none).
+    /// </summary>
+    public static JsonNode Payload(string token)
+    {
+        var payload = token.Split('.')[1].Replace('-', '+').Replace('_', '/');
+        payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+        return JsonNode.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
     }
 
     public void Notify(string method, JsonNode parameters)
