@@ -22,6 +22,8 @@ using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Host;
 using Stubs.Controller;
+using VpnDriverService;
+using Program = Shared.Host.Program;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 using SetupType = Shared.Client.Logic.Components.Setup.Setup;
 
@@ -169,6 +171,35 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
 
         await api.UpdateEntitlementTokensAsync();
         Assert.Equal([false, true], _controller.DeviceClaims.Select(c => (bool)c["flag"]));
+    }
+
+    [Fact]
+    public async Task FromTheStartAClaimChangedOnTheRefreshIntervalReachesTheGateway()
+    {
+        var file = Path.Combine(_dir, "flag");
+        var data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+        data.OnDemandClaims = [OnDemand("flag", "fileExists", "path", file)];
+        _controller = await ControllerServer.StartAsync(data);
+        using var driver = new DriverService();
+        _settings.Update(s => { s.VpnDriverPort = driver.Start(0); s.DeviceClaimsUpdateInterval = 1000; });
+        var client = Program.Start(["--settings", _dir]);
+        var ui = await StartTests.Ui.ConnectAsync(client.UiPort);
+        await ui.CallAsync("ready", new { autoLogin = false });
+        await ui.CallAsync("setMimeUrl", new { url = _controller.Link("local") });
+        await ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "loginCredentials"));
+        await ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        await ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+        bool? Flag() => driver.Sessions.SingleOrDefault()?.GetGateway("Lab")?.DeviceClaimsToken is { } token ? (bool)Gateway.Payload(token)["flag"] : null;
+        Assert.False(Flag());
+
+        await File.WriteAllTextAsync(file, "");
+        var until = DateTime.UtcNow + TimeSpan.FromSeconds(30);
+        while (Flag() != true && DateTime.UtcNow < until) await Task.Delay(50);
+        Assert.True(Flag());
+        lock (driver.Sessions.Single().Received) Assert.Contains("update-tokens Lab", driver.Sessions.Single().Received);
+        await ui.CallAsync("shutdown");
+        await client.Completion.WaitAsync(TimeSpan.FromSeconds(20));
+        await ui.DisposeAsync();
     }
 
     [Fact]

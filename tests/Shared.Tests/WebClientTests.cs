@@ -12,6 +12,8 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Host;
 using Shared.Service;
 using Stubs.Controller;
+using VpnDriverService;
+using Program = Shared.Host.Program;
 
 namespace Shared.Tests;
 
@@ -156,6 +158,56 @@ public sealed class WebClientTests : IDisposable
         // A readable blob is still taken afterwards.
         AssertSuccess(await ui.CallAsync("ready", new { autoLogin = false, storedSettingsBlob = Blob("Lab", "Office") }));
         await ui.ModelAsync(m => ProfileNames(m).Length == 2);
+        await StopAsync(client, ui);
+    }
+
+    /// <summary>
+    /// Starts a web client whose VPN driver is the stand-in and signs alice in with the UI's
+    /// password form until the sites are connected.
+    /// </summary>
+    private async Task<(RunningClient, StartTests.Ui)> SignInAsync(ControllerServer controller, DriverService driver, bool rememberMe)
+    {
+        File.WriteAllText(Path.Combine(_settings, JsonSettingsManager.FileName), JsonSerializer.Serialize(new { VpnDriverPort = driver.Start(0) }));
+        var client = Start();
+        var ui = await ReadyUiAsync(client, null);
+        AssertSuccess(await ui.CallAsync("setMimeUrl", new { url = controller.Link("local") }));
+        await ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "loginCredentials"));
+        AssertSuccess(await ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password", rememberMe }));
+        await ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+        return (client, ui);
+    }
+
+    private static ControllerData Data() => ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+
+    [Fact]
+    public async Task SignsInAndConnectsAsAWebClient()
+    {
+        await using var controller = await ControllerServer.StartAsync(Data());
+        using var driver = new DriverService();
+        var (client, ui) = await SignInAsync(controller, driver, false);
+
+        var gateway = driver.Sessions.Single().GetGateway("Lab");
+        Assert.True(gateway.LoggedIn);
+        Assert.Equal("web", (string)Gateway.Payload(gateway.DeviceClaimsToken)["clientType"]);
+        Assert.Equal("web", (string)Assert.Single(controller.DeviceClaims)["clientType"]);
+        await StopAsync(client, ui);
+    }
+
+    [Fact]
+    public async Task RememberMeSendsTheCredentialsToTheUiAndTheNextStartSignsInWithThem()
+    {
+        await using var controller = await ControllerServer.StartAsync(Data());
+        using var driver = new DriverService();
+        var (client, ui) = await SignInAsync(controller, driver, true);
+        await Until(() => ui.StoredSettings().Any(b => JsonDocument.Parse(b).RootElement.GetProperty("Credentials").EnumerateObject().Any()));
+        var blob = ui.StoredSettings().Last();
+        await StopAsync(client, ui);
+
+        client = Start();
+        ui = await StartTests.Ui.ConnectAsync(client.UiPort);
+        AssertSuccess(await ui.CallAsync("ready", new { autoLogin = true, storedSettingsBlob = blob }));
+        await ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+        Assert.Equal(2, controller.DeviceClaims.Count);
         await StopAsync(client, ui);
     }
 }
