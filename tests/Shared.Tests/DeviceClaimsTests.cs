@@ -203,6 +203,17 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task AReasonTheUserGaveStaysThroughARefresh()
+    {
+        var handler = Handler();
+        handler.AddReasonClaim("lab", "fixing the lab");
+
+        await handler.StartDeviceClaimsUpdateAsync([], [], _ => []);
+
+        Assert.Equal("fixing the lab", handler.DeviceClaimsToken.Plain["reason.lab"]);
+    }
+
+    [Fact]
     public async Task ACommandWithAMissingParameterGivesNoClaimAndTheOthersStay()
     {
         var handler = Handler();

@@ -178,8 +178,8 @@ public static class DeviceClaimCollector
         // Add claims.
         newClaims.AddClaims(systemClaims);
 
-        // Migrate claims from old token.
-        foreach (var migrateKey in MigrateKeys)
+        // Migrate claims from old token (a reason is kept as "reason.<suffix>").
+        foreach (var migrateKey in oldToken.Plain.Keys.Where(k => MigrateKeys.Any(m => k == m || k.StartsWith(m + "."))).ToList())
         {
             // Keys that are absent from the old token are skipped, so only claims that exist get
             // carried over.
