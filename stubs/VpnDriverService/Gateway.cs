@@ -81,7 +81,7 @@ public class Gateway
                 if (login && string.IsNullOrEmpty(device)) return (null, UntrustedClaimsTokenInvalid, "no device claims");
                 ClaimsToken = claims ?? ClaimsToken;
                 EntitlementToken = entitlement ?? EntitlementToken;
-                if (device != null && device != DeviceClaimsToken) _session.Print($"device claims at {_site}: {Payload(device)?.ToJsonString()}");
+                if (device != null && device != DeviceClaimsToken) _session.Print($"device claims at {_site}: {Readable(device)}");
                 DeviceClaimsToken = device ?? DeviceClaimsToken;
                 LoggedIn = true;
                 return (true, null, null);
@@ -112,6 +112,11 @@ public class Gateway
         {
             return invalid;
         }
+    }
+
+    private static string Readable(string token)
+    {
+        try { return Payload(token)?.ToJsonString(); } catch (Exception) { return token; }
     }
 
     /// <summary>
