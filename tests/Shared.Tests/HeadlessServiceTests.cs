@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Shared.Host;
 using Stubs.Controller;
+using VpnDriverService;
 using Program = Shared.Host.Program;
 
 namespace Shared.Tests;
@@ -19,19 +20,36 @@ public sealed class HeadlessServiceTests : IDisposable
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private readonly string _settings = Directory.CreateTempSubdirectory("headless-test-").FullName;
     private ControllerServer _controller;
+    private DriverService _driver;
 
     public void Dispose()
     {
         _controller?.DisposeAsync().AsTask().Wait();
+        _driver?.Dispose();
         try { Directory.Delete(_settings, true); } catch (IOException) { }
     }
 
     /// <summary>
-    /// The stand-in controller on a free port.
+    /// The stand-in controller and VPN driver service on free ports, the driver's port in the
+    /// service's settings.
     /// </summary>
-    private async Task StartControllerAsync()
+    private async Task StartStandInsAsync()
     {
         _controller = await ControllerServer.StartAsync(ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json")));
+        _driver = new DriverService();
+        File.WriteAllText(Path.Combine(_settings, JsonSettingsManager.FileName), $"{{\"VpnDriverPort\": {_driver.Start(0)}}}");
+    }
+
+    private static async Task<string> StatusAsync(Configurator configurator, string expected)
+    {
+        var until = DateTime.UtcNow + Wait;
+        var status = await configurator.SendAsync("status");
+        while (!status.StartsWith(expected) && DateTime.UtcNow < until)
+        {
+            await Task.Delay(200);
+            status = await configurator.SendAsync("status");
+        }
+        return status;
     }
 
     /// <summary>
@@ -170,16 +188,37 @@ public sealed class HeadlessServiceTests : IDisposable
         await StopAsync(service);
     }
 
-    [Fact]
-    public async Task ALoginKindThatConfigurationCannotAnswerIsReportedAsNotSupported()
+    [Theory]
+    [InlineData("local")]
+    [InlineData("certificates")]
+    public async Task WithAConfigurationTheServiceSignsInByItselfAndConnectsAndStoppingSignsOut(string provider)
     {
-        await StartControllerAsync();
+        await StartStandInsAsync();
         var service = Start();
         using var configurator = await Configurator.ConnectAsync(service.UiPort);
 
-        Assert.Equal("ok", await configurator.SendAsync("credentials sara sara-password"));
-        Assert.Equal("ok", await configurator.SendAsync("controller-url " + _controller.Link("sso")));
-        const string report = "not-supported: Identity provider is not supported";
+        var signIn = provider == "local" ? "credentials alice alice-password" : $"certificate {CertificateFile("carol", "carol-pin")} carol-pin";
+        Assert.Equal("ok", await configurator.SendAsync(signIn));
+        Assert.Equal("ok", await configurator.SendAsync("controller-url " + _controller.Link(provider)));
+        var status = await StatusAsync(configurator, "status: Connected");
+        Assert.True(status.StartsWith("status: Connected"), $"{status}; reports: {string.Join(", ", configurator.Reports)}");
+        var session = Assert.Single(_driver.Sessions, s => s.Deployment != null);
+
+        await StopAsync(service);
+        Assert.Contains("undeploy", session.Received);
+    }
+
+    [Theory]
+    [InlineData("sso", "credentials sara sara-password", "not-supported: Identity provider is not supported")]
+    [InlineData("local", "credentials otto otto-password", "not-supported: On-boarding with two-factor authentication is not supported")]
+    public async Task ALoginKindThatConfigurationCannotAnswerIsReportedAsNotSupported(string provider, string credentials, string report)
+    {
+        await StartStandInsAsync();
+        var service = Start();
+        using var configurator = await Configurator.ConnectAsync(service.UiPort);
+
+        Assert.Equal("ok", await configurator.SendAsync(credentials));
+        Assert.Equal("ok", await configurator.SendAsync("controller-url " + _controller.Link(provider)));
         Assert.Equal(report, await configurator.ReportAsync());
         Assert.Equal($"status: Idle ({report})", await configurator.SendAsync("status"));
         await StopAsync(service);
