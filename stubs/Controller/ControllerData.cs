@@ -52,8 +52,21 @@ public class ControllerData
 
     public bool ForceClientUpdate { get; set; }
 
-    public static ControllerData Load(string path) =>
-        JsonSerializer.Deserialize<ControllerData>(File.ReadAllText(path), Json.Options);
+    /// <summary>
+    /// Sent with every authorization when set: the policy PAC file, {url, persist}; a url that is
+    /// not absolute names a file beside the data file.
+    /// </summary>
+    public JsonObject ProxyAutoConfig { get; set; }
+
+    public static ControllerData Load(string path)
+    {
+        var data = JsonSerializer.Deserialize<ControllerData>(File.ReadAllText(path), Json.Options);
+        if (data.ProxyAutoConfig?["url"]?.GetValue<string>() is { } url && !Uri.IsWellFormedUriString(url, UriKind.Absolute))
+        {
+            data.ProxyAutoConfig["url"] = new Uri(Path.GetFullPath(url, Path.GetDirectoryName(Path.GetFullPath(path)))).AbsoluteUri;
+        }
+        return data;
+    }
 }
 
 public class IdentityProviderData

@@ -186,7 +186,8 @@ public sealed partial class ControllerServer : IAsyncDisposable
         await Results.Json(new
         {
             entitlementTokens = tokens, profileSettings = _data.ProfileSettings,
-            clientUpdateUrl = _data.ClientUpdateUrl, forceClientUpdate = _data.ForceClientUpdate
+            clientUpdateUrl = _data.ClientUpdateUrl, forceClientUpdate = _data.ForceClientUpdate,
+            proxyAutoConfig = _data.ProxyAutoConfig
         }).ExecuteAsync(context);
     }
 
