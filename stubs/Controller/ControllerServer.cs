@@ -187,6 +187,7 @@ public sealed partial class ControllerServer : IAsyncDisposable
         {
             entitlementTokens = tokens, profileSettings = _data.ProfileSettings,
             clientUpdateUrl = _data.ClientUpdateUrl, forceClientUpdate = _data.ForceClientUpdate,
+            messageOfTheDay = _data.MessageOfTheDay,
             proxyAutoConfig = _data.ProxyAutoConfig
         }).ExecuteAsync(context);
     }
