@@ -65,7 +65,9 @@ public sealed partial class ControllerServer
         }));
         _app.MapPost("/api/claims-token/password", (HttpContext c) => WithClaims(c, async claims =>
         {
-            var body = await ReadAsync(c);
+            // A password alone is the password of the claims token's user.
+            var body = await ReadAsync(c) ?? new JsonObject();
+            body["username"] ??= claims["username"]!.GetValue<string>();
             var provider = _data.IdentityProviders.FirstOrDefault(p => p.Id.ToString() == body?["providerId"]?.ToString())
                            ?? _data.IdentityProviders.FirstOrDefault(p => p.Name == claims["provider"]?.GetValue<string>());
             var user = provider == null ? null : CheckFirstFactor(provider, body);

@@ -15,13 +15,14 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private readonly string _settings = Directory.CreateTempSubdirectory("connected-session-test-").FullName;
     private readonly DriverService _driver = new();
+    private ControllerData _data;
     private ControllerServer _controller;
     private RunningClient _client;
     private StartTests.Ui _ui;
 
     public async Task InitializeAsync()
     {
-        var data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+        var data = _data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
         data.InactivityTimeoutMinutes = 15;
         data.NetworkInactivityTimeoutEnabled = true;
         _controller = await ControllerServer.StartAsync(data);
@@ -106,5 +107,43 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("resume");
         await UntilAsync(() => Received().Count(r => r.StartsWith("deploy")) == 2);
         await UntilAsync(() => Received().Count(r => r == "login Lab") == 2);
+    }
+
+    /// <summary>The payload of the claims token the gateway of the head office holds.</summary>
+    private JsonElement GatewayClaims()
+    {
+        var part = _driver.Sessions.Single().GetGateway("Head office").ClaimsToken.Split('.')[1].Replace('-', '+').Replace('_', '/');
+        return JsonDocument.Parse(Convert.FromBase64String(part.PadRight((part.Length + 3) / 4 * 4, '='))).RootElement.Clone();
+    }
+
+    private async Task<string> RemedyAsync(string method, string claimSuffix)
+    {
+        _driver.Push("Head office", method, new System.Text.Json.Nodes.JsonObject
+        {
+            ["message"] = "Confirm it is you", ["actionIdentifier"] = claimSuffix, ["claimSuffix"] = claimSuffix,
+            ["providerId"] = _data.IdentityProviders[0].Id.ToString(), ["displayName"] = "Check"
+        });
+        var model = await _ui.ModelAsync(m => m.ToString().Contains(claimSuffix) && m.ToString().Contains("Confirm it is you"));
+        Console.WriteLine("MODEL " + model);
+        return claimSuffix;
+    }
+
+    [Fact]
+    public async Task GatewayRemediesReachTheUiAndTheirAnswersGoBack()
+    {
+        var alice = _data.Users.Single(u => u.Username == "alice");
+        alice.SecondFactor = "otp";
+        alice.OtpSecret = "JBSWY3DPEHPK3PXP";
+        var id = await RemedyAsync("otp-authentication", "otp1");
+        Console.WriteLine(await _ui.CallAsync("respondOtp", new { id, value = SignInTests.Totp(alice.OtpSecret) }));
+        await UntilAsync(() => GatewayClaims().ToString().Contains("otp1"));
+
+        id = await RemedyAsync("password-authentication", "pw1");
+        Console.WriteLine(await _ui.CallAsync("respondPassword", new { id, value = "alice-password" }));
+        await UntilAsync(() => GatewayClaims().ToString().Contains("pw1"));
+
+        id = await RemedyAsync("reason", "why");
+        Console.WriteLine(await _ui.CallAsync("respondReason", new { id, value = "Month-end close" }));
+        await UntilAsync(() => _driver.Sessions.Single().GetGateway("Head office").DeviceClaimsToken.Contains("Month"));
     }
 }

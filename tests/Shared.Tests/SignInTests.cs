@@ -148,7 +148,7 @@ public sealed class SignInTests : IAsyncLifetime
         await _ui.CallAsync("loginCredentials", new { username, password, rememberMe });
     }
 
-    private static string Totp(string secret)
+    internal static string Totp(string secret)
     {
         const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
         var key = new byte[secret.Length * 5 / 8];
