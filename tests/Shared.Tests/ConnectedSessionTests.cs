@@ -109,11 +109,12 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await UntilAsync(() => Received().Count(r => r == "login Lab") == 2);
     }
 
-    /// <summary>The payload of the claims token the gateway of the head office holds.</summary>
-    private JsonElement GatewayClaims()
+    /// <summary>The payload of the claims token (or device claims token) the gateway of the head office holds.</summary>
+    private string GatewayClaims(bool device = false)
     {
-        var part = _driver.Sessions.Single().GetGateway("Head office").ClaimsToken.Split('.')[1].Replace('-', '+').Replace('_', '/');
-        return JsonDocument.Parse(Convert.FromBase64String(part.PadRight((part.Length + 3) / 4 * 4, '='))).RootElement.Clone();
+        var gateway = _driver.Sessions.Single().GetGateway("Head office");
+        var part = (device ? gateway.DeviceClaimsToken : gateway.ClaimsToken).Split('.')[1].Replace('-', '+').Replace('_', '/');
+        return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight((part.Length + 3) / 4 * 4, '=')));
     }
 
     private async Task<string> RemedyAsync(string method, string claimSuffix)
@@ -123,8 +124,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
             ["message"] = "Confirm it is you", ["actionIdentifier"] = claimSuffix, ["claimSuffix"] = claimSuffix,
             ["providerId"] = _data.IdentityProviders[0].Id.ToString(), ["displayName"] = "Check"
         });
-        var model = await _ui.ModelAsync(m => m.ToString().Contains(claimSuffix) && m.ToString().Contains("Confirm it is you"));
-        Console.WriteLine("MODEL " + model);
+        await _ui.ModelAsync(m => m.ToString().Contains($"\"id\":\"{claimSuffix}\""));
         return claimSuffix;
     }
 
@@ -132,18 +132,26 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     public async Task GatewayRemediesReachTheUiAndTheirAnswersGoBack()
     {
         var alice = _data.Users.Single(u => u.Username == "alice");
+        alice.SecondFactor = "push";
+        var id = await RemedyAsync("otp-authentication", "push1");
+        await _ui.CallAsync("activateUserAction", new { id });
+        var approved = false;
+        await UntilAsync(() => approved |= _controller.ApprovePush("alice"));
+        await UntilAsync(() => GatewayClaims().Contains("push1"));
+
+
         alice.SecondFactor = "otp";
         alice.OtpSecret = "JBSWY3DPEHPK3PXP";
-        var id = await RemedyAsync("otp-authentication", "otp1");
-        Console.WriteLine(await _ui.CallAsync("respondOtp", new { id, value = SignInTests.Totp(alice.OtpSecret) }));
-        await UntilAsync(() => GatewayClaims().ToString().Contains("otp1"));
+        id = await RemedyAsync("otp-authentication", "otp1");
+        await _ui.CallAsync("respondOtp", new { id, value = SignInTests.Totp(alice.OtpSecret) });
+        await UntilAsync(() => GatewayClaims().Contains("otp1"));
 
         id = await RemedyAsync("password-authentication", "pw1");
-        Console.WriteLine(await _ui.CallAsync("respondPassword", new { id, value = "alice-password" }));
-        await UntilAsync(() => GatewayClaims().ToString().Contains("pw1"));
+        await _ui.CallAsync("respondPassword", new { id, value = "alice-password" });
+        await UntilAsync(() => GatewayClaims().Contains("pw1"));
 
         id = await RemedyAsync("reason", "why");
-        Console.WriteLine(await _ui.CallAsync("respondReason", new { id, value = "Month-end close" }));
-        await UntilAsync(() => _driver.Sessions.Single().GetGateway("Head office").DeviceClaimsToken.Contains("Month"));
+        await _ui.CallAsync("respondReason", new { id, value = "Month-end close" });
+        await UntilAsync(() => GatewayClaims(true).Contains("Month-end close"));
     }
 }
