@@ -154,4 +154,18 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("respondReason", new { id, value = "Month-end close" });
         await UntilAsync(() => GatewayClaims(true).Contains("Month-end close"));
     }
+
+    [Fact]
+    public async Task AClaimsTokenUpdateAnswered412AsksForTheSecondFactorAndRenews()
+    {
+        var alice = _data.Users.Single(u => u.Username == "alice");
+        alice.SecondFactor = "otp";
+        alice.OtpSecret = "JBSWY3DPEHPK3PXP";
+        var jti = JsonDocument.Parse(GatewayClaims()).RootElement.GetProperty("jti").GetString();
+        _driver.Push("Head office", "token-revocation", new System.Text.Json.Nodes.JsonObject { ["id"] = jti, ["reason"] = "policy", ["timeLeft"] = 0 });
+        await _ui.ModelAsync(m => m.ToString().Contains("\"id\":\"mfa-renewal\""));
+        await _ui.CallAsync("respondOtp", new { id = "mfa-renewal", value = SignInTests.Totp(alice.OtpSecret) });
+        await UntilAsync(() => !GatewayClaims().Contains(jti));
+        Assert.Contains("update-tokens Lab", Received());
+    }
 }
