@@ -52,7 +52,9 @@ public sealed class ConnectedTests : IDisposable
     private sealed class Network : NullSystemInformationProvider, ISystemInformationProvider
     {
         public List<string> Suffixes = new();
+        public Func<IEnumerable<System.Net.NetworkInformation.NetworkInterface>> Interfaces = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces;
         public new IEnumerable<string> GetDnsSuffixes() => Suffixes;
+        public new IEnumerable<System.Net.NetworkInformation.NetworkInterface> GetFilteredNetworkInterfaces() => Interfaces();
     }
 
     public ConnectedTests()
@@ -275,5 +277,21 @@ public sealed class ConnectedTests : IDisposable
         _deviceNetwork.ResetTimeout();
         await _deviceNetwork.ProcessAsync(_now);
         Assert.Equal(["suspend", "resume"], events);
+    }
+
+    [Fact]
+    public async Task AnAddressChangeIsReportedAndAFailedReadDoesNotEscape()
+    {
+        var changes = 0;
+        _deviceNetwork.OnIpAddressChange += () => changes++;
+        _network.Interfaces = () => throw new IOException("netlink socket closed");
+        _deviceNetwork.ResetTimeout();
+        await _deviceNetwork.ProcessAsync(_now);
+        Assert.Equal(0, changes);
+
+        _network.Interfaces = () => [];
+        _deviceNetwork.ResetTimeout();
+        await _deviceNetwork.ProcessAsync(_now);
+        Assert.Equal(1, changes);
     }
 }

@@ -114,7 +114,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
                 .Select(address => address.Address.ToString())
                 .Order());
         }
-        catch (NetworkInformationException e)
+        catch (Exception e) when (e is NetworkInformationException or IOException or PlatformNotSupportedException or UnauthorizedAccessException)
         {
             Log.Warn($"Reading the network interfaces failed: {e.Message}");
             return _addresses;
