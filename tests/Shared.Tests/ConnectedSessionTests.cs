@@ -1,5 +1,11 @@
 using System.Text.Json;
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Factory;
 using Shared.Host;
+using Shared.Service;
 using Stubs.Controller;
 using VpnDriverService;
 using Program = Shared.Host.Program;
@@ -167,5 +173,43 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("respondOtp", new { id = "mfa-renewal", value = SignInTests.Totp(alice.OtpSecret) });
         await UntilAsync(() => !GatewayClaims().Contains(jti));
         Assert.Contains("update-tokens Lab", Received());
+    }
+
+    /// <summary>The host's provider with the user's idle seconds as the test sets them.</summary>
+    private sealed class IdleSystem(JsonSettingsManager settings) : HostSystemInformationProvider(settings), ISystemInformationProvider
+    {
+        public int Idle;
+        public new int SystemIdleTime { get => Idle; set { } }
+    }
+
+    [Fact]
+    public async Task UserIdleJustUnderTheLimitStaysAndJustOverSignsOutOnce()
+    {
+        // The start again as Program composes it, with the provider the session takes in place of the host's.
+        await _ui.CallAsync("shutdown");
+        await _client.Completion.WaitAsync(Wait);
+        await _ui.DisposeAsync();
+        var settings = new JsonSettingsManager(_settings);
+        var idle = new IdleSystem(settings);
+        var config = new AppConfiguration(settings, new JsonSecureStorage(_settings)) { SystemInformationProvider = idle };
+        var factory = new LogicFactory(config, new TcpTextCommunicationFactory("127.0.0.1", settings.Data.VpnDriverPort), new NullVersionUpdateLogic(), ClientType.Win);
+        var server = new TcpServiceServerCommunicationFactory("127.0.0.1", 0);
+        server.Start();
+        var app = new Client.App.App(factory, new LiveAppServiceListenerFactory(server, factory));
+        _client = new RunningClient(server.Port, Task.Run(async () => { await app.RunUntilExit(); await app.DisposeAsync(); server.Dispose(); }));
+        _ui = await StartTests.Ui.ConnectAsync(server.Port);
+        await _ui.CallAsync("ready", new { autoLogin = false });
+        await _ui.ModelAsync(m => m.ToString().Contains("\"type\":\"loginCredentials\""));
+        await _ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password", rememberMe = true });
+        await _ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+        var session = _driver.Sessions.Last();
+
+        idle.Idle = 15 * 60;
+        await Task.Delay(1500);
+        Assert.DoesNotContain("undeploy", session.Received);
+        idle.Idle = 15 * 60 + 1;
+        await _ui.ModelAsync(m => m.GetProperty("view").GetString() == "Login" && m.ToString().Contains("signed out because the device was idle"));
+        await Task.Delay(1500);
+        lock (session.Received) Assert.Single(session.Received, r => r == "undeploy");
     }
 }
