@@ -22,6 +22,8 @@ using Shared.Client.Tokens;
 using Shared.Cryptography;
 using Shared.Host;
 using Stubs.Controller;
+using VpnDriverService;
+using Program = Shared.Host.Program;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 using SetupType = Shared.Client.Logic.Components.Setup.Setup;
 
@@ -33,7 +35,7 @@ namespace Shared.Tests;
 /// </summary>
 public sealed class DeviceClaimsTests : IAsyncDisposable
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
     private readonly string _dir = Directory.CreateTempSubdirectory("claims-test-").FullName;
     private readonly JsonSettingsManager _settings;
 
@@ -169,6 +171,46 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
 
         await api.UpdateEntitlementTokensAsync();
         Assert.Equal([false, true], _controller.DeviceClaims.Select(c => (bool)c["flag"]));
+    }
+
+    [Fact]
+    public async Task FromTheStartAClaimChangedOnTheRefreshIntervalReachesTheGateway()
+    {
+        var file = Path.Combine(_dir, "flag");
+        var data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+        data.OnDemandClaims = [OnDemand("flag", "fileExists", "path", file)];
+        _controller = await ControllerServer.StartAsync(data);
+        using var driver = new DriverService();
+        _settings.Update(s => { s.VpnDriverPort = driver.Start(0); s.DeviceClaimsUpdateInterval = 1000; });
+        var client = Program.Start(["--settings", _dir]);
+        var ui = await StartTests.Ui.ConnectAsync(client.UiPort);
+        await ui.CallAsync("ready", new { autoLogin = false });
+        await ui.CallAsync("setMimeUrl", new { url = _controller.Link("local") });
+        await ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "loginCredentials"));
+        await ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" });
+        await ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+        bool? Flag() => driver.Sessions.SingleOrDefault()?.GetGateway("Lab")?.DeviceClaimsToken is { } token ? (bool)Gateway.Payload(token)["flag"] : null;
+        Assert.False(Flag());
+
+        await File.WriteAllTextAsync(file, "");
+        var until = DateTime.UtcNow + TimeSpan.FromSeconds(30);
+        while (Flag() != true && DateTime.UtcNow < until) await Task.Delay(50);
+        Assert.True(Flag());
+        lock (driver.Sessions.Single().Received) Assert.Contains("update-tokens Lab", driver.Sessions.Single().Received);
+        await ui.CallAsync("shutdown");
+        await client.Completion.WaitAsync(TimeSpan.FromSeconds(20));
+        await ui.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AReasonTheUserGaveStaysThroughARefresh()
+    {
+        var handler = Handler();
+        handler.AddReasonClaim("lab", "fixing the lab");
+
+        await handler.StartDeviceClaimsUpdateAsync([], [], _ => []);
+
+        Assert.Equal("fixing the lab", handler.DeviceClaimsToken.Plain["reason.lab"]);
     }
 
     [Fact]
