@@ -1,5 +1,11 @@
 using System.Text.Json;
+using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Factory;
 using Shared.Host;
+using Shared.Service;
 using Stubs.Controller;
 using VpnDriverService;
 using Program = Shared.Host.Program;
@@ -15,13 +21,14 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     private readonly string _settings = Directory.CreateTempSubdirectory("connected-session-test-").FullName;
     private readonly DriverService _driver = new();
+    private ControllerData _data;
     private ControllerServer _controller;
     private RunningClient _client;
     private StartTests.Ui _ui;
 
     public async Task InitializeAsync()
     {
-        var data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
+        var data = _data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
         data.InactivityTimeoutMinutes = 15;
         data.NetworkInactivityTimeoutEnabled = true;
         _controller = await ControllerServer.StartAsync(data);
@@ -112,5 +119,103 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("resume");
         await UntilAsync(() => Received().Count(r => r.StartsWith("deploy")) == 2);
         await UntilAsync(() => Received().Count(r => r == "login Lab") == 2);
+    }
+
+    /// <summary>The payload of the claims token (or device claims token) the gateway of the head office holds.</summary>
+    private string GatewayClaims(bool device = false)
+    {
+        var gateway = _driver.Sessions.Single().GetGateway("Head office");
+        var part = (device ? gateway.DeviceClaimsToken : gateway.ClaimsToken).Split('.')[1].Replace('-', '+').Replace('_', '/');
+        return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight((part.Length + 3) / 4 * 4, '=')));
+    }
+
+    private async Task<string> RemedyAsync(string method, string claimSuffix)
+    {
+        _driver.Push("Head office", method, new System.Text.Json.Nodes.JsonObject
+        {
+            ["message"] = "Confirm it is you", ["actionIdentifier"] = claimSuffix, ["claimSuffix"] = claimSuffix,
+            ["providerId"] = _data.IdentityProviders[0].Id.ToString(), ["displayName"] = "Check"
+        });
+        await _ui.ModelAsync(m => m.ToString().Contains($"\"id\":\"{claimSuffix}\""));
+        return claimSuffix;
+    }
+
+    [Fact]
+    public async Task GatewayRemediesReachTheUiAndTheirAnswersGoBack()
+    {
+        var alice = _data.Users.Single(u => u.Username == "alice");
+        alice.SecondFactor = "push";
+        var id = await RemedyAsync("otp-authentication", "push1");
+        await _ui.CallAsync("activateUserAction", new { id });
+        var approved = false;
+        await UntilAsync(() => approved |= _controller.ApprovePush("alice"));
+        await UntilAsync(() => GatewayClaims().Contains("push1"));
+
+
+        alice.SecondFactor = "otp";
+        alice.OtpSecret = "JBSWY3DPEHPK3PXP";
+        id = await RemedyAsync("otp-authentication", "otp1");
+        await _ui.CallAsync("respondOtp", new { id, value = SignInTests.Totp(alice.OtpSecret) });
+        await UntilAsync(() => GatewayClaims().Contains("otp1"));
+
+        id = await RemedyAsync("password-authentication", "pw1");
+        await _ui.CallAsync("respondPassword", new { id, value = "alice-password" });
+        await UntilAsync(() => GatewayClaims().Contains("pw1"));
+
+        id = await RemedyAsync("reason", "why");
+        await _ui.CallAsync("respondReason", new { id, value = "Month-end close" });
+        await UntilAsync(() => GatewayClaims(true).Contains("Month-end close"));
+    }
+
+    [Fact]
+    public async Task AClaimsTokenUpdateAnswered412AsksForTheSecondFactorAndRenews()
+    {
+        var alice = _data.Users.Single(u => u.Username == "alice");
+        alice.SecondFactor = "otp";
+        alice.OtpSecret = "JBSWY3DPEHPK3PXP";
+        var jti = JsonDocument.Parse(GatewayClaims()).RootElement.GetProperty("jti").GetString();
+        _driver.Push("Head office", "token-revocation", new System.Text.Json.Nodes.JsonObject { ["id"] = jti, ["reason"] = "policy", ["timeLeft"] = 0 });
+        await _ui.ModelAsync(m => m.ToString().Contains("\"id\":\"mfa-renewal\""));
+        await _ui.CallAsync("respondOtp", new { id = "mfa-renewal", value = SignInTests.Totp(alice.OtpSecret) });
+        await UntilAsync(() => !GatewayClaims().Contains(jti));
+        Assert.Contains("update-tokens Lab", Received());
+    }
+
+    /// <summary>The host's provider with the user's idle seconds as the test sets them.</summary>
+    private sealed class IdleSystem(JsonSettingsManager settings) : HostSystemInformationProvider(settings), ISystemInformationProvider
+    {
+        public int Idle;
+        public new int SystemIdleTime { get => Idle; set { } }
+    }
+
+    [Fact]
+    public async Task UserIdleJustUnderTheLimitStaysAndJustOverSignsOutOnce()
+    {
+        // The start again as Program composes it, with the provider the session takes in place of the host's.
+        await _ui.CallAsync("shutdown");
+        await _client.Completion.WaitAsync(Wait);
+        await _ui.DisposeAsync();
+        var settings = new JsonSettingsManager(_settings);
+        var idle = new IdleSystem(settings);
+        var config = new AppConfiguration(settings, new JsonSecureStorage(_settings)) { SystemInformationProvider = idle };
+        var factory = new LogicFactory(config, new TcpTextCommunicationFactory("127.0.0.1", settings.Data.VpnDriverPort), new NullVersionUpdateLogic(), ClientType.Win);
+        var server = new TcpServiceServerCommunicationFactory("127.0.0.1", 0);
+        server.Start();
+        var app = new Client.App.App(factory, new LiveAppServiceListenerFactory(server, factory));
+        _client = new RunningClient(server.Port, Task.Run(async () => { await app.RunUntilExit(); await app.DisposeAsync(); server.Dispose(); }));
+        _ui = await StartTests.Ui.ConnectAsync(server.Port);
+        await _ui.CallAsync("ready", new { autoLogin = false });
+        await _ui.ModelAsync(m => m.ToString().Contains("\"type\":\"loginCredentials\""));
+        await _ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password", rememberMe = true });
+        await _ui.ModelAsync(m => m.GetProperty("connectionStatus").GetString() == "Connected");
+        var session = _driver.Sessions.Last();
+
+        idle.Idle = 15 * 60;
+        await Task.Delay(1500);
+        Assert.DoesNotContain("undeploy", session.Received);
+        idle.Idle = 15 * 60 + 1;
+        await _ui.ModelAsync(m => m.GetProperty("view").GetString() == "Login" && m.ToString().Contains("signed out because the device was idle"));
+        await Task.Delay(1500);
+        lock (session.Received) Assert.Single(session.Received, r => r == "undeploy");
     }
 }
