@@ -44,7 +44,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        try { await _ui.CallAsync("shutdown"); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
+        try { await _ui.ShutdownAsync(); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
         await _ui.DisposeAsync();
         _driver.Dispose();
         await _controller.DisposeAsync();
@@ -192,7 +192,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     public async Task UserIdleJustUnderTheLimitStaysAndJustOverSignsOutOnce()
     {
         // The start again as Program composes it, with the provider the session takes in place of the host's.
-        await _ui.CallAsync("shutdown");
+        await _ui.ShutdownAsync();
         await _client.Completion.WaitAsync(Wait);
         await _ui.DisposeAsync();
         var settings = new JsonSettingsManager(_settings);

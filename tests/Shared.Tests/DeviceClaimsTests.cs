@@ -197,7 +197,7 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
         while (Flag() != true && DateTime.UtcNow < until) await Task.Delay(50);
         Assert.True(Flag());
         lock (driver.Sessions.Single().Received) Assert.Contains("update-tokens Lab", driver.Sessions.Single().Received);
-        await ui.CallAsync("shutdown");
+        await ui.ShutdownAsync();
         await client.Completion.WaitAsync(TimeSpan.FromSeconds(20));
         await ui.DisposeAsync();
     }
@@ -353,7 +353,7 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
         var until = DateTime.UtcNow + Wait;
         while (!File.Exists(marker) && DateTime.UtcNow < until) await Task.Delay(20);
         Assert.True(File.Exists(marker));
-        await ui.CallAsync("shutdown");
+        await ui.ShutdownAsync();
         await client.Completion.WaitAsync(Wait);
         await ui.DisposeAsync();
     }

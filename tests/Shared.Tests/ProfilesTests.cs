@@ -73,7 +73,7 @@ public sealed class ProfilesTests : IAsyncDisposable
 
     private static async Task StopAsync(RunningClient client, StartTests.Ui ui)
     {
-        await ui.CallAsync("shutdown");
+        await ui.ShutdownAsync();
         await client.Completion.WaitAsync(Wait);
         await ui.DisposeAsync();
     }

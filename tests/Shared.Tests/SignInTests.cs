@@ -131,7 +131,8 @@ public sealed class SignInTests : IAsyncLifetime
     private async Task StopClientAsync()
     {
         if (_client == null) return;
-        try { await _ui.CallAsync("shutdown"); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
+        try { await _ui.CallAsync("shutdown"); } catch (Exception) { }
+        try { await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
         await _ui.DisposeAsync();
         _client = null;
     }

@@ -59,6 +59,16 @@ public sealed class StartTests : IDisposable
 
         public Task Closed => _rpc.Completion;
 
+        /// <summary>
+        /// The client may close the channel before its answer to shutdown is out; the stop itself
+        /// is what the callers check.
+        /// </summary>
+        public async Task ShutdownAsync()
+        {
+            try { AssertSuccess(await CallAsync("shutdown")); }
+            catch (ConnectionLostException) { }
+        }
+
         public Task<JsonElement> CallAsync(string method, object args = null) =>
             _rpc.InvokeWithParameterObjectAsync<JsonElement>(method, args ?? new { }).WaitAsync(Wait);
 
@@ -101,7 +111,7 @@ public sealed class StartTests : IDisposable
 
     private static async Task StopAsync(RunningClient client, Ui ui)
     {
-        AssertSuccess(await ui.CallAsync("shutdown"));
+        await ui.ShutdownAsync();
         await client.Completion.WaitAsync(Wait);
         await ui.DisposeAsync();
     }

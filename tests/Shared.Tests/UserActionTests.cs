@@ -107,7 +107,7 @@ public sealed class UserActionTests : IAsyncLifetime
     private async Task StopAsync()
     {
         if (_client == null) return;
-        try { await _ui.CallAsync("shutdown"); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
+        try { await _ui.ShutdownAsync(); await _client.Completion.WaitAsync(Wait); } catch (Exception) { }
         await _ui.DisposeAsync();
         _client = null;
     }

@@ -44,7 +44,7 @@ public sealed class WebClientTests : IDisposable
 
     private static async Task StopAsync(RunningClient client, StartTests.Ui ui)
     {
-        AssertSuccess(await ui.CallAsync("shutdown"));
+        await ui.ShutdownAsync();
         await client.Completion.WaitAsync(Wait);
         await ui.DisposeAsync();
     }
