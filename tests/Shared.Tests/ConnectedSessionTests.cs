@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
@@ -179,6 +180,41 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("respondOtp", new { id = "mfa-renewal", value = SignInTests.Totp(alice.OtpSecret) });
         await UntilAsync(() => !GatewayClaims().Contains(jti));
         Assert.Contains("update-tokens Lab", Received());
+    }
+
+    [Fact]
+    public async Task AnUnreachableControllerOfAProfileGroupFailsOverToTheOtherProfile()
+    {
+        // The administrator's group: this controller on 127.0.0.1 and a second one on localhost (its CA is kept by host).
+        await using var second = await ControllerServer.StartAsync(ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json")));
+        var group = new JsonObject { ["groupId"] = Guid.NewGuid().ToString(), ["groupName"] = "Office group", ["weight"] = 1 };
+        JsonObject Profile(string host, ControllerServer c) => new()
+        {
+            ["name"] = host, ["controllerUrl"] = $"https://{host}:{c.Port}", ["identityProviderName"] = "local",
+            ["caFingerprint"] = c.CaFingerprint, ["grouping"] = group.DeepClone()
+        };
+        _data.ProfileSettings = new JsonObject { ["controlledByAdmin"] = true, ["force"] = true, ["profiles"] = new JsonArray(Profile("127.0.0.1", _controller), Profile("localhost", second)) };
+        await _ui.CallAsync("logout");
+        await SignInAgainAsync();
+        bool Grouped(JsonElement p) => p.GetProperty("profilesInGroup") is { ValueKind: JsonValueKind.Array } g && g.GetArrayLength() == 2;
+        var model = await _ui.ModelAsync(m => m.GetProperty("setup").GetProperty("profiles").EnumerateArray().Any(Grouped));
+        await _ui.CallAsync("setProfile", new { profile = model.GetProperty("setup").GetProperty("profiles").EnumerateArray().First(Grouped).GetProperty("id").GetString() });
+        async Task SignInAgainAsync()
+        {
+            await UntilAsync(() => _ui.Models().Last().GetProperty("actions").ToString().Contains("loginCredentials"));
+            StartTests.AssertSuccess(await _ui.CallAsync("loginCredentials", new { username = "alice", password = "alice-password" }));
+        }
+        JsonElement Selected() => _ui.Models().Last().GetProperty("setup").GetProperty("selectedProfile");
+        string Server() => Selected().GetProperty("server").GetString();
+        await UntilAsync(() => Selected().GetProperty("name").GetString() == "Office group");
+        var first = Server();
+        await (first == "localhost" ? second : _controller).DisposeAsync();
+
+        await SignInAgainAsync();
+        await _ui.ModelAsync(m => m.GetProperty("setup").GetProperty("collectiveFailoverCompleted").GetBoolean());
+        Assert.NotEqual(first, Server());
+        await SignInAgainAsync();
+        await UntilAsync(() => _ui.Models().Last().GetProperty("connectionStatus").GetString() == "Connected");
     }
 
     /// <summary>The host's provider with the user's idle seconds as the test sets them.</summary>

@@ -107,7 +107,7 @@ public sealed class StartTests : IDisposable
         return ui;
     }
 
-    private static void AssertSuccess(JsonElement result) => Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+    internal static void AssertSuccess(JsonElement result) => Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
 
     private static async Task StopAsync(RunningClient client, Ui ui)
     {
