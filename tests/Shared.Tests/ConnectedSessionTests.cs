@@ -1,10 +1,15 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;
+using Shared.FIDO2;
 using Shared.Host;
 using Shared.Service;
 using Stubs.Controller;
@@ -78,7 +83,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     [Fact]
     public async Task ADriverErrorSignsOutAndKeepsTheCredentials()
     {
-        _driver.Notify("error", new System.Text.Json.Nodes.JsonObject { ["code"] = 0, ["message"] = "tunnel device lost" });
+        _driver.Notify("error", new JsonObject { ["code"] = 0, ["message"] = "tunnel device lost" });
         await _ui.ModelAsync(m => m.GetProperty("view").GetString() == "Login" && m.ToString().Contains("tunnel device lost"));
         await UntilAsync(() => Received().Contains("undeploy"));
         using var storage = JsonDocument.Parse(File.ReadAllText(Path.Combine(_settings, "secure-storage.json")));
@@ -95,11 +100,11 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     public async Task NetworkIdleJustUnderTheLimitStaysAndJustOverSignsOut()
     {
         // The idle clock runs on between two reports, so "under" leaves the second of waiting below.
-        _driver.Notify("networkIdleStatus", new System.Text.Json.Nodes.JsonObject { ["secondsIdle"] = 15 * 60 - 3 });
+        _driver.Notify("networkIdleStatus", new JsonObject { ["secondsIdle"] = 15 * 60 - 3 });
         await Task.Delay(1000);
         Assert.DoesNotContain("undeploy", Received());
 
-        _driver.Notify("networkIdleStatus", new System.Text.Json.Nodes.JsonObject { ["secondsIdle"] = 15 * 60 + 1 });
+        _driver.Notify("networkIdleStatus", new JsonObject { ["secondsIdle"] = 15 * 60 + 1 });
         await _ui.ModelAsync(m => m.ToString().Contains("signed out because the device was idle"));
         await UntilAsync(() => Received().Contains("undeploy"));
     }
@@ -107,7 +112,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     [Fact]
     public async Task AGatewayAsksForTheLogsAndTheyReachTheController()
     {
-        var answer = await _driver.CallAsync("Head office", "send-logs", new System.Text.Json.Nodes.JsonObject { ["id"] = "req-1", ["hostname"] = "gateway-1" });
+        var answer = await _driver.CallAsync("Head office", "send-logs", new JsonObject { ["id"] = "req-1", ["hostname"] = "gateway-1" });
         Assert.Null(answer?["error"]);
         Assert.True(answer.AsObject().ContainsKey("result"));
     }
@@ -125,14 +130,14 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     /// <summary>The payload of the claims token (or device claims token) the gateway of the head office holds.</summary>
     private string GatewayClaims(bool device = false)
     {
-        var gateway = _driver.Sessions.Single().GetGateway("Head office");
+        var gateway = _driver.Sessions.Last().GetGateway("Head office");
         var part = (device ? gateway.DeviceClaimsToken : gateway.ClaimsToken).Split('.')[1].Replace('-', '+').Replace('_', '/');
         return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(part.PadRight((part.Length + 3) / 4 * 4, '=')));
     }
 
     private async Task<string> RemedyAsync(string method, string claimSuffix)
     {
-        _driver.Push("Head office", method, new System.Text.Json.Nodes.JsonObject
+        _driver.Push("Head office", method, new JsonObject
         {
             ["message"] = "Confirm it is you", ["actionIdentifier"] = claimSuffix, ["claimSuffix"] = claimSuffix,
             ["providerId"] = _data.IdentityProviders[0].Id.ToString(), ["displayName"] = "Check"
@@ -169,13 +174,114 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AFido2OtpRemedyRegistersTheSecurityKeyWithItsPin()
+    {
+        _data.Users.Single(u => u.Username == "alice").SecondFactor = "fido2";
+        Fido2Wrapper.SoftwareAuthenticatorPin = "4321";
+        try
+        {
+            var id = await RemedyAsync("otp-authentication", "key1");
+            await _ui.CallAsync("activateUserAction", new { id });
+            await _ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.ToString().Contains($"\"id\":\"{id}\"") && a.ToString().Contains("\"fido2PinRequired\":true")));
+            await _ui.CallAsync("respondOtp", new { id, fido2Pin = "4321" });
+            await UntilAsync(() => GatewayClaims().Contains("key1"));
+        }
+        finally
+        {
+            Fido2Wrapper.SoftwareAuthenticatorPin = null;
+        }
+    }
+
+    /// <summary>Signs alice out (credentials cleared) and the user in again through a new profile of the provider.</summary>
+    private async Task SignInAgainAsync(string provider, Func<Task> signIn)
+    {
+        await _ui.CallAsync("logout", new { clearCredentials = true });
+        await UntilAsync(() => _ui.Models().Last().GetProperty("view").GetString() == "Login");
+        await _ui.CallAsync("setMimeUrl", new { url = _controller.Link(provider) });
+        var n = _ui.Models().Length;
+        await signIn();
+        await UntilAsync(() => _ui.Models().Skip(n).Any(m => m.GetProperty("connectionStatus").GetString() == "Connected"));
+    }
+
+    private async Task<string> PasswordRemedyAsync(string provider, string claimSuffix)
+    {
+        _driver.Push("Head office", "password-authentication", new JsonObject
+        {
+            ["message"] = "Confirm it is you", ["actionIdentifier"] = claimSuffix, ["claimSuffix"] = claimSuffix,
+            ["providerId"] = _data.IdentityProviders.Single(p => p.Name == provider).Id.ToString()
+        });
+        var model = await _ui.ModelAsync(m => m.ToString().Contains($"\"id\":\"{claimSuffix}\""));
+        return model.GetProperty("actions").EnumerateArray().Single(a => a.GetProperty("id").GetString() == claimSuffix).GetProperty("type").GetString();
+    }
+
+    [Fact]
+    public async Task EnterPasswordRemediesOfCertificateAndExternalProvidersUseTheirOwnSignIn()
+    {
+        using (var key = RSA.Create(2048))
+        {
+            var request = new CertificateRequest("CN=carol", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+            Directory.CreateDirectory(Path.Combine(_settings, JsonSecureStorage.CertificatesFolder));
+            File.WriteAllBytes(Path.Combine(_settings, JsonSecureStorage.CertificatesFolder, "carol.p12"), certificate.Export(X509ContentType.Pkcs12, "1234"));
+        }
+        await SignInAgainAsync("certificates", async () =>
+        {
+            var action = await _ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.TryGetProperty("selectedCertificate", out var c) && c.ValueKind == JsonValueKind.String));
+            var thumbprint = action.GetProperty("actions")[0].GetProperty("selectedCertificate").GetString();
+            await _ui.CallAsync("loginCertificate", new { certificateThumbprint = thumbprint });
+            await _ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.TryGetProperty("showPinUi", out var p) && p.GetBoolean()));
+            await _ui.CallAsync("loginCertificate", new { certificateThumbprint = thumbprint, pin = "1234" });
+        });
+        Assert.Equal("enterPasswordCertificatePin", await PasswordRemedyAsync("certificates", "pin1"));
+        await _ui.CallAsync("respondPin", new { id = "pin1", value = "1234" });
+        await UntilAsync(() => GatewayClaims().Contains("pin1"));
+
+        await SignInAgainAsync("sso", async () =>
+        {
+            await _ui.ModelAsync(m => m.GetProperty("actions").ToString().Contains("loginExternal"));
+            await _ui.CallAsync("loginExternal", new { });
+            await BrowserSignInAsync(0, "sara");
+        });
+        Assert.Equal("enterPasswordExternal", await PasswordRemedyAsync("sso", "saml1"));
+        await _ui.CallAsync("respondUserAction", new { id = "saml1" });
+        await BrowserSignInAsync(1, "sara");
+        await UntilAsync(() => GatewayClaims().Contains("saml1"));
+
+        await SignInAgainAsync("openid", async () =>
+        {
+            await _ui.ModelAsync(m => m.GetProperty("actions").ToString().Contains("\"provider\":\"openid\""));
+            await _ui.CallAsync("loginExternal", new { });
+            await BrowserSignInAsync(2, "olivia");
+        });
+        Assert.Equal("enterPasswordExternal", await PasswordRemedyAsync("openid", "oidc1"));
+        await _ui.CallAsync("respondUserAction", new { id = "oidc1" });
+        await UntilAsync(() => GatewayClaims().Contains("oidc1"));
+    }
+
+    /// <summary>The browser's part: the stand-in's sign-in page, then its answer (a SAML form or an OIDC redirect) to the client's callback.</summary>
+    private async Task BrowserSignInAsync(int link, string username)
+    {
+        await UntilAsync(() => _ui.SamlLinks.Count > link);
+        var answer = await SignInTests.SignInPageAsync(_ui.SamlLinks[link], username, username + "-password");
+        if (answer.StatusCode == HttpStatusCode.Redirect)
+        {
+            (await SignInTests.Browser.GetAsync(answer.Headers.Location)).EnsureSuccessStatusCode();
+            return;
+        }
+        var page = await answer.Content.ReadAsStringAsync();
+        var fields = Regex.Matches(page, "name=\"([^\"]+)\" value=\"([^\"]*)\"").ToDictionary(m => m.Groups[1].Value, m => WebUtility.HtmlDecode(m.Groups[2].Value));
+        var callback = WebUtility.HtmlDecode(Regex.Match(page, "action=\"([^\"]+)\"").Groups[1].Value);
+        (await SignInTests.Browser.PostAsync(callback, new FormUrlEncodedContent(fields))).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
     public async Task AClaimsTokenUpdateAnswered412AsksForTheSecondFactorAndRenews()
     {
         var alice = _data.Users.Single(u => u.Username == "alice");
         alice.SecondFactor = "otp";
         alice.OtpSecret = "JBSWY3DPEHPK3PXP";
         var jti = JsonDocument.Parse(GatewayClaims()).RootElement.GetProperty("jti").GetString();
-        _driver.Push("Head office", "token-revocation", new System.Text.Json.Nodes.JsonObject { ["id"] = jti, ["reason"] = "policy", ["timeLeft"] = 0 });
+        _driver.Push("Head office", "token-revocation", new JsonObject { ["id"] = jti, ["reason"] = "policy", ["timeLeft"] = 0 });
         await _ui.ModelAsync(m => m.ToString().Contains("\"id\":\"mfa-renewal\""));
         await _ui.CallAsync("respondOtp", new { id = "mfa-renewal", value = SignInTests.Totp(alice.OtpSecret) });
         await UntilAsync(() => !GatewayClaims().Contains(jti));

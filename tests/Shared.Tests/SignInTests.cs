@@ -162,12 +162,12 @@ public sealed class SignInTests : IAsyncLifetime
         return (((hash[o] & 0x7f) << 24 | hash[o + 1] << 16 | hash[o + 2] << 8 | hash[o + 3]) % 1_000_000).ToString("D6");
     }
 
-    private static readonly HttpClient Browser = new(new HttpClientHandler { AllowAutoRedirect = false });
+    internal static readonly HttpClient Browser = new(new HttpClientHandler { AllowAutoRedirect = false });
 
     /// <summary>
     /// Fills the sign-in page of the link with the user's password and returns the answer.
     /// </summary>
-    private static async Task<HttpResponseMessage> SignInPageAsync(string link, string username, string password)
+    internal static async Task<HttpResponseMessage> SignInPageAsync(string link, string username, string password)
     {
         var page = await Browser.GetStringAsync(link);
         var action = new Uri(new Uri(link), Regex.Match(page, "action=\"([^\"]+)\"").Groups[1].Value);

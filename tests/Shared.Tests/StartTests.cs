@@ -33,6 +33,11 @@ public sealed class StartTests : IDisposable
         private readonly List<string> _stored = new();
 
         /// <summary>
+        /// The browser links (samlLink) received so far.
+        /// </summary>
+        public readonly List<string> SamlLinks = new();
+
+        /// <summary>
         /// The blobs of the storedSettings received so far.
         /// </summary>
         public string[] StoredSettings() { lock (_lock) return _stored.ToArray(); }
@@ -53,6 +58,8 @@ public sealed class StartTests : IDisposable
             ui._rpc.AddLocalRpcMethod(setModel.Method, setModel.Target, new JsonRpcMethodAttribute("setModel") { UseSingleObjectParameterDeserialization = true });
             Action<JsonElement> stored = s => { lock (ui._lock) ui._stored.Add(s.GetProperty("storedSettingsBlob").GetString()); };
             ui._rpc.AddLocalRpcMethod(stored.Method, stored.Target, new JsonRpcMethodAttribute("storedSettings") { UseSingleObjectParameterDeserialization = true });
+            Action<JsonElement> samlLink = m => { lock (ui._lock) ui.SamlLinks.Add(m.GetProperty("url").GetString()); };
+            ui._rpc.AddLocalRpcMethod(samlLink.Method, samlLink.Target, new JsonRpcMethodAttribute("samlLink") { UseSingleObjectParameterDeserialization = true });
             ui._rpc.StartListening();
             return ui;
         }
@@ -87,7 +94,7 @@ public sealed class StartTests : IDisposable
                 }
                 await Task.Delay(50);
             }
-            throw new TimeoutException("no matching setModel");
+            throw new TimeoutException("no matching setModel; the last: " + Models().LastOrDefault());
         }
 
         public ValueTask DisposeAsync()

@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
@@ -77,9 +78,10 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
         {
             if (_providerHandler is { })
             {
-               // The callback runs once the external sign-in completes; until then the prompt is
-               // shown again below, without an error unless renewal threw.
-               await _providerHandler.RenewTokenAsync(async () =>
+               // The callback runs once the external sign-in completes (at once when the token
+               // came without the browser); until then the prompt is shown again below, without an
+               // error unless renewal threw.
+               Func<Task> onDone = async () =>
                {
                    var isSamlWithToken = _providerHandler?.Provider is SamlProvider { Token: { } };
                    var isOidcWithoutTokens = _providerHandler?.Provider is OidcProvider { HasTokens: false };
@@ -131,7 +133,12 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
                    
                    await ValidateEnterPasswordAsync(action, passwordInfo)
                        .ConfigureAwait(false);
-               }).ConfigureAwait(false);
+               };
+               if (await _providerHandler.RenewTokenAsync(onDone).ConfigureAwait(false))
+               {
+                   await onDone().ConfigureAwait(false);
+                   return;
+               }
             }
         }
         catch (ErrorMessageException e)
