@@ -9,6 +9,7 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.FIDO2;
 using Shared.Host;
 using Shared.Service;
@@ -256,6 +257,13 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         Assert.Equal("enterPasswordExternal", await PasswordRemedyAsync("openid", "oidc1"));
         await _ui.CallAsync("respondUserAction", new { id = "oidc1" });
         await UntilAsync(() => GatewayClaims().Contains("oidc1"));
+
+        // The gateway revokes the claims token: the OIDC user renews it, here with the refresh token and no browser.
+        var jti = JsonDocument.Parse(GatewayClaims()).RootElement.GetProperty("jti").GetString();
+        _driver.Push("Head office", "token-revocation", new JsonObject { ["id"] = jti, ["reason"] = "policy", ["timeLeft"] = 0 });
+        await _ui.ModelAsync(m => m.ToString().Contains($"\"id\":\"{ProviderHandler.RenewActionId}\""));
+        await _ui.CallAsync("respondUserAction", new { id = ProviderHandler.RenewActionId });
+        await UntilAsync(() => !GatewayClaims().Contains(jti));
     }
 
     /// <summary>The browser's part: the stand-in's sign-in page, then its answer (a SAML form or an OIDC redirect) to the client's callback.</summary>

@@ -98,18 +98,22 @@ public class RenewTokenHandler : UserActionLifeCycleHandler
 
     private async Task HandleExternalAsync(IUserAction action)
     {
-        await _providerHandler!.RenewTokenAsync(async () =>
+        Func<Task> onDone = async () =>
             {
                 _providerHandler?.CleanUp();
                 await Logic.RequestNewInputAsync(_renewUserAction!, true)
                     .ConfigureAwait(false);
 
                 _done!();
-            })
-            .ConfigureAwait(false);
+            };
+        if (await _providerHandler!.RenewTokenAsync(onDone).ConfigureAwait(false))
+        {
+            await onDone().ConfigureAwait(false);
+            return;
+        }
         
         // Shown again while the external sign-in runs; the callback above fires done once it
-        // completes.
+        // completes (at once, above, when the token came without the browser).
         await Logic.RequestNewInputAsync(action)
             .ConfigureAwait(false);
     }
