@@ -31,11 +31,11 @@ public class DeviceClaimsToken
     }
 
     /// <summary>
-    /// Sets a claim; a later value replaces an earlier one.
+    /// Sets a claim; a later value replaces an earlier one. Device scripts add theirs in parallel.
     /// </summary>
     public void AddClaim(string name, object value)
     {
-        _claims[name] = value;
+        lock (_claims) _claims[name] = value;
     }
 
     /// <summary>
