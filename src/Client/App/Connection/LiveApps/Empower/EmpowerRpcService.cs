@@ -82,7 +82,13 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 		public bool Ping() => true;
 
 		[JsonRpcMethod("ready", UseSingleObjectParameterDeserialization = Single)]
-		public Task<RpcResult> ReadyAsync(ReadyParams readyParams = null) => Run("ready", sp => sp.Ready(readyParams ?? new ReadyParams()));
+		public Task<RpcResult> ReadyAsync(ReadyParams readyParams = null) => Run("ready", sp => {
+			readyParams ??= new ReadyParams();
+			// Set before Ready: its OnReady starts the business logic, which may reach the sign-in
+			// before Ready sets the flag itself.
+			sp.ShouldAutoLogin = readyParams.AutoLogin;
+			sp.Ready(readyParams);
+		});
 
 		[JsonRpcMethod("setAutoStart", UseSingleObjectParameterDeserialization = Single)]
 		public Task<RpcResult> SetAutoStartAsync(SetAutoStartContract contract) => Run(new SetAutoStartContractLogic(contract));
