@@ -1,6 +1,4 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -218,13 +216,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     [Fact]
     public async Task EnterPasswordRemediesOfCertificateAndExternalProvidersUseTheirOwnSignIn()
     {
-        using (var key = RSA.Create(2048))
-        {
-            var request = new CertificateRequest("CN=carol", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-            Directory.CreateDirectory(Path.Combine(_settings, JsonSecureStorage.CertificatesFolder));
-            File.WriteAllBytes(Path.Combine(_settings, JsonSecureStorage.CertificatesFolder, "carol.p12"), certificate.Export(X509ContentType.Pkcs12, "1234"));
-        }
+        SignInTests.WriteCarolCertificate(_settings);
         await SignInAgainAsync("certificates", async () =>
         {
             var action = await _ui.ModelAsync(m => m.GetProperty("actions").EnumerateArray().Any(a => a.TryGetProperty("selectedCertificate", out var c) && c.ValueKind == JsonValueKind.String));
@@ -237,23 +229,20 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("respondPin", new { id = "pin1", value = "1234" });
         await UntilAsync(() => GatewayClaims().Contains("pin1"));
 
-        await SignInAgainAsync("sso", async () =>
+        async Task ExternalSignInAsync(string provider, string username) => await SignInAgainAsync(provider, async () =>
         {
-            await _ui.ModelAsync(m => m.GetProperty("actions").ToString().Contains("loginExternal"));
+            await _ui.ModelAsync(m => m.GetProperty("actions").ToString().Contains($"\"provider\":\"{provider}\""));
+            var link = _ui.SamlLinks.Count;
             await _ui.CallAsync("loginExternal", new { });
-            await BrowserSignInAsync(0, "sara");
+            await BrowserSignInAsync(link, username);
         });
+        await ExternalSignInAsync("sso", "sara");
         Assert.Equal("enterPasswordExternal", await PasswordRemedyAsync("sso", "saml1"));
         await _ui.CallAsync("respondUserAction", new { id = "saml1" });
         await BrowserSignInAsync(1, "sara");
         await UntilAsync(() => GatewayClaims().Contains("saml1"));
 
-        await SignInAgainAsync("openid", async () =>
-        {
-            await _ui.ModelAsync(m => m.GetProperty("actions").ToString().Contains("\"provider\":\"openid\""));
-            await _ui.CallAsync("loginExternal", new { });
-            await BrowserSignInAsync(2, "olivia");
-        });
+        await ExternalSignInAsync("openid", "olivia");
         Assert.Equal("enterPasswordExternal", await PasswordRemedyAsync("openid", "oidc1"));
         await _ui.CallAsync("respondUserAction", new { id = "oidc1" });
         await UntilAsync(() => GatewayClaims().Contains("oidc1"));

@@ -199,16 +199,20 @@ public sealed class SignInTests : IAsyncLifetime
         Assert.Contains("Authentication failed", action.GetProperty("errorMessage").GetProperty("message").GetString());
     }
 
+    /// <summary>carol's self-signed certificate with the PIN 1234, as a PKCS#12 file in the settings folder's certificates.</summary>
+    internal static void WriteCarolCertificate(string settings)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=carol", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        Directory.CreateDirectory(Path.Combine(settings, JsonSecureStorage.CertificatesFolder));
+        File.WriteAllBytes(Path.Combine(settings, JsonSecureStorage.CertificatesFolder, "carol.p12"), certificate.Export(X509ContentType.Pkcs12, "1234"));
+    }
+
     [Fact]
     public async Task CertificateFromTheSettingsFolderSignsInWithItsPin()
     {
-        using (var key = RSA.Create(2048))
-        {
-            var request = new CertificateRequest("CN=carol", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
-            Directory.CreateDirectory(Path.Combine(_settings, JsonSecureStorage.CertificatesFolder));
-            File.WriteAllBytes(Path.Combine(_settings, JsonSecureStorage.CertificatesFolder, "carol.p12"), certificate.Export(X509ContentType.Pkcs12, "1234"));
-        }
+        WriteCarolCertificate(_settings);
 
         await AddProfileAsync("certificates");
         var action = await _ui.LoginActionAsync("loginCertificate", a => a.GetProperty("selectedCertificate").ValueKind == JsonValueKind.String);
