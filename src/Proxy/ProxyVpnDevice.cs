@@ -537,17 +537,21 @@ namespace Shared.Proxy
 
             _proxyPacUpdateDisabled = true;
             var enforce = true;
-            // Blocks until at least one site has registered in the proxy; if no site ever
-            // connects, for example an empty site list or a deployment stopped by Logout, this
-            // loop never ends.
+            // Blocks until at least one site has registered in the proxy, or until Logout stops
+            // the deployment (which then ends here).
             do
             {
                 lock (_vpnProxySites)
                 {
-                    enforce = _vpnProxySites.Count == 0;
+                    enforce = _vpnProxySites.Count == 0 && _keepConnecting;
                 }
                 Thread.Sleep(500);
             } while (enforce);
+
+            if (!_keepConnecting)
+            {
+                return;
+            }
 
             var quot = false;
             var searchDomain = false;

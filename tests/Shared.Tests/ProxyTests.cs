@@ -184,6 +184,18 @@ public sealed class ProxyTests : IDisposable
     }
 
     [Fact]
+    public async Task A_sign_out_before_any_site_connected_lets_the_next_deployment_connect()
+    {
+        // The client certificate is valid only in an hour: the site never connects.
+        _driver.SynchronizeSiteConfig(Config(ClientCertificate(DateTimeOffset.UtcNow.AddHours(1)), NewSite("alpha", "100.64.0.2", "10.1.0.0/16")));
+        await Until(() => { lock (_lock) return _sites.Statuses.TryGetValue("alpha", out var s) && s.SiteState == SiteState.Connecting; });
+
+        _driver.UnDeploy();
+        _driver.SynchronizeSiteConfig(Config(NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
+        await Connected("beta");
+    }
+
+    [Fact]
     public async Task A_site_whose_tls_fails_is_retried_until_it_connects()
     {
         // The client certificate is valid only from a few seconds on, as with a clock behind.
