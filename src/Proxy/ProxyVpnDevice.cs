@@ -505,6 +505,10 @@ namespace Shared.Proxy
             if (_vpnProxySites.Count > 0)
             {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                foreach (var previousSite in _vpnProxySites.Values)
+                {
+                    previousSite.CloseTunnel(true);
+                }
                 _vpnProxySites.Clear();
             }
 

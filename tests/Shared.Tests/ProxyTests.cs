@@ -196,6 +196,16 @@ public sealed class ProxyTests : IDisposable
     }
 
     [Fact]
+    public async Task A_new_deployment_closes_the_tunnels_of_the_previous_one()
+    {
+        _driver.SynchronizeSiteConfig(Config(NewSite("alpha", "100.64.0.2", "10.1.0.0/16")));
+        await Connected("alpha");
+        _driver.SynchronizeSiteConfig(Config(NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
+        await Connected("beta");
+        await Until(() => _gateways.Sessions.Count == 1);
+    }
+
+    [Fact]
     public async Task A_site_whose_tls_fails_is_retried_until_it_connects()
     {
         // The client certificate is valid only from a few seconds on, as with a clock behind.
