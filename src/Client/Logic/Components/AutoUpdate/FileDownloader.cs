@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 public class FileDownloader
 {
     private static readonly HttpClient Client = new HttpClient();
-    private readonly TimeSpan _timeout = TimeSpan.FromMinutes(15.0);
+    private static readonly TimeSpan _timeout = TimeSpan.FromMinutes(15.0);
     private readonly string _downloadDestinationPath;
     private bool _downloading;
 
@@ -37,7 +37,7 @@ public class FileDownloader
     static FileDownloader()
     {
         Client.MaxResponseContentBufferSize = 450000000L;
-        Client.Timeout = TimeSpan.FromMinutes(15.0);
+        Client.Timeout = _timeout;
         
         var applicationVersion = "";
         if (ApplicationVersion.Current() != null)

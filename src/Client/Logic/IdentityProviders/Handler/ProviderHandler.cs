@@ -101,19 +101,45 @@ public class ProviderHandler
 }
 
 /// <summary>
+/// The browser providers' part: the local callback of the sign-in that is running.
+/// </summary>
+public abstract class BrowserProviderHandler(IdentityProvider provider, ExternalAuthenticationHandler externalAuthenticationHandler)
+    : ProviderHandler(provider)
+{
+    protected readonly ExternalAuthenticationHandler ExternalAuthentication = externalAuthenticationHandler;
+    protected ExternalAuthenticationHandler.Callback Callback;
+
+    /// <summary>
+    /// Opens the sign-in page again for a browser flow that is already running.
+    /// </summary>
+    protected void OpenAgain(Guid? liveAppInstance)
+    {
+        if (Callback == null)
+        {
+            throw new ErrorMessageException(DisplayMessages.SamlFailed);
+        }
+
+        ExternalAuthentication.OpenLink(Callback.Link, liveAppInstance);
+    }
+
+    public override void CleanUp()
+    {
+        Callback?.Dispose();
+        Callback = null;
+    }
+}
+
+/// <summary>
 /// Gets a SAML token through the browser: the sign-in page posts it back to a local callback.
 /// </summary>
-public class SamlHandler : ProviderHandler, IAutoAuth
+public class SamlHandler : BrowserProviderHandler, IAutoAuth
 {
-    private readonly ExternalAuthenticationHandler _externalAuthenticationHandler;
     private readonly AppSettings _appSettings;
     private readonly bool _autoAuth;
-    private ExternalAuthenticationHandler.Callback _callback;
 
     public SamlHandler(SamlProvider provider, ExternalAuthenticationHandler externalAuthenticationHandler,
-        AppSettings appSettings, bool autoAuth) : base(provider)
+        AppSettings appSettings, bool autoAuth) : base(provider, externalAuthenticationHandler)
     {
-        _externalAuthenticationHandler = externalAuthenticationHandler;
         _appSettings = appSettings;
         _autoAuth = autoAuth;
     }
@@ -130,37 +156,23 @@ public class SamlHandler : ProviderHandler, IAutoAuth
         }
 
         CleanUp();
-        _callback = _externalAuthenticationHandler.StartCallback(form =>
+        Callback = ExternalAuthentication.StartCallback(form =>
         {
             form.TryGetValue("token", out var token);
             provider.Token = string.IsNullOrEmpty(token) ? null : token;
             provider.Username = ReadUsername(token) ?? provider.Username;
             return onDone();
         });
-        _callback.Link = ExternalAuthenticationHandler.AddQuery(provider.RedirectUrl,
-            ("callback", _callback.Url), ("state", _callback.State));
-        _externalAuthenticationHandler.OpenLink(_callback.Link, liveAppInstance);
+        Callback.Link = ExternalAuthenticationHandler.AddQuery(provider.RedirectUrl,
+            ("callback", Callback.Url), ("state", Callback.State));
+        ExternalAuthentication.OpenLink(Callback.Link, liveAppInstance);
         return Task.FromResult(false);
     }
 
     /// <summary>
     /// Opens the sign-in page again for a browser flow that is already running.
     /// </summary>
-    public void Retry(SamlProvider provider, Guid? liveAppInstance)
-    {
-        if (_callback == null)
-        {
-            throw new ErrorMessageException(DisplayMessages.SamlFailed);
-        }
-
-        _externalAuthenticationHandler.OpenLink(_callback.Link, liveAppInstance);
-    }
-
-    public override void CleanUp()
-    {
-        _callback?.Dispose();
-        _callback = null;
-    }
+    public void Retry(SamlProvider provider, Guid? liveAppInstance) => OpenAgain(liveAppInstance);
 
     /// <summary>
     /// The token's payload (its second part) is base64url JSON naming the user; null when it cannot be read.
@@ -175,20 +187,17 @@ public class SamlHandler : ProviderHandler, IAutoAuth
 /// Gets OIDC tokens through the browser and a local callback (code flow with PKCE), or at once
 /// with the kept refresh token. The refresh token is stored by provider name.
 /// </summary>
-public class OidcHandler : ProviderHandler, IAutoAuth
+public class OidcHandler : BrowserProviderHandler, IAutoAuth
 {
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(30) };
 
-    private readonly ExternalAuthenticationHandler _externalAuthenticationHandler;
     private readonly ISecureStorage _secureStorage;
     private readonly AppSettings _appSettings;
     private readonly bool _autoAuth;
-    private ExternalAuthenticationHandler.Callback _callback;
 
     public OidcHandler(OidcProvider provider, ExternalAuthenticationHandler externalAuthenticationHandler,
-        ISecureStorage secureStorage, AppSettings appSettings, bool autoAuth) : base(provider)
+        ISecureStorage secureStorage, AppSettings appSettings, bool autoAuth) : base(provider, externalAuthenticationHandler)
     {
-        _externalAuthenticationHandler = externalAuthenticationHandler;
         _secureStorage = secureStorage;
         _appSettings = appSettings;
         _autoAuth = autoAuth;
@@ -224,7 +233,7 @@ public class OidcHandler : ProviderHandler, IAutoAuth
         var verifier = Base64Url(RandomNumberGenerator.GetBytes(32));
         var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
         ExternalAuthenticationHandler.Callback callback = null;
-        callback = _externalAuthenticationHandler.StartCallback(async form =>
+        callback = ExternalAuthentication.StartCallback(async form =>
         {
             if (form.TryGetValue("code", out var code) && !string.IsNullOrEmpty(code))
             {
@@ -234,7 +243,7 @@ public class OidcHandler : ProviderHandler, IAutoAuth
 
             await onDone().ConfigureAwait(false);
         });
-        _callback = callback;
+        Callback = callback;
         var query = new List<(string, string)>
         {
             ("response_type", "code"), ("client_id", provider.ClientId), ("redirect_uri", callback.Url),
@@ -247,28 +256,14 @@ public class OidcHandler : ProviderHandler, IAutoAuth
         }
 
         callback.Link = ExternalAuthenticationHandler.AddQuery(provider.AuthorizationEndpoint, query.ToArray());
-        _externalAuthenticationHandler.OpenLink(callback.Link, liveAppInstance);
+        ExternalAuthentication.OpenLink(callback.Link, liveAppInstance);
         return false;
     }
 
     /// <summary>
     /// Opens the sign-in page again for a browser flow that is already running.
     /// </summary>
-    public void Retry(bool switchUser, Guid? liveAppInstance)
-    {
-        if (_callback == null)
-        {
-            throw new ErrorMessageException(DisplayMessages.SamlFailed);
-        }
-
-        _externalAuthenticationHandler.OpenLink(_callback.Link, liveAppInstance);
-    }
-
-    public override void CleanUp()
-    {
-        _callback?.Dispose();
-        _callback = null;
-    }
+    public void Retry(bool switchUser, Guid? liveAppInstance) => OpenAgain(liveAppInstance);
 
     /// <summary>
     /// Asks the token endpoint for tokens; on success keeps the id token, the refresh token and
