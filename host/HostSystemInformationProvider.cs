@@ -16,7 +16,7 @@ public class HostSystemInformationProvider : LinuxSystemInformationProvider, ISy
     private readonly JsonSettingsManager _settings;
     private readonly DefaultNetworkInformationProvider _network = new(new DefaultAdapterFilter());
 
-    public HostSystemInformationProvider(JsonSettingsManager settings) : base(settings)
+    public HostSystemInformationProvider(JsonSettingsManager settings, string logDirectory = null) : base(settings, logDirectory)
     {
         _settings = settings;
     }
@@ -28,7 +28,7 @@ public class HostSystemInformationProvider : LinuxSystemInformationProvider, ISy
 
     public new IEnumerable<string> GetDnsSuffixes() => _network.GetDnsSuffixes();
 
-    public new string GetLocale() => _settings.Data.Locale ?? base.GetLocale();
+    public new string GetLocale() => _settings.Data.SystemLocale ?? base.GetLocale();
 
     public new DeviceInfo DeviceInfo
     {
@@ -50,7 +50,7 @@ public class HostSystemInformationProvider : LinuxSystemInformationProvider, ISy
         Log.Info($"Keeping the system information of the UI: locale '{locale}', OS '{osName}'.");
         _settings.Update(d =>
         {
-            d.Locale = locale;
+            d.SystemLocale = locale;
             d.OsName = osName;
             d.DeviceId = deviceId;
             d.Browser = browser as BrowserInformation;

@@ -34,6 +34,8 @@ public class HostSettings
     public bool NoIntroMessage { get; set; }
     public string ConfirmedMessageOfTheDay { get; set; }
     public string Locale { get; set; }
+    /// <summary>The locale a UI reported through setSystemInformation (the device claim's), apart from setLocale's.</summary>
+    public string SystemLocale { get; set; }
     public string OsName { get; set; }
     public string DeviceId { get; set; }
     public BrowserInformation Browser { get; set; }

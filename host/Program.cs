@@ -90,9 +90,12 @@ public static class Program
             _ => throw new ArgumentException($"unknown client type {clientTypeName}")
         };
 
+        // The client's own log is also kept in the settings folder, where the log package takes it from.
+        var fileLog = new FileLog(Path.Combine(settings, "logs", "application", "client.log"));
+        Log.AddTarget(fileLog);
         if (mode == "service")
         {
-            return ServiceMode.Start(settings, clientType);
+            return WithFileLog(ServiceMode.Start(settings, clientType), fileLog);
         }
 
         // The web client keeps its secure storage in the UI's blob and takes its system
@@ -101,7 +104,7 @@ public static class Program
         var settingsManager = new JsonSettingsManager(settings) { IsWeb = web };
         var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager),
+            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager, Path.Combine(settings, "logs")),
             DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager),
             // Security keys through the FIDO2 shim (here its software authenticator).
             Fido2Handler = new Fido2Handler(new Fido2ShimCommunication())
@@ -129,7 +132,28 @@ public static class Program
         uiServer.Start();
         var app = new Client.App.App(logicFactory, new LiveAppServiceListenerFactory(uiServer, logicFactory));
         Log.Info($"Client ({clientType}) listening for the UI on 127.0.0.1:{uiServer.Port}, settings in '{Path.GetFullPath(settings)}'.");
-        return new RunningClient(uiServer.Port, RunAsync(app, uiServer, keepLocale));
+        return WithFileLog(new RunningClient(uiServer.Port, RunAsync(app, uiServer, keepLocale)), fileLog);
+    }
+
+    /// <summary>
+    /// The log file is closed once the client has stopped.
+    /// </summary>
+    private static RunningClient WithFileLog(RunningClient client, FileLog fileLog)
+    {
+        async Task CloseAsync()
+        {
+            try
+            {
+                await client.Completion.ConfigureAwait(false);
+            }
+            finally
+            {
+                Log.RemoveTarget(fileLog);
+                fileLog.Dispose();
+            }
+        }
+
+        return client with { Completion = CloseAsync() };
     }
 
     /// <summary>

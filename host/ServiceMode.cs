@@ -75,7 +75,7 @@ public static class ServiceMode
         secureStorage.Configurator = configurator;
         var appConfig = new AppConfiguration(settingsManager, secureStorage)
         {
-            SystemInformationProvider = new HostSystemInformationProvider(settingsManager),
+            SystemInformationProvider = new HostSystemInformationProvider(settingsManager, Path.Combine(settings, "logs")),
             PlatformTools = new AlwaysOnHeadlessPlatformTools()
         };
 

@@ -41,4 +41,9 @@ public class CompositeLogger : ILogTarget, IDisposable
     {
         _loggers.Add(logger);
     }
+
+    public void Remove(ILogTarget logger)
+    {
+        _loggers.Remove(logger);
+    }
 }

@@ -49,6 +49,14 @@ public static class Log
         }
     }
 
+    public static void RemoveTarget(ILogTarget target)
+    {
+        lock (Targets)
+        {
+            Targets.Remove(target);
+        }
+    }
+
     public static void Dump(string message) => Write(LogLevel.Dump, message);
     public static void Trace(string message) => Write(LogLevel.Trace, message);
     public static void Debug(string message) => Write(LogLevel.Debug, message);

@@ -1,5 +1,6 @@
 // Stand-in controller (not the product's controller): HTTPS on 127.0.0.1 answering the paths
 // that the client's ControllerCoreApi calls.
+using System.IO.Compression;
 using System.Net;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
@@ -25,6 +26,7 @@ public sealed partial class ControllerServer : IAsyncDisposable
     private readonly HashSet<string> _licensedUsers = [];
     private readonly WebApplication _app;
     private readonly List<JsonObject> _deviceClaims = [];
+    private readonly List<byte[]> _logPackages = [];
 
     private ControllerServer(ControllerData data, int port)
     {
@@ -53,6 +55,14 @@ public sealed partial class ControllerServer : IAsyncDisposable
     public List<JsonObject> DeviceClaims
     {
         get { lock (_deviceClaims) return _deviceClaims.ToList(); }
+    }
+
+    /// <summary>
+    /// The log packages (zip files) uploaded so far, in the order they came.
+    /// </summary>
+    public List<byte[]> LogPackages
+    {
+        get { lock (_logPackages) return _logPackages.ToList(); }
     }
 
     public string CaFingerprint => Authority.Fingerprint(_authority.Ca);
@@ -125,8 +135,10 @@ public sealed partial class ControllerServer : IAsyncDisposable
         _app.MapPost("/api/logs", (HttpContext context) => WithClaims(context, async _ =>
         {
             using var sink = new MemoryStream();
-            await context.Request.Body.CopyToAsync(sink);
-            Console.WriteLine($"Log package from '{context.Request.Query["hostname"]}': {sink.Length} bytes.");
+            await (await context.Request.ReadFormAsync()).Files["file"].CopyToAsync(sink);
+            using var zip = new ZipArchive(new MemoryStream(sink.ToArray()));
+            Console.WriteLine($"Log package from '{context.Request.Query["hostname"]}': {sink.Length} bytes: {string.Join(", ", zip.Entries.Select(e => e.FullName))}.");
+            lock (_logPackages) _logPackages.Add(sink.ToArray());
         }));
         _app.MapPost("/api/logout", (HttpContext context) => WithClaims(context, _ => Task.CompletedTask));
         MapSignIn();

@@ -114,6 +114,8 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         var answer = await _driver.CallAsync("Head office", "send-logs", new JsonObject { ["id"] = "req-1", ["hostname"] = "gateway-1" });
         Assert.Null(answer?["error"]);
         Assert.True(answer.AsObject().ContainsKey("result"));
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(_controller.LogPackages.Single()));
+        Assert.Contains("listening for the UI", StartTests.ApplicationLog(zip));
     }
 
     [Fact]

@@ -185,8 +185,8 @@ public sealed class StartTests : IDisposable
         AssertSuccess(await ui.CallAsync("setAutoSaml", new { autoSaml = true }));
         AssertSuccess(await ui.CallAsync("setPinCaching", new { pinCaching = true }));
         AssertSuccess(await ui.CallAsync("setNoIntroMessage", new { noIntroMessage = true }));
-        AssertSuccess(await ui.CallAsync("setSystemInformation", new { locale = "de_DE", os = "TestOS", version = "1", deviceId = "device-1", host = "ui.example", browser = new { name = "TestBrowser" } }));
         AssertSuccess(await ui.CallAsync("setLocale", new { locale = "fr_FR" }));
+        AssertSuccess(await ui.CallAsync("setSystemInformation", new { locale = "de_DE", os = "TestOS", version = "1", deviceId = "device-1", host = "ui.example", browser = new { name = "TestBrowser" } }));
         await StopAsync(client, ui);
 
         client = Start();
@@ -214,9 +214,19 @@ public sealed class StartTests : IDisposable
             var names = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
             Assert.Contains("system/system-info.json", names);
             Assert.Contains("system/settings.json", names);
+            Assert.Contains("listening for the UI", ApplicationLog(zip));
         }
         File.Delete(path);
         await StopAsync(client, ui);
+    }
+
+    /// <summary>
+    /// The client's own log in a log package.
+    /// </summary>
+    internal static string ApplicationLog(ZipArchive zip)
+    {
+        using var reader = new StreamReader(zip.Entries.Single(e => e.FullName.StartsWith("application/")).Open());
+        return reader.ReadToEnd();
     }
 
     [Fact]

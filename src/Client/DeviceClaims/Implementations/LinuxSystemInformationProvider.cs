@@ -26,10 +26,12 @@ public class LinuxSystemInformationProvider : ISystemInformationProvider
     private readonly ISettingsManager _settingsManager;
     private readonly INetworkInformationProvider _network = new DefaultNetworkInformationProvider(new LinuxAdapterFilter());
     private readonly DeviceInfo _deviceInfo;
+    private readonly string _logDirectory;
 
-    public LinuxSystemInformationProvider(ISettingsManager settingsManager = null)
+    public LinuxSystemInformationProvider(ISettingsManager settingsManager = null, string logDirectory = null)
     {
         _settingsManager = settingsManager;
+        _logDirectory = logDirectory;
         _deviceInfo = new DeviceInfo { DeviceId = ReadDeviceId(), MachineName = Environment.MachineName, Platform = "linux" };
     }
 
@@ -139,4 +141,11 @@ public class LinuxSystemInformationProvider : ISystemInformationProvider
     public IEnumerable<string> GetDnsSuffixes() => _network.GetDnsSuffixes();
 
     public string GetCurrentUser() => Environment.UserName;
+
+    /// <summary>
+    /// The client's own log folder under the log directory, named as the web provider names it;
+    /// none without a log directory.
+    /// </summary>
+    public IEnumerable<(string, string)> GetLogPaths() =>
+        _logDirectory == null ? [] : [(Path.Combine(_logDirectory, "application"), "application")];
 }
