@@ -195,7 +195,16 @@ public sealed class UserActionTests : IAsyncLifetime
 
         await RpcAsync("respondUserAction", new { id = "profile-configuration-update" });
         await LatestAsync(m => !Showing("profileConfigurationUpdate")(m) &&
-                               m.GetProperty("setup").GetProperty("profiles")[0].GetProperty("configuredByAdmin").GetBoolean());
+                               m.GetProperty("setup").GetProperty("profiles")[0].GetProperty("configuredByAdmin").GetBoolean() &&
+                               m.GetProperty("setup").GetProperty("selectedProfile").GetProperty("name").GetString() == "Office");
+
+        // The next sign-in keeps the new name and has nothing more to apply.
+        await RpcAsync("logout", new { });
+        var seen = _ui.Models().Length;
+        await SignInAsync();
+        await Task.Delay(1000);
+        Assert.DoesNotContain(_ui.Models().Skip(seen), m => Showing("profileConfigurationUpdate")(m));
+        Assert.Equal("Office", _ui.Models().Last().GetProperty("setup").GetProperty("selectedProfile").GetProperty("name").GetString());
         var stored = JsonDocument.Parse(File.ReadAllText(Path.Combine(_folder, JsonSecureStorage.FileName))).RootElement.GetProperty("Profiles");
         Assert.Equal("Office", JsonDocument.Parse(Assert.Single(stored.EnumerateObject()).Value.GetString()).RootElement.GetProperty("name").GetString());
     }

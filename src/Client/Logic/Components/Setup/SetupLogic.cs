@@ -270,6 +270,8 @@ public class SetupLogic
 
         var profile = new Profile(configuration, identityProvider, collective.CaFingerprint) { CaFingerprint = fingerprint };
         _setup.StoreProfile(profile, newCertificate);
+        // A profile with a running session takes the new name and metadata there too.
+        _setup.SynchronizeProfile(profile);
     }
 
     /// <summary>
