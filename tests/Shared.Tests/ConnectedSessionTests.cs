@@ -288,6 +288,18 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AfterACaRolloverARevokedClaimsTokenIsUpdatedThroughTheNextCa()
+    {
+        await UntilAsync(() => new JsonSecureStorage(_settings).FetchNextCaCertificate("127.0.0.1") == _controller.NextCaCertificate);
+        Assert.True(_controller.RollOver());
+        var jti = JsonDocument.Parse(GatewayClaims()).RootElement.GetProperty("jti").GetString();
+        _driver.Push("Head office", "token-revocation", new JsonObject { ["id"] = jti, ["reason"] = "policy", ["timeLeft"] = 0 });
+        await UntilAsync(() => !GatewayClaims().Contains(jti) && Received().Contains("update-tokens Lab"));
+        await UntilAsync(() => _ui.Models().Last() is var m && m.GetProperty("connectionStatus").GetString() == "Connected" &&
+                               !m.GetProperty("session").GetProperty("claimsTokenExpired").GetBoolean());
+    }
+
+    [Fact]
     public async Task AnUnreachableControllerOfAProfileGroupFailsOverToTheOtherProfile()
     {
         // The administrator's group: this controller on 127.0.0.1 and a second one on localhost (its CA is kept by host).

@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
@@ -16,17 +17,24 @@ namespace Shared.Client.Logic.Components.Controller
     public partial class ControllerLogic
     {
         /// <summary>
-        /// The token and certificate work of one tick: controller initialisation, claims token
-        /// refresh, update or renewal, entitlement and VPN certificate updates, the next CA check
-        /// and scheduled device claim updates. An expiring claims token is refreshed, an expired
-        /// one updated (or renewed by the user where the provider needs a UI step); entitlements
-        /// that are not valid are fetched again.
+        /// The token and certificate work of one tick: controller initialisation, a pending switch to
+        /// the next CA, claims token refresh, update or renewal, entitlement and VPN certificate
+        /// updates, the next CA check and scheduled device claim updates. An expiring claims token
+        /// is refreshed, an expired one updated (or renewed by the user where the provider needs a
+        /// UI step); entitlements that are not valid are fetched again.
         /// </summary>
         private async Task InternalProcessAsync(Time currentTime)
         {
             if (ShouldInitialize())
             {
                 _controllerApi.Initialize(_controllerUrl, _certificateProvider.CaCertificate);
+            }
+
+            // A pending switch to the next CA (the controller's certificate was not accepted) is
+            // taken up before the controller is spoken to.
+            if (_certificateProvider.CertificationForceUpdate == CertificationForceUpdate.NextCaCert)
+            {
+                _controllerApi.MigrateNextCaCertificate();
             }
 
             InitializeProviderHandler();
