@@ -55,6 +55,15 @@ public class ControllerData
     /// <summary>Sent with every authorization as "messageOfTheDay" when set.</summary>
     public string MessageOfTheDay { get; set; }
 
+    /// <summary>Sent with every authorization as "clientSettings" when set (the administrator's client settings, e.g. {"keepMeSignedIn": "Disabled"}).</summary>
+    public JsonObject ClientSettings { get; set; }
+
+    /// <summary>Sent with every authorization when set: the DNS suffix of the trusted network.</summary>
+    public string TrustedNetworkCheckDnsSuffix { get; set; }
+
+    /// <summary>Sent with every authorization as "helpUrl" when set.</summary>
+    public string HelpUrl { get; set; }
+
     /// <summary>
     /// Sent with every authorization when set: the policy PAC file, {url, persist}; a url that is
     /// not absolute names a file beside the data file.

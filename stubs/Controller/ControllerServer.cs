@@ -200,7 +200,9 @@ public sealed partial class ControllerServer : IAsyncDisposable
             entitlementTokens = tokens, profileSettings = _data.ProfileSettings,
             clientUpdateUrl = _data.ClientUpdateUrl, forceClientUpdate = _data.ForceClientUpdate,
             messageOfTheDay = _data.MessageOfTheDay,
-            proxyAutoConfig = _data.ProxyAutoConfig
+            proxyAutoConfig = _data.ProxyAutoConfig,
+            clientSettings = _data.ClientSettings, trustedNetworkCheckDnsSuffix = _data.TrustedNetworkCheckDnsSuffix,
+            helpUrl = _data.HelpUrl
         }).ExecuteAsync(context);
     }
 
