@@ -36,7 +36,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         var data = _data = ControllerData.Load(Path.Combine(AppContext.BaseDirectory, "controller-data.json"));
         data.InactivityTimeoutMinutes = 15;
         data.NetworkInactivityTimeoutEnabled = true;
-        data.ClientSettings = new JsonObject { ["listEntitlements"] = "Hidden", ["signOut"] = "Show" };
+        data.ClientSettings = new JsonObject { ["listEntitlements"] = "Hidden", ["keepMeSignedIn"] = "Show" };
         data.HelpUrl = "https://help.example/";
         _controller = await ControllerServer.StartAsync(data);
         File.WriteAllText(Path.Combine(_settings, "settings.json"), JsonSerializer.Serialize(new { VpnDriverPort = _driver.Start(0) }));
@@ -78,7 +78,7 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         Assert.Equal(["Head office", "Lab"], sites.Select(s => s.GetProperty("Name").GetString()));
         Assert.Equal("Servers of the head office", sites[0].GetProperty("Description").GetString());
         Assert.Equal("Hidden", model.GetProperty("clientSettings").GetProperty("listEntitlements").GetString());
-        Assert.Equal("Show", model.GetProperty("clientSettings").GetProperty("signOut").GetString());
+        Assert.Equal("Show", model.GetProperty("clientSettings").GetProperty("keepMeSignedIn").GetString());
         Assert.Equal("https://help.example/", model.GetProperty("helpUrl").GetString());
         Assert.All(sites, s => Assert.Equal(1, s.GetProperty("EntitlementCount").GetInt32()));
         Assert.Equal(["deploy Head office,Lab", "login Head office", "login Lab"], Received().Where(r => r != "setLogLevel Debug").Order());
