@@ -91,7 +91,8 @@ public static class Program
         };
 
         // The client's own log is also kept in the settings folder, where the log package takes it from.
-        var fileLog = new FileLog(Path.Combine(settings, "logs", "application", "client.log"));
+        var logs = Path.Combine(settings, "logs");
+        var fileLog = new FileLog(Path.Combine(logs, "application", "client.log"));
         Log.AddTarget(fileLog);
         if (mode == "service")
         {
@@ -104,7 +105,7 @@ public static class Program
         var settingsManager = new JsonSettingsManager(settings) { IsWeb = web };
         var appConfig = new AppConfiguration(settingsManager, web ? new WebSecureStorage() : new JsonSecureStorage(settings))
         {
-            SystemInformationProvider = web ? new WebSystemInformationProvider(Path.Combine(settings, "logs")) : new HostSystemInformationProvider(settingsManager, Path.Combine(settings, "logs")),
+            SystemInformationProvider = web ? new WebSystemInformationProvider(logs) : new HostSystemInformationProvider(settingsManager, logs),
             DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager),
             // Security keys through the FIDO2 shim (here its software authenticator).
             Fido2Handler = new Fido2Handler(new Fido2ShimCommunication())

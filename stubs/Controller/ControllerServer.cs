@@ -136,7 +136,8 @@ public sealed partial class ControllerServer : IAsyncDisposable
         {
             using var sink = new MemoryStream();
             await (await context.Request.ReadFormAsync()).Files["file"].CopyToAsync(sink);
-            using var zip = new ZipArchive(new MemoryStream(sink.ToArray()));
+            sink.Position = 0;
+            using var zip = new ZipArchive(sink);
             Console.WriteLine($"Log package from '{context.Request.Query["hostname"]}': {sink.Length} bytes: {string.Join(", ", zip.Entries.Select(e => e.FullName))}.");
             lock (_logPackages) _logPackages.Add(sink.ToArray());
         }));
