@@ -143,6 +143,79 @@ public class LinuxSystemInformationProvider : ISystemInformationProvider
     public string GetCurrentUser() => Environment.UserName;
 
     /// <summary>
+    /// Seconds since the last key or pointer input on the X display named by DISPLAY, as the
+    /// MIT-SCREEN-SAVER extension keeps it; 0 where no display can be opened or libXss is missing.
+    /// </summary>
+    public int SystemIdleTime
+    {
+        get
+        {
+            try
+            {
+                var display = XOpenDisplay(null);
+                if (display == IntPtr.Zero)
+                {
+                    return 0;
+                }
+
+                var info = IntPtr.Zero;
+                try
+                {
+                    info = XScreenSaverAllocInfo();
+                    if (info == IntPtr.Zero || XScreenSaverQueryInfo(display, XDefaultRootWindow(display), info) == 0)
+                    {
+                        return 0;
+                    }
+
+                    return (int)(Marshal.PtrToStructure<XScreenSaverInfo>(info).Idle / 1000);
+                }
+                finally
+                {
+                    if (info != IntPtr.Zero)
+                    {
+                        XFree(info);
+                    }
+                    XCloseDisplay(display);
+                }
+            }
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
+            {
+                return 0;
+            }
+        }
+        set { }
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct XScreenSaverInfo
+    {
+        public nuint Window;
+        public int State;
+        public int Kind;
+        public nuint TilOrSince;
+        public nuint Idle;
+        public nuint EventMask;
+    }
+
+    [DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(string displayName);
+
+    [DllImport("libX11.so.6")]
+    private static extern nuint XDefaultRootWindow(IntPtr display);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XFree(IntPtr data);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XCloseDisplay(IntPtr display);
+
+    [DllImport("libXss.so.1")]
+    private static extern IntPtr XScreenSaverAllocInfo();
+
+    [DllImport("libXss.so.1")]
+    private static extern int XScreenSaverQueryInfo(IntPtr display, nuint drawable, IntPtr info);
+
+    /// <summary>
     /// The client's own log folder under the log directory, named as the web provider names it;
     /// none without a log directory.
     /// </summary>
