@@ -8,6 +8,7 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
 using Shared.FIDO2;
 using Shared.Host;
 using Shared.Service;
@@ -82,6 +83,17 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         Assert.Equal("https://help.example/", model.GetProperty("helpUrl").GetString());
         Assert.All(sites, s => Assert.Equal(1, s.GetProperty("EntitlementCount").GetInt32()));
         Assert.Equal(["deploy Head office,Lab", "login Head office", "login Lab"], Received().Where(r => r != "setLogLevel Debug").Order());
+    }
+
+    [Fact]
+    public async Task AUiThatConnectsAfterTheSignInIsToldOfTheSessionsWebStatus()
+    {
+        await _ui.DisposeAsync();
+        await Task.Delay(1000);
+        _ui = await StartTests.Ui.ConnectAsync(_client.UiPort);
+        await _ui.CallAsync("ready", new { autoLogin = false });
+        await _ui.CallAsync("portalIntroductionShown");
+        await _ui.ModelAsync(m => m.GetProperty("session").GetProperty("portalBannerShown").GetBoolean());
     }
 
     [Fact]
@@ -246,7 +258,13 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await ExternalSignInAsync("sso", "sara");
         Assert.Equal("enterPasswordExternal", await PasswordRemedyAsync("sso", "saml1"));
         await _ui.CallAsync("respondUserAction", new { id = "saml1" });
-        await BrowserSignInAsync(1, "sara");
+        // An answer that brings no token is an internal error, and the prompt asks again.
+        await UntilAsync(() => _ui.SamlLinks.Count > 1);
+        var query = System.Web.HttpUtility.ParseQueryString(new Uri(_ui.SamlLinks[1]).Query);
+        (await SignInTests.Browser.GetAsync($"{query["callback"]}?state={query["state"]}")).EnsureSuccessStatusCode();
+        await _ui.ModelAsync(m => m.GetProperty("actions").ToString().Contains(DisplayMessages.InternalError));
+        await _ui.CallAsync("respondUserAction", new { id = "saml1" });
+        await BrowserSignInAsync(2, "sara");
         await UntilAsync(() => GatewayClaims().Contains("saml1"));
 
         await ExternalSignInAsync("openid", "olivia");

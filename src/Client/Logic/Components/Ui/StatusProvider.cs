@@ -179,7 +179,7 @@ namespace Shared.Client.Logic.Components.Ui
             // true; unsubscribing from the default is harmless.
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
 
             // A null session means no session is in use; the old handlers are already detached, so
@@ -190,7 +190,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
 
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             // Raised once straight away so listeners refresh for the incoming session without
             // waiting for its first update.
             OnWebStatusUpdated?.Invoke();
@@ -544,6 +544,12 @@ namespace Shared.Client.Logic.Components.Ui
             Log.Trace("[NotifyOnSendWeblink]");
             OnSendWeblink?.Invoke(url);
         }
+
+        /// <summary>
+        /// Forwards the session's web-status updates to whoever listens at that moment, so a UI
+        /// that subscribes after the session became current gets them too.
+        /// </summary>
+        private void NotifyOnWebStatusUpdated() => OnWebStatusUpdated?.Invoke();
 
         /// <summary>
         /// Lets the current session add its own information to the log package, then returns the

@@ -83,12 +83,12 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
                // error unless renewal threw.
                Func<Task> onDone = async () =>
                {
-                   var isSamlWithToken = _providerHandler?.Provider is SamlProvider { Token: { } };
+                   var isSamlWithoutToken = _providerHandler?.Provider is SamlProvider { Token: null };
                    var isOidcWithoutTokens = _providerHandler?.Provider is OidcProvider { HasTokens: false };
                    
-                   // A SAML provider with a token, or an OIDC provider that has tokens, may
-                   // continue; anything else shows an internal error and re-prompts.
-                   if (isSamlWithToken is false && isOidcWithoutTokens)
+                   // A SAML provider without a token, or an OIDC provider without tokens, shows an
+                   // internal error and re-prompts.
+                   if (isSamlWithoutToken || isOidcWithoutTokens)
                    {
                        await CleanUpProviderHandlerAsync().ConfigureAwait(false);
                        action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
