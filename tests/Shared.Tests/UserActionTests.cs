@@ -10,6 +10,8 @@ using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.App;
 using Shared.Host;
 using Stubs.Controller;
 using VpnDriverService;
@@ -52,8 +54,9 @@ public sealed class UserActionTests : IAsyncLifetime
     private UserActionLifeCycleLogic SignIn()
     {
         if (_settings == null) StartClient();
-        return new ConnectedLogicFactory(null, null, null, new(null, _appConfig, ClientType.Win), _actionCenter, _appConfig, null, null, null, null, null)
-            .CreateUserActionLifeCycleLogic(new LoginData { IdentityProvider = new CredentialProvider { Name = "local" } });
+        return new ConnectedLogicFactory(null, null, null, new(null, _appConfig, ClientType.Win), _actionCenter, _appConfig, null,
+                new ProviderHandlerFactory(_appConfig.SecureStorage, null, new AppSettings(null), _settings), null, null, null)
+            .CreateUserActionLifeCycleLogic(new LoginData { IdentityProvider = new CredentialProvider { Name = "local", Credentials = new("alice", "alice-password") } });
     }
 
     private List<IUserAction> Pending() => _actionCenter.GetPendingConsumerActions().OfType<IUserAction>().ToList();
@@ -301,5 +304,22 @@ public sealed class UserActionTests : IAsyncLifetime
         await Assert.Single(Pending()).SubmitAsync();
         await TicksAsync(logic, () => Pending().Count == 0);
         Assert.Equal(["second"], applied);
+    }
+
+    [Fact]
+    public async Task ATokenRenewalWhosePromptWasCancelledIsPromptedForAgain()
+    {
+        var logic = SignIn();
+        var done = new List<string>();
+        await logic.ConsumeAsync(new TokenRenewalConsumable(() => done.Add("first")));
+        await Assert.IsType<RenewCredentialsAction>(Assert.Single(Pending())).CancelAsync();
+        Assert.Empty(Pending());
+
+        await logic.ConsumeAsync(new TokenRenewalConsumable(() => done.Add("second")));
+        var renewal = Assert.IsType<RenewCredentialsAction>(Assert.Single(Pending()));
+        renewal.Password = "alice-password";
+        await renewal.SubmitAsync();
+        await TicksAsync(logic, () => done.Count > 0);
+        Assert.Equal(["second"], done);
     }
 }

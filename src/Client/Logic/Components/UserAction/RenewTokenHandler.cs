@@ -15,7 +15,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 
 /// <summary>
 /// Drives a single token renewal at a time; a renewal that arrives while another is pending is
-/// ignored.
+/// ignored, one that arrives after the prompt was cancelled is prompted for again.
 /// </summary>
 public class RenewTokenHandler : UserActionLifeCycleHandler
 {
@@ -50,6 +50,15 @@ public class RenewTokenHandler : UserActionLifeCycleHandler
         
         await RequestActionAsync(_renewUserAction, props)
             .ConfigureAwait(false);
+
+        // A cancelled prompt ends this renewal, so the next one is taken up again.
+        _renewUserAction.OnCancelAsync += () =>
+        {
+            _renewUserAction = null;
+            _done = null;
+            CleanUpProviderHandler();
+            return Task.CompletedTask;
+        };
         
         // Auto-authenticating providers submit straight away, so the user need not press anything.
         if (_providerHandler is IAutoAuth { AutoAuth: true })
