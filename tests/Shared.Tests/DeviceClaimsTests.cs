@@ -264,6 +264,32 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
     }
 
     /// <summary>
+    /// A clock that moves on by Step at each read.
+    /// </summary>
+    private sealed class SteppingClock : ITimeProvider
+    {
+        private DateTime _now = DateTime.UtcNow;
+        public TimeSpan Step;
+        public DateTime UtcNow => _now += Step;
+    }
+
+    [Fact]
+    public async Task TheSleepMonitorTakesAGapInTheClockForSleepAndStartsAgainAfterStop()
+    {
+        var clock = new SteppingClock { Step = TimeSpan.FromSeconds(5) };
+        using var monitor = new TimingMonitor(50, 500, clock);
+        monitor.Start();
+        for (var i = 0; i < 100 && !monitor.SleepDetected(); i++) await Task.Delay(20);
+        Assert.True(monitor.SleepDetected());
+
+        monitor.Stop();
+        clock.Step = TimeSpan.Zero;
+        monitor.Start();
+        await Task.Delay(200);
+        Assert.False(monitor.SleepDetected());
+    }
+
+    /// <summary>
     /// Serves one file with an ETag on 127.0.0.1; Fail makes it answer 500.
     /// </summary>
     private sealed class UpdateServer : IDisposable
@@ -365,18 +391,27 @@ public sealed class DeviceClaimsTests : IAsyncDisposable
         var file = Path.Combine(_dir, "updates", "client-update.sh");
         var logic = new LinuxVersionUpdateLogic(_settings, Path.Combine(_dir, "updates"));
         var states = new States(logic);
+        // The first listener of the completion fails: the file goes, and the next trigger downloads it again.
+        var listenerFails = true;
+        logic.UpdateStateChangedAsync += r => listenerFails && r.State == UpdateClientState.Complete ? throw new IOException("listener failed") : Task.CompletedTask;
         await logic.TriggerVersionUpdateAsync(server.Url, false);
-        await states.UntilAsync(UpdateClientState.Complete, 1);
+        await states.UntilAsync(UpdateClientState.Error, 1);
+        listenerFails = false;
+        // A url that is not absolute downloads nothing and leaves the next download free to run.
+        await logic.TriggerVersionUpdateAsync("client-update.sh", false);
+        await logic.TriggerVersionUpdateAsync(server.Url, false);
+        await states.UntilAsync(UpdateClientState.Complete, 2);
+        Assert.Equal("echo v1\n", await File.ReadAllTextAsync(file));
 
         server.Content = "echo v2\n"u8.ToArray();
         server.Fail = true;
         await logic.TriggerVersionUpdateAsync(server.Url, false);
-        await states.UntilAsync(UpdateClientState.Error, 1);
+        await states.UntilAsync(UpdateClientState.Error, 2);
         Assert.Equal("echo v1\n", await File.ReadAllTextAsync(file));
 
         server.Dispose();
         await logic.TriggerVersionUpdateAsync(server.Url, false);
-        await states.UntilAsync(UpdateClientState.Error, 2);
+        await states.UntilAsync(UpdateClientState.Error, 3);
         Assert.Equal("echo v1\n", await File.ReadAllTextAsync(file));
         Assert.False(File.Exists(file + "_backup"));
     }

@@ -98,10 +98,10 @@ public class TimingMonitor : IDisposable
 
     public void Stop()
     {
-        // A thread that already ended after detecting sleep is left set here, so Start would still
-        // throw.
+        // A thread that already ended after detecting sleep is cleared too, so Start can run again.
         if (_monitoringThread is not { IsAlive: true })
         {
+            _monitoringThread = null;
             return;
         }
 

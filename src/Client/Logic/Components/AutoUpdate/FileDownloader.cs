@@ -137,6 +137,8 @@ public class FileDownloader
         catch (Exception ex)
         {
             _downloading = false;
+            // The file of this ETag is gone or replaced again, so the next attempt downloads anew.
+            _lastETag = null;
             Debug.Log.Error($"Error during file download. {ex}");
 
             try
@@ -176,7 +178,8 @@ public class FileDownloader
 
         var filePath = _downloadDestinationPath;
 
-        var parentDir = Directory.GetParent(filePath);
+        // The destination is the folder the file is downloaded into.
+        var parentDir = new DirectoryInfo(filePath);
 
         if (parentDir == null)
         {
@@ -191,7 +194,7 @@ public class FileDownloader
             SetFolderPermission(parentDir.FullName);
         }
 
-        var fileName = Path.GetFileName(new Uri(url).LocalPath);
+        var fileName = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? Path.GetFileName(uri.LocalPath) : null;
         if (string.IsNullOrWhiteSpace(fileName))
         {
             Debug.Log.Error($"Download url doesn't contain a filename: '{url}'");

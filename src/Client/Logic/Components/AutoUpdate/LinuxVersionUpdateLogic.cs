@@ -19,7 +19,7 @@ public class LinuxVersionUpdateLogic : VersionUpdateLogic
     private string _installer;
 
     public LinuxVersionUpdateLogic(ISettingsManager settingsManager, string updateFolder)
-        : base(settingsManager, Path.TrimEndingDirectorySeparator(updateFolder) + Path.DirectorySeparatorChar)
+        : base(settingsManager, updateFolder)
     {
     }
 

@@ -45,6 +45,9 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
                 // ignored
             }
             
+            await AsyncEvent
+                .InvokeAsync(UpdateStateChangedAsync,
+                    new UpdateClientResult(UpdateClientState.Error)).ConfigureAwait(false);
             return;
         }
         Log.Info($"Package download finished to '{actualInstallerFilepath}'");
@@ -53,8 +56,10 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
             // Call child implementations if they wish to save the file elsewhere
             OnDownloadComplete(actualInstallerFilepath);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Log.Error($"Saving the downloaded installer failed. {e.Message}");
+            await HandleOnDownloadErrorAsync(e).ConfigureAwait(false);
             return;
         }
 
@@ -95,7 +100,10 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
     
     public async Task<bool> TriggerVersionUpdateAsync(string url, bool forceUpdate)
     {
-        OnTriggerUpdate(url);
+        if (!OnTriggerUpdate(url))
+        {
+            return false;
+        }
 
         await AsyncEvent
             .InvokeAsync(UpdateStateChangedAsync,
