@@ -59,7 +59,7 @@ namespace Shared.Client
             try
             {
                 var addressesToResolve = appShortCuts?
-                    .Where(x => Uri.IsWellFormedUriString(x, UriKind.RelativeOrAbsolute))
+                    .Where(x => Uri.IsWellFormedUriString(x, UriKind.Absolute))
                     .Select(x => new Uri(x))
                     .Where(x => !System.Net.IPAddress.TryParse(x.Host, out _))
                     .Take(2) ?? new List<Uri>();

@@ -30,10 +30,14 @@ namespace Shared.Client.App.Connection {
 
 		/// <summary>
 		/// Once disposing is set, disconnect handling no longer removes or disposes connections and
-		/// no longer schedules a shutdown.
+		/// no longer schedules a shutdown; a shutdown already scheduled is called off.
 		/// </summary>
 		public void Dispose(bool killConnections) {
 			_disposing = true;
+			lock (_lock) {
+				_delayTimer?.Dispose();
+				_delayTimer = null;
+			}
 			if (killConnections) {
 				KillConnections();
 			}

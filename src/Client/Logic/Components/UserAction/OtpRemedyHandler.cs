@@ -351,7 +351,8 @@ namespace Shared.Client.Logic.Components.UserAction
             }
             catch (Exceptions.ErrorMessageException e)
             {
-                action.ErrorMessage = new(e.Message);
+                action.ErrorMessage = e.ErrorMessage;
+                action.ExtraErrorMessage = e.ExtraErrorMessage;
                 await RequestNewInputAsync(action).ConfigureAwait(false);
             }
             finally

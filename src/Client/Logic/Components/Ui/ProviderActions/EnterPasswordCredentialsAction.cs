@@ -16,12 +16,11 @@ public class EnterPasswordCredentialsAction : UserAction
 
     public RemedyProperties RemedyProperties { get; }
     /// <summary>
-    /// Held as a plain string and included in ToString, so it appears in any text made from this
-    /// action.
+    /// Held as a plain string; ToString leaves it out, so no text made from this action shows it.
     /// </summary>
     public string Password { get; set; }
 
-    public override string ToString() => $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+    public override string ToString() => $"RemedyProperties: {RemedyProperties}, Message: {Message}";
 
     public override string Type => "enterPasswordCredentials";
 }
