@@ -918,8 +918,8 @@ namespace Shared.Proxy
             {
                 if (SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
                 {
-                    // Thrown on the background proxy thread, where it is unhandled.
-                    throw new ApplicationException("SdpProxy Aborted!");
+                    // Logged: an exception on this background thread would end the process.
+                    Log.Error("SdpProxy Aborted!");
                 }
             }
             _proxyRunning = false;
