@@ -38,6 +38,7 @@ namespace Shared.Proxy
         private readonly string _currentPacScript = string.Empty;
         private static IProxyAutoConfig _proxyAutoConfig;
         private volatile bool _keepConnecting = true;
+        private int _connectingSites;
 
         private string? _jsonDeployment;
         private string? _p12;
@@ -541,13 +542,13 @@ namespace Shared.Proxy
 
             _proxyPacUpdateDisabled = true;
             var enforce = true;
-            // Blocks until at least one site has registered in the proxy, or until Logout stops
-            // the deployment (which then ends here).
+            // Blocks until at least one site has registered in the proxy, until every site has
+            // given up, or until Logout stops the deployment (which then ends here).
             do
             {
                 lock (_vpnProxySites)
                 {
-                    enforce = _vpnProxySites.Count == 0 && _keepConnecting;
+                    enforce = _vpnProxySites.Count == 0 && _keepConnecting && _connectingSites > 0;
                 }
                 Thread.Sleep(500);
             } while (enforce);
@@ -728,9 +729,17 @@ namespace Shared.Proxy
 
             // Each connection attempt runs on its own background thread so a slow or failing site
             // does not hold up the others.
+            Interlocked.Increment(ref _connectingSites);
             var thread = new Thread(() =>
             {
-                ConnectSite(site);
+                try
+                {
+                    ConnectSite(site);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _connectingSites);
+                }
             })
             { IsBackground = true };
             thread.Start();

@@ -75,8 +75,8 @@ namespace Shared.Proxy
 
         /// <summary>
         /// The device deploys on a thread of its own, one config after the other, since Deploy
-        /// returns only once a site has connected; a config replaced meanwhile is skipped. No site
-        /// takes everything out of the device, and restores the OS proxy settings.
+        /// returns only once a site has connected or all have given up; a config replaced meanwhile
+        /// is skipped. No site takes everything out of the device, and restores the OS proxy settings.
         /// </summary>
         public void SynchronizeSiteConfig(SiteConfig siteConfig)
         {

@@ -105,9 +105,9 @@ public sealed class ProxyTests : IDisposable
 
     private SdpProxyWrapper.ProxyState Engine => _engine;
 
-    private static async Task Until(Func<bool> done)
+    private static async Task Until(Func<bool> done, TimeSpan? wait = null)
     {
-        var until = DateTime.UtcNow + Wait;
+        var until = DateTime.UtcNow + (wait ?? Wait);
         while (!done())
         {
             if (DateTime.UtcNow > until) throw new TimeoutException();
@@ -191,6 +191,17 @@ public sealed class ProxyTests : IDisposable
         await Until(() => { lock (_lock) return _sites.Statuses.TryGetValue("alpha", out var s) && s.SiteState == SiteState.Connecting; });
 
         _driver.UnDeploy();
+        _driver.SynchronizeSiteConfig(Config(NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
+        await Connected("beta");
+    }
+
+    [Fact]
+    public async Task A_deployment_whose_sites_all_give_up_lets_the_next_deployment_connect()
+    {
+        // The client certificate expired an hour ago: the site gives up after its retries (25 s).
+        _driver.SynchronizeSiteConfig(Config(ClientCertificate(DateTimeOffset.UtcNow.AddHours(-3)), NewSite("alpha", "100.64.0.2", "10.1.0.0/16")));
+        await Until(() => { lock (_lock) return _sites.Statuses.TryGetValue("alpha", out var s) && s.VpnErrorCode == VpnErrorCode.BadClientCertificate; }, TimeSpan.FromSeconds(45));
+
         _driver.SynchronizeSiteConfig(Config(NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
         await Connected("beta");
     }
