@@ -326,9 +326,9 @@ namespace Shared.Proxy
                 @"""$1"":""*""");
 
             var isRedeployed = false;
-            // Throws if no deployment is loaded, and _vpnProxySites throws KeyNotFoundException
-            // for a site id that has not registered.
-            lock (_vpnDeployment!.Sites)
+            // _vpnProxySites throws KeyNotFoundException for a site id that has not registered, as
+            // when no deployment is loaded.
+            lock (_vpnProxySites)
             {
                 var site = _vpnProxySites[contract.SiteId];
                 Log.Debug($"SendToServer / {site.Name} : {sanitized}");
@@ -407,7 +407,7 @@ namespace Shared.Proxy
                 _ip4 = null;
                 _ip6 = null;
 
-                lock (deployment.Sites)
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
@@ -427,6 +427,7 @@ namespace Shared.Proxy
                             }
                         }
                     }
+                    _vpnProxySites.Clear();
                 }
 
                 MarkAllSitesDown();
@@ -434,7 +435,6 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
                 }
 
                 // When policy asks for its PAC URL to persist, that URL stays in the OS settings
@@ -503,14 +503,17 @@ namespace Shared.Proxy
             _keepConnecting = true;
 
             // cleanup
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                foreach (var previousSite in _vpnProxySites.Values)
+                if (_vpnProxySites.Count > 0)
                 {
-                    previousSite.CloseTunnel(true);
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    foreach (var previousSite in _vpnProxySites.Values)
+                    {
+                        previousSite.CloseTunnel(true);
+                    }
+                    _vpnProxySites.Clear();
                 }
-                _vpnProxySites.Clear();
             }
 
             // The first site that has an address supplies the device IPv4 and IPv6 addresses.
