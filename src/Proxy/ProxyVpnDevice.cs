@@ -39,6 +39,7 @@ namespace Shared.Proxy
         private static IProxyAutoConfig _proxyAutoConfig;
         private volatile bool _keepConnecting = true;
         private int _connectingSites;
+        private volatile int _generation;
 
         private string? _jsonDeployment;
         private string? _p12;
@@ -409,6 +410,7 @@ namespace Shared.Proxy
 
                 lock (_vpnProxySites)
                 {
+                    _generation++;
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
                     {
@@ -505,6 +507,7 @@ namespace Shared.Proxy
             // cleanup
             lock (_vpnProxySites)
             {
+                _generation++;
                 if (_vpnProxySites.Count > 0)
                 {
                     SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
@@ -733,11 +736,12 @@ namespace Shared.Proxy
             // Each connection attempt runs on its own background thread so a slow or failing site
             // does not hold up the others.
             Interlocked.Increment(ref _connectingSites);
+            var generation = _generation;
             var thread = new Thread(() =>
             {
                 try
                 {
-                    ConnectSite(site);
+                    ConnectSite(site, generation);
                 }
                 finally
                 {
@@ -751,7 +755,7 @@ namespace Shared.Proxy
             Thread.Sleep(50);
         }
 
-        private void ConnectSite(VpnProxySite site)
+        private void ConnectSite(VpnProxySite site, int generation)
         {
             if (_vpnDeployment == null)
             {
@@ -773,10 +777,10 @@ namespace Shared.Proxy
 
             var sslRetries = 0;
             const int maxSslRetries = 5;
-            // Retries until connected or until Logout clears _keepConnecting. Non-certificate
-            // errors retry every 2 s with no limit; certificate errors retry every 5 s, at most 5
-            // times.
-            while (_keepConnecting)
+            // Retries until connected, until Logout clears _keepConnecting or until a sign-out or
+            // redeploy starts a new generation. Non-certificate errors retry every 2 s with no
+            // limit; certificate errors retry every 5 s, at most 5 times.
+            while (_keepConnecting && generation == _generation)
             {
                 var tunnel = site.Connect(localP12, localCa);
                 if (tunnel == VpnErrorCode.None)
@@ -799,6 +803,13 @@ namespace Shared.Proxy
 
                     lock (_vpnProxySites)
                     {
+                        // A site of an earlier generation is taken out again.
+                        if (generation != _generation)
+                        {
+                            SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
+                            site.CloseTunnel(true);
+                            return;
+                        }
                         // Registration here is what ends the wait loop in Redeploy.
                         _vpnProxySites[site.Name!] = site;
                     }

@@ -217,6 +217,27 @@ public sealed class ProxyTests : IDisposable
     }
 
     [Fact]
+    public async Task A_restart_stops_the_retries_of_the_connections_before_it()
+    {
+        _driver.SynchronizeSiteConfig(Config(NewSite("alpha", "100.64.0.2", "10.1.0.0/16"), NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
+        await Connected("alpha", "beta");
+
+        // The gateways cannot be reached for a while: alpha, dropped, retries its connection.
+        var port = SdpProxyWrapper.GatewayRelayPort;
+        SdpProxyWrapper.GatewayRelayPort = 1;
+        _gateways.SetSiteUp("alpha", false);
+        await Until(() => { lock (Engine) return Engine.Gateways.Count == 1; });
+        _driver.GatewayDisconnected(new List<DisconnectedGateway> { new("beta", "beta-gw") });
+        await Until(() => { lock (Engine) return Engine.Gateways.Count == 0; });
+
+        SdpProxyWrapper.GatewayRelayPort = port;
+        await Connected("alpha", "beta");
+        await Task.Delay(2500);
+        lock (Engine) Assert.Equal(new[] { "alpha", "beta" }, Engine.Gateways.Values.Order());
+        Assert.Equal(2, _gateways.Sessions.Count);
+    }
+
+    [Fact]
     public async Task A_site_whose_tls_fails_is_retried_until_it_connects()
     {
         // The client certificate is valid only from a few seconds on, as with a clock behind.
