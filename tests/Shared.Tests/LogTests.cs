@@ -39,4 +39,22 @@ public class LogTests
             Assert.Equal(new[] { (LogLevel.Warn, "log-test-warn"), (LogLevel.Error, "log-test-error") }, mine);
         }
     }
+
+    [Fact]
+    public void TheConsoleLogWithTheDebugConsoleOptionWritesToTheDebugConsole()
+    {
+        var debugConsole = new StringWriter();
+        var listener = new System.Diagnostics.TextWriterTraceListener(debugConsole);
+        System.Diagnostics.Trace.Listeners.Add(listener);
+        try
+        {
+            new ConsoleLog(includeTimestamp: false, useDebugConsole: true).Log(DateTime.Now, LogLevel.Info, "log-test-debug-console");
+        }
+        finally
+        {
+            System.Diagnostics.Trace.Listeners.Remove(listener);
+        }
+
+        Assert.Contains("log-test-debug-console", debugConsole.ToString());
+    }
 }
