@@ -47,9 +47,7 @@ namespace Shared.Base.Types
 
         public static implicit operator Time(double seconds)
         {
-            // The cast to float limits precision to about seven significant digits, so after long
-            // run times small differences are lost.
-            return new Time((float)seconds);
+            return new Time(seconds);
         }
 
         /// <summary>

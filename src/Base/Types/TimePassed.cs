@@ -39,8 +39,7 @@ namespace Shared.Base.Types
         }
         
         /// <summary>
-        /// Moves a point in time forward by a duration; this also passes through the float
-        /// conversion of Time.
+        /// Moves a point in time forward by a duration.
         /// </summary>
         public static Time operator +(Time start, TimePassed passed)
         {
