@@ -38,6 +38,8 @@ namespace Shared.Proxy
         private readonly string _currentPacScript = string.Empty;
         private static IProxyAutoConfig _proxyAutoConfig;
         private volatile bool _keepConnecting = true;
+        private int _connectingSites;
+        private volatile int _generation;
 
         private string? _jsonDeployment;
         private string? _p12;
@@ -325,9 +327,9 @@ namespace Shared.Proxy
                 @"""$1"":""*""");
 
             var isRedeployed = false;
-            // Throws if no deployment is loaded, and _vpnProxySites throws KeyNotFoundException
-            // for a site id that has not registered.
-            lock (_vpnDeployment!.Sites)
+            // _vpnProxySites throws KeyNotFoundException for a site id that has not registered, as
+            // when no deployment is loaded.
+            lock (_vpnProxySites)
             {
                 var site = _vpnProxySites[contract.SiteId];
                 Log.Debug($"SendToServer / {site.Name} : {sanitized}");
@@ -406,8 +408,9 @@ namespace Shared.Proxy
                 _ip4 = null;
                 _ip6 = null;
 
-                lock (deployment.Sites)
+                lock (_vpnProxySites)
                 {
+                    _generation++;
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
                     {
@@ -426,6 +429,7 @@ namespace Shared.Proxy
                             }
                         }
                     }
+                    _vpnProxySites.Clear();
                 }
 
                 MarkAllSitesDown();
@@ -433,7 +437,6 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
                 }
 
                 // When policy asks for its PAC URL to persist, that URL stays in the OS settings
@@ -502,14 +505,18 @@ namespace Shared.Proxy
             _keepConnecting = true;
 
             // cleanup
-            if (_vpnProxySites.Count > 0)
+            lock (_vpnProxySites)
             {
-                SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                foreach (var previousSite in _vpnProxySites.Values)
+                _generation++;
+                if (_vpnProxySites.Count > 0)
                 {
-                    previousSite.CloseTunnel(true);
+                    SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    foreach (var previousSite in _vpnProxySites.Values)
+                    {
+                        previousSite.CloseTunnel(true);
+                    }
+                    _vpnProxySites.Clear();
                 }
-                _vpnProxySites.Clear();
             }
 
             // The first site that has an address supplies the device IPv4 and IPv6 addresses.
@@ -541,13 +548,13 @@ namespace Shared.Proxy
 
             _proxyPacUpdateDisabled = true;
             var enforce = true;
-            // Blocks until at least one site has registered in the proxy, or until Logout stops
-            // the deployment (which then ends here).
+            // Blocks until at least one site has registered in the proxy, until every site has
+            // given up, or until Logout stops the deployment (which then ends here).
             do
             {
                 lock (_vpnProxySites)
                 {
-                    enforce = _vpnProxySites.Count == 0 && _keepConnecting;
+                    enforce = _vpnProxySites.Count == 0 && _keepConnecting && _connectingSites > 0;
                 }
                 Thread.Sleep(500);
             } while (enforce);
@@ -728,9 +735,18 @@ namespace Shared.Proxy
 
             // Each connection attempt runs on its own background thread so a slow or failing site
             // does not hold up the others.
+            Interlocked.Increment(ref _connectingSites);
+            var generation = _generation;
             var thread = new Thread(() =>
             {
-                ConnectSite(site);
+                try
+                {
+                    ConnectSite(site, generation);
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _connectingSites);
+                }
             })
             { IsBackground = true };
             thread.Start();
@@ -739,7 +755,7 @@ namespace Shared.Proxy
             Thread.Sleep(50);
         }
 
-        private void ConnectSite(VpnProxySite site)
+        private void ConnectSite(VpnProxySite site, int generation)
         {
             if (_vpnDeployment == null)
             {
@@ -761,10 +777,10 @@ namespace Shared.Proxy
 
             var sslRetries = 0;
             const int maxSslRetries = 5;
-            // Retries until connected or until Logout clears _keepConnecting. Non-certificate
-            // errors retry every 2 s with no limit; certificate errors retry every 5 s, at most 5
-            // times.
-            while (_keepConnecting)
+            // Retries until connected, until Logout clears _keepConnecting or until a sign-out or
+            // redeploy starts a new generation. Non-certificate errors retry every 2 s with no
+            // limit; certificate errors retry every 5 s, at most 5 times.
+            while (_keepConnecting && generation == _generation)
             {
                 var tunnel = site.Connect(localP12, localCa);
                 if (tunnel == VpnErrorCode.None)
@@ -787,6 +803,13 @@ namespace Shared.Proxy
 
                     lock (_vpnProxySites)
                     {
+                        // A site of an earlier generation is taken out again.
+                        if (generation != _generation)
+                        {
+                            SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, site.ProxySiteId);
+                            site.CloseTunnel(true);
+                            return;
+                        }
                         // Registration here is what ends the wait loop in Redeploy.
                         _vpnProxySites[site.Name!] = site;
                     }
@@ -918,8 +941,8 @@ namespace Shared.Proxy
             {
                 if (SdpProxyWrapper.sdp_proxy_run(_proxyPtr) != 0)
                 {
-                    // Thrown on the background proxy thread, where it is unhandled.
-                    throw new ApplicationException("SdpProxy Aborted!");
+                    // Logged: an exception on this background thread would end the process.
+                    Log.Error("SdpProxy Aborted!");
                 }
             }
             _proxyRunning = false;

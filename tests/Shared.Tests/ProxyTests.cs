@@ -105,9 +105,9 @@ public sealed class ProxyTests : IDisposable
 
     private SdpProxyWrapper.ProxyState Engine => _engine;
 
-    private static async Task Until(Func<bool> done)
+    private static async Task Until(Func<bool> done, TimeSpan? wait = null)
     {
-        var until = DateTime.UtcNow + Wait;
+        var until = DateTime.UtcNow + (wait ?? Wait);
         while (!done())
         {
             if (DateTime.UtcNow > until) throw new TimeoutException();
@@ -196,6 +196,17 @@ public sealed class ProxyTests : IDisposable
     }
 
     [Fact]
+    public async Task A_deployment_whose_sites_all_give_up_lets_the_next_deployment_connect()
+    {
+        // The client certificate expired an hour ago: the site gives up after its retries (25 s).
+        _driver.SynchronizeSiteConfig(Config(ClientCertificate(DateTimeOffset.UtcNow.AddHours(-3)), NewSite("alpha", "100.64.0.2", "10.1.0.0/16")));
+        await Until(() => { lock (_lock) return _sites.Statuses.TryGetValue("alpha", out var s) && s.VpnErrorCode == VpnErrorCode.BadClientCertificate; }, TimeSpan.FromSeconds(45));
+
+        _driver.SynchronizeSiteConfig(Config(NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
+        await Connected("beta");
+    }
+
+    [Fact]
     public async Task A_new_deployment_closes_the_tunnels_of_the_previous_one()
     {
         _driver.SynchronizeSiteConfig(Config(NewSite("alpha", "100.64.0.2", "10.1.0.0/16")));
@@ -203,6 +214,27 @@ public sealed class ProxyTests : IDisposable
         _driver.SynchronizeSiteConfig(Config(NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
         await Connected("beta");
         await Until(() => _gateways.Sessions.Count == 1);
+    }
+
+    [Fact]
+    public async Task A_restart_stops_the_retries_of_the_connections_before_it()
+    {
+        _driver.SynchronizeSiteConfig(Config(NewSite("alpha", "100.64.0.2", "10.1.0.0/16"), NewSite("beta", "100.64.0.3", "10.2.0.0/16")));
+        await Connected("alpha", "beta");
+
+        // The gateways cannot be reached for a while: alpha, dropped, retries its connection.
+        var port = SdpProxyWrapper.GatewayRelayPort;
+        SdpProxyWrapper.GatewayRelayPort = 1;
+        _gateways.SetSiteUp("alpha", false);
+        await Until(() => { lock (Engine) return Engine.Gateways.Count == 1; });
+        _driver.GatewayDisconnected(new List<DisconnectedGateway> { new("beta", "beta-gw") });
+        await Until(() => { lock (Engine) return Engine.Gateways.Count == 0; });
+
+        SdpProxyWrapper.GatewayRelayPort = port;
+        await Connected("alpha", "beta");
+        await Task.Delay(2500);
+        lock (Engine) Assert.Equal(new[] { "alpha", "beta" }, Engine.Gateways.Values.Order());
+        Assert.Equal(2, _gateways.Sessions.Count);
     }
 
     [Fact]
