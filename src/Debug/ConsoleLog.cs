@@ -54,7 +54,7 @@ public class ConsoleLog : ILogTarget
         // With useDebugConsole set, the line goes to the debug console instead of the console.
         if (_useDebugConsole)
         {
-            System.Diagnostics.Debug.WriteLine(logTime);
+            System.Diagnostics.Trace.WriteLine(logTime);
             return;
         }
         
