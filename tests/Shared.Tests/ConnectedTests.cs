@@ -6,6 +6,7 @@ using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites;
@@ -19,6 +20,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
+using Shared.Communication;
 using Shared.Host;
 using Shared.Service;
 using VpnDriverService;
@@ -204,6 +206,27 @@ public sealed class ConnectedTests : IDisposable
         _service.Push("site-a", "session-removed", JsonNode.Parse("""{"reason":"admin"}"""));
         await TickUntilAsync(() => Received.Contains("disconnect site-a") && Session.GetGateway("site-a").LoggedIn);
         Assert.Equal(2, Received.Count(r => r == "login site-a"));
+    }
+
+    [Fact]
+    public async Task AGatewayThatDoesNotAnswerInTimeHasTheRequestCancelled()
+    {
+        // The gateway answers update-tokens only when the client cancels it ($/cancelRequest).
+        var (ours, theirs) = Nerdbank.Streams.FullDuplexStream.CreatePair();
+        using var gateway = new StreamJsonRpc.JsonRpc(theirs);
+        Func<object, CancellationToken, Task<bool>> late = async (_, cancel) =>
+        {
+            await Task.Delay(Timeout.Infinite, cancel);
+            return true;
+        };
+        gateway.AddLocalRpcMethod(late.Method, late.Target, new StreamJsonRpc.JsonRpcMethodAttribute("update-tokens") { UseSingleObjectParameterDeserialization = true });
+        gateway.StartListening();
+        using var rpc = new StreamJsonRpc.JsonRpc(ours);
+        rpc.StartListening();
+        using var channel = new ControlChannelClient(rpc, 1, "gateway");
+        var request = channel.BeginUpdateTokens(null, null, null);
+        for (var i = 0; i < CommunicationHelper.DefaultTimeoutMilliseconds / 100 + 50 && !request.IsCompleted; i++) await Task.Delay(100);
+        Assert.IsType<IOException>(request.Error);
     }
 
     [Fact]

@@ -118,10 +118,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // The version is written onto the caller's contract object before it is sent.
             data.Version = _apiVersion;
             var request = new ControlChannelRequestHandler(_debugName);
-            // The source is disposed when this method returns, which may be before the call
-            // finishes. The timeout is only reliable if the token has already registered its timer
-            // with the invocation.
-            using var cts = GetTimeoutTokenSource();
+            // The source is disposed when the call has finished, so its timer runs until then.
+            var cts = GetTimeoutTokenSource();
             
              // The task is not awaited. The result is reported from the continuation on the
              // default scheduler, and CancellationToken.None makes sure the continuation always
@@ -129,6 +127,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
              _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token)
                 .ContinueWith(task =>
                 {
+                    cts.Dispose();
                     Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
                     if (task.IsFaulted)
                     {
