@@ -84,6 +84,14 @@ public class LoginLogic : IAsyncDisposable
                 _loginTask = null;
                 return false;
             }
+            catch (Exception)
+            {
+                // A failed task is dropped with the result before it, so the next tick starts a
+                // new login instead of rethrowing the same fault.
+                _loginTask = null;
+                _loginResult = null;
+                throw;
+            }
 
             if (_loginResult == null)
                 return false;
