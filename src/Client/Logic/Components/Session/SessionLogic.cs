@@ -228,6 +228,15 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
+        _clientAppLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
         _controllerLoginApi.Dispose();
