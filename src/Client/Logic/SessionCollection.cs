@@ -247,7 +247,7 @@ public class SessionCollection
                 _queuedSessionAdditions[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
                 // A profile that needs a reload and is the current one is queued for selection
                 // again, so the replacement session becomes current once it is added.
-                if (CurrentSessionLogic!.Profile.Equals(profile))
+                if (CurrentSessionLogic?.Profile.Equals(profile) == true)
                     _queuedSessionSelections[profile.ExtractedId] = (profile, DateTimeOffset.UtcNow);
                 continue;
             }
