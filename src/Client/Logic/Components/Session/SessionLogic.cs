@@ -427,7 +427,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     private void HandleDeviceClaimsNeedUpdate()
     {
-        _controllerLogic.ResetDeviceClaimUpdateTimer();
+        _controllerLogic?.ResetDeviceClaimUpdateTimer();
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
     }
 
