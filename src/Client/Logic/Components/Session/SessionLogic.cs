@@ -660,6 +660,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
         }
         catch (Exception)
         {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return false;
+            }
+
             if (!await _controllerLoginApi.IsDnsResponsive())
             {
                 Debug.Log.Info("Looks like a local network problem, will not try other profiles yet.");
