@@ -892,7 +892,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         await ActionCenter.CleanUpAsync().ConfigureAwait(false);
         SessionDetailsHandler.CleanUp();
-        _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync();
+        await _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync().ConfigureAwait(false);
         // The state must change before the selected profile is refreshed below, so the refresh
         // sees a session that is already back in the logging-in state.
         await UpdateInternalStateAsync(new LoggingInState(this));
