@@ -70,8 +70,9 @@ public class OnboardingOtpPushLoginHandler : ConnectLoginHandler<OnBoardingOtpAc
     protected override Task DefaultActionDataAsync(OnBoardingOtpAction action)
     {
         //Remove OTP/RADIUS challenge message placeholder.
-        action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty)
-                         ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
+        action.Message = string.IsNullOrEmpty(LoginData.OnBoardingOtpMessage)
+            ? DisplayMessages.DefaultOnBoardingOtpPushMessage
+            : LoginData.OnBoardingOtpMessage.Replace("%RADIUS_MESSAGE%", string.Empty);
         action.Username = LoginData.OnBoardingUsername;
         action.Push = true;
         action.WaitingPush = true;
