@@ -131,6 +131,15 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await _ui.CallAsync("resume");
         await UntilAsync(() => Received().Count(r => r.StartsWith("deploy")) == 2);
         await UntilAsync(() => Received().Count(r => r == "login Lab") == 2);
+
+        // Signed out, a resume leaves the sign-in as it is.
+        var seen = _ui.Models().Length;
+        await _ui.CallAsync("logout", new { clearCredentials = false });
+        await UntilAsync(() => _ui.Models().Skip(seen).Any(m => m.GetProperty("view").GetString() == "Login"));
+        seen = _ui.Models().Length;
+        StartTests.AssertSuccess(await _ui.CallAsync("resume"));
+        await UntilAsync(() => _ui.Models().Length > seen);
+        Assert.All(_ui.Models().Skip(seen), m => Assert.Equal("Login", m.GetProperty("view").GetString()));
     }
 
     /// <summary>The payload of the claims token (or device claims token) the gateway of the head office holds.</summary>

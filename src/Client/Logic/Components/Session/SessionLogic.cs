@@ -275,11 +275,16 @@ public class SessionLogic : IStateLogic, ISessionLogic
     }
 
     /// <summary>
-    /// Does not check whether the session is connected. It needs _controllerLogic to be set,
-    /// meaning the session must be logged in.
+    /// Does not check whether the session is connected. A session that is not logged in (no
+    /// _controllerLogic) is left alone.
     /// </summary>
     public void Resume()
     {
+        if (_controllerLogic == null)
+        {
+            return;
+        }
+
         _internalState.ConnectionStatus = ConnectionStatus.Connecting;
         _controllerLogic.ResetDeviceClaimUpdateTimer();
         SessionDetailsHandler.Resume();
