@@ -132,14 +132,15 @@ public sealed class ConnectedSessionTests : IAsyncLifetime
         await UntilAsync(() => Received().Count(r => r.StartsWith("deploy")) == 2);
         await UntilAsync(() => Received().Count(r => r == "login Lab") == 2);
 
-        // Signed out, a resume leaves the sign-in as it is.
+        // Signed out, a suspend and a resume leave the sign-in as it is.
         var seen = _ui.Models().Length;
         await _ui.CallAsync("logout", new { clearCredentials = false });
         await UntilAsync(() => _ui.Models().Skip(seen).Any(m => m.GetProperty("view").GetString() == "Login"));
         seen = _ui.Models().Length;
+        StartTests.AssertSuccess(await _ui.CallAsync("suspend"));
         StartTests.AssertSuccess(await _ui.CallAsync("resume"));
-        await UntilAsync(() => _ui.Models().Length > seen);
-        Assert.All(_ui.Models().Skip(seen), m => Assert.Equal("Login", m.GetProperty("view").GetString()));
+        await UntilAsync(() => _ui.Models().Length > seen + 1);
+        Assert.All(_ui.Models().Skip(seen), m => Assert.Equal("Login False", $"{m.GetProperty("view")} {m.GetProperty("session").GetProperty("suspended")}"));
     }
 
     /// <summary>The payload of the claims token (or device claims token) the gateway of the head office holds.</summary>

@@ -251,7 +251,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// </summary>
     public async Task SuspendAsync(bool byPolicy = false)
     {
-        if (ConnectionStatus.IsDisconnected())
+        if (ConnectionStatus.IsDisconnected() || _controllerLogic == null)
         {
             return;
         }
