@@ -228,6 +228,15 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_deviceNetworkLogic != null)
+        {
+            _deviceNetworkLogic.OnSuspendAsync -= HandleNetworkSuspendAsync;
+            _deviceNetworkLogic.OnResume -= HandleNetworkResume;
+            _deviceNetworkLogic.OnIpAddressChange -= HandleIpAddressChange;
+            _deviceNetworkLogic.Dispose();
+        }
+
+        _clientAppLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
         _controllerLoginApi.Dispose();
@@ -242,7 +251,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     /// </summary>
     public async Task SuspendAsync(bool byPolicy = false)
     {
-        if (ConnectionStatus.IsDisconnected())
+        if (ConnectionStatus.IsDisconnected() || _controllerLogic == null)
         {
             return;
         }
@@ -266,11 +275,16 @@ public class SessionLogic : IStateLogic, ISessionLogic
     }
 
     /// <summary>
-    /// Does not check whether the session is connected. It needs _controllerLogic to be set,
-    /// meaning the session must be logged in.
+    /// Does not check whether the session is connected. A session that is not logged in (no
+    /// _controllerLogic) is left alone.
     /// </summary>
     public void Resume()
     {
+        if (_controllerLogic == null)
+        {
+            return;
+        }
+
         _internalState.ConnectionStatus = ConnectionStatus.Connecting;
         _controllerLogic.ResetDeviceClaimUpdateTimer();
         SessionDetailsHandler.Resume();
@@ -418,7 +432,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     private void HandleDeviceClaimsNeedUpdate()
     {
-        _controllerLogic.ResetDeviceClaimUpdateTimer();
+        _controllerLogic?.ResetDeviceClaimUpdateTimer();
         _tokenProvider.EntitlementTokensValidity = TokenValidity.Expired;
     }
 
@@ -651,6 +665,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
         }
         catch (Exception)
         {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return false;
+            }
+
             if (!await _controllerLoginApi.IsDnsResponsive())
             {
                 Debug.Log.Info("Looks like a local network problem, will not try other profiles yet.");
@@ -878,7 +897,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         await ActionCenter.CleanUpAsync().ConfigureAwait(false);
         SessionDetailsHandler.CleanUp();
-        _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync();
+        await _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync().ConfigureAwait(false);
         // The state must change before the selected profile is refreshed below, so the refresh
         // sees a session that is already back in the logging-in state.
         await UpdateInternalStateAsync(new LoggingInState(this));
