@@ -76,8 +76,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
     public async Task<LoginHandlerResult> StartAsync()
     {
         await DefaultActionDataAsync(_consumerLoginAction).ConfigureAwait(false);
-        _consumerLoginAction.OnUserInputAsync += HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync += HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync += HandleUserInputAsync;
+        _consumerLoginAction.OnCancelAsync += HandleUserCancelAsync;
         await RequestNewInputAsync(_consumerLoginAction).ConfigureAwait(false);
         // The logout error is shown only with the first input request; it is cleared afterwards so
         // later prompts do not repeat it.
@@ -104,7 +104,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
     }
 
 
-    private async Task HandleInputAsyncLoginLoginActionAsync()
+    private async Task HandleUserInputAsync()
     {
         if (_consumerLoginAction.GoToLogin)
         {
@@ -124,7 +124,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing, null));
     }
 
-    private async Task HandleCancelAsyncLoginLoginActionAsync()
+    private async Task HandleUserCancelAsync()
     {
         Log.Debug("Process cancel for action");
         await RequestNewInputAsync(_consumerLoginAction, true).ConfigureAwait(false);
@@ -148,8 +148,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
         // Handlers are detached before cleanup so late UI events cannot re-enter a finished
         // handler.
-        _consumerLoginAction.OnUserInputAsync -= HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync -= HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync -= HandleUserInputAsync;
+        _consumerLoginAction.OnCancelAsync -= HandleUserCancelAsync;
         await CleanUpAsync(_consumerLoginAction).ConfigureAwait(false);
         await ActionCenter.RemoveRequestAsync(_consumerLoginAction, true).ConfigureAwait(false);
         _taskSource.TrySetResult(result);
