@@ -164,8 +164,7 @@ public class LoginLogic : IAsyncDisposable
         if (_handler != null)
             await _handler.DisposeAsync().ConfigureAwait(false);
 
-        var handler = await GetHandlerAsync(loginData, nextState).ConfigureAwait(false);
-        _handler = handler;
+        _handler = await GetHandlerAsync(loginData, nextState).ConfigureAwait(false);
         return false;
     }
 

@@ -111,11 +111,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         private SecureCertificate FindDefaultCertificate(List<SecureCertificate> secureCertificates)
         {
-            var cert = secureCertificates.GetFirstPrioritizedCertificate(_certificatePriorities)
-                       ?? secureCertificates.Find(cert => cert.Purpose == SecureCertificatePurpose.SmartCardReader)
-                       ?? secureCertificates.FirstOrDefault();
-
-            return cert;
+            return secureCertificates.GetFirstPrioritizedCertificate(_certificatePriorities)
+                   ?? secureCertificates.Find(cert => cert.Purpose == SecureCertificatePurpose.SmartCardReader)
+                   ?? secureCertificates.FirstOrDefault();
         }
 
         protected override async Task HandleInputAsync(CertificateLoginAction action)
