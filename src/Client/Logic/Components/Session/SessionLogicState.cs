@@ -147,7 +147,6 @@ internal class DisconnectingState(SessionLogic sessionLogic) : SessionLogicState
     public override async Task ProcessAsync(Time currentTime)
     {
         await Logic.ProcessDisconnectingAsync();
-        await Task.CompletedTask;
     }
 
     public override string ToString()
