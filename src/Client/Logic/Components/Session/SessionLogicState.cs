@@ -62,7 +62,7 @@ internal class LoggingInState(SessionLogic sessionLogic) : SessionLogicState(ses
 internal class LoggedInState : SessionLogicState
 {
     private readonly RetryTimer _connectingRetryTimer;
-    private ConnectionStatus _prevConnectedSitesStatus;
+    private ConnectionStatus _prevConnectionStatus;
     private bool _prevSuspended;
 
     /// <summary>
@@ -72,7 +72,7 @@ internal class LoggedInState : SessionLogicState
     public LoggedInState(SessionLogic sessionLogic, int connectingTimeout) : base(sessionLogic, ConnectionStatus.Connecting)
     {
         _connectingRetryTimer = new RetryTimer((TimePassed)connectingTimeout, RetryTimer.Behavior.Normal);
-        _prevConnectedSitesStatus = ConnectionStatus.Connecting;
+        _prevConnectionStatus = ConnectionStatus.Connecting;
     }
 
     protected override bool IsValidTransition(IInternalState newState)
@@ -87,7 +87,7 @@ internal class LoggedInState : SessionLogicState
 
         // Starting from the previous status keeps it unchanged when no branch below applies, such
         // as while still connecting before the timeout.
-        var newConnectionStatus = _prevConnectedSitesStatus;
+        var newConnectionStatus = _prevConnectionStatus;
         var connectedSites = Logic.GetConnectedSites();
 
         // If we are connected to All what ever the timer is just Connected.
@@ -101,7 +101,7 @@ internal class LoggedInState : SessionLogicState
         {
             // Leaving Connected or waking from suspend restarts the connecting window instead of
             // dropping straight to a degraded status.
-            if (Logic.IsSuspended is false && (_prevConnectedSitesStatus == ConnectionStatus.Connected || _prevSuspended))
+            if (Logic.IsSuspended is false && (_prevConnectionStatus == ConnectionStatus.Connected || _prevSuspended))
             {
                 // We detected suspend of the system or a disconnection, give it a chance to recover async.
                 newConnectionStatus = ConnectionStatus.Connecting;
@@ -117,13 +117,13 @@ internal class LoggedInState : SessionLogicState
         }
 
         // The change handler only fires on an actual change, not every tick.
-        if (newConnectionStatus != _prevConnectedSitesStatus)
+        if (newConnectionStatus != _prevConnectionStatus)
         {
             ConnectionStatus = newConnectionStatus;
             Logic.HandleConnectionStatusChanged();
         }
 
-        _prevConnectedSitesStatus = newConnectionStatus;
+        _prevConnectionStatus = newConnectionStatus;
         // Stored so the tick after a resume takes the recovery branch above.
         _prevSuspended = Logic.IsSuspended;
     }
