@@ -136,8 +136,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
                         var e = task.Exception.InnerException ?? task.Exception;
                         // This can be null when the exception type is not recognised, so the
                         // result is a failure with no exception attached.
-                        var controlChannelErrorCode = ConvertFromErrorCode(e);
-                        request.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, controlChannelErrorCode), method);
+                        var error = ConvertFromErrorCode(e);
+                        request.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, error), method);
                         return;
                     }
 
@@ -163,7 +163,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 // The numeric RPC error code is cast straight to the private enum, so the enum's
                 // order must match the gateway's codes, for example 0 is NoSession and 9 is
                 // UntrustedClaimsTokenInvalid.
-                ex = ConvertFromErrorCode((ControlChannelErrorCodes)(int)re.RpcError.Code, re);
+                ex = ConvertFromErrorCode((ControlChannelErrorCodes)re.RpcError.Code, re);
             }
             else if (e is RemoteInvocationException rie)
             {
