@@ -76,7 +76,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 UntrustedClaimsToken = TokenParser.CreateDeviceClaimsToken(deviceClaimsToken),
                 EntitlementToken = entitlementToken.Raw
             };
-             return BeginRequest<bool>("login", data);
+            return BeginRequest<bool>("login", data);
         }
 
         public IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken? claimsToken,
@@ -98,7 +98,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             return BeginRequest<bool>("update-tokens", data);
         }
 
-        public  void BeginSendUnreachableSites(IEnumerable<string> siteNames)
+        public void BeginSendUnreachableSites(IEnumerable<string> siteNames)
         {
             Log.Debug(_debugName.CreateCallerLog("Begin send unreachable sites request."));
           
@@ -121,10 +121,10 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // The source is disposed when the call has finished, so its timer runs until then.
             var cts = GetTimeoutTokenSource();
             
-             // The task is not awaited. The result is reported from the continuation on the
-             // default scheduler, and CancellationToken.None makes sure the continuation always
-             // runs.
-             _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token)
+            // The task is not awaited. The result is reported from the continuation on the
+            // default scheduler, and CancellationToken.None makes sure the continuation always
+            // runs.
+            _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token)
                 .ContinueWith(task =>
                 {
                     cts.Dispose();
@@ -152,7 +152,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                     request.CreateRequest().Invoke(new AsyncRequestResult<bool>(true, null), method);
               
                 }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
-             return request;
+            return request;
         }
 
         private Exception? ConvertFromErrorCode(Exception e)
