@@ -57,9 +57,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         public VpnDriver(ITextCommunicationFactory communicationFactory, IPlatformTools platformTools)
         {
-            VpnDriverCommunication communication = new VpnDriverCommunication(communicationFactory);
             _debugName = DriverName;
-            _communication = communication;
+            _communication = new VpnDriverCommunication(communicationFactory);
             _platformTools = platformTools;
 
             _communication.OnError += NotifyOnCommunicationError();

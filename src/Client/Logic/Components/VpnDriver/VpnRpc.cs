@@ -114,8 +114,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             lock (_threadLock)
             {
                 using var ptSource = CommunicationHelper.GetTimeoutTokenSource(null);
-                var response = _rpc.InvokeWithParameterObjectAsync<T>(method, parameters, ptSource.Token).Result;
-                return response;
+                return _rpc.InvokeWithParameterObjectAsync<T>(method, parameters, ptSource.Token).Result;
             }
         }
     }
