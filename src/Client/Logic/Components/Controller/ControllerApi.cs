@@ -632,8 +632,7 @@ namespace Shared.Client.Logic.Components.Controller
         public bool ValidateEnterPassword(EnterPasswordInfo info,
             out ErrorMessage errorMessage)
         {
-            Log.Info($"Sending Password to controller. {info}]")
-;
+            Log.Info($"Sending Password to controller. {info}]");
             errorMessage = null;
             if (!_coreApi.IsInitialized)
             {
