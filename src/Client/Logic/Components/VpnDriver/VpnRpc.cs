@@ -102,8 +102,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             lock (_threadLock)
             {
-                using var ptSource = CommunicationHelper.GetTimeoutTokenSource(timeoutMilliseconds);
-                _rpc?.InvokeWithParameterObjectAsync(method, parameters, ptSource.Token).Wait(ptSource.Token);
+                using var cts = CommunicationHelper.GetTimeoutTokenSource(timeoutMilliseconds);
+                _rpc?.InvokeWithParameterObjectAsync(method, parameters, cts.Token).Wait(cts.Token);
             }
         }
 
@@ -113,8 +113,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             lock (_threadLock)
             {
-                using var ptSource = CommunicationHelper.GetTimeoutTokenSource(null);
-                return _rpc.InvokeWithParameterObjectAsync<T>(method, parameters, ptSource.Token).Result;
+                using var cts = CommunicationHelper.GetTimeoutTokenSource(null);
+                return _rpc.InvokeWithParameterObjectAsync<T>(method, parameters, cts.Token).Result;
             }
         }
     }
