@@ -76,7 +76,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 UntrustedClaimsToken = TokenParser.CreateDeviceClaimsToken(deviceClaimsToken),
                 EntitlementToken = entitlementToken.Raw
             };
-             return BeginRequest<bool>("login", data);
+            return BeginRequest<bool>("login", data);
         }
 
         public IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken? claimsToken,
@@ -98,7 +98,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             return BeginRequest<bool>("update-tokens", data);
         }
 
-        public  void BeginSendUnreachableSites(IEnumerable<string> siteNames)
+        public void BeginSendUnreachableSites(IEnumerable<string> siteNames)
         {
             Log.Debug(_debugName.CreateCallerLog("Begin send unreachable sites request."));
           
@@ -121,10 +121,10 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // The source is disposed when the call has finished, so its timer runs until then.
             var cts = GetTimeoutTokenSource();
             
-             // The task is not awaited. The result is reported from the continuation on the
-             // default scheduler, and CancellationToken.None makes sure the continuation always
-             // runs.
-             _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token)
+            // The task is not awaited. The result is reported from the continuation on the
+            // default scheduler, and CancellationToken.None makes sure the continuation always
+            // runs.
+            _rpc.InvokeWithParameterObjectAsync<T>(method, data, cts.Token)
                 .ContinueWith(task =>
                 {
                     cts.Dispose();
@@ -136,8 +136,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
                         var e = task.Exception.InnerException ?? task.Exception;
                         // This can be null when the exception type is not recognised, so the
                         // result is a failure with no exception attached.
-                        var controlChannelErrorCode = ConvertFromErrorCode(e);
-                        request.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, controlChannelErrorCode), method);
+                        var error = ConvertFromErrorCode(e);
+                        request.CreateRequest().Invoke(new AsyncRequestResult<bool>(false, error), method);
                         return;
                     }
 
@@ -152,7 +152,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                     request.CreateRequest().Invoke(new AsyncRequestResult<bool>(true, null), method);
               
                 }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
-             return request;
+            return request;
         }
 
         private Exception? ConvertFromErrorCode(Exception e)
@@ -163,7 +163,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 // The numeric RPC error code is cast straight to the private enum, so the enum's
                 // order must match the gateway's codes, for example 0 is NoSession and 9 is
                 // UntrustedClaimsTokenInvalid.
-                ex = ConvertFromErrorCode((ControlChannelErrorCodes)(int)re.RpcError.Code, re);
+                ex = ConvertFromErrorCode((ControlChannelErrorCodes)re.RpcError.Code, re);
             }
             else if (e is RemoteInvocationException rie)
             {
