@@ -119,9 +119,9 @@ public class FileDownloader
             {
                 using (var sha256 = SHA256.Create())
                 {
-                    var r = await sha256.ComputeHashAsync(bs);
-                    var sb = new StringBuilder(2 * r.Length);
-                    foreach (var b in r)
+                    var hash = await sha256.ComputeHashAsync(bs);
+                    var sb = new StringBuilder(2 * hash.Length);
+                    foreach (var b in hash)
                         sb.AppendFormat("{0:x2}", b);
 
                     Debug.Log.Info($"Download completed, file is in '{filePath}'. filesize: {size} sha256: {sb}");

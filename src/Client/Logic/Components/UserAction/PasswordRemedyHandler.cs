@@ -231,9 +231,9 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
             await HandleEnterPasswordCredentialResultAsync(credentialsAction).ConfigureAwait(false);
         }
         
-        if (action is EnterPasswordExternalAction samlAction)
+        if (action is EnterPasswordExternalAction externalAction)
         {
-            await HandleEnterPasswordExternalResultAsync(samlAction).ConfigureAwait(false);
+            await HandleEnterPasswordExternalResultAsync(externalAction).ConfigureAwait(false);
         }
 
         if (action is EnterPasswordCertificateAction certificationAction)
