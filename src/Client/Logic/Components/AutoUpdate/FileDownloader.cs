@@ -104,8 +104,7 @@ public class FileDownloader
                 fileCreated = true;
                 await using (var fs = new FileStream(filePath, FileMode.CreateNew))
                 {
-                    var task = response.Content.CopyToAsync(fs);
-                    await task.WithTimeout(_timeout);
+                    await response.Content.CopyToAsync(fs).WithTimeout(_timeout);
 
                     _lastETag = response.Headers.ETag;
                 }

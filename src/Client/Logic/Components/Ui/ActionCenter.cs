@@ -315,8 +315,7 @@ namespace Shared.Client.Logic.Components.Ui
 		
 		public async Task ConfirmMessageOfTheDayAsync(string id, bool hideMessage)
 		{
-			IUserAction userAction = GetUserActionFromId(id);
-			if (userAction is MessageOfTheDayAction action)
+			if (GetUserActionFromId(id) is MessageOfTheDayAction action)
 			{
 				await RemoveRequestAsync(action).ConfigureAwait(false);
 				if (hideMessage)

@@ -103,16 +103,12 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
                    switch (_providerHandler?.Provider)
                    {
                        case SamlProvider samlProvider:
-                           var samlToken = samlProvider.Token;
-                           
                            passwordInfo =
-                               EnterPasswordInfo.Saml(action.RemedyProperties, samlToken);
+                               EnterPasswordInfo.Saml(action.RemedyProperties, samlProvider.Token);
                            break;
                        case OidcProvider oidcProvider:
-                           var idToken = oidcProvider.IdToken;
-                           
                            passwordInfo =
-                               EnterPasswordInfo.Oidc(action.RemedyProperties, idToken);
+                               EnterPasswordInfo.Oidc(action.RemedyProperties, oidcProvider.IdToken);
                            break;
                    }
                    

@@ -85,8 +85,7 @@ public abstract class UserActionLifeCycleHandler
 
         action.OnStateUpdated += () =>
         {
-            var state = action.State;
-            switch (state)
+            switch (action.State)
             {
                 case ActionState.UserInputReceived:
                     action.Processing = true;
