@@ -104,8 +104,7 @@ public class FileDownloader
                 fileCreated = true;
                 await using (var fs = new FileStream(filePath, FileMode.CreateNew))
                 {
-                    var task = response.Content.CopyToAsync(fs);
-                    await task.WithTimeout(_timeout);
+                    await response.Content.CopyToAsync(fs).WithTimeout(_timeout);
 
                     _lastETag = response.Headers.ETag;
                 }
@@ -119,9 +118,9 @@ public class FileDownloader
             {
                 using (var sha256 = SHA256.Create())
                 {
-                    var r = await sha256.ComputeHashAsync(bs);
-                    var sb = new StringBuilder(2 * r.Length);
-                    foreach (var b in r)
+                    var hash = await sha256.ComputeHashAsync(bs);
+                    var sb = new StringBuilder(2 * hash.Length);
+                    foreach (var b in hash)
                         sb.AppendFormat("{0:x2}", b);
 
                     Debug.Log.Info($"Download completed, file is in '{filePath}'. filesize: {size} sha256: {sb}");

@@ -103,16 +103,12 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
                    switch (_providerHandler?.Provider)
                    {
                        case SamlProvider samlProvider:
-                           var samlToken = samlProvider.Token;
-                           
                            passwordInfo =
-                               EnterPasswordInfo.Saml(action.RemedyProperties, samlToken);
+                               EnterPasswordInfo.Saml(action.RemedyProperties, samlProvider.Token);
                            break;
                        case OidcProvider oidcProvider:
-                           var idToken = oidcProvider.IdToken;
-                           
                            passwordInfo =
-                               EnterPasswordInfo.Oidc(action.RemedyProperties, idToken);
+                               EnterPasswordInfo.Oidc(action.RemedyProperties, oidcProvider.IdToken);
                            break;
                    }
                    
@@ -231,9 +227,9 @@ public class PasswordRemedyHandler : UserActionLifeCycleHandler
             await HandleEnterPasswordCredentialResultAsync(credentialsAction).ConfigureAwait(false);
         }
         
-        if (action is EnterPasswordExternalAction samlAction)
+        if (action is EnterPasswordExternalAction externalAction)
         {
-            await HandleEnterPasswordExternalResultAsync(samlAction).ConfigureAwait(false);
+            await HandleEnterPasswordExternalResultAsync(externalAction).ConfigureAwait(false);
         }
 
         if (action is EnterPasswordCertificateAction certificationAction)
