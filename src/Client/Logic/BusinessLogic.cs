@@ -43,7 +43,7 @@ public class BusinessLogic : IAsyncDisposable
     /// <summary>
     /// Returns the logic at once (not a Task); WaitForReady awaits its start-up.
     /// </summary>
-    public static BusinessLogic CreateAsync(SetupLogic setupLogic, StatusProvider statusProvider, SessionCollectionLogic sessionCollectionLogic, int logicTimeout, bool waitForReady)
+    public static BusinessLogic Create(SetupLogic setupLogic, StatusProvider statusProvider, SessionCollectionLogic sessionCollectionLogic, int logicTimeout, bool waitForReady)
     {
         return new BusinessLogic(setupLogic, statusProvider, sessionCollectionLogic, logicTimeout, waitForReady);
     }

@@ -200,7 +200,7 @@ namespace Shared.Client.Logic.Factory
         /// </summary>
         public BusinessLogic CreateBusinessLogic(bool waitForReady = true)
         {
-            return BusinessLogic.CreateAsync(_setupLogic, StatusProvider, _sessionCollectionLogic, _appConfig.SettingsManager.TimeoutSettings.LogicTimeout, waitForReady);
+            return BusinessLogic.Create(_setupLogic, StatusProvider, _sessionCollectionLogic, _appConfig.SettingsManager.TimeoutSettings.LogicTimeout, waitForReady);
         }
     }
     
