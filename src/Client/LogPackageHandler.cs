@@ -37,9 +37,7 @@ namespace Shared.Client
         /// </summary>
         public async Task<string> SaveLogsAsync()
         {
-            var result = await _systemInformationProvider.RunAsClientAsync(SaveLogsPrivateAsync).ConfigureAwait(false);
-
-            return result;
+            return await _systemInformationProvider.RunAsClientAsync(SaveLogsPrivateAsync).ConfigureAwait(false);
         }
 
         private async Task<string> SaveLogsPrivateAsync()
