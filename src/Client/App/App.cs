@@ -69,7 +69,7 @@ public class App : ApplicationContext
         if (await CheckServiceListenerAsync().ConfigureAwait(false))
         {
             OnServiceListenerReady?.Invoke();
-        };
+        }
     }
 
     private async Task<bool> CheckServiceListenerAsync()
