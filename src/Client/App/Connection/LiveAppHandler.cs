@@ -99,14 +99,14 @@ namespace Shared.Client.App.Connection {
 		/// done, so a connection is never disposed twice.
 		/// </summary>
 		private void TearDownLiveApp(EmpowerLiveApp liveApp) {
-			var missing = false;
+			var removed = false;
 			if (!_disposing) {
 				lock (_lock) {
-					missing = _connections.Remove(liveApp);
+					removed = _connections.Remove(liveApp);
 				}
 			}
 			if (!_disposing) {
-				if (!missing) {
+				if (!removed) {
 					return;
 				}
 				if (_quitOnConnectionLost) {
