@@ -162,7 +162,7 @@ namespace Shared.Client.DeviceClaims
             token.AddClaim("profileHostnames", new ComparableList(profileHostnames));
         }
 
-        private async Task<DeviceClaimsToken> RetrieveNewDeviceClaimsTokenAsync(DeviceClaimsToken deviceClaimsToken, List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadScriptsTask)
+        private async Task<DeviceClaimsToken> RetrieveNewDeviceClaimsTokenAsync(DeviceClaimsToken deviceClaimsToken, List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
         {
             // Evaluated once per update, so a change to elevation or script settings mid-run takes
             // effect only on the next update.
@@ -174,7 +174,7 @@ namespace Shared.Client.DeviceClaims
             {
                 // Downloads start here, before the claim loop, so they overlap with the
                 // synchronous on-demand checks.
-                scriptTasks = PrepareDeviceScripts(deviceScriptChecksums, downloadScriptsTask);
+                scriptTasks = PrepareDeviceScripts(deviceScriptChecksums, downloadFunction);
             }
 
             Log.Info("Processing on-demand claims.");
@@ -329,16 +329,16 @@ namespace Shared.Client.DeviceClaims
             var downloadScriptsTask = Task.Run(() => downloadFunction.Invoke(scriptsToDownload.Keys));
             return _deviceScriptHandler.SaveScriptsAsync(downloadScriptsTask);
         }
-        private Dictionary<string, Task<string>> PrepareDeviceScripts(List<DeviceScriptChecksumContract> deviceScriptChecksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadScriptsTask)
+        private Dictionary<string, Task<string>> PrepareDeviceScripts(List<DeviceScriptChecksumContract> deviceScriptChecksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
         {
             Task scriptDownloadTask = null;
             var scriptsToDownload = _deviceScriptHandler.CheckScripts(deviceScriptChecksums, out var scriptsAlreadyExist);
 
             // Download all the device script files we don't already have.
-            if (downloadScriptsTask != null && scriptsToDownload.Count > 0)
+            if (downloadFunction != null && scriptsToDownload.Count > 0)
             {
                 Log.Info($"Downloading device scripts: {scriptsToDownload.Keys.ToArrayString()}");
-                scriptDownloadTask = CreateDownloadScriptsTaskAsync(scriptsToDownload, downloadScriptsTask);
+                scriptDownloadTask = CreateDownloadScriptsTaskAsync(scriptsToDownload, downloadFunction);
             }
 
             // Build a device script task dictionary that holds the path to every device script
@@ -346,7 +346,7 @@ namespace Shared.Client.DeviceClaims
             var scriptTasks = new Dictionary<string, Task<string>>();
             foreach (var deviceScript in deviceScriptChecksums)
             {
-                // If the download was skipped because downloadScriptsTask is null, a script that
+                // If the download was skipped because downloadFunction is null, a script that
                 // needs downloading gets no entry at all.
                 if (scriptsToDownload.ContainsKey(deviceScript.Name) && scriptDownloadTask != null)
                 {
