@@ -19,9 +19,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower {
 		public void SendStoredSettings(StoredSettingsContract storedSettingsContract) => SendContract("storedSettings",
 			storedSettingsContract);
 
-		public void SendWeblink(WeblinkContract clientActionDataContract) => SendContract("webLink", clientActionDataContract);
+		public void SendWeblink(WeblinkContract weblinkContract) => SendContract("webLink", weblinkContract);
 
-		public void SendSamlLink(WeblinkContract clientActionDataContract) => SendContract("samlLink", clientActionDataContract);
+		public void SendSamlLink(WeblinkContract weblinkContract) => SendContract("samlLink", weblinkContract);
 
 		[System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage("Trimming", "IL2026:Members attributed with RequiresUnreferencedCode may break when trimming", Justification = "Client csprojs have IsTrimmable=false and JsonSerializerIsReflectionEnabledByDefault=true, so the untyped argument is preserved by reflection at runtime.")]
 		private void SendContract(string method, object contract) {
