@@ -154,7 +154,7 @@ namespace Shared.Client.App.Interfaces {
 		bool IsConfirmedMessageOfTheDay(string collective, string message) {
 			var currentMotd = ConfirmedMessageOfTheDay;
 			var dictionary = currentMotd != null ? Serializer.ToObject<Dictionary<string, string>>(currentMotd) : null;
-			return dictionary != null && dictionary.TryGetValue(collective, out var json) && message == json;
+			return dictionary != null && dictionary.TryGetValue(collective, out var confirmedMessage) && message == confirmedMessage;
 		}
 
 		// This is only ever set when running in protection profile mode for service clients
