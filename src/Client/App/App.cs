@@ -20,8 +20,8 @@ public class App : ApplicationContext
     private const bool _isDebug = false;
     public const bool DefaultQuitOnConnectionLost = true;
 
-    public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory)
-        : base(logicConfig)
+    public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory)
+        : base(logicFactory)
     {
        _serviceListenerFactory = serviceListenerFactory;
     }
