@@ -20,8 +20,8 @@ public class App : ApplicationContext
     private const bool _isDebug = false;
     public const bool DefaultQuitOnConnectionLost = true;
 
-    public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory)
-        : base(logicConfig)
+    public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory)
+        : base(logicFactory)
     {
        _serviceListenerFactory = serviceListenerFactory;
     }
@@ -69,7 +69,7 @@ public class App : ApplicationContext
         if (await CheckServiceListenerAsync().ConfigureAwait(false))
         {
             OnServiceListenerReady?.Invoke();
-        };
+        }
     }
 
     private async Task<bool> CheckServiceListenerAsync()
