@@ -63,7 +63,7 @@ namespace Shared.Proxy
         {
             // The handle pins this instance for the error callback and is never freed, so the
             // object stays reachable from native code for the life of the process.
-            var thisPtr = GCHandle.Alloc(this);
+            var thisHandle = GCHandle.Alloc(this);
 
             _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
             SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
@@ -71,7 +71,7 @@ namespace Shared.Proxy
             SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int)Log.Level);
-            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(thisPtr));
+            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(thisHandle));
             SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
             _proxyRunning = false;
 
@@ -283,9 +283,9 @@ namespace Shared.Proxy
                 return;
             }
 
-            var jsonDeployment = Serializer.ToObject<VpnDeployment>(deploymentJson)!;
+            var deployment = Serializer.ToObject<VpnDeployment>(deploymentJson)!;
 
-            if (jsonDeployment.Equals(_vpnDeployment))
+            if (deployment.Equals(_vpnDeployment))
             {
                 // Identical deployment, don't bother
                 return;
@@ -303,7 +303,7 @@ namespace Shared.Proxy
                 _p12 = p12;
                 _ca = ca;
                 _jsonDeployment = deploymentJson;
-                _vpnDeployment = jsonDeployment;
+                _vpnDeployment = deployment;
 
                 Redeploy();
             }
@@ -326,19 +326,19 @@ namespace Shared.Proxy
                 @"""(claimsToken|entitlementToken|untrustedClaimsToken)""[^""]*""[^""]*""",
                 @"""$1"":""*""");
 
-            var isRedeployed = false;
+            var sent = false;
             // _vpnProxySites throws KeyNotFoundException for a site id that has not registered, as
             // when no deployment is loaded.
             lock (_vpnProxySites)
             {
                 var site = _vpnProxySites[contract.SiteId];
                 Log.Debug($"SendToServer / {site.Name} : {sanitized}");
-                isRedeployed = site.SendTo(Serializer.ToJson(contract.Message));
+                sent = site.SendTo(Serializer.ToJson(contract.Message));
             }
 
             // A false result from the site send is reported to listeners as a control-channel
             // error for that site.
-            if (!isRedeployed)
+            if (!sent)
             {
                 OnControlChannelErrorReceived?.Invoke(contract.SiteId);
             }
@@ -547,24 +547,24 @@ namespace Shared.Proxy
             // proxy auto config script and enforce our own pac script.
 
             _proxyPacUpdateDisabled = true;
-            var enforce = true;
+            var waiting = true;
             // Blocks until at least one site has registered in the proxy, until every site has
             // given up, or until Logout stops the deployment (which then ends here).
             do
             {
                 lock (_vpnProxySites)
                 {
-                    enforce = _vpnProxySites.Count == 0 && _keepConnecting && _connectingSites > 0;
+                    waiting = _vpnProxySites.Count == 0 && _keepConnecting && _connectingSites > 0;
                 }
                 Thread.Sleep(500);
-            } while (enforce);
+            } while (waiting);
 
             if (!_keepConnecting)
             {
                 return;
             }
 
-            var quot = false;
+            var rewriteDns = false;
             var searchDomain = false;
             var dnsServers = new List<string>();
             var searchDomains = new List<string>();
@@ -588,7 +588,7 @@ namespace Shared.Proxy
                     // dnsServer can be IP4.IP4.FQDN
                     // dnsServer can be IP6.FQDN
                     // dnsServer can be IP4.FQDN
-                    quot = true;
+                    rewriteDns = true;
                     // The prefix is skipped by position; the parser reads the server address right
                     // after "dns.server." and takes the rest as the domain.
                     var pos = "dns.server.".Length;
@@ -677,7 +677,7 @@ namespace Shared.Proxy
             var strSearchDomains = string.Join(",", searchDomains);
             // The DNS rewriter is only set up when at least one "dns.server." entry was seen, with
             // the collected servers and those raw entries joined by commas.
-            if (quot)
+            if (rewriteDns)
             {
                 SdpProxyWrapper.sdp_proxy_setup_dns_rewriter(_proxyPtr, strDnsServers, strSearchDomains);
             }
@@ -782,8 +782,8 @@ namespace Shared.Proxy
             // limit; certificate errors retry every 5 s, at most 5 times.
             while (_keepConnecting && generation == _generation)
             {
-                var tunnel = site.Connect(localP12, localCa);
-                if (tunnel == VpnErrorCode.None)
+                var errorCode = site.Connect(localP12, localCa);
+                if (errorCode == VpnErrorCode.None)
                 {
                     Log.Info($"Site '{site.Name}' connected. Registering in SdpProxy");
                     // Both handles are passed to native callbacks and are not freed here, so the
@@ -857,17 +857,17 @@ namespace Shared.Proxy
                 }
 
                 // Check for retriable SSL errors (likely clock skew)
-                if (tunnel == VpnErrorCode.BadClientCertificate ||
-                    tunnel == VpnErrorCode.BadServerCertificate ||
-                    tunnel == VpnErrorCode.BadCACertificate ||
-                    tunnel == VpnErrorCode.ServerNameError ||
-                    tunnel == VpnErrorCode.CrlMissing ||
-                    tunnel == VpnErrorCode.CrlCertRevoked)
+                if (errorCode == VpnErrorCode.BadClientCertificate ||
+                    errorCode == VpnErrorCode.BadServerCertificate ||
+                    errorCode == VpnErrorCode.BadCACertificate ||
+                    errorCode == VpnErrorCode.ServerNameError ||
+                    errorCode == VpnErrorCode.CrlMissing ||
+                    errorCode == VpnErrorCode.CrlCertRevoked)
                 {
                     sslRetries++;
                     if (sslRetries <= maxSslRetries)
                     {
-                        Log.Warn($"SSL Error ({tunnel}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {sslRetries}/{maxSslRetries}");
+                        Log.Warn($"SSL Error ({errorCode}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {sslRetries}/{maxSslRetries}");
                         // Wait longer between SSL retries
                         if (!SleepWithCancellation(5000))
                         {
@@ -878,7 +878,7 @@ namespace Shared.Proxy
                     else
                     {
                         Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
-                        SetSiteStatus(site.Name!, null, null, null, VpnSiteStatus.Down, tunnel);
+                        SetSiteStatus(site.Name!, null, null, null, VpnSiteStatus.Down, errorCode);
                         return;
                     }
                 }
