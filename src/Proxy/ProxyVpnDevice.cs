@@ -261,9 +261,7 @@ namespace Shared.Proxy
                 var siteStatus = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode, natMode);
                 foreach (var statusKeyValue in siteStatus)
                 {
-                    var siteKey = statusKeyValue.Key;
-                    var siteStatusValue = (SiteStatus)statusKeyValue.Value;
-                    _sites.Statuses[siteKey] = siteStatusValue;
+                    _sites.Statuses[statusKeyValue.Key] = statusKeyValue.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4!, _ip6!);
             }
