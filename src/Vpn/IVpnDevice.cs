@@ -25,9 +25,9 @@ namespace Shared.Vpn
         void Restart();
         void Logout(bool undeploy = true);
         void ReconnectSite(VpnProxySite site);
-        void AddSiteRoute(long siteId, string routeIp4);
-        void AddSiteExcludedRoute(long siteId, string routeIp4);
-        void RemoveSiteRoute(long siteId, string routeIp4);
-        void RemoveSiteExcludedRoute(long siteId, string routeIp4);
+        void AddSiteRoute(long siteId, string route);
+        void AddSiteExcludedRoute(long siteId, string route);
+        void RemoveSiteRoute(long siteId, string route);
+        void RemoveSiteExcludedRoute(long siteId, string route);
     }
 }
