@@ -99,10 +99,10 @@ namespace Shared.Communication.Rest.Factory
         /// Must be called only while HasMoreIps is true, otherwise the index is out of range. With
         /// no list, ipAddress is null.
         /// </summary>
-        public RestBase CreateRest(string? p12, Client.Spa.SpaConfig? spa, string? overrideSrcIp)
+        public RestBase CreateRest(string? validationCertificate, Client.Spa.SpaConfig? spa, string? overrideSrcIp)
         {
             var ipAddress = _lookUpIPs?[_ipPos].ToString();
-            return JsonRestFactory.CreateJsonRest(_uri, p12, spa, overrideSrcIp, _connectionTimeout, ipAddress);
+            return JsonRestFactory.CreateJsonRest(_uri, validationCertificate, spa, overrideSrcIp, _connectionTimeout, ipAddress);
         }
     }
 }
