@@ -24,7 +24,7 @@ namespace Shared.Communication.Rest.Server
         {
             // A request with no Content-Type header is checked against the executor's own type, so
             // it always passes.
-            var responseContentType = ContentType;
+            var requestContentType = ContentType;
 
             if (request?.Headers == null)
             {
@@ -33,13 +33,13 @@ namespace Shared.Communication.Rest.Server
 
             if (request.Headers.Exists("Content-Type"))
             {
-                responseContentType = request.Headers.GetString("Content-Type");
+                requestContentType = request.Headers.GetString("Content-Type");
             }
 
             // A wrong content type is answered with 500, not 415.
-            if (IsInvalidContentType(responseContentType))
+            if (IsInvalidContentType(requestContentType))
             {
-                var errorMessage = "Illegal content-type: " + responseContentType;
+                var errorMessage = "Illegal content-type: " + requestContentType;
                 Log.Warn(errorMessage);
                 return CreateJSONResponse(new HttpResponseCode(500), "Internal Server Error",
                     string.Empty);
@@ -89,9 +89,9 @@ namespace Shared.Communication.Rest.Server
 
         private static HttpHeaderDictionary CreateHeaders(string mimeType)
         {
-            var response = new HttpHeaderDictionary();
-            response.Add("Content-Type", mimeType);
-            return response;
+            var headers = new HttpHeaderDictionary();
+            headers.Add("Content-Type", mimeType);
+            return headers;
         }
     }
 }
