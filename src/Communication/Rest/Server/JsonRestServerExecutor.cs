@@ -19,15 +19,15 @@ namespace Shared.Communication.Rest.Server
         /// </summary>
         protected override bool IsInvalidContentType(string contentType)
         {
-            var s = contentType.Split(';');
+            var parts = contentType.Split(';');
             var charset = "charset=utf-8";
 
-            if (s.Length > 1)
+            if (parts.Length > 1)
             {
-                charset = s[1].Trim();
+                charset = parts[1].Trim();
             }
 
-            return s[0] != "application/json" || charset != "charset=utf-8";
+            return parts[0] != "application/json" || charset != "charset=utf-8";
         }
     }
 }
