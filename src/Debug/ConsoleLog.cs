@@ -50,14 +50,14 @@ public class ConsoleLog : ILogTarget
         
         // The timestamp is written in UTC ISO-8601 format with milliseconds, for example
         // 2000-01-02T03:04:05.006Z.
-        var logTime = _includeTimestamp ? $"[{time.ToUniversalTime():yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'}] {output}" : output;
+        var line = _includeTimestamp ? $"[{time.ToUniversalTime():yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'}] {output}" : output;
         // With useDebugConsole set, the line goes to the debug console instead of the console.
         if (_useDebugConsole)
         {
-            System.Diagnostics.Trace.WriteLine(logTime);
+            System.Diagnostics.Trace.WriteLine(line);
             return;
         }
         
-        Console.WriteLine(logTime);
+        Console.WriteLine(line);
     }
 }
