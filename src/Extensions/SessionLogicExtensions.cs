@@ -115,14 +115,12 @@ public static class SessionLogicExtensions
 
         // A suspended profile with positive weight whose last failure is more than 60 seconds old
         // is preferred over the weighted pick.
-        var firstSessionLogic = sessionLogics.FirstOrDefault(x =>
+        var sessionLogic = sessionLogics.FirstOrDefault(x =>
             (timeNow - x.UnavailableAt).TotalSeconds > MINIMUM_SECONDS_BETWEEN_RETRIES &&
             x.Profile?.Grouping?.Weight > 0 &&
             x.IsSuspended);
 
-        firstSessionLogic ??= sessionLogics.SelectSessionLogicOnWeight(random);
-
-        var sessionLogic = firstSessionLogic;
+        sessionLogic ??= sessionLogics.SelectSessionLogicOnWeight(random);
 
 
         // The retry counter sets the back-off delay, and a network change resets it to zero so the
