@@ -69,7 +69,7 @@ public class SessionCollectionLogic : IAsyncDisposable
     }
 
     /// <inheritdoc cref="ISessionCollectionLogic" />
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         // Assumes a current session exists. Returns MinValue when the profile has no sessions in
         // the collection.

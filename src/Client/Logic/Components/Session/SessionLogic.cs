@@ -617,7 +617,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         Debug.Log.Info("Collective failover triggered.");
 
-        var earliest = _statusProvider.GetFirstUnavailableAtAtInGroup();
+        var earliest = _statusProvider.GetFirstUnavailableAtInGroup();
         var span = DateTimeOffset.Now - earliest;
         var minTimeBeforeTryingAgain = 1;
         if (span.TotalMinutes < minTimeBeforeTryingAgain)

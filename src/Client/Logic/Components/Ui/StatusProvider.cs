@@ -62,7 +62,7 @@ namespace Shared.Client.Logic.Components.Ui
         }
 
         public bool IsSessionFallback() => _sessionCollectionLogic.IsFallbackSession();
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+        public DateTimeOffset GetFirstUnavailableAtInGroup() => _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
 
         private Session.ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
         public IActionCenter ActionCenter => CurrentSessionLogic?.ActionCenter;
